@@ -39,7 +39,7 @@ namespace PharmacyManagement.Application
       person=(person??string.Empty).Trim(); if(person.Length>200)throw new ArgumentException("اسم الموظف يتجاوز الحد المسموح.",nameof(person));
       // In ByOriginalSeller mode a fact with an attribution issue has no actor, so it never
       // matches a named person and counts as unattributed.
-      Func<DashboardFinancialFact,string> actor=f=>mode==DashboardAttributionMode.ByOriginalSeller
+      Func<DashboardFinancialFact,string> actor=f=>mode==DashboardAttributionMode.SellerPerformance
         ?(string.IsNullOrEmpty(f.AttributionIssue)?f.OriginalSeller:null):f.MovementActor;
       // An empty person keeps every fact; otherwise the actor must equal it ignoring case.
       return facts.Where(f=>person.Length==0||string.Equals(actor(f),person,StringComparison.OrdinalIgnoreCase))

@@ -25,7 +25,7 @@ namespace PharmacyManagement.Application
         public async Task<long> ReserveAsync(PurchaseDraftNumberKind kind, OperationActor actor, System.Threading.CancellationToken token)
         {
             // Rejects undefined enum values cast from integers, not just the two named kinds.
-            if (kind != PurchaseDraftNumberKind.Master && kind != PurchaseDraftNumberKind.Detail) throw new ArgumentOutOfRangeException(nameof(kind));
+            if (kind != PurchaseDraftNumberKind.Purchase && kind != PurchaseDraftNumberKind.Detail) throw new ArgumentOutOfRangeException(nameof(kind));
             var captured = Require(actor); token.ThrowIfCancellationRequested();
             long value;
             try { value = await repository.ReserveAsync(kind, token).ConfigureAwait(false); }
