@@ -410,7 +410,7 @@ namespace telvitia
                 gross, net, snapshot == null ? gross - net : snapshot.Totals.DiscountTotal,
                 snapshot == null ? 0M : snapshot.Totals.TaxTotal, snapshot != null,
                 snapshot != null && snapshot.PriceTaxMode
-                    == CommercialPriceTaxMode.VatInclusive, culture, invoicePrintSelection?.Identity,
+                    == CommercialPriceTaxMode.Inclusive, culture, invoicePrintSelection?.Identity,
                 presentationLeftToRight);
         }
         private static bool A4NoteRightToLeft(string notes, int offset)

@@ -541,8 +541,8 @@ namespace telvitia
         private void ApplyInvoiceHistoryPage(SalesHistoryPage page)
         {
             var stopwatch = Stopwatch.StartNew();
-            isCommercialInvoiceHistory = page.Mode == SalesHistoryMode.Commercial;
-            isLegacyMappedInvoiceHistory = page.Mode == SalesHistoryMode.LegacyMapped;
+            isCommercialInvoiceHistory = page.Mode == SalesHistoryMode.CommercialInvoice;
+            isLegacyMappedInvoiceHistory = page.Mode == SalesHistoryMode.LegacyInvoice;
             DataTable table = BuildSalesHistoryTable(page);
             invoiceHistoryAllRows = table;
             // A new load always restarts paging at 500 rows.
@@ -607,7 +607,7 @@ namespace telvitia
         private static DataTable BuildSalesHistoryTable(SalesHistoryPage page)
         {
             var table = new DataTable();
-            if (page.Mode == SalesHistoryMode.Commercial)
+            if (page.Mode == SalesHistoryMode.CommercialInvoice)
             {
                 table.Columns.Add("معرف الفاتورة", typeof(Guid));
                 table.Columns.Add("رقم الفاتورة", typeof(long));
@@ -623,7 +623,7 @@ namespace telvitia
                 return table;
             }
 
-            if (page.Mode == SalesHistoryMode.LegacyMapped)
+            if (page.Mode == SalesHistoryMode.LegacyInvoice)
             {
                 table.Columns.Add("مرجع الفاتورة");
                 table.Columns.Add("اسم العميل");

@@ -127,7 +127,7 @@ namespace telvitia
                                     if (committed && failRefresh) throw new System.IO.IOException(Technical);
                                     return new SalesHistoryPage
                                     {
-                                        Mode = SalesHistoryMode.Legacy,
+                                        Mode = SalesHistoryMode.LegacyInvoice,
                                         HasLegacyArchive = true,
                                         Records = new[]
                                         {

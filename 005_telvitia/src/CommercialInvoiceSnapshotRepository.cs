@@ -118,11 +118,11 @@ WHERE l.InvoiceId=@InvoiceId ORDER BY l.LineNumber;";
                 // Tax-inclusive prices extract the tax from net. Example: net 115 at 15% gives
                 // 115*15/115 = 15, and the line total equals net. Otherwise tax is added on top:
                 // net 100 at 15% gives 15 and total 115.
-                decimal tax = mode == CommercialPriceTaxMode.PriceIncludesTax
+                decimal tax = mode == CommercialPriceTaxMode.Inclusive
                     ? InvoiceTotalsCalculator.Round(net * line.TaxRatePercent / (100m + line.TaxRatePercent))
                     : InvoiceTotalsCalculator.Round(net * line.TaxRatePercent / 100m);
-                decimal total = mode == CommercialPriceTaxMode.PriceIncludesTax ? net : InvoiceTotalsCalculator.Round(net + tax);
-                bool totalIsExact = mode == CommercialPriceTaxMode.PriceIncludesTax
+                decimal total = mode == CommercialPriceTaxMode.Inclusive ? net : InvoiceTotalsCalculator.Round(net + tax);
+                bool totalIsExact = mode == CommercialPriceTaxMode.Inclusive
                     ? net == line.LineTotal
                     : net == InvoiceTotalsCalculator.Round(line.LineTotal - line.TaxAmount);
                 // Credit notes are checked only for net agreeing with the stored total; sales must

@@ -999,9 +999,9 @@ namespace telvitia
             Require(CommercialSchemaInstaller.SchemaSql.Contains("N'CommercialSales'") &&
                     !CommercialSchemaInstaller.SchemaSql.Contains("N''CommercialSales''"),
                 "نص تأسيس المخطط التجاري يحتوي اقتباسات SQL غير صالحة لقيم إعدادات الميزات.");
-            Require(CommercialSchemaInstaller.RequiredPermissionsSql.Contains("CREATE TABLE") &&
-                    CommercialSchemaInstaller.RequiredPermissionsSql.Contains("ALTER") &&
-                    CommercialSchemaInstaller.RequiredPermissionsSql.Contains("SCHEMA"),
+            Require(CommercialSchemaInstaller.SchemaInstallPermissionSql.Contains("CREATE TABLE") &&
+                    CommercialSchemaInstaller.SchemaInstallPermissionSql.Contains("ALTER") &&
+                    CommercialSchemaInstaller.SchemaInstallPermissionSql.Contains("SCHEMA"),
                 "أمر صيانة QA يجب أن يتحقق من صلاحيات SQL اللازمة للمخطط قبل التثبيت.");
             // A backup path ending in .bak passes. This validation runs before SQL Server is asked
             // to verify the backup.

@@ -122,7 +122,7 @@ namespace telvitia
                     restored.ObserveReceipt(new CustomerMasterWriteReceipt(
                         first.Request.RequestId, "", 1,
                         DateTime.UtcNow, true, false,
-                        CustomerMasterWriteOutcome.Cancelled));
+                        CustomerMasterWriteOutcome.Canceled));
                     reopened.RemoveResolved(restored);
                     Check(reopened.Load() == null, "sealed close clear");
 

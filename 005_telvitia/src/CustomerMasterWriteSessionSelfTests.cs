@@ -74,7 +74,7 @@ namespace telvitia
         {
             public int Calls; public Action OnCall; public CancellationTokenSource Cancel; public string Role;
             public Task<CustomerMasterWriteReceipt> SubmitAsync(CustomerMasterWriteRequest r,OperationActor a,CancellationToken t)
-            { Calls++; Role=a.UserRole; if(OnCall!=null) OnCall(); if(Cancel!=null) Cancel.Cancel(); return Task.FromResult(new CustomerMasterWriteReceipt(r.RequestId,"001",1,DateTime.UtcNow,true,true,CustomerMasterWriteOutcome.Created)); }
+            { Calls++; Role=a.UserRole; if(OnCall!=null) OnCall(); if(Cancel!=null) Cancel.Cancel(); return Task.FromResult(new CustomerMasterWriteReceipt(r.RequestId,"001",1,DateTime.UtcNow,true,true,CustomerMasterWriteOutcome.Committed)); }
             public Task<CustomerMasterWriteReceipt> CancelAsync(CustomerMasterWriteRequest r,OperationActor a,CancellationToken t){ return SubmitAsync(r,a,t); }
             public Task<CustomerMasterWriteStatus> ResolveAsync(CustomerMasterWriteRequest r,OperationActor a,CancellationToken t)
             { Calls++; Role=a.UserRole; if(OnCall!=null) OnCall(); if(Cancel!=null) Cancel.Cancel(); return Task.FromResult(new CustomerMasterWriteStatus((CustomerMasterWriteReceipt)null)); }

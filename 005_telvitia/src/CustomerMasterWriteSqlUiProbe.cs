@@ -153,7 +153,7 @@ namespace telvitia
                         Draft(form,owner.Substring(0,10));
                         Pump((Task)Call(form,"SaveCustomer"));
                         CustomerMasterWriteAttempt unknown=(CustomerMasterWriteAttempt)Field(form,"customerWriteAttempt");
-                        Check(unknown!=null && unknown.Phase==CustomerMasterWritePhase.UnknownVerifying,"actual timeout retained unknown");
+                        Check(unknown!=null && unknown.Phase==CustomerMasterWritePhase.Unknown,"actual timeout retained unknown");
                         id=unknown.Request.RequestId;
                         // Even though the client saw a timeout, the ledger must hold exactly one
                         // committed row for the request id; this is the unknown-outcome case

@@ -589,7 +589,7 @@ namespace telvitia
                             locked = fixture.Attempt.Request.RequestId;
                             // The fake records the receipt and then throws "lost response". The
                             // save has committed, but the form must hold it as unknown.
-                            Check(writer.Submits == 1 && fixture.Attempt.Phase == CustomerMasterWritePhase.UnknownOutcome, "unknown locked");
+                            Check(writer.Submits == 1 && fixture.Attempt.Phase == CustomerMasterWritePhase.Unknown, "unknown locked");
                             Check(((Control)Field(fixture.Form, "verifyCustomerWriteButton")).Text
                                 == (english ? "Check saved result" : "تحقق من الحفظ"), "translated recovery button");
                             Check(((TextBox)Field(fixture.Form, "name")).ReadOnly && !((Control)Field(fixture.Form, "addButton")).Enabled,
@@ -610,7 +610,7 @@ namespace telvitia
                         using (var fixture = new Fixture(local, writer, english))
                         {
                             Check(fixture.Attempt.Request.RequestId == locked
-                                && fixture.Attempt.Phase == CustomerMasterWritePhase.UnknownOutcome, "restart same attempt");
+                                && fixture.Attempt.Phase == CustomerMasterWritePhase.Unknown, "restart same attempt");
                             fixture.Resolve();
                             Check(fixture.Attempt == null && writer.Submits == 1 && writer.Resolves == 1,
                                 "receipt resolves without submit");
@@ -624,7 +624,7 @@ namespace telvitia
                             fixture.Save();
                             Guid second = fixture.Attempt.Request.RequestId;
                             fixture.Resolve();
-                            Check(fixture.Attempt.Phase == CustomerMasterWritePhase.Created
+                            Check(fixture.Attempt.Phase == CustomerMasterWritePhase.Accepted
                                 && !fixture.Attempt.CanDiscard, "negative not discard");
                             Check(((Control)Field(fixture.Form, "saveButton")).Enabled
                                 && ((TextBox)Field(fixture.Form, "name")).ReadOnly, "same retry frozen");
@@ -784,7 +784,7 @@ namespace telvitia
                 }
 
                 var receipt = new CustomerMasterWriteReceipt(request.RequestId, "001", 1, DateTime.UtcNow,
-                    true, true, CustomerMasterWriteOutcome.Created);
+                    true, true, CustomerMasterWriteOutcome.Committed);
                 if (Commit)
                 {
                     Receipts[request.RequestId] = receipt;

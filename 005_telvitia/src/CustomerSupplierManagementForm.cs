@@ -1585,7 +1585,7 @@ namespace telvitia
             verifyCustomerWriteButton.Visible = cancelCustomerWriteButton.Visible = visible;
             // Verification makes sense only where the server state is uncertain: after an unknown
             // submit, after a failure, or for a prepared attempt with unknown history.
-            verifyCustomerWriteButton.Enabled = enabled && (customerWriteAttempt.Phase == CustomerMasterWritePhase.VerificationRequired || customerWriteAttempt.Phase == CustomerMasterWritePhase.Failed || (customerWriteAttempt.Phase == CustomerMasterWritePhase.PreviewReady && customerWriteAttempt.HasUnknownHistory));
+            verifyCustomerWriteButton.Enabled = enabled && (customerWriteAttempt.Phase == CustomerMasterWritePhase.Unknown || customerWriteAttempt.Phase == CustomerMasterWritePhase.Conflict || (customerWriteAttempt.Phase == CustomerMasterWritePhase.Ready && customerWriteAttempt.HasUnknownHistory));
             cancelCustomerWriteButton.Enabled = enabled;
             verifyCustomerWriteButton.Text = Present("تحقق من الحفظ");
             cancelCustomerWriteButton.Text = Present("إغلاق المحاولة");
@@ -1593,7 +1593,7 @@ namespace telvitia
             cancelCustomerWriteButton.AccessibleName = cancelCustomerWriteButton.Text;
             // A prepared attempt whose stored request matches the owner can be resent unchanged.
             // Save is then relabelled and stays enabled even though the editor is locked.
-            bool resend = enabled && customerWriteAttempt.Phase == CustomerMasterWritePhase.PreviewReady && customerWriteAttempt.Request.MatchesOwner(customerWriteSession.Actor, true);
+            bool resend = enabled && customerWriteAttempt.Phase == CustomerMasterWritePhase.Ready && customerWriteAttempt.Request.MatchesOwner(customerWriteSession.Actor, true);
             if (CustomerRecoveryEnabled)
             {
                 saveButton.Enabled = resend || (!CustomerRecoveryLocksEditor && !savingCustomer && !loadingCustomers && PermissionService.CanExecute(AppOperation.ManageSalesCustomers));
@@ -1609,9 +1609,9 @@ namespace telvitia
             name.Text = request.CustomerName;
             phone.Text = request.PhoneNumber;
             address.Text = request.Address;
-            status.Text = Present(customerWriteAttempt.Phase == CustomerMasterWritePhase.PreviewReady && customerWriteAttempt.HasUnknownHistory
+            status.Text = Present(customerWriteAttempt.Phase == CustomerMasterWritePhase.Ready && customerWriteAttempt.HasUnknownHistory
                 ? "لم يظهر إثبات للحفظ. أعد نفس المحاولة أو أغلقها قبل إدخال عميل آخر."
-                : customerWriteAttempt.Phase == CustomerMasterWritePhase.Failed
+                : customerWriteAttempt.Phase == CustomerMasterWritePhase.Conflict
                     ? "إثبات المحاولة مختلف. لم تُحفظ هذه البيانات؛ تحقق قبل إجراء جديد."
                     : "نتيجة حفظ العميل غير مؤكدة. تحقق من الحفظ قبل إجراء جديد.");
             ApplyCustomerRecoveryButtons();

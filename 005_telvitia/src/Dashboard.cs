@@ -1897,7 +1897,7 @@ namespace telvitia
         /// <summary>
         /// Any selection other than index 1, including none, counts as seller attribution.
         /// </summary>
-        private DashboardAttributionMode FinancialMode => financialMode.SelectedIndex == 1 ? DashboardAttributionMode.MovementActor : DashboardAttributionMode.OriginalSeller;
+        private DashboardAttributionMode FinancialMode => financialMode.SelectedIndex == 1 ? DashboardAttributionMode.MovementOperator : DashboardAttributionMode.SellerPerformance;
         private string FinancialPerson => financialPerson.SelectedIndex <= 0 || financialPerson.SelectedIndex >= financialPeople.Count ? string.Empty : financialPeople[financialPerson.SelectedIndex];
         /// <summary>
         /// This is null when no currency is selected. The chart and card then show nothing.
@@ -1947,7 +1947,7 @@ namespace telvitia
             bool oldBind=bindingFinancialFilters; bindingFinancialFilters=true;
             try { int selected=financialMode.SelectedIndex; financialMode.Items[0]=FinancialText("أداء البائع","Seller performance"); financialMode.Items[1]=FinancialText("حركات المنفّذ","Operator movements"); financialMode.SelectedIndex=selected; if(financialPerson.Items.Count>0) financialPerson.Items[0]=FinancialText("الجميع","All people"); }
             finally { bindingFinancialFilters=oldBind; }
-            financialModeLabel.Text=FinancialText("طريقة النسبة","Attribution"); financialPersonLabel.Text=FinancialMode==DashboardAttributionMode.OriginalSeller?FinancialText("البائع الأصلي","Original seller"):FinancialText("منفّذ الحركة","Movement operator");
+            financialModeLabel.Text=FinancialText("طريقة النسبة","Attribution"); financialPersonLabel.Text=FinancialMode==DashboardAttributionMode.SellerPerformance?FinancialText("البائع الأصلي","Original seller"):FinancialText("منفّذ الحركة","Movement operator");
             financialCurrencyLabel.Text=FinancialText("عملة الرسم والبطاقة","Chart and card currency"); financialCustomers.Text=showFinancialCustomers?FinancialText("عودة للتحليل","Sales analysis"):FinancialText("سجل العملاء","Customers");
             const int gap=12, actionWidth=126; int comboWidth=Math.Max(170,Math.Min(220,(width-3*gap-actionWidth)/3)); int currencyWidth=190; int personWidth=Math.Max(140,width-comboWidth-currencyWidth-actionWidth-3*gap);
             int x=ltr?0:width-comboWidth; PlaceFinancialFilter(financialModeLabel,financialMode,x,comboWidth);
@@ -2007,7 +2007,7 @@ namespace telvitia
             try {
                 // In seller mode, facts with an attribution issue are left out of the people list.
                 // Names are de-duplicated without regard to case and sorted.
-                string[] people = financialFacts.Select(f => FinancialMode == DashboardAttributionMode.OriginalSeller ? (string.IsNullOrEmpty(f.AttributionIssue) ? f.OriginalSeller : null) : f.MovementActor).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n).ToArray();
+                string[] people = financialFacts.Select(f => FinancialMode == DashboardAttributionMode.SellerPerformance ? (string.IsNullOrEmpty(f.AttributionIssue) ? f.OriginalSeller : null) : f.MovementActor).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n).ToArray();
                 // Index 0 of financialPeople is the empty "everyone" entry, matching the combo's
                 // first item. A selection that is no longer present falls back to it.
                 financialPeople.Clear();financialPeople.Add(string.Empty);financialPeople.AddRange(people);financialPerson.Items.Clear();financialPerson.Items.Add(FinancialText("الجميع","All people"));financialPerson.Items.AddRange(people);int index=financialPeople.FindIndex(n=>string.Equals(n,selected,StringComparison.OrdinalIgnoreCase));financialPerson.SelectedIndex=Math.Max(0,index);
@@ -2016,7 +2016,7 @@ namespace telvitia
             LayoutFinancialLabelsOnly();
         }
 
-        private void LayoutFinancialLabelsOnly()=>financialPersonLabel.Text=FinancialMode==DashboardAttributionMode.OriginalSeller?FinancialText("البائع الأصلي","Original seller"):FinancialText("منفّذ الحركة","Movement operator");
+        private void LayoutFinancialLabelsOnly()=>financialPersonLabel.Text=FinancialMode==DashboardAttributionMode.SellerPerformance?FinancialText("البائع الأصلي","Original seller"):FinancialText("منفّذ الحركة","Movement operator");
 
         private async Task LoadFinancialReadAsync(bool refresh, int generation, CancellationToken token)
         {
@@ -2104,7 +2104,7 @@ namespace telvitia
 
         private void PreviewFinancialRead(){
             if(!DashboardContextCurrent){RejectDashboardContext();return;}DataTable export;try{export=BuildFinancialPrintSnapshot();}catch(UnauthorizedAccessException){RejectDashboardContext();return;}if(export.Rows.Count==0){SetDashboardReadStatus("لا توجد بيانات جاهزة للمعاينة.","No data ready for preview.");return;}
-            string title=FinancialMode==DashboardAttributionMode.OriginalSeller?FinancialText("أداء البائع","Seller performance"):FinancialText("حركات المنفّذ","Operator movements");
+            string title=FinancialMode==DashboardAttributionMode.SellerPerformance?FinancialText("أداء البائع","Seller performance"):FinancialText("حركات المنفّذ","Operator movements");
             string scope=FinancialText("صافي المبيعات دون الضريبة؛ كل العملات؛ الحركات حتى اليوم. الموظف: ","Net sales excluding tax; all currencies; movements through today. Person: ")+(FinancialPerson.Length==0?FinancialText("الجميع","All people"):FinancialPerson);
             // The preview gets the context check as a callback, so it can stop using the data once
             // the session changes.

@@ -461,6 +461,7 @@ namespace telvitia
                 case "Medicines":
                     return ImportDestination.Medicines;
                 case "SalesLines":
+                case "LegacySalesLines":
                 case "PurchaseLines":
                     return ImportDestination.Invoices;
                 case "CashBoxes":

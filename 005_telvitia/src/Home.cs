@@ -1385,7 +1385,7 @@ namespace telvitia
             switch (action.Name)
             {
                 case "pictureBox5": action.IconSvg = OutlinedIcons.Svg(AppIcon.Logout); break;
-                case "screenModeButton": action.IconSvg = OutlinedIcons.Svg(isFullScreen ? AppIcon.FormNormal : AppIcon.FormMaximize); break;
+                case "screenModeButton": action.IconSvg = OutlinedIcons.Svg(isFullScreen ? AppIcon.FullscreenExit : AppIcon.Fullscreen); break;
                 case "layoutModeButton": action.IconSvg = OutlinedIcons.Svg(AppIcon.Dashboard); break;
                 case "workspaceButton": action.IconSvg = OutlinedIcons.Svg(AppIcon.Settings); break;
                 // The workspace-toggle icon follows the same expand/reduce state as its caption.
@@ -1456,7 +1456,7 @@ namespace telvitia
             try
             {
                 DatabaseCatalogKind kind = await ApplicationServices.DetectCatalogKindAsync();
-                solrorioCatalogAvailable = kind == DatabaseCatalogKind.SolrorioCatalog &&
+                solrorioCatalogAvailable = kind == DatabaseCatalogKind.SolrorioLite &&
                     PermissionService.CanOpen(AppPermission.ManageMedicines);
                 UpdateSessionHeader();
             }

@@ -227,7 +227,7 @@ WHERE IsSystemCurrency=1 ORDER BY CurrencyId;", conn))
             {
                 // The candidate goes through a real XLSX round trip so the workbook reader is
                 // tested as well.
-                var candidate = ReadInvoiceFromXlsx(sourceSystem, sourceId, medicine, price, currency, tax, InvoiceImportMode.Issue, "QA approved import mapping test");
+                var candidate = ReadInvoiceFromXlsx(sourceSystem, sourceId, medicine, price, currency, tax, InvoiceImportMode.ImportAndApprove, "QA approved import mapping test");
                 Console.WriteLine("QA imported sale: issuing.");
                 var result = ApplicationServices.InvoiceImportApprovals.Approve(candidate, new OperationActor { UserName = SessionContext.CurrentUser, UserRole = SessionContext.CurrentRole });
                 Console.WriteLine("QA imported sale: issued.");

@@ -23,7 +23,7 @@ namespace telvitia
                 delegate { return true; });
             OperationActor actor = new OperationActor { UserName = "qa-readonly-verifier", UserRole = "Administrator" };
             CompareMode(service, actor, serverName, databaseName, InventoryStockReadMode.Basic);
-            CompareMode(service, actor, serverName, databaseName, InventoryStockReadMode.Lot);
+            CompareMode(service, actor, serverName, databaseName, InventoryStockReadMode.CommercialLots);
         }
 
         private static void CompareMode(IInventoryStockReadService service, OperationActor actor, string server, string database, InventoryStockReadMode mode)

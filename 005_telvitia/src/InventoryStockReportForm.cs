@@ -87,8 +87,8 @@ namespace telvitia
             ClearStockResult();
             var request = new PharmacyManagement.Application.InventoryStockReadRequest(
                 lotMode
-                    ? PharmacyManagement.Application.InventoryStockReadMode.Lots
-                    : PharmacyManagement.Application.InventoryStockReadMode.Items,
+                    ? PharmacyManagement.Application.InventoryStockReadMode.CommercialLots
+                    : PharmacyManagement.Application.InventoryStockReadMode.Basic,
                 search.Text,
                 includeZero.Checked);
             UiTheme.SetStatus(StatusLabel, Present("جارٍ تحميل بيانات المخزون..."));

@@ -180,7 +180,7 @@ internal sealed class InvoiceImportDraftForm : Form
             selectedFile = "sample-invoices.xlsx";
             systemInput.Text = "Legacy";
             candidates = InvoiceImportValidation.Validate(
-                InvoiceImportMode.DirectApproval,
+                InvoiceImportMode.ImportAndApprove,
                 "Legacy",
                 [
                     new InvoiceImportRow
@@ -248,7 +248,7 @@ internal sealed class InvoiceImportDraftForm : Form
             // was validated with one system name.
             candidates = InvoiceImportValidation.Validate(
                 approveNow
-                    ? InvoiceImportMode.DirectApproval
+                    ? InvoiceImportMode.ImportAndApprove
                     : InvoiceImportMode.Draft,
                 candidates[0].SourceSystem,
                 candidates.SelectMany(item => item.Lines));
@@ -307,7 +307,7 @@ internal sealed class InvoiceImportDraftForm : Form
         // The sample lines are revalidated in the requested mode. SelectImportMode revalidates
         // only when the mode actually changes, so this call covers the case where it does not.
         candidates = InvoiceImportValidation.Validate(
-            InvoiceImportMode.DirectApproval,
+            InvoiceImportMode.ImportAndApprove,
             "Legacy",
             candidates!.SelectMany(item => item.Lines));
         SelectImportMode(true);
@@ -953,7 +953,7 @@ internal sealed class InvoiceImportDraftForm : Form
         try
         {
             var mode = DirectMode
-                ? InvoiceImportMode.DirectApproval
+                ? InvoiceImportMode.ImportAndApprove
                 : InvoiceImportMode.Draft;
             // The workbook is read in the mode selected at this moment. Switching modes later
             // revalidates the lines instead of reading the file again.

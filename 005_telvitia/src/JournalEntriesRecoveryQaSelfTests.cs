@@ -322,7 +322,7 @@ namespace telvitia
                 new AuthenticationRequest { UserName = user, Password = password });
             // The actor comes from a real SQL login and must be the expected employee with the
             // Manager role before the session starts.
-            Check(authenticated.Status == AuthenticationStatus.Authenticated && authenticated.EmployeeId == employee &&
+            Check(authenticated.Status == AuthenticationStatus.Success && authenticated.EmployeeId == employee &&
                 authenticated.Role == "Manager", "Owned crash child actor was not verified from SQL.");
             SessionContext.Start(authenticated.UserName, authenticated.Role, authenticated.EmployeeId);
             try
@@ -711,7 +711,7 @@ namespace telvitia
             }
             AuthenticationResult authenticated = ApplicationServices.Authentication.Authenticate(
                 new AuthenticationRequest { UserName = (string)job.Element("User"), Password = (string)job.Element("Password") });
-            Check(authenticated.Status == AuthenticationStatus.Authenticated && authenticated.EmployeeId == (string)job.Element("Employee") &&
+            Check(authenticated.Status == AuthenticationStatus.Success && authenticated.EmployeeId == (string)job.Element("Employee") &&
                 authenticated.Role == "Manager", "Restart actor not verified from owned SQL.");
             SessionContext.Start(authenticated.UserName, authenticated.Role, authenticated.EmployeeId);
             try

@@ -151,7 +151,7 @@ namespace telvitia
                         || line.PriceTaxMode != source.PriceTaxMode
                         || line.DiscountAmount != source.LineDiscount
                         || InvoiceTotalsCalculator.Round(line.LineTotal - line.TaxAmount) != line.TaxableAmount
-                        || (line.PriceTaxMode == CommercialPriceTaxMode.TaxInclusive
+                        || (line.PriceTaxMode == CommercialPriceTaxMode.Inclusive
                             ? InvoiceTotalsCalculator.Round(line.GrossAmount - line.DiscountAmount) != line.LineTotal
                             : InvoiceTotalsCalculator.Round(line.GrossAmount - line.DiscountAmount) != line.TaxableAmount))
                         throw new InvalidOperationException("لقطة سطر الإشعار الدائن لا تتوازن.");
@@ -173,10 +173,10 @@ namespace telvitia
                 {
                     MedicineName = line.MedicineName, Quantity = line.Quantity,
                     UnitPrice = line.UnitPrice, GrossAmount = gross, DiscountAmount = discount,
-                    TaxableAmount = line.PriceTaxMode == CommercialPriceTaxMode.TaxInclusive
+                    TaxableAmount = line.PriceTaxMode == CommercialPriceTaxMode.Inclusive
                         ? InvoiceTotalsCalculator.Round(afterDiscount - lineTaxes[index]) : afterDiscount,
                     TaxRatePercent = line.TaxRatePercent, TaxAmount = lineTaxes[index],
-                    LineTotal = line.PriceTaxMode == CommercialPriceTaxMode.TaxInclusive
+                    LineTotal = line.PriceTaxMode == CommercialPriceTaxMode.Inclusive
                         ? afterDiscount : InvoiceTotalsCalculator.Round(afterDiscount + lineTaxes[index]),
                     PriceTaxMode = line.PriceTaxMode
                 };

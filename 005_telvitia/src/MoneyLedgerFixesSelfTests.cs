@@ -264,31 +264,31 @@ namespace telvitia
             // Worked amounts assume the seeded Bprice of 6 and MedQty of 5: receipt 2 at 5.0 gives
             // 10.00 (qty 7), issue 1 at cost 6 gives 6.00 (qty 6), adjust +3 gives 18.00, adjust
             // -4 gives 24.00, opening +2 gives 12.00.
-            InventoryPostResult result = service.Post(new InventoryPostRequest(InventoryPostKind.StockReceipt, receipt, medicineName, 2, 5.0m, "QA ML-04 receipt"), actor);
+            InventoryPostResult result = service.Post(new InventoryPostRequest(InventoryPostKind.Receipt, receipt, medicineName, 2, 5.0m, "QA ML-04 receipt"), actor);
             Require(result.Delta == 2 && !result.AlreadyPosted, "نتيجة التوريد الحيّة تغيّرت.");
             VerifyJournal(connection, transaction, "StockReceipt", receipt, "1200", "4200", 10.00m);
             Require(Scalar(connection, transaction, "SELECT COUNT(*) FROM dbo.InventoryMovementsTb WHERE SourceId=@Id;", "@Id", receipt) == 1, "حركة التوريد الحيّة لم تُكتب مرة واحدة.");
             Require(Scalar(connection, transaction, "SELECT COUNT(*) FROM dbo.AuditLogTb WHERE CHARINDEX(@Id, Details)>0;", "@Id", receipt) == 1, "سجل تدقيق التوريد الحيّ لم يُكتب مرة واحدة.");
             // Posting the same SourceId again must report AlreadyPosted and must not add a second
             // journal, movement or audit row.
-            Require(service.Post(new InventoryPostRequest(InventoryPostKind.StockReceipt, receipt, medicineName, 2, 5.0m, "QA ML-04 receipt"), actor).AlreadyPosted, "إعادة طلب التوريد لم تُعرف كمكررة.");
+            Require(service.Post(new InventoryPostRequest(InventoryPostKind.Receipt, receipt, medicineName, 2, 5.0m, "QA ML-04 receipt"), actor).AlreadyPosted, "إعادة طلب التوريد لم تُعرف كمكررة.");
             Require(CountJournal(connection, transaction, "StockReceipt", receipt) == 1, "إعادة التوريد أنشأت قيدًا ثانيًا.");
             string issue = "QA-ML04-ISS-" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            service.Post(new InventoryPostRequest(InventoryPostKind.StockIssue, issue, medicineName, 1, null, "QA ML-04 issue"), actor);
+            service.Post(new InventoryPostRequest(InventoryPostKind.Issue, issue, medicineName, 1, null, "QA ML-04 issue"), actor);
             VerifyJournal(connection, transaction, "StockIssue", issue, "5200", "1200", 6.00m);
             string adjustUp = "QA-ML04-ADJU-" + Guid.NewGuid().ToString("N").Substring(0, 10);
             // Adjustments and opening stock take a target quantity rather than a delta, so the
             // current MedQty is re-read before each one to get the intended change.
             int current = Scalar(connection, transaction, "SELECT MedQty FROM dbo.MedicineTb1 WHERE MedName=@Name;", "@Name", medicineName);
-            service.Post(new InventoryPostRequest(InventoryPostKind.StockAdjustment, adjustUp, medicineName, current + 3, null, "QA ML-04 adjustment up"), actor);
+            service.Post(new InventoryPostRequest(InventoryPostKind.Adjustment, adjustUp, medicineName, current + 3, null, "QA ML-04 adjustment up"), actor);
             VerifyJournal(connection, transaction, "StockAdjustment", adjustUp, "1200", "4200", 18.00m);
             string adjustDown = "QA-ML04-ADJD-" + Guid.NewGuid().ToString("N").Substring(0, 10);
             current = Scalar(connection, transaction, "SELECT MedQty FROM dbo.MedicineTb1 WHERE MedName=@Name;", "@Name", medicineName);
-            service.Post(new InventoryPostRequest(InventoryPostKind.StockAdjustment, adjustDown, medicineName, current - 4, null, "QA ML-04 adjustment down"), actor);
+            service.Post(new InventoryPostRequest(InventoryPostKind.Adjustment, adjustDown, medicineName, current - 4, null, "QA ML-04 adjustment down"), actor);
             VerifyJournal(connection, transaction, "StockAdjustment", adjustDown, "5200", "1200", 24.00m);
             string zeroDelta = "QA-ML04-ZERO-" + Guid.NewGuid().ToString("N").Substring(0, 10);
             current = Scalar(connection, transaction, "SELECT MedQty FROM dbo.MedicineTb1 WHERE MedName=@Name;", "@Name", medicineName);
-            Require(service.Post(new InventoryPostRequest(InventoryPostKind.StockAdjustment, zeroDelta, medicineName, current, null, "QA ML-04 zero delta"), actor).Delta == 0 &&
+            Require(service.Post(new InventoryPostRequest(InventoryPostKind.Adjustment, zeroDelta, medicineName, current, null, "QA ML-04 zero delta"), actor).Delta == 0 &&
                 CountJournal(connection, transaction, "StockAdjustment", zeroDelta) == 0,
                 "حركة بلا فرق كمية أنشأت قيدًا محاسبيًا.");
             string opening = "QA-ML04-OPN-" + Guid.NewGuid().ToString("N").Substring(0, 10);
@@ -302,7 +302,7 @@ namespace telvitia
             bool rejected = false;
             // Only an InvalidOperationException whose message contains the zero-value text counts
             // as rejection; any other exception propagates and fails the run.
-            try { service.Post(new InventoryPostRequest(InventoryPostKind.StockIssue, zeroCost, medicineName, 1, null, "QA ML-04 zero cost"), actor); }
+            try { service.Post(new InventoryPostRequest(InventoryPostKind.Issue, zeroCost, medicineName, 1, null, "QA ML-04 zero cost"), actor); }
             catch (InvalidOperationException ex) { rejected = ex.Message.Contains("قيمة صفر"); }
             Require(rejected, "حركة بلا تكلفة لم تُرفض برسالة القيمة الصفرية.");
             // A rejected post must leave neither a journal entry nor a movement row behind.
@@ -386,7 +386,7 @@ namespace telvitia
                 bool rejected = false;
                 // Rejection is recognised by the "closed" word in the message, and the journal
                 // count afterwards proves nothing was booked.
-                try { service.Post(new InventoryPostRequest(InventoryPostKind.StockReceipt, sourceId, medicineName, 1, 5.0m, "QA ML-04 closed period"), actor); }
+                try { service.Post(new InventoryPostRequest(InventoryPostKind.Receipt, sourceId, medicineName, 1, 5.0m, "QA ML-04 closed period"), actor); }
                 catch (InvalidOperationException ex) { rejected = ex.Message.Contains("مقفلة"); }
                 Require(rejected, "حركة على فترة مقفلة لم تُرفض داخل مسار التنفيذ.");
                 Require(CountJournal(connection, transaction, "StockReceipt", sourceId) == 0, "الرفض خلف قيدًا محاسبيًا.");

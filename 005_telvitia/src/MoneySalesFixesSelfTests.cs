@@ -64,7 +64,7 @@ namespace telvitia
         {
             return new InvoiceTotals
             {
-                PriceTaxMode = CommercialPriceTaxMode.TaxInclusive,
+                PriceTaxMode = CommercialPriceTaxMode.Inclusive,
                 GrossTotal = net,
                 DiscountTotal = 0m,
                 TaxableTotal = InvoiceTotalsCalculator.Round(net - tax),
@@ -542,7 +542,7 @@ VALUES (@Id,@Name,N'000000000',N'QA MoneySales',@Total,GETDATE(),@User,N'QA Mone
                         UnitPrice = unitPrice,
                         LineDiscount = 0m,
                         TaxRatePercent = 0m,
-                        PriceTaxMode = CommercialPriceTaxMode.TaxInclusive
+                        PriceTaxMode = CommercialPriceTaxMode.Inclusive
                     }
                 }
             };
@@ -608,7 +608,7 @@ VALUES (@Id,@Name,N'000000000',N'QA MoneySales',@Total,GETDATE(),@User,N'QA Mone
                             {
                                 OriginalSaleAllocationId = sale.AllocationId,
                                 Quantity = 1m,
-                                Disposition = CommercialReturnDisposition.Sellable
+                                Disposition = CommercialReturnDisposition.Restock
                             }
                         }
                     }

@@ -1496,7 +1496,7 @@ namespace telvitia
         {
             return reportViewMode.SelectedItem is ViewModeChoice choice
                 ? choice.Mode
-                : OperationalReportViewMode.Detail;
+                : OperationalReportViewMode.Analytical;
         }
 
         private string GetViewModeTitle(OperationalReportViewMode mode)
@@ -1515,7 +1515,7 @@ namespace telvitia
             return Enum.TryParse(template.ViewMode, out OperationalReportViewMode mode) &&
                 Enum.IsDefined(typeof(OperationalReportViewMode), mode)
                     ? mode
-                    : OperationalReportViewMode.Detail;
+                    : OperationalReportViewMode.Analytical;
         }
 
         /// <summary>
@@ -1535,8 +1535,8 @@ namespace telvitia
                 reportViewMode.Items.Clear();
                 if (supported)
                 {
-                    reportViewMode.Items.Add(new ViewModeChoice(OperationalReportViewMode.Detail,
-                        GetViewModeTitle(OperationalReportViewMode.Detail)));
+                    reportViewMode.Items.Add(new ViewModeChoice(OperationalReportViewMode.Analytical,
+                        GetViewModeTitle(OperationalReportViewMode.Analytical)));
                     reportViewMode.Items.Add(new ViewModeChoice(OperationalReportViewMode.Summary,
                         GetViewModeTitle(OperationalReportViewMode.Summary)));
                     reportViewMode.SelectedIndex = mode == OperationalReportViewMode.Summary ? 1 : 0;
@@ -1547,7 +1547,7 @@ namespace telvitia
                     string fixedMode = source?.Key == "Medicines"
                         ? Localize("قائمة الأصناف")
                         : Localize("مؤشرات مجمعة أصلًا");
-                    reportViewMode.Items.Add(new ViewModeChoice(OperationalReportViewMode.Detail, fixedMode));
+                    reportViewMode.Items.Add(new ViewModeChoice(OperationalReportViewMode.Analytical, fixedMode));
                     reportViewMode.SelectedIndex = 0;
                     reportViewMode.AccessibleDescription = Localize("هذا المصدر قائمة أو مؤشرات مجمعة أصلًا؛ اختر مصدر حركات لتغيير طريقة العرض.");
                 }

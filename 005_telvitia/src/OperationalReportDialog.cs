@@ -66,7 +66,7 @@ namespace telvitia
         {
             var repository = new Repository(); bool allowed = true;
             var service = new AuthorizedOperationalReportReadService(repository, candidate => allowed && candidate.UserName == "owner" && candidate.UserRole == "Manager");
-            var request = new OperationalReportRequest(OperationalReportKind.SalesInvoiceList, DateTime.Today, DateTime.Today, "");
+            var request = new OperationalReportRequest(OperationalReportKind.SalesLines, DateTime.Today, DateTime.Today, "");
             var actor = new OperationActor { UserName = "owner", UserRole = "Manager" };
             // The predicate allows only user "owner" with role "Manager" and reads the local flag
             // on each call, so flipping it later acts as a session loss.
@@ -162,7 +162,7 @@ namespace telvitia
                 // The connection factory throws if it is ever called, so the check proves a
                 // pre-cancelled token stops the load before SQL is opened.
                 var repository2 = new SqlOperationalReportRepository(() => throw new Exception("Pre-canceled request opened SQL."));
-                try { repository2.LoadAsync(new OperationalReportRequest(OperationalReportKind.SalesInvoiceList, DateTime.Today, DateTime.Today, ""), source.Token).GetAwaiter().GetResult(); throw new Exception("Canceled repository returned."); }
+                try { repository2.LoadAsync(new OperationalReportRequest(OperationalReportKind.SalesLines, DateTime.Today, DateTime.Today, ""), source.Token).GetAwaiter().GetResult(); throw new Exception("Canceled repository returned."); }
                 catch (OperationCanceledException) { compared += 1; }
             }
             Console.WriteLine("PASS QA readonly async parity: " + compared + " checks; all catalog sources, same sync/async queries/parameters, exact ordered raw schema/rows; no writes. Active SQL cancellation/permissions/concurrency remain separate.");
@@ -222,7 +222,7 @@ namespace telvitia
                                     // Fast-movement sources use a fixed window: the non-moving
                                     // stock report covers today minus 29 days through today (30
                                     // days), and the other sources cover today only.
-                                    DateTime expectedStart = reader.Request.Kind == OperationalReportKind.NonMovingStockReport ? today.AddDays(-29) : today;
+                                    DateTime expectedStart = reader.Request.Kind == OperationalReportKind.FastSelling30Days ? today.AddDays(-29) : today;
                                     var fromPicker = (DatePicker)Field(form, "fromDate");
                                     var toPicker = (DatePicker)Field(form, "toDate");
                                     // ToDateExclusive is the day after the last shown day. For

@@ -157,7 +157,7 @@ namespace telvitia
         internal static OperationalReportRequest CreateRequest(string sourceKey, DateTime fromDate,
             DateTime toDate, string searchText)
         {
-            return CreateRequest(sourceKey, fromDate, toDate, searchText, OperationalReportViewMode.Detailed);
+            return CreateRequest(sourceKey, fromDate, toDate, searchText, OperationalReportViewMode.Analytical);
         }
 
         internal static OperationalReportRequest CreateRequest(string sourceKey, DateTime fromDate,

@@ -239,7 +239,7 @@ namespace telvitia
             AuthenticationResult result = ApplicationServices.Authentication.Authenticate(
                 new AuthenticationRequest { UserName = user, Password = password });
             AssertAllowed("QA credentials verified from actual SQL store",
-                result.Status == AuthenticationStatus.Authenticated
+                result.Status == AuthenticationStatus.Success
                 && result.EmployeeId == employeeId && result.Role == role);
             SessionContext.Start(result.UserName, result.Role, result.EmployeeId);
         }

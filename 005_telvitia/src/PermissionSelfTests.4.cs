@@ -145,7 +145,7 @@ internal static partial class PermissionSelfTests
             ExpectEmployeeAdministrationDenied(() => ApplicationServices.SalesInvoices.Issue(null!),
                 "QA denied sales service call");
             OperationalReportRequest synchronousReportRequest = new(
-                OperationalReportKind.Expiry,
+                OperationalReportKind.Medicines,
                 DateTime.Today,
                 DateTime.Today,
                 string.Empty);
@@ -273,7 +273,7 @@ internal static partial class PermissionSelfTests
     {
         string database = QaSalesInvoiceSelfTests.RequireOwnedTemporaryQa(ownerToken);
         string baseline = PermissionOwnedSnapshot(true);
-        InventoryStockReadRequest request = new(InventoryStockReadMode.Summary, "", true);
+        InventoryStockReadRequest request = new(InventoryStockReadMode.Basic, "", true);
         InventoryStockReadSession session = ApplicationServices.CreateInventoryStockReadSession();
         OperationalReportResult original = session.LoadAsync(request, CancellationToken.None).GetAwaiter().GetResult();
         using (SqlConnection blocker = Database.CreateConnection())

@@ -507,7 +507,7 @@ namespace telvitia
                     // The request values are placeholders. The post must be refused by the
                     // revision check before any validation or SQL.
                     pendingBeforeReauth.PostAsync(new InventoryPostRequest(
-                        InventoryPostKind.OpeningBalance,
+                        InventoryPostKind.OpeningStock,
                         "REVISION-NO-SQL", "REVISION-NO-SQL", 1, 1m,
                         "revision guard verification")).GetAwaiter().GetResult();
                 }

@@ -133,7 +133,7 @@ namespace telvitia
             // One line with quantity 1, price 1, no discount and tax included, so the expected
             // total, stock change, movement delta and lot cost are all 1.
             var candidate = InvoiceImportValidation.Validate(
-                InvoiceImportMode.Purchases,
+                InvoiceImportMode.ImportAndApprove,
                 "QA-PurchaseRollback",
                 new[]
                 {
@@ -179,7 +179,7 @@ namespace telvitia
             var cashCandidate = candidate.Lines[0];
             cashCandidate.PaymentMethod = "Cash";
             var cashCandidateSet = InvoiceImportValidation.Validate(
-                InvoiceImportMode.Purchases,
+                InvoiceImportMode.ImportAndApprove,
                 "QA-PurchaseRollback",
                 new[] { cashCandidate });
             var cashRequest = InvoiceImportApprovalMapping.Purchase(

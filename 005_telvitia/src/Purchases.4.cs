@@ -745,7 +745,7 @@ namespace telvitia
                     Present("جاري حجز رقم فاتورة المشتريات. انتظر اكتمال الحجز."),
                     visuallyDominant: false);
                 long number = await session.Numbers.ReserveAsync(
-                        PurchaseDraftNumberKind.Invoice, session.Actor, request.Token);
+                        PurchaseDraftNumberKind.Purchase, session.Actor, request.Token);
                 // Permission is checked again because it can be revoked while the reservation is
                 // in flight.
                 if (request.IsCancellationRequested || IsDisposed || Disposing

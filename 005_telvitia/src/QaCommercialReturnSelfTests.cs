@@ -128,7 +128,7 @@ namespace telvitia
                                     UnitPrice = 10m,
                                     LineDiscount = 0m,
                                     TaxRatePercent = 15m,
-                                    PriceTaxMode = CommercialPriceTaxMode.Excluded
+                                    PriceTaxMode = CommercialPriceTaxMode.Exclusive
                                 }
                             }
                         }, businessDate);
@@ -188,7 +188,7 @@ namespace telvitia
                                 new CommercialInvoiceLine {
                                     MedicineName = QaCommercialReturnSelfTests.Medicine, Quantity = 1m,
                                     UnitPrice = 10m, LineDiscount = 0m, TaxRatePercent = 15m,
-                                    PriceTaxMode = CommercialPriceTaxMode.Excluded
+                                    PriceTaxMode = CommercialPriceTaxMode.Exclusive
                                 } }
                         }, businessDate);
                         int creditSaleJournalId = AccountingService.PostSalesInvoice(outerConnection, transaction,
@@ -477,7 +477,7 @@ namespace telvitia
                             CustomerName = "QA print customer", Notes = "SYNTHETIC RETURN PRINT ACCEPTANCE ONLY",
                             Lines = new[] { new CommercialInvoiceLine { MedicineName = Medicine, Quantity = 3m,
                                 UnitPrice = 10m, LineDiscount = 0m, TaxRatePercent = 15m,
-                                PriceTaxMode = CommercialPriceTaxMode.Excluded } }
+                                PriceTaxMode = CommercialPriceTaxMode.Exclusive } }
                         }, businessDate);
                         AccountingService.PostSalesInvoice(connection, tx, sale.InvoiceId.ToString("D"), sale.Totals,
                             "Synthetic return print sale", sale.CostOfGoods, businessDate);
@@ -631,7 +631,7 @@ namespace telvitia
                             Notes = "temporary concurrency sandbox",
                             Lines = new[] { new CommercialInvoiceLine { MedicineName = Medicine, Quantity = 3m,
                                 UnitPrice = 10m, LineDiscount = 0m, TaxRatePercent = 15m,
-                                PriceTaxMode = CommercialPriceTaxMode.Excluded } }
+                                PriceTaxMode = CommercialPriceTaxMode.Exclusive } }
                         }, businessDate);
                         AccountingService.PostSalesInvoice(setup, tx, sale.InvoiceId.ToString("D"), sale.Totals,
                             "temporary concurrency sale", sale.CostOfGoods, businessDate);

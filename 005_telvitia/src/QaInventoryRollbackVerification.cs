@@ -45,7 +45,7 @@ WHERE MedQty >= 0 AND MedQty < 2147483647 ORDER BY MedName;", connection))
                         // whatever that callback decides.
                         var service = new InventoryPostService(repository, _ => true);
                         var actor = new OperationActor { UserName = "QAVerifier", UserRole = "QAVerifier" };
-                        InventoryPostResult result = service.Post(new InventoryPostRequest(InventoryPostKind.StockReceipt, sourceId, meditame, 1, 1, "QA rollback inventory verification"), actor);
+                        InventoryPostResult result = service.Post(new InventoryPostRequest(InventoryPostKind.Receipt, sourceId, meditame, 1, 1, "QA rollback inventory verification"), actor);
                         // With MedQty 7, the typed result must read Before 7, After 8, Delta 1.
                         if (result.Before != originalQuantity || result.After != originalQuantity + 1 || result.Delta != 1) throw new InvalidOperationException("Typed inventory result differs from SQL.");
                         // Stock, movement row and audit row must all be visible through this

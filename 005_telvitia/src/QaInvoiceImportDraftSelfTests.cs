@@ -50,10 +50,10 @@ namespace telvitia
                 // so the id is unique per kind, not globally.
                 var rows = new[]
                 {
-                    Row("SAME-001", ImportedInvoiceKind.Sales, 1, 12.345678901234567890123456m),
+                    Row("SAME-001", ImportedInvoiceKind.Sale, 1, 12.345678901234567890123456m),
                     Row("SAME-001", ImportedInvoiceKind.Purchase, 1, 12.345678901234567890123456m)
                 };
-                var candidates = InvoiceImportValidation.Validate(InvoiceImportMode.PaidSettled, source, rows);
+                var candidates = InvoiceImportValidation.Validate(InvoiceImportMode.Draft, source, rows);
                 var ids = drafts.SaveBatch(candidates, verifier);
                 if (ids.Count != 2 || ids[0] == ids[1])
                     throw new InvalidOperationException("لم تُحفظ مسودتا البيع والشراء مستقلتين.");
@@ -69,7 +69,7 @@ namespace telvitia
                         detail.Candidate.Lines.Count != 1 || detail.Candidate.Lines[0].UnitPrice != 12.345678901234567890123456m ||
                         detail.Candidate.Lines[0].Barcode != "000123" || detail.Candidate.PartyReference != "C-001" ||
                         detail.Candidate.TaxRatePercent != 0m ||
-                        detail.Candidate.PaymentMethod != (detail.Candidate.Kind == ImportedInvoiceKind.Sales ? "Cash" : "Payable") ||
+                        detail.Candidate.PaymentMethod != (detail.Candidate.Kind == ImportedInvoiceKind.Sale ? "Cash" : "Payable") ||
                         detail.Candidate.Lines[0].BatchNumber != "B-01" ||
                         detail.Candidate.Lines[0].ExpiryDate != new DateTime(2027, 1, 1))
                         throw new InvalidOperationException("قراءة مسودة QA غيّرت السعر أو الباركود أو بيانات الاعتماد أو حالة المسودة.");
@@ -83,10 +83,10 @@ namespace telvitia
                 if (!duplicateRejected) throw new InvalidOperationException("تكرار مسودة مصدر محفوظة لم يُرفض.");
                 // One new id plus one already saved: the whole batch must be rejected, so NEW-002
                 // must not exist afterwards.
-                var mixed = InvoiceImportValidation.Validate(InvoiceImportMode.PaidSettled, source, new[]
+                var mixed = InvoiceImportValidation.Validate(InvoiceImportMode.Draft, source, new[]
                 {
-                    Row("NEW-002", ImportedInvoiceKind.Sales, 1, 12.345678901234567890123456m),
-                    Row("SAME-001", ImportedInvoiceKind.Sales, 1, 12.345678901234567890123456m)
+                    Row("NEW-002", ImportedInvoiceKind.Sale, 1, 12.345678901234567890123456m),
+                    Row("SAME-001", ImportedInvoiceKind.Sale, 1, 12.345678901234567890123456m)
                 });
                 duplicateRejected = false;
                 try { drafts.SaveBatch(mixed, verifier); }
@@ -138,7 +138,7 @@ JOIN dbo.InvoiceImportDraftsTb d ON d.DraftId=l.DraftId WHERE d.SourceSystem=@Sy
                 PartyName = "عميل أو مورد QA", CurrencyCode = "YER", MedicineName = "باراسيتامول 500 mg",
                 Barcode = "000123", Quantity = 1.25m, UnitPrice = price, PartyReference = "C-001",
                 PartyPhone = "000000000", InvoiceDiscountPercent = 2.5m, TaxRatePercent = 0m,
-                PriceTaxMode = "Inclusive", Notes = "QA review", PaymentMethod = kind == ImportedInvoiceKind.Sales ? "Cash" : "Payable",
+                PriceTaxMode = "Inclusive", Notes = "QA review", PaymentMethod = kind == ImportedInvoiceKind.Sale ? "Cash" : "Payable",
                 ProductionDate = new DateTime(2025, 1, 1), ExpiryDate = new DateTime(2027, 1, 1),
                 BatchNumber = "B-01", Gtin = "01234567890128", SerialNumber = "SER-01"
             };

@@ -223,7 +223,7 @@ namespace telvitia
                     Properties.Setings.Default.ThemeMode = themeName;
                     // This maps each form mode to its post kind. Opening stock posts as
                     // OpeningBalance and Issue is the fallback.
-                    var kind = mode == InventoryOperationMode.Receipt ? InventoryPostKind.Receipt : mode == InventoryOperationMode.Adjustment ? InventoryPostKind.Adjustment : mode == InventoryOperationMode.OpeningStock ? InventoryPostKind.OpeningBalance : InventoryPostKind.Issue;
+                    var kind = mode == InventoryOperationMode.Receipt ? InventoryPostKind.Receipt : mode == InventoryOperationMode.Adjustment ? InventoryPostKind.Adjustment : mode == InventoryOperationMode.OpeningStock ? InventoryPostKind.OpeningStock : InventoryPostKind.Issue;
                     var directory = Path.Combine(Path.GetTempPath(), "PharmacyInventoryRecovery-" + Guid.NewGuid().ToString("N"));
                     var contextKey = InventoryPendingStore.CreateContextKey("test-target", "test-user", "test-role", "test-employee");
                     // A unit cost is included only for receipts and issues. The notes mix Arabic,

@@ -168,7 +168,7 @@ namespace telvitia
                 if (unitPrice <= 0m || (line.Unit == null && unitPrice != line.DisplayedSellingPrice) || line.Quantity <= 0)
                     throw new InvalidOperationException("تغير سعر أو كمية بند منذ إضافته إلى السلة. حدّث السلة ثم أعد الحفظ.");
                 // For unit lines the entered unit quantity is posted, not the base stock quantity.
-                lines.Add(new CommercialInvoiceLine { MedicineName = line.MedicineName, Quantity = line.Unit?.EnteredQuantity ?? line.Quantity, Unit = line.Unit, UnitPrice = unitPrice, LineDiscount = 0m, TaxRatePercent = tax, PriceTaxMode = CommercialPriceTaxMode.TaxInclusive });
+                lines.Add(new CommercialInvoiceLine { MedicineName = line.MedicineName, Quantity = line.Unit?.EnteredQuantity ?? line.Quantity, Unit = line.Unit, UnitPrice = unitPrice, LineDiscount = 0m, TaxRatePercent = tax, PriceTaxMode = CommercialPriceTaxMode.Inclusive });
             }
             var currency = Database.GetSystemCurrency();
             // When the system currency code is blank, "SAR" is used at a rate of 1.

@@ -113,8 +113,8 @@ namespace telvitia
                 new Case("ReceiptVoucher", _ => new ReceiptVoucherForm("ReceiptExternal", true)),
                 new Case("GeneralLedger", _ => new GeneralLedgerForm()),
                 new Case("AccountingReports", _ => new AccountingReportsForm("TrialBalance", true)),
-                new Case("SolrorioCatalog", english => new SolrorioCatalogForm(null, DatabaseCatalogKind.Medical, true, english)),
-                new Case("SolrorioInsights", english => new SolrorioInsightsForm(null, null, null, DatabaseCatalogKind.Medical, true, english)),
+                new Case("SolrorioCatalog", english => new SolrorioCatalogForm(null, DatabaseCatalogKind.Pharmacy, true, english)),
+                new Case("SolrorioInsights", english => new SolrorioInsightsForm(null, null, null, DatabaseCatalogKind.Pharmacy, true, english)),
                 new Case("DailyDetails", english => new DailyOperationDetailsForm("Daily document", "Party | 2026-11-28 | Document details", DetailsTable(), english))
             };
             string originalTheme = Setings.Default.ThemeMode;

@@ -401,7 +401,7 @@ namespace telvitia
             // decision to ResolveScreenAccess.
             bool? screenOverride = overrides.TryGetValue("Screen.Sales", out isAllowed) ? isAllowed : (bool?)null;
             bool screenAllowed = PermissionService.ResolveScreenAccess(
-                role, AppPermission.SalesScreen, screenOverride);
+                role, AppPermission.Sales, screenOverride);
             bool operationAllowed = overrides.TryGetValue(
                     AppOperation.PostSalesInvoice.ToString(), out isAllowed)
                 ? isAllowed

@@ -22,7 +22,7 @@ namespace telvitia
             {
                 var service = new FakeService();
                 long revision;
-                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.SecondDatabase, true, false))
+                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.SolrorioLite, true, false))
                 {
                     Wait(form.LoadForVerificationAsync());
                     // The fake records the branch passed to the group and unit lookups, and branch
@@ -110,7 +110,7 @@ namespace telvitia
 
                 // The fourth constructor argument switches the form to English, which is checked
                 // through captions, layout direction and the title.
-                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.SecondDatabase, true, true))
+                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.SolrorioLite, true, true))
                 {
                     Wait(form.LoadForVerificationAsync());
                     var grid = Find<DataGridView>(form, "solrorioCatalogGrid");
@@ -125,7 +125,7 @@ namespace telvitia
                 }
                 // A catalog kind with no item catalog has to show a message naming it and disable
                 // its filters instead of querying.
-                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.SolrorioLiteApp, true, false))
+                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.Pharmacy, true, false))
                 {
                     Wait(form.LoadForVerificationAsync());
                     Check(Find<System.Windows.Forms.Label>(form, "solrorioCatalogStatus").Text.Contains("SolrorioLite"),
@@ -136,7 +136,7 @@ namespace telvitia
                 // From here on every service call throws UnauthorizedAccessException; the form is
                 // expected to turn that into a permission message.
                 service.Deny = true;
-                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.SecondDatabase, true, false))
+                using (var form = new SolrorioCatalogForm(service, DatabaseCatalogKind.SolrorioLite, true, false))
                 {
                     Wait(form.LoadForVerificationAsync());
                     Check(Find<System.Windows.Forms.Label>(form, "solrorioCatalogStatus").Text.Contains("صلاحية"),
@@ -144,7 +144,7 @@ namespace telvitia
                 }
                 // A null service must be reported on the status line and must not throw out of the
                 // load.
-                using (var form = new SolrorioCatalogForm(null, DatabaseCatalogKind.SecondDatabase, true, false))
+                using (var form = new SolrorioCatalogForm(null, DatabaseCatalogKind.SolrorioLite, true, false))
                 {
                     Wait(form.LoadForVerificationAsync());
                     Check(Find<System.Windows.Forms.Label>(form, "solrorioCatalogStatus").Text.Contains("تعذر تهيئة"),

@@ -47,7 +47,7 @@ internal sealed class SolrorioInsightsForm : Form
             ApplicationServices.CreateItemCatalogReadService(),
             CreateDefaultService(),
             CreateDefaultInvoiceService(),
-            PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Missing,
+            PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Unknown,
             previewOnly: false,
             leftToRight: UiLanguageCatalog.IsEnglishActive)
     {
@@ -320,7 +320,7 @@ internal sealed class SolrorioInsightsForm : Form
         {
             // Missing means the kind is not known yet. It is detected once and cached in the
             // field, so later refreshes skip detection.
-            if (catalogKind == PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Missing)
+            if (catalogKind == PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Unknown)
                 catalogKind = await ApplicationServices.DetectCatalogKindAsync();
             // Any catalog other than SolrorioLite puts the form into the unavailable state for
             // good, since SetUnavailable disables every filter and nothing re-enables them.
