@@ -225,7 +225,7 @@ namespace telvitia
                     if (!CustomerContextCurrent(capturedCustomerContext)) return;
                     await LoadCustomerOptionsAsync();
                     if (!CustomerContextCurrent(capturedCustomerContext)) return;
-                    await SelectCustomerAsync(CustomerReferenceKind.Registered, dialog.SelectedCustomer.CustomerId);
+                    await SelectCustomerAsync(CustomerReferenceKind.ById, dialog.SelectedCustomer.CustomerId);
                 }
             }
             catch (Exception exception) { UiTheme.ShowOperationIssue(this, "اختيار بيانات العميل", exception); }

@@ -113,7 +113,7 @@ namespace telvitia
             // does not start a second lookup.
             if (customerApplying != 0 || customerSelectionLoading) return;
             await SelectCustomerAsync(
-                CustomerReferenceKind.Phone,
+                CustomerReferenceKind.ByPhone,
                 cmbCustomerPhone.Text.Trim());
         }
 
@@ -121,7 +121,7 @@ namespace telvitia
         {
             if (customerApplying != 0) return;
             await SelectCustomerAsync(
-                CustomerReferenceKind.Phone,
+                CustomerReferenceKind.ByPhone,
                 cmbCustomerPhone.Text.Trim());
         }
 

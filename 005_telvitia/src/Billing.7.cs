@@ -147,9 +147,9 @@ namespace telvitia
                 // Names and phones are read in parallel on the same token, so cancelling stops
                 // both.
                 var namesTask = session.ReadAsync(new CustomerReferenceReadRequest(
-                    CustomerReferenceKind.Name), cancellation.Token);
+                    CustomerReferenceKind.Names), cancellation.Token);
                 var phonesTask = session.ReadAsync(new CustomerReferenceReadRequest(
-                    CustomerReferenceKind.Phone), cancellation.Token);
+                    CustomerReferenceKind.Phones), cancellation.Token);
                 await System.Threading.Tasks.Task.WhenAll(namesTask, phonesTask);
                 // A read that ignored the token could still complete, so cancellation is checked
                 // explicitly before the lists are touched.
@@ -247,8 +247,8 @@ namespace telvitia
                 {
                     // A missing record is accepted only for these fixed general-customer values;
                     // any other unknown name or phone is an error.
-                    if ((kind == CustomerReferenceKind.CustomerName && value == "عميل عام")
-                        || (kind == CustomerReferenceKind.PhoneNumber && value == "000000000"))
+                    if ((kind == CustomerReferenceKind.ByName && value == "عميل عام")
+                        || (kind == CustomerReferenceKind.ByPhone && value == "000000000"))
                     {
                         customerApplying++; try { cmbCustomerName.Text = "عميل عام"; cmbCustomerPhone.Text = "000000000"; txtCustomerAddress.Text = "عام"; } finally { customerApplying--; }
                         customerSelectionReady = true; RefreshCustomerSummary(); SetCustomerReadStatus("تم اختيار العميل العام.", true); return true;
@@ -259,7 +259,7 @@ namespace telvitia
                 var customer = result.Customer;
                 // A lookup by id must return that same id; a mismatch is thrown and handled as a
                 // failed read.
-                if (kind == CustomerReferenceKind.CustomerId
+                if (kind == CustomerReferenceKind.ById
                     && !string.Equals((customer.CustomerId ?? string.Empty).Trim(), (value ?? string.Empty).Trim(),
                         StringComparison.OrdinalIgnoreCase))
                 { throw new InvalidOperationException("نتيجة العميل لا تطابق العميل المختار."); }

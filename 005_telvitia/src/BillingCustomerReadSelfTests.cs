@@ -60,7 +60,7 @@ namespace telvitia
                 // starts then goes through the fake repositories.
                 factoryProperty.SetValue(Form, System.Linq.Expressions.Expression.Lambda(factoryProperty.PropertyType, System.Linq.Expressions.Expression.Constant(session, sessionType)).Compile());
             }
-            public Task<bool> Select(string value, CustomerReferenceKind kind = CustomerReferenceKind.Name) => Task(Form, "SelectCustomerAsync", kind, value);
+            public Task<bool> Select(string value, CustomerReferenceKind kind = CustomerReferenceKind.ByName) => Task(Form, "SelectCustomerAsync", kind, value);
             public bool Ready => (bool)Call(Form, "CanUseCustomerSelection")!;
             public string Id => (string)Field(Form, "_currentCustomerId")!;
             public void Dispose() { Form.Close(); Form.Dispose(); Tick(); }
@@ -99,13 +99,13 @@ namespace telvitia
             f.References.Complete(1, null, "000001", "000002"); Check(Pump(options), "Options rejected");
             Check(name.Items[0].ToString() == "عميل عام" && phone.Items[0].ToString() == "000000000" && phone.DropDownStyle == ComboBoxStyle.DropDownList, "General choice/closed phone contract lost");
 
-            var pending = f.Select("A", CustomerReferenceKind.Name);
+            var pending = f.Select("A", CustomerReferenceKind.ByName);
             Check(((Control)Field(f.Form, "lblStockStatus")!).Text == (english ? "Loading customer details…" : "جارٍ تحميل بيانات العميل…"), "Customer pending presentation mismatch");
             Check(!pending.IsCompleted && !f.Ready && !((Control)Field(f.Form, "btnSaveOnly")!).Enabled, "Pending customer ready/save enabled");
             // Saving while a customer lookup is pending must return false without reaching the
             // write path.
             Check(!Pump(Task(f.Form, "SaveInvoiceToDatabaseAsync")), "Pending customer reached asynchronous write path");
-            var second = f.Select("B", CustomerReferenceKind.Name);
+            var second = f.Select("B", CustomerReferenceKind.ByName);
             Check(f.References.Calls[2].Token.IsCancellationRequested, "Old lookup not canceled");
             // The older lookup is resolved after the newer one has started; its result must be
             // dropped because its token was canceled and a newer selection owns the form.
@@ -131,9 +131,9 @@ namespace telvitia
             Field(f.Form, "_isInvoiceSaved", false);
 
             // Repeated selection races the query text; the newest credit read also beats the prior balance.
-            var first = f.Select("A", CustomerReferenceKind.Name); f.References.Complete(4, Customer("A", "A", "000001")); Tick();
+            var first = f.Select("A", CustomerReferenceKind.ByName); f.References.Complete(4, Customer("A", "A", "000001")); Tick();
             Check(f.Credits.Calls.Count == 2, "Second credit read missing");
-            var latest = f.Select("B", CustomerReferenceKind.Name);
+            var latest = f.Select("B", CustomerReferenceKind.ByName);
             Check(f.Credits.Calls[1].Token.IsCancellationRequested, "Old credit token not canceled");
             // The first credit read completes with 999 after the newer selection canceled it; the
             // shown balance is expected to stay 0, not take the late value.
@@ -142,7 +142,7 @@ namespace telvitia
             Check(Pump(latest) && f.Ready && (decimal)Field(f.Form, "_displayedCustomerCreditBalance")! == -0.125m, "Negative/raw credit changed");
 
             // Options load racing a newer selection keeps the selected values.
-            var optionsRace = Task(f.Form, "LoadCustomerOptionsAsync"); var lateLookup = f.Select("Latest", CustomerReferenceKind.Name);
+            var optionsRace = Task(f.Form, "LoadCustomerOptionsAsync"); var lateLookup = f.Select("Latest", CustomerReferenceKind.ByName);
             // Read indices follow call order: 6 and 7 are the two option reads started just above,
             // 8 is the selection, so completing 8 first makes the options load finish last.
             f.References.Complete(8, Customer("C", "Latest", "000003")); Tick(); f.Credits.Complete(3, 5.75m); Check(Pump(lateLookup), "Concurrent latest lookup failed");
@@ -167,7 +167,7 @@ namespace telvitia
             var retry = f.Select("retry"); f.References.Complete(12, Customer("R", "retry", "000004")); Tick(); f.Credits.Complete(4, 0m); Check(Pump(retry) && f.Ready, "Recovery failed");
             var missing = f.Select("missing"); f.References.Complete(13); Check(!Pump(missing) && !f.Ready, "Unknown customer accepted");
             // An exact-id lookup that returns a different id is rejected rather than adopted.
-            var wrongId = f.Select("expected", CustomerReferenceKind.ExactId); f.References.Complete(14, Customer("other")); Check(!Pump(wrongId) && !f.Ready && f.Id != "other", "ById result identity mismatch accepted");
+            var wrongId = f.Select("expected", CustomerReferenceKind.ById); f.References.Complete(14, Customer("other")); Check(!Pump(wrongId) && !f.Ready && f.Id != "other", "ById result identity mismatch accepted");
             // Closing and disposing while a read is pending must cancel its token and drop the
             // late result.
             var aging = f.Select("closing"); f.Form.Close(); f.Form.Dispose(); f.References.Complete(15, Customer("secret")); Check(!Pump(aging) && f.References.Calls[15].Token.IsCancellationRequested, "Disposed form published result");
