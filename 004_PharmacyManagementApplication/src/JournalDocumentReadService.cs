@@ -24,7 +24,7 @@ public sealed class JournalDocumentReadRequest
 public sealed class JournalDocumentLine
 {
     public JournalDocumentLine(int id, string code, string name, decimal debit, decimal credit,
-        string? description, int? center, string? centerName)
+        string? description, int? center = null, string? centerName = null)
     {
         Id = id; AccountCode = code; AccountName = name; Debit = debit; Credit = credit;
         Description = description; CostCenterId = center; CostCenterName = centerName;

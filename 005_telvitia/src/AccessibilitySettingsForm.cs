@@ -125,12 +125,12 @@ namespace telvitia
                 "saveAccessibility",
                 Present("حفظ"),
                 AppIcon.Save,
-                danger: false);
+                primary: false);
             var close = DesktopComponents.Action(
                 "closeAccessibility",
                 Present("إغلاق"),
                 AppIcon.Close,
-                danger: false);
+                primary: false);
             close.Size = save.Size = new Size(120, 44);
             save.AccessibleName = Present("حفظ تسهيلات الاستخدام الافتراضية");
             close.AccessibleName = Present("إغلاق دون حفظ");

@@ -28,9 +28,9 @@ namespace telvitia
             if (headerPanel != null)
             {
                 ScreenChrome.Apply(this, headerPanel, titleLabel,
-                    iconKey: AppIcon.Report,
-                    titleAr: "إدارة القيود والسندات والبيانات المحاسبية",
-                    titleEn: "Manage journals, vouchers and accounting data");
+                    icon: AppIcon.Report,
+                    defaultSubtitleAr: "إدارة القيود والسندات والبيانات المحاسبية",
+                    defaultSubtitleEn: "Manage journals, vouchers and accounting data");
             }
             UiTheme.ApplyDataGridQuality(Grid, "لا توجد بيانات حالياً");
             UiTheme.InstallStatusStrip(this);

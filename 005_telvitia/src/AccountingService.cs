@@ -666,7 +666,7 @@ namespace telvitia
             }
 
             using (var connection = new SqlConnection(Database.BuildSettingsConnectionString(
-                serverName, databaseName, startupFallbackEnabled: true)))
+                serverName, databaseName, integratedSecurity: true)))
             {
                 return GetJournalIntegrityIssues(connection, from, to);
             }
@@ -721,7 +721,7 @@ namespace telvitia
             }
 
             using (var connection = new SqlConnection(Database.BuildSettingsConnectionString(
-                serverName, databaseName, startupFallbackEnabled: true)))
+                serverName, databaseName, integratedSecurity: true)))
             {
                 return GetPeriodCloseReadiness(connection, from, to);
             }

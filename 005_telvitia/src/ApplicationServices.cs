@@ -163,8 +163,8 @@ namespace telvitia {
             // Passing null for canSearch leaves all searches to the canAccess predicate below.
             // That predicate combines the captured context with the actor's name and role.
             return new MedicineQuickSearchSession(new MedicineSearchService(
-                new SqlMedicineSearchRepository(() => new SqlConnection(connectionString)), canSearch: null,
-                canAccess: candidate => current()
+                new SqlMedicineSearchRepository(() => new SqlConnection(connectionString)), canReadBarcode: null,
+                canSearch: candidate => current()
                     && string.Equals(candidate.UserName, userName, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(candidate.UserRole, userRole, StringComparison.OrdinalIgnoreCase)),
                 actor, current);
@@ -568,8 +568,8 @@ namespace telvitia {
             // The barcode factory is passed only when one is supplied. Otherwise the service
             // constructor's own default applies.
             return new MedicineSession(barcodeCandidateFactory == null
-                    ? new MedicineService(repository, canAccess: write, canRead: read)
-                    : new MedicineService(repository, canAccess: write,
+                    ? new MedicineService(repository, canManage: write, canRead: read)
+                    : new MedicineService(repository, canManage: write,
                         barcodeCandidateFactory: barcodeCandidateFactory, canRead: read),
                 new OperationActor { UserName = user, UserRole = role }, current);
         }
@@ -596,7 +596,7 @@ namespace telvitia {
             return new ManufacturerReadSession(new ManufacturerService(
                 new SqlManufacturerRepository(() => new SqlConnection(connectionString),
                     GuardCommit(allowed)),
-                canAccess: allowed), new OperationActor { UserName = user, UserRole = role }, current);
+                canManage: allowed), new OperationActor { UserName = user, UserRole = role }, current);
         }
 
         internal static ManufacturerReadSession CreateManufacturerReadSession() {
@@ -616,7 +616,7 @@ namespace telvitia {
             // check the actor for null.
             return new ManufacturerReadSession(new ManufacturerService(
                 new SqlManufacturerRepository(() => new SqlConnection(connectionString)),
-                canAccess: actor => false,
+                canManage: actor => false,
                 canRead: actor => current()
                     && string.Equals(actor.UserName, user, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(actor.UserRole, role, StringComparison.OrdinalIgnoreCase)),
@@ -711,8 +711,8 @@ namespace telvitia {
                     || PermissionService.CanOpen(AppPermission.ManageManufacturers));
             return new SalesCustomerReadSession(new SalesCustomerService(
                     new SqlSalesCustomerRepository(() => new SqlConnection(connectionString)),
-                    canAccess: actor => false,
-                    canRead: actor => current()
+                    canManageCustomers: actor => false,
+                    canReadCustomers: actor => current()
                         && string.Equals(actor.UserName, user, StringComparison.OrdinalIgnoreCase)
                         && string.Equals(actor.UserRole, role, StringComparison.OrdinalIgnoreCase)),
                 new OperationActor { UserName = user, UserRole = role }, current);
@@ -1011,7 +1011,7 @@ namespace telvitia {
                     "فحص مصادر التقارير المباشر مسموح فقط لقاعدة ينتهي اسمها بـ _qa.");
             return new OperationalReportReadService(
                 new SqlOperationalReportRepository(() => new SqlConnection(
-                    Database.BuildSettingsConnectionString(server, database, probe: true))),
+                    Database.BuildSettingsConnectionString(server, database, integratedSecurity: true))),
                 () => true);
         }
 

@@ -333,7 +333,7 @@ namespace telvitia
                     "openSupplierManagement",
                     "إدارة الموردين",
                     AppIcon.User,
-                    outlined: false);
+                    primary: false);
                 suppliersButton.Size = new Size(180, 44);
                 suppliersButton.Click += async (_, _) => await OpenSuppliers();
                 header.Controls.Add(suppliersButton);
@@ -383,7 +383,7 @@ namespace telvitia
                 "reloadCustomers",
                 "تحديث",
                 AppIcon.Refresh,
-                outlined: false);
+                primary: false);
             reloadButton.Size = new Size(104, 44);
             reloadButton.Margin = new Padding(4, 0, 4, 0);
             reloadButton.Anchor = AnchorStyles.None;
@@ -524,7 +524,7 @@ namespace telvitia
                 "chooseCustomer",
                 "اختيار العميل",
                 AppIcon.Confirm,
-                outlined: true);
+                primary: true);
             chooseButton.Size = new Size(132, 44);
             chooseButton.Visible = picker;
             chooseButton.Margin = Padding.Empty;
@@ -564,8 +564,8 @@ namespace telvitia
             status.FontChanged += (_, _) => FitCustomerStatus();
             editorLayout.Controls.Add(status, 0, 2);
 
-            addButton = DesktopComponents.Action("newCustomer", "جديد", AppIcon.Add, outlined: false);
-            saveButton = DesktopComponents.Action("saveCustomer", "حفظ", AppIcon.Save, outlined: true);
+            addButton = DesktopComponents.Action("newCustomer", "جديد", AppIcon.Add, primary: false);
+            saveButton = DesktopComponents.Action("saveCustomer", "حفظ", AppIcon.Save, primary: true);
             addButton.Size = new Size(96, 44);
             saveButton.Size = new Size(96, 44);
             addButton.Margin = saveButton.Margin = new Padding(4, 0, 4, 0);
@@ -994,7 +994,7 @@ namespace telvitia
                 // The icon SVG is rebuilt for the current direction, because icons are mirrored
                 // for right-to-left layouts.
                 button.IconSvg = OutlinedIcons.Svg(icon, !leftToRight);
-                DesktopComponents.StyleOutlinedFooterAction(button, firstDestructiveAction: false);
+                DesktopComponents.StyleOutlinedFooterAction(button, destructive: false);
                 button.IconPosition = leftToRight ? AntdUI.TAlignMini.Left : AntdUI.TAlignMini.Right;
                 button.IconSize = new Size(Scale(18), Scale(18));
             }
@@ -1493,8 +1493,8 @@ namespace telvitia
         private void ConfigureCustomerRecovery()
         {
             if (selectionMode || previewMode) return;
-            verifyCustomerWriteButton = DesktopComponents.Action("verifyCustomerWrite", "تحقق من الحفظ", AppIcon.Refresh, outlined: false);
-            cancelCustomerWriteButton = DesktopComponents.Action("cancelCustomerWrite", "إغلاق المحاولة", AppIcon.Confirm, outlined: false);
+            verifyCustomerWriteButton = DesktopComponents.Action("verifyCustomerWrite", "تحقق من الحفظ", AppIcon.Refresh, primary: false);
+            cancelCustomerWriteButton = DesktopComponents.Action("cancelCustomerWrite", "إغلاق المحاولة", AppIcon.Confirm, primary: false);
             verifyCustomerWriteButton.Size = cancelCustomerWriteButton.Size = new Size(144, 44);
             verifyCustomerWriteButton.Visible = cancelCustomerWriteButton.Visible = false;
             verifyCustomerWriteButton.Click += async (_, _) => await ResolveCustomerWrite(false);

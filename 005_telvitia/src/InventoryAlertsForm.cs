@@ -567,7 +567,7 @@ internal sealed class InventoryAlertsForm : InventoryDataForm
             "inventoryAlertsSaveLimits",
             UiLanguageCatalog.GetDisplayText("حفظ الحدود"),
             AppIcon.Save,
-            useSolidColor: false);
+            primary: false);
         // The outlined footer class supplies the same light surface used by the
         // other footer actions while preserving this task's explicit control
         // identity, label, icon, and save operation.

@@ -610,7 +610,7 @@ internal sealed partial class InventoryOperationForm : InventoryDataForm
     private void ShowInventoryWriteIssue(Exception error)
     {
         HandleInventoryWriteIssue(error);
-        AppNotifications.Show(this, StatusLabel.AccessibleDescription!, Present("تنفيذ عملية المخزون"), MessageBoxButtons.OK, MessageBoxIcon.Warning, leftToRight: leftToRight);
+        AppNotifications.Show(this, StatusLabel.AccessibleDescription!, Present("تنفيذ عملية المخزون"), MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, leftToRight);
     }
 
     /// <summary>

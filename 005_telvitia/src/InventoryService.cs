@@ -54,7 +54,7 @@ ORDER BY MedName;";
             }
 
             using SqlConnection connection = new(
-                Database.BuildSettingsConnectionString(serverName, databaseName, trustServerCertificate: true));
+                Database.BuildSettingsConnectionString(serverName, databaseName, integratedSecurity: true));
             return GetStockSnapshot(connection, searchText, includeZeroQuantity);
         }
 
@@ -125,7 +125,7 @@ ORDER BY MedName;";
             }
 
             using SqlConnection connection = new(
-                Database.BuildSettingsConnectionString(serverName, databaseName, trustServerCertificate: true));
+                Database.BuildSettingsConnectionString(serverName, databaseName, integratedSecurity: true));
             return GetLotStockSnapshot(connection, searchText, includeZeroQuantity, null);
         }
 
@@ -230,7 +230,7 @@ ORDER BY l.MedName, l.ExpiryDate, l.BatchNumber, l.LotId;";
             // exactly one row (or none) for this reason.
             string batch = "QA-LOT-" + lotId.ToString("N", System.Globalization.CultureInfo.InvariantCulture).Substring(0, 12);
             using (SqlConnection validationConnection = new(
-                Database.BuildSettingsConnectionString(serverName, databaseName, trustServerCertificate: true)))
+                Database.BuildSettingsConnectionString(serverName, databaseName, integratedSecurity: true)))
             {
                 validationConnection.Open();
                 using SqlTransaction transaction = validationConnection.BeginTransaction(IsolationLevel.Serializable);
@@ -453,7 +453,7 @@ ORDER BY m.MedName;";
                         new SqlConnection(Database.BuildSettingsConnectionString(
                             serverName,
                             databaseName,
-                            trustServerCertificate: true)))).GetAlerts(
+                            integratedSecurity: true)))).GetAlerts(
                                 lowStockThreshold,
                                 expiringWithinDays,
                                 null));
@@ -539,7 +539,7 @@ ORDER BY [التصنيف], m.MedName;";
             }
 
             using SqlConnection connection = new(
-                Database.BuildSettingsConnectionString(serverName, databaseName, trustServerCertificate: true));
+                Database.BuildSettingsConnectionString(serverName, databaseName, integratedSecurity: true));
             return GetMovementIntegrityIssues(connection);
         }
 

@@ -351,9 +351,9 @@ internal static class JournalDocumentDesktopService
                     document,
                     path,
                     "Journal QA 92"),
-                cancellationToken: null,
-                previewTimeoutMilliseconds: 30000,
-                english: english))
+                isCurrent: null,
+                completionTimeoutMilliseconds: 30000,
+                leftToRight: english))
             {
                 throw new System.IO.IOException(
                     "Journal PDF fixture was not committed.");

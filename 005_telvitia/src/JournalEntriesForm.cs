@@ -1007,7 +1007,7 @@ namespace telvitia
                             // The preview receives a print context tied to this write's editor
                             // context. It goes stale if the editor is replaced, invalidated or
                             // disposed while the preview is open.
-                            DataTablePrintPreview.Show(this, JournalDocumentDesktopService.PrintTitle(snapshot, leftToRight), JournalDocumentDesktopService.PrintSubtitle(snapshot, leftToRight), table, leftToRight: leftToRight, contextCurrent: CreateJournalPrintContext(writeContext));
+                            DataTablePrintPreview.Show(this, JournalDocumentDesktopService.PrintTitle(snapshot, leftToRight), JournalDocumentDesktopService.PrintSubtitle(snapshot, leftToRight), table, null, leftToRight, isCurrent: CreateJournalPrintContext(writeContext));
                         }
                         message += " انتهت خطوة معاينة الطباعة.";
                     }

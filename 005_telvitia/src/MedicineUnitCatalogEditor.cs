@@ -285,7 +285,7 @@ internal sealed class MedicineUnitCatalogEditor : Form
     private async Task<Tuple<int, decimal, decimal, string>> ReadEditorInfoAsync(CancellationToken token)
     { token.ThrowIfCancellationRequested(); if (!CanManage(Actor())) throw new UnauthorizedAccessException("صلاحية إدارة الأدوية مطلوبة.");
         using var conn = new SqlConnection(connectionString); await conn.OpenAsync(token);
-        await MedicineUnitInvoiceBridge.RequireSchemaAsync(conn, token: token);
+        await MedicineUnitInvoiceBridge.RequireSchemaAsync(conn, null, token);
         using var cmd = new SqlCommand("SELECT MedQty,Bprice,Sprice FROM dbo.MedicineTb1 WHERE MedName=@m; SELECT CurrencyCode FROM dbo.CurrencySettingsTb WHERE IsSystemCurrency=1;", conn); cmd.Parameters.Add("@m", SqlDbType.NVarChar, 200).Value = medicine;
         using var r = await cmd.ExecuteReaderAsync(token); if (!await r.ReadAsync(token)) throw new InvalidOperationException("الصنف المحدد لم يعد موجودًا."); int stock=Convert.ToInt32(r[0]); decimal buy=Convert.ToDecimal(r[1]), sell=Convert.ToDecimal(r[2]);
         // Exactly one medicine row is expected, then a second result set with exactly one system

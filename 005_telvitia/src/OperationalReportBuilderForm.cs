@@ -76,12 +76,12 @@ namespace telvitia
                 templates,
                 "operationalReportTemplatesFrame",
                 "قوالب التقارير الجاهزة والمحفوظة",
-                autoClear: false,
-                autoFocus: false);
+                false,
+                false);
             searchFrame = DesktopComponents.NativeTextFrame(
                 search,
                 "operationalReportSearchFrame",
-                autoClear: false);
+                false);
             reportViewModeFrame = DesktopComponents.NativeSelectFrame(reportViewMode, "operationalReportViewModeFrame", "طريقة عرض التقرير", false, false);
             search.TextChanged += (sender, args) => { if (!search.Focused) UiDirection.ApplyContentDirection(search, leftToRight); };
             search.Leave += (sender, args) => UiDirection.ApplyContentDirection(search, leftToRight);
@@ -668,7 +668,7 @@ namespace telvitia
             if (selected != null && OperationalReportCatalog.IsFastMovementSource(selected.Key))
             {
                 var request = OperationalReportCatalog.CreateRequest(
-                    selected.Key, DateTime.Today, DateTime.Today);
+                    selected.Key, DateTime.Today, DateTime.Today, string.Empty);
                 bool oldApplying = applyingPresentation;
                 applyingPresentation = true;
                 try
@@ -1422,7 +1422,7 @@ namespace telvitia
                 name,
                 text,
                 icon,
-                openMenu: false);
+                primary: false);
             // The column-customization button is wider for its longer caption.
             button.Size = new Size(name == "customizeReportColumns" ? 152 : 126, 44);
             button.Margin = new Padding(4, 0, 4, 0);

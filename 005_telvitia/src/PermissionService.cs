@@ -281,9 +281,67 @@ namespace telvitia
             }
         }
 
-        private static bool TryGetCurrentUserOverride(string permissionKey, out bool isAllowed)
+        internal static bool TryGetCurrentUserOverride(string permissionKey, out bool isAllowed)
         {
             return TryGetCurrentUserOverride(permissionKey, out isAllowed, null, null, false);
+        }
+
+        /// <summary>
+        /// Reads the current user's saved decision for a key. The snapshot is loaded by employee id
+        /// (the user name when there is none) and kept for OverrideCacheLifetimeMilliseconds per
+        /// user, connection and session revision; tick is the clock (Environment.TickCount when
+        /// null). A failed or unavailable load reports an explicit deny and is not cached.
+        /// </summary>
+        internal static bool TryGetCurrentUserOverride(string permissionKey, out bool isAllowed,
+            Func<string, EmployeePermissionSnapshot> loader, int? tick = null, bool forceRefresh = false)
+        {
+            isAllowed = false;
+            int now = tick ?? Environment.TickCount;
+            string identity = string.IsNullOrWhiteSpace(SessionContext.CurrentEmployeeId) ? SessionContext.CurrentUser : SessionContext.CurrentEmployeeId;
+            string user = SessionContext.CurrentUser + "|" + identity;
+            string connection = SessionContext.IsAuthenticated ? Database.ConnectionString ?? string.Empty : string.Empty;
+            long revision = SessionContext.CurrentSessionRevision;
+            lock (OverridesSync)
+            {
+                // Elapsed ticks are compared unsigned, so the lifetime also holds across the
+                // TickCount wrap.
+                bool fresh = !forceRefresh && cachedSnapshot != null && cachedOverrideRevision == revision
+                    && string.Equals(cachedOverrideUser, user, StringComparison.Ordinal)
+                    && string.Equals(cachedOverrideConnection, connection, StringComparison.Ordinal)
+                    && unchecked((uint)(now - cachedOverrideTick)) < OverrideCacheLifetimeMilliseconds;
+                if (!fresh)
+                {
+                    EmployeePermissionSnapshot snapshot;
+                    try
+                    {
+                        Func<string, EmployeePermissionSnapshot> load = loader ?? SnapshotLoaderForVerification
+                            ?? (id => ApplicationServices.EmployeePermissions.GetByEmployeeId(id));
+                        snapshot = load(identity);
+                    }
+                    catch (Exception ex)
+                    {
+                        AppDiagnostics.Log("PermissionOverrides", ex);
+                        snapshot = null;
+                    }
+                    if (snapshot == null || !snapshot.IsAvailable)
+                    {
+                        // Fail closed and retry on the next call instead of keeping stale access.
+                        cachedSnapshot = snapshot;
+                        cachedOverrides = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+                        cachedOverrideRevision = -1L;
+                        return true;
+                    }
+                    cachedSnapshot = snapshot;
+                    cachedOverrides = snapshot.Overrides == null
+                        ? new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase)
+                        : new Dictionary<string, bool>(snapshot.Overrides.ToDictionary(x => x.Key, x => x.Value), StringComparer.OrdinalIgnoreCase);
+                    cachedOverrideUser = user;
+                    cachedOverrideConnection = connection;
+                    cachedOverrideRevision = revision;
+                    cachedOverrideTick = now;
+                }
+                return cachedOverrides.TryGetValue(permissionKey ?? string.Empty, out isAllowed);
+            }
         }
 
         private static bool TryGetCurrentUserOverrideFresh(string permissionKey, out bool isAllowed)

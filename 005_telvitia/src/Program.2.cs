@@ -531,9 +531,9 @@ namespace telvitia
                 WrapContents = false
             };
             var keepEditing = DesktopComponents.Action(
-                "keepEditing", Present("متابعة التحرير"), AppIcon.Back, main: false);
+                "keepEditing", Present("متابعة التحرير"), AppIcon.Back, primary: false);
             var discardChanges = DesktopComponents.Action(
-                "discardChanges", Present("تجاهل التعديلات"), AppIcon.Close, main: false);
+                "discardChanges", Present("تجاهل التعديلات"), AppIcon.Close, primary: false);
             keepEditing.Size = discardChanges.Size = new System.Drawing.Size(174, 44);
             keepEditing.TabIndex = 0;
             discardChanges.TabIndex = 1;
@@ -572,9 +572,9 @@ namespace telvitia
                 ? AntdUI.TAlignMini.Left
                 : AntdUI.TAlignMini.Right;
             // The back arrow is mirrored in Arabic so that it points toward the reading start.
-            keepEditing.IconSvg = OutlinedIcons.Svg(AppIcon.Back, mirrorHorizontally: !english);
-            DesktopComponents.StyleOutlinedFooterAction(keepEditing, main: false);
-            DesktopComponents.StyleOutlinedFooterAction(discardChanges, main: false);
+            keepEditing.IconSvg = OutlinedIcons.Svg(AppIcon.Back, rtl: !english);
+            DesktopComponents.StyleOutlinedFooterAction(keepEditing, destructive: false);
+            DesktopComponents.StyleOutlinedFooterAction(discardChanges, destructive: false);
             // Enter and Escape both map to keep editing, so only an explicit click on discard
             // returns OK.
             AcceptButton = keepEditing;

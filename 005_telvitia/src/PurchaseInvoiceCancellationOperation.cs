@@ -471,8 +471,9 @@ WHERE MedName=@MedName AND MedQty>=@Quantity;";
                         ? Math.Round(line.TotalAmount / line.Quantity, 2, MidpointRounding.AwayFromZero)
                         : line.UnitCost,
                     notes: reason.Length == 0 ? "عكس استلام فاتورة مشتريات" : "عكس استلام فاتورة مشتريات: " + reason,
+                    unitPrice: null,
                     createdBy: actor,
-                    businessDate: businessDate);
+                    businessDateUtc: businessDate);
                 // The checked addition throws on overflow rather than wrapping the reported total.
                 removedTotal = checked(removedTotal + line.Quantity);
             }

@@ -296,8 +296,7 @@ namespace telvitia
             label.BackgroundImage = OutlinedIcons.RenderBitmap(
                 icon,
                 32,
-                UiTheme.PrimaryDark,
-                transparentBackground: true);
+                UiTheme.PrimaryDark);
             label.BackgroundImageLayout = ImageLayout.Center;
             label.TextAlign = ContentAlignment.MiddleCenter;
             if (previousImage != null && !ReferenceEquals(previousImage, label.BackgroundImage))
@@ -314,8 +313,7 @@ namespace telvitia
             label.BackgroundImage = OutlinedIcons.RenderBitmap(
                 AppIcon.Back,
                 20,
-                UiTheme.MutedText,
-                transparentBackground: true);
+                UiTheme.MutedText);
             label.BackgroundImageLayout = ImageLayout.Center;
             label.TextAlign = ContentAlignment.MiddleCenter;
             if (previousImage != null && !ReferenceEquals(previousImage, label.BackgroundImage))
@@ -1567,7 +1565,7 @@ namespace telvitia
                 "antdOpen_" + id,
                 Present("فتح"),
                 icon,
-                compact: false);
+                primary: false);
             button.AccessibleName = Present(title);
             button.Dock = DockStyle.Fill;
             button.Margin = Padding.Empty;

@@ -76,13 +76,13 @@ internal sealed class SolrorioInsightsForm : Form
         MinimizeBox = false;
         ShowInTaskbar = false;
         KeyPreview = true;
-        refreshButton = DesktopComponents.Action("solrorioInsightsRefresh", Present("تحديث"), AppIcon.Refresh, secondary: false);
+        refreshButton = DesktopComponents.Action("solrorioInsightsRefresh", Present("تحديث"), AppIcon.Refresh, primary: false);
         refreshButton.Size = new Size(112, 44);
         refreshButton.Margin = new Padding(6, 22, 6, 6);
-        printButton = DesktopComponents.Action("solrorioInsightsPrint", Present("طباعة / PDF"), AppIcon.Print, secondary: true);
+        printButton = DesktopComponents.Action("solrorioInsightsPrint", Present("طباعة / PDF"), AppIcon.Print, primary: true);
         printButton.Size = new Size(140, 44);
         printButton.Margin = new Padding(6);
-        closeButton = DesktopComponents.Action("solrorioInsightsClose", Present("إغلاق"), AppIcon.Close, secondary: false);
+        closeButton = DesktopComponents.Action("solrorioInsightsClose", Present("إغلاق"), AppIcon.Close, primary: false);
         closeButton.Size = new Size(120, 44);
         BuildLayout();
         WireEvents();

@@ -100,7 +100,7 @@ internal sealed class ExportContext
             // the catalog does not supply here.
             return OperationalReportCatalog.GetSources()
                 .Where(item => ApprovedSourceKeys.Contains(item.Key, StringComparer.Ordinal))
-                .Concat(new[] { new OperationalReportSource("CashBoxes", "تعريفات صناديق النقد") })
+                .Concat(new[] { new OperationalReportSource("CashBoxes", "تعريفات صناديق النقد", false) })
                 .ToArray();
         }
 
