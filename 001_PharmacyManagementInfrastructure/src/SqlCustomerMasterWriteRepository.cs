@@ -188,7 +188,7 @@ END CATCH;";
                 && customerName == request.CustomerName && phone == request.PhoneNumber && address == request.Address;
             // actualSame: the write succeeded and the customer row still holds the stored values;
             // a null address in the customer row compares as empty.
-            bool actualSame = outcome == CustomerMasterWriteOutcome.Succeeded && actionId == Text(reader, 19)
+            bool actualSame = outcome == CustomerMasterWriteOutcome.Committed && actionId == Text(reader, 19)
                 && customerName == Text(reader, 20) && phone == Text(reader, 21) && address == (Text(reader, 22) ?? string.Empty);
             return new CustomerMasterWriteReceipt(request.RequestId, actionId, reader.GetInt32(10), reader.GetDateTime(13),
                 intendSame, actualSame, outcome);

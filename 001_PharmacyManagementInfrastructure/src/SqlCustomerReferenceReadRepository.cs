@@ -37,15 +37,15 @@ namespace PharmacyManagement.Infrastructure.SqlServer
             string column;
             switch (request.Kind)
             {
-                case CustomerReferenceKind.Name:
-                case CustomerReferenceKind.CreditName:
+                case CustomerReferenceKind.Names:
+                case CustomerReferenceKind.ByName:
                     column = "CustomerName";
                     break;
-                case CustomerReferenceKind.Phone:
-                case CustomerReferenceKind.CreditPhone:
+                case CustomerReferenceKind.Phones:
+                case CustomerReferenceKind.ByPhone:
                     column = "PhoneNumber";
                     break;
-                case CustomerReferenceKind.Id:
+                case CustomerReferenceKind.ById:
                     column = "CustomerId";
                     break;
                 default:
@@ -66,7 +66,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
             {
                 command.CommandTimeout = 10;
                 if (request.IsLookup)
-                    command.Parameters.Add("@Value", SqlDbType.NVarChar, request.Kind == CustomerReferenceKind.CreditName ? 200 : 50).Value = request.Value;
+                    command.Parameters.Add("@Value", SqlDbType.NVarChar, request.Kind == CustomerReferenceKind.ByName ? 200 : 50).Value = request.Value;
                 try
                 {
                 await connection.OpenAsync(token).ConfigureAwait(false);

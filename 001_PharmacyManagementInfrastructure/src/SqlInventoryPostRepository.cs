@@ -81,12 +81,12 @@ ELSE SELECT CAST(CASE WHEN EXISTS (SELECT 1 FROM dbo.CommercialOperationalSettin
             // Opening stock and adjustments set an absolute final quantity; receipts and issues
             // apply a delta, negated for issues. For example, an issue of 5 becomes a delta of -5,
             // while an adjustment to 5 sets the quantity to 5.
-            bool allocation=request.Kind==InventoryPostKind.OpeningStock || request.Kind==InventoryPostKind.StockAdjustment;
+            bool allocation=request.Kind==InventoryPostKind.OpeningStock || request.Kind==InventoryPostKind.Adjustment;
             return ExecuteStockOperation(connection,transaction,request.SourceType,request.SourceId,
                 request.MedicineName,allocation?request.Quantity:(int?)null,
-                allocation?(int?)null:(request.Kind==InventoryPostKind.StockIssue?-request.Quantity:request.Quantity),
-                request.Kind==InventoryPostKind.StockReceipt?request.UnitAmount:(decimal?)null,
-                request.Kind==InventoryPostKind.StockIssue?request.UnitAmount:(decimal?)null,
+                allocation?(int?)null:(request.Kind==InventoryPostKind.Issue?-request.Quantity:request.Quantity),
+                request.Kind==InventoryPostKind.Receipt?request.UnitAmount:(decimal?)null,
+                request.Kind==InventoryPostKind.Issue?request.UnitAmount:(decimal?)null,
                 request.Notes,request.Caption,request.AuditAction,actor.UserName,actor.UserRole);
         }
 
@@ -126,16 +126,16 @@ FROM dbo.InventoryMovementsTb WHERE SourceId=@SourceId AND SourceType IN (N'Open
                 {
                     if(!reader.Read())return null;
                     int before=reader.GetInt32(3),after=reader.GetInt32(4),delta=reader.GetInt32(5);
-                    bool allocation=request.Kind==InventoryPostKind.OpeningStock || request.Kind==InventoryPostKind.StockAdjustment;
+                    bool allocation=request.Kind==InventoryPostKind.OpeningStock || request.Kind==InventoryPostKind.Adjustment;
                     object cost=reader.GetValue(6),price=reader.GetValue(7),requestedUnitAmount=reader.GetValue(10);
                     bool sameRequest=string.Equals(reader.GetString(0),request.SourceId,StringComparison.Ordinal)
                         && string.Equals(reader.GetString(1),request.SourceType,StringComparison.Ordinal)
                         && string.Equals(reader.GetString(2),request.MedicineName,StringComparison.Ordinal)
                         && string.Equals(reader.IsDBNull(8)?null:reader.GetString(8),request.Notes,StringComparison.Ordinal)
                         && string.Equals(reader.GetString(9),actor.UserName,StringComparison.Ordinal)
-                        && (allocation ? after==request.Quantity : delta==(request.Kind==InventoryPostKind.StockIssue?-request.Quantity:request.Quantity))
-                        && object.Equals(cost,request.Kind==InventoryPostKind.StockReceipt?requestedUnitAmount:DBNull.Value)
-                        && object.Equals(price,request.Kind==InventoryPostKind.StockIssue?requestedUnitAmount:DBNull.Value);
+                        && (allocation ? after==request.Quantity : delta==(request.Kind==InventoryPostKind.Issue?-request.Quantity:request.Quantity))
+                        && object.Equals(cost,request.Kind==InventoryPostKind.Receipt?requestedUnitAmount:DBNull.Value)
+                        && object.Equals(price,request.Kind==InventoryPostKind.Issue?requestedUnitAmount:DBNull.Value);
                     // A second row for the same id also counts as inconsistent, because exactly
                     // one movement per source id is expected.
                     if(!sameRequest || reader.Read())throw new InvalidOperationException("مرجع الحركة مستخدم لبيانات مختلفة أو سجل غير متسق؛ راجع الحركة المحفوظة.");
@@ -255,10 +255,10 @@ AND CHARINDEX(N'مرجع الحركة: '+@SourceId+N'،',Details)>0;",connection
             // The two lines always balance: inventory is debited on increases and credited on
             // decreases, for the same amount.
             return delta > 0
-                ? new[]{new JournalLineValues(InventoryAccount,amount,0m,lineDescription),
-                    new JournalLineValues(capital?CapitalAccount:InventoryGainAccount,0m,amount,lineDescription)}
-                : new[]{new JournalLineValues(capital?CapitalAccount:InventoryLossAccount,amount,0m,lineDescription),
-                    new JournalLineValues(InventoryAccount,0m,amount,lineDescription)};
+                ? new[]{new JournalLineValues(InventoryAccount,amount,0m,lineDescription,null),
+                    new JournalLineValues(capital?CapitalAccount:InventoryGainAccount,0m,amount,lineDescription,null)}
+                : new[]{new JournalLineValues(capital?CapitalAccount:InventoryLossAccount,amount,0m,lineDescription,null),
+                    new JournalLineValues(InventoryAccount,0m,amount,lineDescription,null)};
         }
 
         public static decimal ResolveMovementUnitCost(SqlConnection connection, SqlTransaction transaction, string medicineName, decimal? unitCost)

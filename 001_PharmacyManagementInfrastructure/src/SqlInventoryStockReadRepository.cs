@@ -29,7 +29,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
             using (var command = connection.CreateCommand())
             {
                 command.CommandTimeout = 30;
-                if (request.Mode == InventoryStockReadMode.QuantityBalance)
+                if (request.Mode == InventoryStockReadMode.Basic)
                 {
                     // Status precedence: out of stock, then expired, then expiring within 30 days,
                     // then quantity at most 10. Empty @Search matches every row.
@@ -51,7 +51,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
                     // Only non-recalled, unexpired lots with stock count as dispensable; others
                     // report 0. Rows are ordered by earliest expiry within each medicine.
                     command.CommandText = "SELECT l.MedName AS [الصنف], m.Barcode AS [الباركود], m.CompName AS [الشركة], l.BatchNumber AS [رقم التشغيلة], l.Gtin AS [GTIN], l.SupplierName AS [المورد], l.QuantityReceived AS [الكمية المستلمة], l.QuantityRemaining AS [الكمية الحالية], CASE WHEN l.IsRecalled = 0 AND l.QuantityRemaining > 0 AND l.ExpiryDate >= CAST(GETDATE() AS DATE) THEN l.QuantityRemaining ELSE CAST(0 AS DECIMAL(18,3)) END AS [الكمية القابلة للصرف], l.UnitCost AS [تكلفة الوحدة], m.Sprice AS [سعر البيع التقديري], CAST(l.QuantityRemaining * l.UnitCost AS DECIMAL(18,2)) AS [قيمة التكلفة], CAST(l.QuantityRemaining * m.Sprice AS DECIMAL(18,2)) AS [قيمة البيع], l.ProductionDate AS [تاريخ الإنتاج], l.ExpiryDate AS [تاريخ الانتهاء], CASE WHEN l.IsRecalled = 1 THEN N'مسحوبة' WHEN l.QuantityRemaining <= 0 THEN N'نفدت' WHEN l.ExpiryDate < CAST(GETDATE() AS DATE) THEN N'منتهية' WHEN l.ExpiryDate <= DATEADD(DAY, 30, CAST(GETDATE() AS DATE)) THEN N'قريبة الانتهاء' ELSE N'متاحة' END AS [حالة التشغيلة], l.LotId AS [معرف التشغيلة] FROM dbo.InventoryLotsTb l INNER JOIN dbo.MedicineTb1 m ON m.MedName = l.MedName WHERE (@IncludeZero = 1 OR l.QuantityRemaining > 0) AND (@Search = N'' OR l.MedName LIKE N'%' + @Search + N'%' OR ISNULL(m.Barcode, N'') LIKE N'%' + @Search + N'%' OR m.CompName LIKE N'%' + @Search + N'%' OR l.BatchNumber LIKE N'%' + @Search + N'%' OR ISNULL(l.Gtin, N'') LIKE N'%' + @Search + N'%' OR ISNULL(l.SupplierName, N'') LIKE N'%' + @Search + N'%') ORDER BY l.MedName, l.ExpiryDate, l.BatchNumber, l.LotId;";
-                    if (request.Mode == InventoryStockReadMode.LotLedger)
+                    if (request.Mode == InventoryStockReadMode.CommercialLots)
                     {
                         using (var metadata = connection.CreateCommand())
                         {

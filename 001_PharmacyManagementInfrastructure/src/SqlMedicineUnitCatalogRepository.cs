@@ -186,7 +186,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
                                     // A replay writes nothing, so it rolls back and returns the
                                     // revision that was stored the first time.
                                     await SqlTransactionBoundaryDispatcher.RollbackAsync(transaction).ConfigureAwait(false);
-                                    return new MedicineUnitCatalogSaveResult(request.RequestId, saved, replay: true);
+                                    return new MedicineUnitCatalogSaveResult(request.RequestId, saved, alreadySaved: true);
                                 }
                         }
                         // The medicine row is locked before the catalog row. The lock order is
@@ -245,7 +245,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
                         using (var command = Command(connection, transaction, "INSERT dbo.MedicineUnitWriteReceiptsTb(RequestId,CatalogId,MedicineName,ExpectedRevision,ResultRevision,RequestFingerprint,Payload,OwnerUser,OwnerRole)\nVALUES(@Request,@Catalog,@Name,@Expected,@Revision,@Fingerprint,@Payload,@User,@Role);\nINSERT dbo.AuditLogTb(UserName,UserRole,ActionName,EntityName,Details) VALUES(@User,@Role,N'MedicineUnitsSaved',N'Medicine',@Details);"))
                         { GuidParameter(command, "@Request", request.RequestId); GuidParameter(command, "@Catalog", catalog); Text(command, "@Name", 200, request.MedicineName); command.Parameters.Add("@Expected", SqlDbType.BigInt).Value = request.ExpectedRevision; command.Parameters.Add("@Revision", SqlDbType.BigInt).Value = request.ExpectedRevision + 1; command.Parameters.Add("@Fingerprint", SqlDbType.Binary, 32).Value = request.Fingerprint; command.Parameters.Add("@Payload", SqlDbType.VarBinary, -1).Value = request.Payload; Text(command, "@User", 200, user); Text(command, "@Role", 50, role); Text(command, "@Details", 1000, "حفظ وحدات الصنف: " + request.MedicineName + "؛ الإصدار " + (request.ExpectedRevision + 1) + "؛ عدد الوحدات " + request.Units.Count); await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false); }
                         authorizeCommit(); cancellationToken.ThrowIfCancellationRequested(); await SqlTransactionBoundaryDispatcher.CommitAsync(transaction).ConfigureAwait(false);
-                        return new MedicineUnitCatalogSaveResult(request.RequestId, request.ExpectedRevision + 1, replay: false);
+                        return new MedicineUnitCatalogSaveResult(request.RequestId, request.ExpectedRevision + 1, alreadySaved: false);
                     }
                     catch (Exception operationFailure)
                     {

@@ -8,7 +8,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
         public static string Get(OperationalReportKind sourceKey)
         {
             // Defaults to the detailed view.
-            return Get(sourceKey, OperationalReportViewMode.Details);
+            return Get(sourceKey, OperationalReportViewMode.Analytical);
         }
 
         public static string Get(OperationalReportKind sourceKey, OperationalReportViewMode viewMode)
@@ -37,11 +37,11 @@ namespace PharmacyManagement.Infrastructure.SqlServer
             {
                 // Both kinds share one query text, so any difference between the two reports has
                 // to be made outside this switch.
-                case OperationalReportKind.FastMovingItems:
-                case OperationalReportKind.SlowMovingItems:
+                case OperationalReportKind.FastSellingToday:
+                case OperationalReportKind.FastSelling30Days:
                     return SqlFastMovementReports.NetSalesQuery;
 
-                case OperationalReportKind.TopActiveItems:
+                case OperationalReportKind.MostMovementsToday:
                     // Ties in the movement count are broken by item name, so the TOP cut is
                     // deterministic.
                     return @"
@@ -65,7 +65,7 @@ WHERE CreatedAt>=@FromDate AND CreatedAt<@ToDate
 GROUP BY CAST(CreatedAt AS date) ORDER BY CAST(CreatedAt AS date) DESC;
 ";
 
-                case OperationalReportKind.DailySalesRevenueCost:
+                case OperationalReportKind.DailyPerformance:
                     // The query is assembled as dynamic SQL because the tables and columns it
                     // reads may not exist. COL_LENGTH and OBJECT_ID checks pick a real fragment or
                     // a stub with the same column shape for each __PLACEHOLDER__, and the stub
@@ -171,7 +171,7 @@ END;
 SET @DailySql=REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(@DailySql,N'__LEGACY_UNITS__',@LegacyUnits),N'__JOURNAL_CURRENCY__',@JournalCurrency),N'__COMMERCIAL_JOIN__',@CommercialJoin),N'__ORIGINAL_JOIN__',@OriginalJoin),N'__JOURNAL_GROUP__',@JournalGroup);
 EXEC sys.sp_executesql @DailySql,N'@Take int,@Search nvarchar(200),@FromDate datetime,@ToDate datetime',@Take=@Take,@Search=@Search,@FromDate=@FromDate,@ToDate=@ToDate;";
 
-                case OperationalReportKind.Inventory:
+                case OperationalReportKind.Medicines:
                     // Search matches the name, barcode or company. An empty @Search returns all
                     // rows, and a NULL @Search matches nothing because every comparison is
                     // unknown.
@@ -183,7 +183,7 @@ FROM dbo.MedicineTb1
 WHERE @Search = N'' OR MedName LIKE N'%' + @Search + N'%' OR Barcode LIKE N'%' + @Search + N'%' OR CompName LIKE N'%' + @Search + N'%'
 ORDER BY MedName;";
 
-                case OperationalReportKind.PurchaseInvoices:
+                case OperationalReportKind.Purchases:
                     return @"
 SELECT TOP (@Take)
        PurchaseId AS [رقم الفاتورة], PurchaseDate AS [التاريخ], SupplierName AS [المورد],
@@ -193,7 +193,7 @@ WHERE PurchaseDate >= @FromDate AND PurchaseDate < @ToDate
   AND (@Search = N'' OR PurchaseId LIKE N'%' + @Search + N'%' OR SupplierName LIKE N'%' + @Search + N'%' OR EmployeeName LIKE N'%' + @Search + N'%')
 ORDER BY PurchaseDate DESC, PurchaseId DESC;";
 
-                case OperationalReportKind.PurchaseDetails:
+                case OperationalReportKind.PurchaseLines:
                     // Yields one row per detail line, and the header total repeats on each of
                     // them. DetailId breaks ties within an invoice.
                     return @"
@@ -208,7 +208,7 @@ WHERE h.PurchaseDate >= @FromDate AND h.PurchaseDate < @ToDate
   AND (@Search = N'' OR h.PurchaseId LIKE N'%' + @Search + N'%' OR h.SupplierName LIKE N'%' + @Search + N'%' OR d.MedName LIKE N'%' + @Search + N'%')
 ORDER BY h.PurchaseDate DESC, h.PurchaseId DESC, d.DetailId DESC;";
 
-                case OperationalReportKind.SalesInvoices:
+                case OperationalReportKind.SalesLines:
                     // Uses the invoice header and line tables when both exist, and otherwise falls
                     // back to BillsTb1. The two branches return different columns, so consumers
                     // must not rely on a fixed column set. Neither branch filters by date.
@@ -235,7 +235,7 @@ WHERE @Search = N'' OR BillId LIKE N'%' + @Search + N'%' OR MedName LIKE N'%' + 
 ORDER BY BillId DESC, MedName;
 END;";
 
-                case OperationalReportKind.Bills:
+                case OperationalReportKind.LegacySalesLines:
                     return @"
 SELECT TOP (@Take)
        BillId AS [رقم الفاتورة], MedName AS [الصنف], Sprice AS [سعر البيع], Quantity AS [الكمية],
@@ -256,7 +256,7 @@ WHERE CreatedAt >= @FromDate AND CreatedAt < @ToDate
   AND (@Search = N'' OR MedName LIKE N'%' + @Search + N'%' OR SourceType LIKE N'%' + @Search + N'%' OR SourceId LIKE N'%' + @Search + N'%')
 ORDER BY CreatedAt DESC, MovementId DESC;";
 
-                case OperationalReportKind.SalesRevenueCostDetails:
+                case OperationalReportKind.CashLedger:
                     // Only lines on account 1000 are listed, whatever the entry's source type.
                     return @"
 SELECT TOP (@Take)
@@ -273,7 +273,7 @@ WHERE l.AccountCode = N'1000' AND e.EntryDate >= @FromDate AND e.EntryDate < @To
        e.SourceId LIKE N'%' + @Search + N'%' OR l.LineDescription LIKE N'%' + @Search + N'%')
 ORDER BY e.EntryDate DESC, e.JournalEntryId DESC, l.JournalEntryLineId DESC;";
 
-                case OperationalReportKind.JournalEntries:
+                case OperationalReportKind.JournalLines:
                     return @"
 SELECT TOP (@Take)
        e.EntryDate AS [التاريخ], e.JournalEntryId AS [رقم القيد], e.SourceType AS [نوع العملية], e.SourceId AS [المصدر],

@@ -22,7 +22,7 @@ ORDER BY MedName;";
             {
                 // Date range is half-open: EntryDate >= @FromDate and < @ToDate, so a whole day
                 // needs the next day's midnight as @ToDate.
-                case OperationalReportKind.Journal: return @"
+                case OperationalReportKind.JournalLines: return @"
 SELECT TOP (@Take) l.AccountCode AS [رقم الحساب], MAX(a.AccountName) AS [اسم الحساب],
        e.SystemCurrencyCode AS [العملة], COUNT_BIG(*) AS [عدد الحركات],
        SUM(CAST(l.Debit AS decimal(38,2))) AS [مدين], SUM(CAST(l.Credit AS decimal(38,2))) AS [دائن]
@@ -35,7 +35,7 @@ GROUP BY l.AccountCode, e.SystemCurrencyCode
 ORDER BY l.AccountCode, e.SystemCurrencyCode;";
                 // Only account 1000 is summed here; debits show as money in and credits as money
                 // out.
-                case OperationalReportKind.CashboxMovements: return @"
+                case OperationalReportKind.CashLedger: return @"
 SELECT TOP (@Take) l.AccountCode AS [رقم الحساب], MAX(a.AccountName) AS [اسم الحساب],
        e.SystemCurrencyCode AS [العملة], COUNT_BIG(*) AS [عدد الحركات],
        SUM(CAST(l.Debit AS decimal(38,2))) AS [داخل], SUM(CAST(l.Credit AS decimal(38,2))) AS [خارج]
@@ -58,12 +58,12 @@ WHERE CreatedAt >= @FromDate AND CreatedAt < @ToDate
   AND (@Search = N'' OR MedName LIKE N'%' + @Search + N'%' OR SourceType LIKE N'%' + @Search + N'%' OR SourceId LIKE N'%' + @Search + N'%')
 GROUP BY MedName
 ORDER BY MedName;";
-                case OperationalReportKind.Purchases: return PurchaseLines(false);
-                case OperationalReportKind.Suppliers: return PurchaseLines(true);
-                case OperationalReportKind.LegacySales: return LegacySales;
+                case OperationalReportKind.PurchaseLines: return PurchaseLines(false);
+                case OperationalReportKind.Purchases: return PurchaseLines(true);
+                case OperationalReportKind.LegacySalesLines: return LegacySales;
                 // Falls back to the legacy bills summary when either invoice table is absent, so
                 // the result columns differ with the schema.
-                case OperationalReportKind.Sales: return @"
+                case OperationalReportKind.SalesLines: return @"
 IF OBJECT_ID(N'dbo.SalesInvoicesTb', N'U') IS NOT NULL AND OBJECT_ID(N'dbo.SalesInvoiceLinesTb', N'U') IS NOT NULL
 BEGIN
 SELECT TOP (@Take) l.MedName AS [الصنف], h.CurrencyCode AS [العملة], h.Status AS [الحالة],

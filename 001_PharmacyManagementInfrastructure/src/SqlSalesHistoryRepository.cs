@@ -58,7 +58,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
 NetTotal, IssuedAtUtc, IssuedBy, Status, Notes FROM dbo.SalesInvoicesTb
 WHERE InvoiceType=N'Sale' AND Status=N'Issued' ORDER BY IssuedAtUtc DESC;", connection))
             using (SqlDataReader r = c.ExecuteReader()) while (r.Read()) rows.Add(new SalesHistoryRecord { InvoiceId = r.GetGuid(0), InvoiceNumber = r.GetInt64(1), CustomerName = Text(r,2), PhoneNumber = Text(r,3), TotalAmount = r.GetDecimal(4), IssuedAt = r.GetDateTime(5), CashierName = Text(r,6), Status = Text(r,7), Notes = Text(r,8) });
-            return Page(SalesHistoryMode.Commercial, false, rows);
+            return Page(SalesHistoryMode.CommercialInvoice, false, rows);
         }
 
         private SalesHistoryPage LoadLegacy(SqlConnection connection, bool hasLegacy)
@@ -72,7 +72,7 @@ FROM dbo.LegacySalesInvoiceHeadersTb h ORDER BY h.InvoiceDate DESC, h.InvoiceRef
             using (SqlDataReader r = c.ExecuteReader()) while (r.Read()) rows.Add(new SalesHistoryRecord { InvoiceReference = Text(r,0), CustomerName = Text(r,1), PhoneNumber = Text(r,2), TotalAmount = r.GetDecimal(3), IssuedAt = r.GetDateTime(4), CashierName = Text(r,5), Status = Text(r,6), Notes = Text(r,7) });
             // With no legacy tables the page is returned empty instead of querying tables that do
             // not exist.
-            return Page(SalesHistoryMode.ArchivedInvoices, hasLegacy, rows);
+            return Page(SalesHistoryMode.LegacyInvoice, hasLegacy, rows);
         }
 
         private SalesHistoryPage LoadCustomers(SqlConnection connection, bool hasLegacy)
@@ -81,7 +81,7 @@ FROM dbo.LegacySalesInvoiceHeadersTb h ORDER BY h.InvoiceDate DESC, h.InvoiceRef
             using (SqlCommand c = new SqlCommand(@"SELECT CustomerId, CustomerName, PhoneNumber, TotalSpent, InvoiceDate,
 EmployeeName, CustomerAddress, InvoiceNotes FROM dbo.CustomersBillsTb ORDER BY InvoiceDate DESC;", connection))
             using (SqlDataReader r = c.ExecuteReader()) while (r.Read()) rows.Add(new SalesHistoryRecord { CustomerId = Text(r,0), CustomerName = Text(r,1), PhoneNumber = Text(r,2), TotalAmount = r.IsDBNull(3) ? 0m : Convert.ToDecimal(r[3]), IssuedAt = r.IsDBNull(4) ? DateTime.MinValue : r.GetDateTime(4), CashierName = Text(r,5), Address = Text(r,6), Notes = Text(r,7) });
-            return Page(SalesHistoryMode.CustomerHistory, hasLegacy, rows);
+            return Page(SalesHistoryMode.CustomerSummary, hasLegacy, rows);
         }
 
         /// <summary>

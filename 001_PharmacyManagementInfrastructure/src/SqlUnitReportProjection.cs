@@ -47,9 +47,9 @@ namespace PharmacyManagement.Infrastructure.SqlServer
         {
             // Only purchase, supplier summary and sales kinds get unit handling; other kinds pass
             // through unchanged.
-            if(!(kind==OperationalReportKind.Purchases||kind==OperationalReportKind.Suppliers||kind==OperationalReportKind.Sales||kind==OperationalReportKind.LegacySales)||(kind==OperationalReportKind.Suppliers&&!summary)) return original;
+            if(!(kind==OperationalReportKind.PurchaseLines||kind==OperationalReportKind.Purchases||kind==OperationalReportKind.SalesLines||kind==OperationalReportKind.LegacySalesLines)||(kind==OperationalReportKind.Purchases&&!summary)) return original;
             string q=original,guard="";
-            if(kind==OperationalReportKind.Purchases||kind==OperationalReportKind.Suppliers)
+            if(kind==OperationalReportKind.PurchaseLines||kind==OperationalReportKind.Purchases)
             {
                 guard=Guard("PurchaseDetailsTb","DetailId","Purchase","Quantity","BuyingPrice");
                 // Detail reports show the entered quantity and unit, keeping the base quantity in
@@ -59,7 +59,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
             else
             {
                 guard=Guard("BillsTb1","BillId","Sale","Quantity","Sprice");
-                if(kind==OperationalReportKind.Sales) guard+=Guard("SalesInvoiceLinesTb","LineId","CASE","Quantity","UnitPrice",true);
+                if(kind==OperationalReportKind.SalesLines) guard+=Guard("SalesInvoiceLinesTb","LineId","CASE","Quantity","UnitPrice",true);
                 // These Replace calls match exact SQL fragments; if a query text changes they
                 // silently do nothing.
                 if(!summary) { q=q.Replace("Sprice AS [سعر البيع], Quantity AS [الكمية]","Sprice AS [سعر البيع], COALESCE(u.EnteredQuantity,b.Quantity) AS [الكمية], COALESCE(u.UnitName,N'—') AS [الوحدة], b.Quantity AS [الكمية الأساسية]");
@@ -77,11 +77,11 @@ namespace PharmacyManagement.Infrastructure.SqlServer
                     q=q.Replace("l.Quantity AS [الكمية]","l.Quantity AS [الكمية], COALESCE(u.UnitName,N'—') AS [الوحدة], COALESCE(u.BaseQuantity,l.Quantity) AS [الكمية الأساسية]");
                 }
                 else q=q.Replace("SUM(CAST(l.Quantity AS decimal(38,3)))","SUM(CAST(COALESCE(u.BaseQuantity,l.Quantity) AS decimal(38,3)))");
-                if(kind==OperationalReportKind.Sales) q=q.Replace("INNER JOIN dbo.SalesInvoiceLinesTb l ON l.InvoiceId = h.InvoiceId","INNER JOIN dbo.SalesInvoiceLinesTb l ON l.InvoiceId = h.InvoiceId LEFT JOIN dbo.InvoiceUnitSnapshotsTb u ON u.DocumentKind=CASE WHEN h.InvoiceType=N'Sale' THEN N'CommercialSale' ELSE N'CommercialReturn' END AND u.LineKey=CONVERT(nvarchar(100),l.LineId)");
+                if(kind==OperationalReportKind.SalesLines) q=q.Replace("INNER JOIN dbo.SalesInvoiceLinesTb l ON l.InvoiceId = h.InvoiceId","INNER JOIN dbo.SalesInvoiceLinesTb l ON l.InvoiceId = h.InvoiceId LEFT JOIN dbo.InvoiceUnitSnapshotsTb u ON u.DocumentKind=CASE WHEN h.InvoiceType=N'Sale' THEN N'CommercialSale' ELSE N'CommercialReturn' END AND u.LineKey=CONVERT(nvarchar(100),l.LineId)");
             }
             // Detail return lines show the original unit and its factor; the second Replace strips
             // those columns again from the legacy bills branch.
-            string returnQ=q; if(kind==OperationalReportKind.Sales&&!summary) { returnQ=q.Replace("COALESCE(u.UnitName,N'—') AS [الوحدة]","COALESCE(u.UnitName,N'وحدة أساسية من '+r.OriginalUnitName,N'—') AS [الوحدة], COALESCE(r.OriginalFactor,1) AS [أساس السعر (وحدات أساسية)]").Replace("AND u.LineKey=CONVERT(nvarchar(100),l.LineId)","AND u.LineKey=CONVERT(nvarchar(100),l.LineId) LEFT JOIN dbo.CommercialReturnUnitSnapshotsTb r ON r.ReturnInvoiceLineId=l.LineId"); returnQ=returnQ.Replace("COALESCE(u.UnitName,N'وحدة أساسية من '+r.OriginalUnitName,N'—') AS [الوحدة], COALESCE(r.OriginalFactor,1) AS [أساس السعر (وحدات أساسية)], b.Quantity","COALESCE(u.UnitName,N'—') AS [الوحدة], b.Quantity"); }
+            string returnQ=q; if(kind==OperationalReportKind.SalesLines&&!summary) { returnQ=q.Replace("COALESCE(u.UnitName,N'—') AS [الوحدة]","COALESCE(u.UnitName,N'وحدة أساسية من '+r.OriginalUnitName,N'—') AS [الوحدة], COALESCE(r.OriginalFactor,1) AS [أساس السعر (وحدات أساسية)]").Replace("AND u.LineKey=CONVERT(nvarchar(100),l.LineId)","AND u.LineKey=CONVERT(nvarchar(100),l.LineId) LEFT JOIN dbo.CommercialReturnUnitSnapshotsTb r ON r.ReturnInvoiceLineId=l.LineId"); returnQ=returnQ.Replace("COALESCE(u.UnitName,N'وحدة أساسية من '+r.OriginalUnitName,N'—') AS [الوحدة], COALESCE(r.OriginalFactor,1) AS [أساس السعر (وحدات أساسية)], b.Quantity","COALESCE(u.UnitName,N'—') AS [الوحدة], b.Quantity"); }
             // Guards run first; the unit-aware query is used only when the snapshot table exists,
             // otherwise the untouched query runs.
             return guard+"IF OBJECT_ID(N'dbo.InvoiceUnitSnapshotsTb',N'U') IS NOT NULL BEGIN IF OBJECT_ID(N'dbo.CommercialReturnUnitSnapshotsTb',N'U') IS NOT NULL BEGIN "+Dynamic(returnQ)+" END ELSE BEGIN "+Dynamic(q)+" END END ELSE BEGIN "+Dynamic(original)+" END;";
