@@ -118,7 +118,7 @@ EmployeeName, CustomerAddress, InvoiceNotes FROM dbo.CustomersBillsTb ORDER BY I
             return lines.AsReadOnly();
         }
 
-        private static bool IsFullCommercialMode(SqlConnection connection)
+        internal static bool IsFullCommercialMode(SqlConnection connection)
         {
             // Each RETURN without a result set makes ExecuteScalar return null, which reads as
             // false. Only when every setting holds and each medicine's MedQty equals the sum of
