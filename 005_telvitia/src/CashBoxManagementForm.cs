@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AntdUI;
+using Panel = System.Windows.Forms.Panel;
 using PharmacyManagement.Application;
 
 namespace telvitia

@@ -1,4 +1,5 @@
 using AntdUI;
+using Panel = System.Windows.Forms.Panel;
 using PharmacyManagement.Domain;
 using PharmacyManagement.Application;
 using PharmacyManagement.Infrastructure.SqlServer;

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using AntdUI;
+using Panel = System.Windows.Forms.Panel;
 using WinButton = System.Windows.Forms.Button;
 
 namespace telvitia

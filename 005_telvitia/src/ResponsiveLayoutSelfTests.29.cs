@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AntdUI;
+using Panel = System.Windows.Forms.Panel;
 using PharmacyManagement.Application;
 using Settings = telvitia.Properties.Setings;
 
