@@ -47,7 +47,7 @@ internal sealed class SolrorioInsightsForm : Form
             ApplicationServices.CreateItemCatalogReadService(),
             CreateDefaultService(),
             CreateDefaultInvoiceService(),
-            PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Missing,
+            PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Unknown,
             previewOnly: false,
             leftToRight: UiLanguageCatalog.IsEnglishActive)
     {
@@ -76,13 +76,13 @@ internal sealed class SolrorioInsightsForm : Form
         MinimizeBox = false;
         ShowInTaskbar = false;
         KeyPreview = true;
-        refreshButton = DesktopComponents.Action("solrorioInsightsRefresh", Present("تحديث"), AppIcon.Refresh, secondary: false);
+        refreshButton = DesktopComponents.Action("solrorioInsightsRefresh", Present("تحديث"), AppIcon.Refresh, primary: false);
         refreshButton.Size = new Size(112, 44);
         refreshButton.Margin = new Padding(6, 22, 6, 6);
-        printButton = DesktopComponents.Action("solrorioInsightsPrint", Present("طباعة / PDF"), AppIcon.Print, secondary: true);
+        printButton = DesktopComponents.Action("solrorioInsightsPrint", Present("طباعة / PDF"), AppIcon.Print, primary: true);
         printButton.Size = new Size(140, 44);
         printButton.Margin = new Padding(6);
-        closeButton = DesktopComponents.Action("solrorioInsightsClose", Present("إغلاق"), AppIcon.Close, secondary: false);
+        closeButton = DesktopComponents.Action("solrorioInsightsClose", Present("إغلاق"), AppIcon.Close, primary: false);
         closeButton.Size = new Size(120, 44);
         BuildLayout();
         WireEvents();
@@ -320,7 +320,7 @@ internal sealed class SolrorioInsightsForm : Form
         {
             // Missing means the kind is not known yet. It is detected once and cached in the
             // field, so later refreshes skip detection.
-            if (catalogKind == PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Missing)
+            if (catalogKind == PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.Unknown)
                 catalogKind = await ApplicationServices.DetectCatalogKindAsync();
             // Any catalog other than SolrorioLite puts the form into the unavailable state for
             // good, since SetUnavailable disables every filter and nothing re-enables them.
