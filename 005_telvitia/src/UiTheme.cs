@@ -112,6 +112,9 @@ namespace telvitia
         private static readonly ConditionalWeakTable<StatusStrip, StripState> Strips = new ConditionalWeakTable<StatusStrip, StripState>();
         private static readonly ConditionalWeakTable<DataGridView, EmptyState> EmptyStates = new ConditionalWeakTable<DataGridView, EmptyState>();
         private static readonly ConditionalWeakTable<Form, object> DedicatedStatusForms = new ConditionalWeakTable<Form, object>();
+        // Forms that have had the shared strip. A screen that later removes it (a preview, for
+        // example) does not get it back from a later theme pass.
+        private static readonly ConditionalWeakTable<Form, object> StripForms = new ConditionalWeakTable<Form, object>();
         private static readonly ConditionalWeakTable<Control, object> PrimaryButtons = new ConditionalWeakTable<Control, object>();
         private static readonly ConditionalWeakTable<Control, EventHandler> MenuCardClicks = new ConditionalWeakTable<Control, EventHandler>();
         private static readonly object Marker = new object();
@@ -215,7 +218,8 @@ namespace telvitia
             ApplyFont(form);
             foreach (Control child in form.Controls.Cast<Control>().ToArray())
                 ApplyTree(child, Background);
-            if (form.TopLevel && !DedicatedStatusForms.TryGetValue(form, out _))
+            bool removedEarlier = StripForms.TryGetValue(form, out _) && !(form.Controls[StatusStripName] is StatusStrip);
+            if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _))
                 EnsureStatusStrip(form);
             EnsureAutoCloseButton(form);
         }
@@ -853,9 +857,12 @@ namespace telvitia
         {
             if (form.Controls[StatusStripName] is StatusStrip existing && Strips.TryGetValue(existing, out _))
             {
+                // Kept last in the collection so it docks first, on the very bottom edge.
+                form.Controls.SetChildIndex(existing, form.Controls.Count - 1);
                 RefreshStrip(existing);
                 return existing;
             }
+            if (!StripForms.TryGetValue(form, out _)) StripForms.Add(form, Marker);
             var strip = new StatusStrip
             {
                 Name = StatusStripName,
