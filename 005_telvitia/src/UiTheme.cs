@@ -989,6 +989,8 @@ namespace telvitia
                 // The button follows the window: it is placed on every layout and hidden once
                 // the window gets a real frame (and with it a title-bar close box).
                 form.Layout += AutoCloseOwner_Layout;
+                form.StyleChanged += AutoCloseOwner_Changed;
+                form.Resize += AutoCloseOwner_Changed;
                 if (form.CancelButton == null) form.CancelButton = button;
             }
             bool arabic = form.RightToLeft == RightToLeft.Yes;
@@ -1000,6 +1002,11 @@ namespace telvitia
         }
 
         private static void AutoCloseOwner_Layout(object sender, LayoutEventArgs e)
+        {
+            AutoCloseOwner_Changed(sender, e);
+        }
+
+        private static void AutoCloseOwner_Changed(object sender, EventArgs e)
         {
             if (sender is Form form && form.Controls[AutoCloseName] is Button button) PlaceAutoClose(form, button);
         }
