@@ -85,6 +85,50 @@ namespace telvitia
         internal static Color AlternateRow => dark ? DarkAlternateRow : LightAlternateRow;
         internal static Color SuccessText => dark ? DarkSuccessText : LightSuccessText;
 
+        // The same roles in the same order, so a colour a screen took from one theme can be
+        // carried to its role in the other when the theme is applied again on a live screen.
+        private static readonly Color[] LightRoles =
+        {
+            LightBackground, LightSurface, LightSurfaceVariant, LightText, LightMutedText, LightBorder, LightPrimary,
+            LightPrimaryDark, LightSelection, LightSecondary, LightDanger, LightWarning, LightWarningSurface,
+            LightAlternateRow, LightSuccessText
+        };
+        private static readonly Color[] DarkRoles =
+        {
+            DarkBackground, DarkSurface, DarkSurfaceVariant, DarkText, DarkMutedText, DarkBorder, DarkPrimary,
+            DarkPrimaryDark, DarkSelection, DarkSecondary, DarkDanger, DarkWarning, DarkWarningSurface,
+            DarkAlternateRow, DarkSuccessText
+        };
+
+        private static bool TryMapRole(Color color, out Color mapped)
+        {
+            mapped = color;
+            if (color.A == 0) return false;
+            int argb = color.ToArgb();
+            int index = Array.FindIndex(LightRoles, role => role.ToArgb() == argb);
+            if (index < 0) index = Array.FindIndex(DarkRoles, role => role.ToArgb() == argb);
+            if (index < 0) return false;
+            mapped = (dark ? DarkRoles : LightRoles)[index];
+            return true;
+        }
+
+        /// <summary>Text colours: white stays white (it sits on a coloured fill), roles move.</summary>
+        private static bool TryMapFore(Color color, out Color mapped)
+        {
+            if (color.A != 0 && color.ToArgb() == Color.White.ToArgb())
+            {
+                mapped = Color.White;
+                return true;
+            }
+            return TryMapRole(color, out mapped);
+        }
+
+        private static Color MapBack(Color current, Color inherited)
+        {
+            if (current == Color.Transparent) return current;
+            return TryMapRole(current, out Color mapped) ? mapped : inherited;
+        }
+
         private sealed class StatusState
         {
             internal bool? Success;
@@ -261,11 +305,19 @@ namespace telvitia
                     if (number != null) DesktopComponents.StyleNativeNumberFrame(frame, number);
                     return;
                 }
-                if (!AntdThemeAdapter.Apply(control))
+                AntdUI.Panel card = control as AntdUI.Panel;
+                if (card != null && card.Tag == null && card.Back.HasValue && TryMapRole(card.Back.Value, out Color back))
+                {
+                    // A card a screen has already coloured from the palette keeps its roles.
+                    card.Back = back;
+                    card.BackColor = MapBack(card.BackColor, inherited);
+                    if (card.BorderColor.HasValue && TryMapRole(card.BorderColor.Value, out Color border)) card.BorderColor = border;
+                }
+                else if (!AntdThemeAdapter.Apply(control))
                 {
                     control.ForeColor = Text;
                 }
-                childBack = control is AntdUI.Panel panel ? panel.Back ?? Surface : inherited;
+                childBack = card != null ? card.Back ?? Surface : inherited;
             }
             else if (control is DataGridView grid)
             {
@@ -310,7 +362,7 @@ namespace telvitia
             }
             if (control is CheckBox || control is RadioButton || control is GroupBox)
             {
-                if (control.BackColor != Color.Transparent) control.BackColor = inherited;
+                control.BackColor = MapBack(control.BackColor, inherited);
                 control.ForeColor = Text;
                 return inherited;
             }
@@ -333,8 +385,7 @@ namespace telvitia
                     control.BackColor = ScreenChrome.HeaderBackground;
                     return control.BackColor;
                 }
-                if (IsSurfaceTagged(control)) control.BackColor = Surface;
-                else if (control.BackColor != Color.Transparent) control.BackColor = inherited;
+                control.BackColor = IsSurfaceTagged(control) ? Surface : MapBack(control.BackColor, inherited);
                 control.ForeColor = Text;
                 return control.BackColor == Color.Transparent ? inherited : control.BackColor;
             }
@@ -348,7 +399,7 @@ namespace telvitia
                 StyleEmptyLabel(grid, label);
                 return;
             }
-            if (label.BackColor != Color.Transparent) label.BackColor = inherited;
+            label.BackColor = MapBack(label.BackColor, inherited);
             if (ScreenChrome.OwnsTitle(label)) { label.ForeColor = Text; return; }
             if (ScreenChrome.OwnsSubtitle(label)) { label.ForeColor = MutedText; return; }
             if (Statuses.TryGetValue(label, out StatusState status))
@@ -357,8 +408,12 @@ namespace telvitia
                 return;
             }
             string name = label.Name ?? string.Empty;
-            label.ForeColor = name.IndexOf("Subtitle", StringComparison.OrdinalIgnoreCase) >= 0
-                || name.IndexOf("Hint", StringComparison.OrdinalIgnoreCase) >= 0 ? MutedText : Text;
+            // A palette colour keeps its role and white text stays on its coloured fill; any
+            // other colour (designer defaults) becomes the theme text.
+            if (TryMapFore(label.ForeColor, out Color fore)) label.ForeColor = fore;
+            else
+                label.ForeColor = name.IndexOf("Subtitle", StringComparison.OrdinalIgnoreCase) >= 0
+                    || name.IndexOf("Hint", StringComparison.OrdinalIgnoreCase) >= 0 ? MutedText : Text;
             if (label is LinkLabel link)
             {
                 link.LinkColor = Primary;
@@ -633,22 +688,50 @@ namespace telvitia
             grid.RowHeadersDefaultCellStyle.ForeColor = grid.RowHeadersDefaultCellStyle.SelectionForeColor = MutedText;
         }
 
+        private static Color Role(Color current, Color fallback)
+        {
+            return TryMapRole(current, out Color mapped) ? mapped : fallback;
+        }
+
+        private static Color ForeRole(Color current, Color fallback)
+        {
+            return TryMapFore(current, out Color mapped) ? mapped : fallback;
+        }
+
         private static void ApplyGridColors(DataGridView grid)
         {
             grid.BackgroundColor = Surface;
             grid.GridColor = Border;
             grid.BorderStyle = BorderStyle.None;
-            ApplyGridHeaderColors(grid);
+            grid.EnableHeadersVisualStyles = false;
+            // Headers default to the dark brand band with white text; a grid that chose palette
+            // colours for its headers (a flat header, for example) keeps those roles.
+            DataGridViewCellStyle header = grid.ColumnHeadersDefaultCellStyle;
+            header.BackColor = Role(header.BackColor, PrimaryDark);
+            header.ForeColor = ForeRole(header.ForeColor, Color.White);
+            header.SelectionBackColor = Role(header.SelectionBackColor, header.BackColor);
+            header.SelectionForeColor = ForeRole(header.SelectionForeColor, header.ForeColor);
+            grid.RowHeadersDefaultCellStyle.BackColor = grid.RowHeadersDefaultCellStyle.SelectionBackColor = Surface;
+            grid.RowHeadersDefaultCellStyle.ForeColor = grid.RowHeadersDefaultCellStyle.SelectionForeColor = MutedText;
             DataGridViewCellStyle cells = grid.DefaultCellStyle;
             cells.BackColor = Surface;
-            cells.ForeColor = Text;
-            cells.SelectionBackColor = Selection;
-            cells.SelectionForeColor = Text;
-            grid.AlternatingRowsDefaultCellStyle.BackColor = AlternateRow;
-            grid.AlternatingRowsDefaultCellStyle.ForeColor = Text;
-            grid.AlternatingRowsDefaultCellStyle.SelectionBackColor = Selection;
-            grid.AlternatingRowsDefaultCellStyle.SelectionForeColor = Text;
+            cells.ForeColor = ForeRole(cells.ForeColor, Text);
+            cells.SelectionBackColor = Role(cells.SelectionBackColor, Selection);
+            cells.SelectionForeColor = ForeRole(cells.SelectionForeColor, Text);
+            // Zebra rows and per-column colours are the screen's choice; only their roles move
+            // to the current theme.
+            RemapCellStyle(grid.AlternatingRowsDefaultCellStyle);
+            foreach (DataGridViewColumn column in grid.Columns)
+                if (column.HasDefaultCellStyle) RemapCellStyle(column.DefaultCellStyle);
             AppFonts.ApplyToGrid(grid);
+        }
+
+        private static void RemapCellStyle(DataGridViewCellStyle style)
+        {
+            if (TryMapRole(style.BackColor, out Color back)) style.BackColor = back;
+            if (TryMapFore(style.ForeColor, out Color fore)) style.ForeColor = fore;
+            if (TryMapRole(style.SelectionBackColor, out Color selectedBack)) style.SelectionBackColor = selectedBack;
+            if (TryMapFore(style.SelectionForeColor, out Color selectedFore)) style.SelectionForeColor = selectedFore;
         }
 
         /// <summary>
