@@ -295,6 +295,8 @@ namespace telvitia
                 RefreshStrip(ownStrip);
                 return;
             }
+            // The session header colours itself for the frame it sits on (SetDetails).
+            if (control is HomeSessionHeader) return;
             ApplyFont(control);
             Color childBack = inherited;
             if (control is AntdUI.IControl)
@@ -346,6 +348,13 @@ namespace telvitia
                 control.BackColor = Surface;
                 control.ForeColor = Text;
                 return Surface;
+            }
+            if (control is Form nested)
+            {
+                // A screen embedded in another (TopLevel off) takes the page colours.
+                nested.BackColor = Background;
+                nested.ForeColor = Text;
+                return Background;
             }
             if (control is DateTimePicker picker)
             {
@@ -453,6 +462,9 @@ namespace telvitia
         {
             Font current = control.Font;
             if (current == null || AppFonts.IsIconFont(current)) return;
+            // A font change on a font-scaled container rescales every child, so such containers
+            // keep their font and their children get the family one by one.
+            if (control is ContainerControl container && container.AutoScaleMode == AutoScaleMode.Font) return;
             // Only the family is brought to the configured one; size and weight stay, and a font
             // that already matches is left alone so inherited fonts stay inherited.
             Font shared = AppFonts.CreateShared(current.Size, current.Style, current.Unit);
