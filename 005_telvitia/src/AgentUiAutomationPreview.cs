@@ -8,11 +8,11 @@ namespace telvitia
     internal sealed class AgentUiAutomationPreview : Agent
     {
         public AgentUiAutomationPreview(bool english)
-            : base(previewOnly: true, englishExperience: english)
+            : base(previewMode: true, presentationLeftToRight: english)
         {
             // The box is filled only when exactly one control is named "tb6"; zero or several
             // matches leave the text as it is.
-            Control[] passwordBoxes = Controls.Find(name: "tb6", searchAllChildren: true);
+            Control[] passwordBoxes = Controls.Find(key: "tb6", searchAllChildren: true);
             if (passwordBoxes.Length == 1)
             {
                 // Display a fixed sample password instead of an employee's

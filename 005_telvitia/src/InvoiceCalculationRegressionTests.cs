@@ -181,7 +181,7 @@ namespace telvitia
                 Check(taxes.All(x => x >= 0m) && taxes.Sum() == totals.TaxTotal, "CAL-06: generated line tax is negative or disagrees with header.");
                 // Enumerable.Reverse yields the same lines in the opposite order. Net and tax must
                 // not change.
-                InvoiceTotals reordered = InvoiceTotalsCalculator.Calculate(lines.Reverse(), discountRate);
+                InvoiceTotals reordered = InvoiceTotalsCalculator.Calculate(Enumerable.Reverse(lines), discountRate);
                 Check(reordered.NetTotal == totals.NetTotal && reordered.TaxTotal == totals.TaxTotal,
                     "CAL-06: generated invoice depends on display order.");
             }

@@ -9,7 +9,7 @@ namespace telvitia
         /// Medicine screen forced into preview mode; only the language is chosen by the caller.
         /// </summary>
         public MedicineUiAutomationPreview(bool english)
-            : base(previewOnly: true, englishExperience: english)
+            : base(previewMode: true, presentationLeftToRight: english)
         {
         }
     }

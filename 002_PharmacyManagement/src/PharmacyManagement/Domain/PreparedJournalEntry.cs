@@ -6,7 +6,7 @@ namespace PharmacyManagement.Domain
 {
     public sealed class JournalLineValues
     {
-        public JournalLineValues(string accountCode, decimal debit, decimal credit, string description, int? costCenterId)
+        public JournalLineValues(string accountCode, decimal debit, decimal credit, string description = null, int? costCenterId = null)
         {
             AccountCode = accountCode;
             Debit = debit;
