@@ -22,7 +22,7 @@ namespace telvitia
         {
             if (connection == null || transaction == null) throw new ArgumentNullException("اتصال ومعاملة SQL مطلوبان.");
             if (draft == null) throw new ArgumentNullException("draft");
-            if (draft.EInvoiceKind != EInvoiceDocumentKind.SimplifiedTaxInvoice)
+            if (draft.EInvoiceKind != EInvoiceDocumentKind.SimplifiedB2C)
                 throw new InvalidOperationException("المسار الحالي ينشئ فاتورة مبسطة B2C فقط؛ لا يجوز إنشاء B2B دون اسم المشتري ورقمه الضريبي.");
             QueueLocalSandboxArtifact(connection, transaction, invoiceId, invoiceNumber, draft.EInvoiceKind, draft.CurrencyCode, draft.InvoiceDiscountPercent, draft.Lines, totals, issueDateUtc, null, null);
         }

@@ -222,7 +222,7 @@ namespace telvitia
             }
             // Only simplified invoices are accepted here, because this path collects no buyer tax
             // data.
-            if (draft.EInvoiceKind != EInvoiceKind.Simplified)
+            if (draft.EInvoiceKind != EInvoiceDocumentKind.SimplifiedB2C)
             {
                 throw new InvalidOperationException(
                     "واجهة البيع الحالية لا تجمع بيانات المشتري اللازمة للفاتورة الضريبية B2B؛ استخدم مسار B2B المخصص بعد تفعيله.");

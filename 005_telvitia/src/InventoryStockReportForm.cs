@@ -13,7 +13,7 @@ namespace telvitia
         }
 
         private readonly TextBox search = new() { Name = "inventoryStockSearch", BorderStyle = UiMetrics.HiddenBorder, Font = UiMetrics.BodyFont };
-        private readonly AntdUI.Panel searchFrame = new() { Name = "inventoryStockSearchFrame", Radius = UiMetrics.ControlRadius, Padding = new System.Drawing.Padding(2, 0, 2, 0), TabStop = false };
+        private readonly AntdUI.Panel searchFrame = new() { Name = "inventoryStockSearchFrame", Radius = UiMetrics.ControlRadius, Padding = new System.Windows.Forms.Padding(2, 0, 2, 0), TabStop = false };
         private readonly AntdUI.Checkbox includeZero = new() { Name = "inventoryStockIncludeZero", Text = "إظهار الأرصدة الصفرية", Checked = false, AutoFocus = false, Font = UiMetrics.CaptionFont };
         private InventoryStockReadSession? stockReadSession;
         private System.Threading.CancellationTokenSource? stockReadCancellation;

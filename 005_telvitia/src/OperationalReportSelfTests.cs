@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using PharmacyManagement.Application;
+using DailyPharmacyPerformanceReport = PharmacyManagement.Infrastructure.SqlServer.SqlDailyPharmacyPerformanceReport;
 
 namespace telvitia
 {

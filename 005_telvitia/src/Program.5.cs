@@ -2723,7 +2723,7 @@ namespace telvitia
             {
                 // The fully qualified name selects the SqlServer InventoryService rather than any
                 // other type with the same name in the imported namespaces.
-                DataTable issues = PharmacyManagement.Infrastructure.SqlServer.InventoryService.GetMovementIntegrityIssues();
+                DataTable issues = telvitia.InventoryService.GetMovementIntegrityIssues();
                 if (!issues.Columns.Contains("الصنف") || !issues.Columns.Contains("الحالة"))
                 {
                     throw new InvalidOperationException("نتيجة فحص مطابقة المخزون لا تحتوي الأعمدة المتوقعة.");

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using PharmacyManagement.Application;
 using PharmacyManagement.Infrastructure.SqlServer;
+using DailyPharmacyPerformanceReport = PharmacyManagement.Infrastructure.SqlServer.SqlDailyPharmacyPerformanceReport;
 
 namespace telvitia
 {

@@ -422,7 +422,7 @@ namespace telvitia
 
             // ConfigureAwait(false) means the caller's continuation may not resume on the UI
             // thread.
-            JournalEntryResult result = await asyncService
+            JournalPostResult result = await asyncService
                 .PostAsync(request, session.Actor, token)
                 .ConfigureAwait(false);
             return result.Id;
@@ -434,7 +434,7 @@ namespace telvitia
             var session = ApplicationServices.CreateJournalPostSession();
             // A null lines collection stays null and a null line maps to null. Validating the
             // lines is left to the posting service.
-            JournalEntryResult result = session.Service.Post(
+            JournalPostResult result = session.Service.Post(
                 new JournalPostRequest(date, sourceType, sourceId, description,
                     lines == null ? null : System.Linq.Enumerable.Select(lines, line => line == null ? null :
                         new PharmacyManagement.Domain.JournalLineValues(line.AccountCode, line.Debit, line.Credit,
