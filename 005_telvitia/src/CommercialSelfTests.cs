@@ -496,10 +496,10 @@ namespace telvitia
         {
             // The query refers to the active-ingredient tables and OBJECT_ID, so it can check
             // whether those tables exist before using them.
-            Require(MedicineLookupQueries.Search.Contains("MedicineActiveIngredientsTb") &&
-                    MedicineLookupQueries.Search.Contains("ActiveIngredientsTb") &&
-                    MedicineLookupQueries.Search.Contains("ai.IsActive = 1") &&
-                    MedicineLookupQueries.Search.Contains("OBJECT_ID"), "يجب أن يبحث الاستعلام بالمادة الفعالة النشطة عند وجود الترحيل مع بقاء توافق القاعدة القديمة.");
+            Require(MedicineLookupService.SearchQuery.Contains("MedicineActiveIngredientsTb") &&
+                    MedicineLookupService.SearchQuery.Contains("ActiveIngredientsTb") &&
+                    MedicineLookupService.SearchQuery.Contains("ai.IsActive = 1") &&
+                    MedicineLookupService.SearchQuery.Contains("OBJECT_ID"), "يجب أن يبحث الاستعلام بالمادة الفعالة النشطة عند وجود الترحيل مع بقاء توافق القاعدة القديمة.");
             // The repository delegate throws if it is ever asked for SQL. A blank or overlong
             // barcode must therefore be handled before any database access.
             MedicineSearchService operations = new MedicineSearchService(
@@ -548,7 +548,7 @@ namespace telvitia
         {
             // The ranking query must mention the commercial return movement type so returned
             // quantities are subtracted from sales.
-            Require(MedicineLookupQueries.PopularMedicines.Contains("N'CommercialSalesReturn'"),
+            Require(MedicineLookupService.PopularQuery.Contains("N'CommercialSalesReturn'"),
                 "ترتيب الأصناف الأكثر مبيعاً لا يطرح حركات المرتجع التجاري من صافي البيع.");
         }
 
