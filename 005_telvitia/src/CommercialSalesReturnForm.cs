@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
 using AntdUI;
-using PharmacyManagement.Domain.Commercial;
 using Button = AntdUI.Button;
 using Label = System.Windows.Forms.Label;
 using Panel = System.Windows.Forms.Panel;
@@ -22,7 +21,7 @@ namespace telvitia
         private readonly bool presentationLeftToRight;
         private CommercialSalesReturnRequest pendingRequest;
         private DateTime pendingBusinessDateUtc;
-        private global::AccountingService.CommercialReturnPaymentOrigin refundSplitOrigin;
+        private AccountingService.CommercialReturnPaymentOrigin refundSplitOrigin;
         private CommercialReturnPendingStore returnPendingStore;
         private CommercialReturnPendingAttempt returnPendingAttempt;
         private string returnSource, returnOwner, returnRole;

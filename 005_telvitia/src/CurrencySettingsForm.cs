@@ -10,7 +10,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using PharmacyManagement.Application.Application.Dto;
 using Panel = System.Windows.Forms.Panel;
 using Label = System.Windows.Forms.Label;
 using Button = System.Windows.Forms.Button;

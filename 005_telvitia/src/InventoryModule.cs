@@ -1,4 +1,3 @@
-using PharmacyManagement.Desktop.Controls;
 using PharmacyManagement.Domain;
 using System;
 using System.Data;

@@ -1,4 +1,3 @@
-using PharmacyManagement.Application.DTOs;
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;

@@ -27,7 +27,7 @@ namespace telvitia
             {
                 // Calls from accessibility client threads are marshalled here, so the read and
                 // both context checks run on the UI thread.
-                if (InvokeRequired) return Invoke(() => Read(read,unavailable));
+                if (InvokeRequired) return (T)Invoke(new Func<T>(() => Read(read,unavailable)));
                 if (ReadContextIsCurrent is null || !ReadContextIsCurrent()) return unavailable;
                 var snapshot = read();
                 // Checked again after the read: a snapshot taken while the context changed is

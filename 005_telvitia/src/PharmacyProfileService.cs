@@ -1,4 +1,3 @@
-using PharmacyManagement.Application.Services;
 using PharmacyManagement.Infrastructure.SqlServer;
 
 namespace telvitia

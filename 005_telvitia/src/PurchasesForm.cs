@@ -9,7 +9,6 @@ using PharmacyManagement.Domain;
 using PharmacyManagement.Infrastructure.SqlServer;
 using Panel = System.Windows.Forms.Panel;
 using TabControl = AntdUI.Tabs;
-using TabPage = AntdUI.TabPage;
 
 namespace telvitia
 {

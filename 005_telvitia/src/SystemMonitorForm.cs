@@ -4,8 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AntdUI;
-using PharmacyManagement.Application.Models;
-using PharmacyManagement.Application.UseCases;
 using Button = AntdUI.Button;
 using Label = System.Windows.Forms.Label;
 using Panel = System.Windows.Forms.Panel;
