@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace telvitia
 {
-    internal static class ResponsiveLayoutSelfTests
+    internal static partial class ResponsiveLayoutSelfTests
     {
         private static void VerifyOperationalOutputColumns()
         {

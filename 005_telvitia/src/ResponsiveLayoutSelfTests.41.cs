@@ -11,21 +11,8 @@ namespace telvitia
 {
     internal static partial class ResponsiveLayoutSelfTests
     {
-        [DllImport("gdi32.dll")]
-        private static extern IntPtr CreateCompatibleDC(IntPtr dc);
-
-        [DllImport("gdi32.dll")]
-        private static extern IntPtr SelectObject(IntPtr dc, IntPtr value);
-
-        [DllImport("gdi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetTextFace(IntPtr dc, int count, System.Text.StringBuilder name);
-
-        [DllImport("gdi32.dll")]
-        private static extern bool DeleteObject(IntPtr value);
-
-        [DllImport("gdi32.dll")]
-        private static extern bool DeleteDC(IntPtr dc);
-
+        // The gdi32 imports (CreateCompatibleDC, SelectObject, GetTextFace, DeleteObject, DeleteDC)
+        // are declared once, in ResponsiveLayoutSelfTests.cs.
         /// <summary>
         /// Runs two checks and throws InvalidOperationException on the first failure. First, the
         /// face name that GDI reports for the configured font has to match the name GDI+ resolved,

@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 namespace telvitia
 {
-    internal static class ResponsiveLayoutSelfTests
+    internal static partial class ResponsiveLayoutSelfTests
     {
         private static void VerifyNewCommercialForms()
         {
