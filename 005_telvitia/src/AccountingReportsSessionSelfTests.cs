@@ -105,6 +105,17 @@ internal static partial class AccountingReportsSessionSelfTests
         if (!condition) throw new System.Exception(message);
     }
 
+    /// <summary>
+    /// Passes only when the action throws TException or a subtype; any other exception escapes
+    /// and fails the run.
+    /// </summary>
+    static void Reject<TException>(System.Action action) where TException : System.Exception
+    {
+        try { action(); }
+        catch (TException) { return; }
+        throw new System.Exception("Expected " + typeof(TException).Name + " was not thrown");
+    }
+
     sealed class Probe : IAccountingReportsReadRepository
     {
         internal int Calls;

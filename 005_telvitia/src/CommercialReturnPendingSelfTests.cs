@@ -28,6 +28,18 @@ namespace telvitia
             if (!value) throw new Exception(message);
         }
 
+        /// <summary>
+        /// Passes only when the action throws TException or a subtype; any other exception escapes
+        /// and fails the run.
+        /// </summary>
+        private static void Throws<TException>(Action action) where TException : Exception
+        {
+            checks++;
+            try { action(); }
+            catch (TException) { return; }
+            throw new Exception("Expected " + typeof(TException).Name + " was not thrown.");
+        }
+
         private static CommercialReturnPendingAttempt Fixture(string source, Guid invoice, string notes = "=literal\nعربي")
         {
             CommercialSalesReturnRequest request = new CommercialSalesReturnRequest

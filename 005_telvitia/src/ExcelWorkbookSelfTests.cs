@@ -644,6 +644,17 @@ internal static partial class ExcelWorkbookSelfTests
     }
 
     /// <summary>
+    /// The export path must refuse with TException or a subtype; any other exception escapes and
+    /// fails the run, and completing normally is a failure.
+    /// </summary>
+    private static void ExpectExportRejection<TException>(Action action) where TException : Exception
+    {
+        try { action(); }
+        catch (TException) { return; }
+        throw new InvalidOperationException("EXCEL_EXPORT_NOT_REJECTED: " + typeof(TException).Name);
+    }
+
+    /// <summary>
     /// 1999 rows are written and read back. At 2000 rows the call returns 2000, but the existing
     /// file must stay byte-for-byte unchanged, so reaching the limit never replaces a good file
     /// with a partial one.

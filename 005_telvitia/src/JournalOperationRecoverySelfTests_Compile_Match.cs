@@ -16,6 +16,16 @@ namespace telvitia
             if (!value) { throw new InvalidOperationException(message); }
             checks++;
         }
+        /// <summary>
+        /// Awaits the action, so both a synchronous throw and a faulted task count. Only TException
+        /// or a subtype passes; any other exception escapes and fails the run.
+        /// </summary>
+        private static async Task Reject<TException>(Func<Task> action) where TException : Exception
+        {
+            try { await action().ConfigureAwait(false); }
+            catch (TException) { checks++; return; }
+            throw new InvalidOperationException("Expected " + typeof(TException).Name + " was not thrown.");
+        }
         internal static void Verify() { Run().GetAwaiter().GetResult(); }
         private static async Task Run()
         {

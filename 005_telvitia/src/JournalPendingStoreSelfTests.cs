@@ -23,6 +23,17 @@ namespace telvitia
             checks++;
         }
 
+        /// <summary>
+        /// Counts as a check only when the action throws TException or a subtype; any other
+        /// exception escapes and fails the run.
+        /// </summary>
+        private static void Reject<TException>(Action action) where TException : Exception
+        {
+            try { action(); }
+            catch (TException) { checks++; return; }
+            throw new InvalidOperationException("Expected " + typeof(TException).Name + " was not thrown.");
+        }
+
         internal static void Verify()
         {
             checks = 0;

@@ -1,4 +1,4 @@
-#if PERMISSION_ARCHITECTURE_SELF_TEST
+// Owned-QA read-session checks and the blocked-request counter used by PermissionSelfTests.4-8; built with them.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -375,4 +375,3 @@ namespace telvitia
         }
     }
 }
-#endif
