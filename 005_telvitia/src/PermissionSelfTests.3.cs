@@ -28,7 +28,7 @@ namespace telvitia
             var employeeId = "QAJ-" + ownerToken.Substring(0, 12);
             var user = "QA Journal Manager " + ownerToken.Substring(0, 12);
             var password = Guid.NewGuid().ToString("N");
-            var financialCatalogBefore = PermissionOwnedSnapshot(financial: true);
+            var financialCatalogBefore = PermissionOwnedSnapshot(true);
             try
             {
                 SessionContext.Start("QA journal bootstrap", "Manager", null);
@@ -57,7 +57,7 @@ namespace telvitia
 
                 // Taken after login so the bootstrap employee and its login audit are already part
                 // of the baseline; only effects of the failed post can make this differ.
-                var adminBeforeMissingFairness = PermissionOwnedSnapshot();
+                var adminBeforeMissingFairness = PermissionOwnedSnapshot(false);
                 var missingRequest = request(ownerToken + "-FAIL", "QA-MISSING-" + ownerToken.Substring(0, 8));
                 var missingSqlRejected = false;
                 // The request's second line uses an account code that exists nowhere, so the
@@ -68,8 +68,8 @@ namespace telvitia
                 AssertAllowed("Missing second account rejects after header and first line", missingSqlRejected);
                 // The financial snapshot was taken before the fixture employee was created, so
                 // equality here proves the rollback removed the partial header and debit line.
-                AssertAllowed("Failed SQL transaction leaves no financial/catalog rows", financialCatalogBefore == PermissionOwnedSnapshot(financial: true));
-                AssertAllowed("Failed SQL transaction leaves no audit/admin effects", adminBeforeMissingFairness == PermissionOwnedSnapshot());
+                AssertAllowed("Failed SQL transaction leaves no financial/catalog rows", financialCatalogBefore == PermissionOwnedSnapshot(true));
+                AssertAllowed("Failed SQL transaction leaves no audit/admin effects", adminBeforeMissingFairness == PermissionOwnedSnapshot(false));
 
                 var audit0 = JournalQaScalar("SELECT COUNT_BIG(*) FROM dbo.AuditLogTb;");
                 var syncId = JournalPostingDesktopService.Post(date, "QAJournalAcceptance", ownerToken,
@@ -81,22 +81,22 @@ namespace telvitia
                 VerifyJournalQaPersisted(syncId, date, ownerToken, user, debit, credit);
                 AssertAllowed("Sync posting exactly one audit", JournalQaScalar("SELECT COUNT_BIG(*) FROM dbo.AuditLogTb;") == audit0 + 1);
 
-                var financialBeforeRetry = PermissionOwnedSnapshot(financial: true);
-                var adminBeforeRetry = PermissionOwnedSnapshot();
+                var financialBeforeRetry = PermissionOwnedSnapshot(true);
+                var adminBeforeRetry = PermissionOwnedSnapshot(false);
                 // Same source id as the synchronous post, but with the async request builder, so
                 // the duplicate check must key on the source and return the first id instead of
                 // inserting.
                 var retryId = JournalPostingDesktopService.PostAsync(request(ownerToken, credit)).GetAwaiter().GetResult();
                 AssertAllowed("Repeated source returns original accepted id", retryId == syncId);
-                AssertAllowed("Repeated source has no journal or audit duplication", financialBeforeRetry == PermissionOwnedSnapshot(financial: true)
-                    && adminBeforeRetry == PermissionOwnedSnapshot());
+                AssertAllowed("Repeated source has no journal or audit duplication", financialBeforeRetry == PermissionOwnedSnapshot(true)
+                    && adminBeforeRetry == PermissionOwnedSnapshot(false));
 
                 var asyncId = JournalPostingDesktopService.PostAsync(request(ownerToken + "-A", credit)).GetAwaiter().GetResult();
                 AssertAllowed("Distinct async posting has distinct id", asyncId > 0 && asyncId != syncId);
                 VerifyJournalQaPersisted(asyncId, date, ownerToken + "-A", user, debit, credit);
                 AssertAllowed("Two positive postings exactly two audit entries", JournalQaScalar("SELECT COUNT_BIG(*) FROM dbo.AuditLogTb;") == audit0 + 2);
                 AssertAllowed("All preexisting financial/catalog rows unchanged",
-                    financialCatalogBefore == PermissionOwnedSnapshot(financial: true, exact: new[] { syncId, asyncId }));
+                    financialCatalogBefore == PermissionOwnedSnapshot(true, new[] { syncId, asyncId }));
                 VerifyOwnedJournalPeriodAndAudit(ownerToken, user, date, request, credit, syncId);
 
                 var editorAudit0 = JournalQaScalar("SELECT COUNT_BIG(*) FROM dbo.AuditLogTb;");
@@ -119,16 +119,16 @@ namespace telvitia
                         editorIds.Length == 4 && editorIds.All(id => id > 0) && editorIds.Distinct().Count() == 4
                         && JournalQaScalar("SELECT COUNT_BIG(*) FROM dbo.AuditLogTb;") == editorAudit0 + 7);
                     AssertAllowed("Actual editor/restart leaves all preexisting finance/catalog unchanged",
-                        financialCatalogBefore == PermissionOwnedSnapshot(financial: true,
-                            exact: new[] { syncId, asyncId }.Concat(editorIds).ToArray()));
+                        financialCatalogBefore == PermissionOwnedSnapshot(true,
+                            new[] { syncId, asyncId }.Concat(editorIds).ToArray()));
                 }
                 catch (Exception exception)
                 {
                     Console.Error.WriteLine("Owned journal editor aggregate verification failed: " + exception);
                     throw;
                 }
-                var recoveryFinancial = PermissionOwnedSnapshot(financial: true);
-                var recoveryAdmin = PermissionOwnedSnapshot();
+                var recoveryFinancial = PermissionOwnedSnapshot(true);
+                var recoveryAdmin = PermissionOwnedSnapshot(false);
                 var recoveryLogins = 0;
                 try
                 {
@@ -138,13 +138,13 @@ namespace telvitia
                     JournalSubmissionStatusQaSelfTests.Verify(ownerToken, syncId, user, () =>
                     {
                         AssertAllowed("Recovery reads before each reauthentication leave admin snapshots unchanged",
-                            recoveryAdmin == PermissionOwnedSnapshot());
+                            recoveryAdmin == PermissionOwnedSnapshot(false));
                         var auditBefore = JournalQaScalar("SELECT COUNT_BIG(*) FROM dbo.AuditLogTb;");
                         AuthenticatePermissionFixture(user, password, employeeId, "Manager");
                         AssertAllowed("Actual reauthentication creates exactly one security login audit",
                             JournalQaScalar("SELECT COUNT_BIG(*) FROM dbo.AuditLogTb;") == auditBefore + 1
                             && JournalQaScalar("SELECT COUNT_BIG(*) FROM (SELECT TOP (1) ActionName,EntityName FROM dbo.AuditLogTb ORDER BY AuditId DESC) q WHERE ActionName=N'Login' AND EntityName=N'Security';") == 1);
-                        recoveryAdmin = PermissionOwnedSnapshot();
+                        recoveryAdmin = PermissionOwnedSnapshot(false);
                         recoveryLogins++;
                     });
                 }
@@ -157,14 +157,14 @@ namespace telvitia
                 // reauthentication, so the assertions inside were never tested.
                 AssertAllowed("Recovery fixture performed two real login cycles", recoveryLogins == 2);
                 AssertAllowed("Recovery status leaves financial/admin snapshots unchanged",
-                    recoveryFinancial == PermissionOwnedSnapshot(financial: true) && recoveryAdmin == PermissionOwnedSnapshot());
+                    recoveryFinancial == PermissionOwnedSnapshot(true) && recoveryAdmin == PermissionOwnedSnapshot(false));
 
                 // The post session is captured before the session is restarted below, so its actor
                 // belongs to the earlier sign-in and must be refused as stale even though the same
                 // user signs in again.
                 var actor = ApplicationServices.CreateJournalPostSession();
-                var finanBeforeDenial = PermissionOwnedSnapshot(financial: true);
-                var adminBeforeDenial = PermissionOwnedSnapshot();
+                var finanBeforeDenial = PermissionOwnedSnapshot(true);
+                var adminBeforeDenial = PermissionOwnedSnapshot(false);
                 SessionContext.Start(user, "Manager", employeeId);
                 var oldSessionDenied = false;
                 try { actor.Service.Post(request(ownerToken + "-STALE", credit), actor.Actor); }
@@ -177,7 +177,7 @@ namespace telvitia
                 catch (UnauthorizedAccessException) { signedOutDenied = true; }
                 AssertAllowed("Old session and signed out positive requests denied", oldSessionDenied && signedOutDenied);
                 AssertAllowed("Denied positive requests no SQL/audit effects",
-                    finanBeforeDenial == PermissionOwnedSnapshot(financial: true) && adminBeforeDenial == PermissionOwnedSnapshot());
+                    finanBeforeDenial == PermissionOwnedSnapshot(true) && adminBeforeDenial == PermissionOwnedSnapshot(false));
                 Console.WriteLine("PASS owned SQL journal sync/async commit: exact persisted Arabic/date/source/actor/account/1250.50 values, two lines per id, balanced entries, one audit per new entry; same-source retry returns same id without rows/audit; missing second account rolls back inserted header/first line; old session/signed out denied; preexisting financial/catalog snapshot unchanged. No native input.");
             }
             finally { SessionContext.Clear(); }
@@ -199,20 +199,20 @@ namespace telvitia
                     @"INSERT INTO dbo.AccountingPeriodsTb(PeriodId,StartDate,EndDate,Status,ClosedAtUtc,ClosedBy,Notes) VALUES(@Id,@Date,@Date,N'Closed',SYSUTCDATETIME(),@User,N'Owned journal acceptance closed period')",
                     new Dictionary<string, object> { { "@Id", periodId }, { "@Date", date }, { "@User", user } });
                 insertedClosed = true;
-                var financialBefore = PermissionOwnedSnapshot(financial: true);
-                var adminBefore = PermissionOwnedSnapshot();
+                var financialBefore = PermissionOwnedSnapshot(true);
+                var adminBefore = PermissionOwnedSnapshot(false);
                 var closedRejected = false;
                 try { JournalPostingDesktopService.PostAsync(request(ownerToken + "-CLOSED", credit)).GetAwaiter().GetResult(); }
                 catch (InvalidOperationException ex) { closedRejected = ex.Message.Contains("مقفلة"); }
                 AssertAllowed("New valid journal blocked by actual closed period", closedRejected);
                 AssertAllowed("Closed period rejects before any persisted journal/audit",
-                    financialBefore == PermissionOwnedSnapshot(financial: true) && adminBefore == PermissionOwnedSnapshot());
+                    financialBefore == PermissionOwnedSnapshot(true) && adminBefore == PermissionOwnedSnapshot(false));
                 // A source that was already accepted must still return its original id while the
                 // period is closed, because the duplicate lookup runs before the period check and
                 // writes nothing.
                 var retryDuringClosed = JournalPostingDesktopService.PostAsync(request(ownerToken, credit)).GetAwaiter().GetResult();
                 AssertAllowed("Accepted source retry through now closed period returns original",
-                    retryDuringClosed == acceptedId && financialBefore == PermissionOwnedSnapshot(financial: true) && adminBefore == PermissionOwnedSnapshot());
+                    retryDuringClosed == acceptedId && financialBefore == PermissionOwnedSnapshot(true) && adminBefore == PermissionOwnedSnapshot(false));
             }
             finally
             {
@@ -234,14 +234,14 @@ namespace telvitia
                           "IF EXISTS(SELECT 1 FROM inserted WHERE UserName=N'" + user.Replace("'", "''") + "' AND ActionName=N'JournalEntryCreated') THROW 51091,N'Owned QA journal audit rejection',1; END";
                 JournalQaExecuteOwned(ownerToken, sql, null);
                 auditTriggerInstalled = true;
-                var financialBefore = PermissionOwnedSnapshot(financial: true);
-                var adminBefore = PermissionOwnedSnapshot();
+                var financialBefore = PermissionOwnedSnapshot(true);
+                var adminBefore = PermissionOwnedSnapshot(false);
                 var failed = false;
                 try { JournalPostingDesktopService.PostAsync(request(ownerToken + "-AUDIT", credit)).GetAwaiter().GetResult(); }
                 catch (SqlException ex) { failed = ex.Number == 51091; }
                 AssertAllowed("Actual AFTER INSERT audit failure reached", failed);
                 AssertAllowed("Audit failure rolls back header/both lines/audit",
-                    financialBefore == PermissionOwnedSnapshot(financial: true) && adminBefore == PermissionOwnedSnapshot());
+                    financialBefore == PermissionOwnedSnapshot(true) && adminBefore == PermissionOwnedSnapshot(false));
             }
             finally
             {

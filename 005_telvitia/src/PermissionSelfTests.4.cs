@@ -88,7 +88,7 @@ internal static partial class PermissionSelfTests
             // The saved cashier overrides are sales off, POS on and purchases off. The assertion
             // below expects exactly three overrides, with Screen.Sales granted, which follows from
             // POS access.
-            SavePermissionEditorFixture(cashierId, cashierName, sales: false, pos: true, purchases: false);
+            SavePermissionEditorFixture(cashierId, cashierName, allowPosting: false, allowSales: true, allowPurchases: false);
 
             EmployeePermissionSnapshot saved = ApplicationServices.EmployeePermissions.GetByEmployeeId(cashierId);
             AssertAllowed("Persisted screen and operation overrides",
@@ -203,7 +203,7 @@ internal static partial class PermissionSelfTests
                 AssertAllowed("Authenticated manager synchronous report reaches owned SQL with expected medicine row count",
                     synchronousReport.Columns.Count > 0 && synchronousReport.Rows.Count == expectedRows);
             }
-            SavePermissionEditorFixture(cashierId, cashierName, sales: false, pos: false, purchases: false);
+            SavePermissionEditorFixture(cashierId, cashierName, allowPosting: false, allowSales: false, allowPurchases: false);
             AuthenticatePermissionFixture(cashierName, cashierPassword, cashierId, "Cashier");
             // These service and session objects were captured under the manager. Each call must
             // check the current login again, so after the cashier logs in they are denied.
@@ -221,7 +221,7 @@ internal static partial class PermissionSelfTests
             AssertDenied("Persisted purchases deny", PermissionService.CanOpen(AppPermission.Purchases));
             VerifyPersistedQuickSearchAccess(false);
             AuthenticatePermissionFixture(managerName, managerPassword, manager, "Manager");
-            SavePermissionEditorFixture(cashierId, cashierName, sales: false, pos: false, purchases: true);
+            SavePermissionEditorFixture(cashierId, cashierName, allowPosting: false, allowSales: false, allowPurchases: true);
             AuthenticatePermissionFixture(cashierName, cashierPassword, cashierId, "Cashier");
             AssertDenied("Purchase-only persisted sales deny", PermissionService.CanOpen(AppPermission.Sales));
             AssertAllowed("Purchase-only persisted purchases grant",
@@ -240,7 +240,7 @@ internal static partial class PermissionSelfTests
             VerifyPersistedQuickSearchAccess(true);
 
             AuthenticatePermissionFixture(managerName, managerPassword, manager, "Manager");
-            SavePermissionEditorFixture(cashierId, cashierName, sales: true, pos: true, purchases: false);
+            SavePermissionEditorFixture(cashierId, cashierName, allowPosting: true, allowSales: true, allowPurchases: false);
             AuthenticatePermissionFixture(cashierName, cashierPassword, cashierId, "Cashier");
             AssertAllowed("Saved sales posting grant after reauthentication",
                 PermissionService.CanExecute(AppOperation.PostSalesInvoice));
