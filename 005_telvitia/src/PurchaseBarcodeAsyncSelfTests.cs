@@ -150,7 +150,7 @@ namespace telvitia
                 Check(Field(f, "barcodeReadCancellation") != null);
                 repo.Names.SetResult(new[] { "عربي 001" });
                 Pump(() => repo.DetailCalls == 1);
-                repo.Detail.SetResult(new PurchaseMedicineSnapshot { MedicineName = "عربي 001", SupplierName = supplier, StockQuantity = 17, BuyingPrice = 5m });
+                repo.Detail.SetResult(new PurchaseMedicineSnapshot { MedicineName = "عربي 001", SupplierName = supplier, StockQuantity = 17, BuyingPrice = 5 });
                 Pump(() => Field(f, "barcodeReadCancellation") == null);
                 // A successful lookup clears the barcode box and selects the matched medicine.
                 Check(barcode.Text == "" && names.Text == "عربي 001");
@@ -230,7 +230,7 @@ namespace telvitia
                 quantity.Text = "";
                 Check(earlier.IsCancellationRequested);
                 string before = ((Label)Field(f, "lblStockInfo")).Text;
-                repo.Detail.SetResult(new PurchaseMedicineSnapshot { MedicineName = "عربي 001", SupplierName = supplier, StockQuantity = 99, BuyingPrice = 5m });
+                repo.Detail.SetResult(new PurchaseMedicineSnapshot { MedicineName = "عربي 001", SupplierName = supplier, StockQuantity = 99, BuyingPrice = 5 });
                 Pump(() => !(bool)Field(f, "quantityReadPending"));
                 Check(((Label)Field(f, "lblStockInfo")).Text == before);
                 repo = new Reads();
@@ -240,7 +240,7 @@ namespace telvitia
                 // warning.
                 quantity.Text = "171";
                 Pump(() => repo.DetailCalls == 1);
-                repo.Detail.SetResult(new PurchaseMedicineSnapshot { MedicineName = "عربي 001", SupplierName = supplier, StockQuantity = 17, BuyingPrice = 5m });
+                repo.Detail.SetResult(new PurchaseMedicineSnapshot { MedicineName = "عربي 001", SupplierName = supplier, StockQuantity = 17, BuyingPrice = 5 });
                 Pump(() => !(bool)Field(f, "quantityReadPending"));
                 Check(((Label)Field(f, "lblStockInfo")).Text.Contains(english ? "large" : "كبيرة"));
 
@@ -252,7 +252,7 @@ namespace telvitia
                 // A stock of int.MaxValue with a quantity of 2 must not trigger the warning, and
                 // the label must show the full stock value.
                 repo.Detail.SetResult(new PurchaseMedicineSnapshot { MedicineName = "عربي 001",
-                    SupplierName = supplier, StockQuantity = int.MaxValue, BuyingPrice = 5m });
+                    SupplierName = supplier, StockQuantity = int.MaxValue, BuyingPrice = 5 });
                 Pump(() => !(bool)Field(f, "quantityReadPending"));
                 Check(!((Label)Field(f, "lblStockInfo")).Text.Contains(english ? "large" : "كبيرة"));
                 string overflowInfo = ((Label)Field(f, "lblStockInfo")).Text;

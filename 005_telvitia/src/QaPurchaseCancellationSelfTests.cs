@@ -126,7 +126,7 @@ namespace telvitia
                             // after the prefix, so each lot is distinct.
                             LineNumber = 1,
                             MedicineName = medicine,
-                            BuyingPrice = 1m,
+                            BuyingPrice = 1,
                             Quantity = 1,
                             BatchNumber = commercial ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                             ProductionDate = DateTime.Today.AddDays(-30),
@@ -276,7 +276,7 @@ namespace telvitia
                     PurchaseDate = DateTime.Now.Date,
                     CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 2m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 2, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddYears(2) } },
                 };
@@ -313,7 +313,7 @@ namespace telvitia
                     Notes = "QA later supplier debit blocks cancellation (MS-03); temporary owned clone",
                     PurchaseDate = DateTime.Now.Date, CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 2m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 2, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddYears(2) } },
                 };
@@ -356,7 +356,7 @@ namespace telvitia
                     Notes = "QA supplier settlement cancellation guard; temporary owned clone",
                     PurchaseDate = DateTime.Now.Date, CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 2m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 2, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddYears(2) } },
                 };
@@ -410,7 +410,7 @@ namespace telvitia
                         ActorRole = "Manager", Notes = "QA partial-lot consumption cancellation guard; temporary owned clone",
                         PurchaseDate = DateTime.Now, CommercialInventoryExpected = true,
                         Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                            BuyingPrice = 2m, Quantity = 2, BatchNumber = "QA-CXL-" + Guid.NewGuid().ToString("N"),
+                            BuyingPrice = 2, Quantity = 2, BatchNumber = "QA-CXL-" + Guid.NewGuid().ToString("N"),
                             ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddDays(14) } },
                     };
                     Require(partialPurchaseOperation.IssueForVerificationCommitted(partialPurchase).TotalAmount == 4m
@@ -490,7 +490,7 @@ namespace telvitia
                         {
                             new PurchaseInvoiceLineRequest
                             {
-                                LineNumber = 1, MedicineName = medicine, BuyingPrice = 1m, Quantity = 1,
+                                LineNumber = 1, MedicineName = medicine, BuyingPrice = 1, Quantity = 1,
                                 BatchNumber = commercial
                                     ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                                 ProductionDate = DateTime.Today.AddDays(-30),
@@ -640,7 +640,7 @@ namespace telvitia
                     Notes = "QA-only live purchase cancellation UI fixture",
                     PurchaseDate = DateTime.Now, CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 1m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 1, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-UI-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30),
                         ExpiryDate = DateTime.Today.AddYears(2) } },

@@ -581,8 +581,8 @@ namespace telvitia
                             // lies in the future, so the line stays valid.
                             LineNumber = 1,
                             MedicineName = medicine,
-                            BuyingPrice = 7m,
-                            Quantity = 2m,
+                            BuyingPrice = 7,
+                            Quantity = 2,
                             ProductionDate = new DateTime(2025, 1, 2),
                             ExpiryDate = new DateTime(2030, 1, 2)
                         }

@@ -271,7 +271,7 @@ namespace telvitia
                                 "Selected barcode stock read did not start.");
                             if (add.Enabled || successfulScan.IsCompleted)
                                 throw new Exception("Barcode permits add before fresh selected stock is checked.");
-                            medicines.Lookups[0].SetResult(PosMedicine("باء 250 mg", 16m, 12m));
+                            medicines.Lookups[0].SetResult(PosMedicine("باء 250 mg", 16, 12));
                             FinishMovementRead(successfulScan);
                             if (!successfulScan.GetAwaiter().GetResult()
                                 || combo.SelectedItem?.ToString() != "باء 250 mg" || !add.Enabled || quantity.Text != "4")
@@ -319,7 +319,7 @@ namespace telvitia
                             // barcode result.
                             combo.SelectedIndex = 0;
                             if (!reads.Tokens[5].IsCancellationRequested) throw new Exception("Manual medicine selection did not supersede barcode.");
-                            medicines.Lookups[1].SetResult(PosMedicine("ألف 500 mg", 20m, 25m));
+                            medicines.Lookups[1].SetResult(PosMedicine("ألف 500 mg", 20, 25));
                             Application.DoEvents();
                             reads.Pending[5].SetResult(new MedicineMatch("باء 250 mg", "LATE"));
                             FinishMovementRead(barcodeRead);
@@ -337,7 +337,7 @@ namespace telvitia
                             if (!reads.Tokens[6].IsCancellationRequested
                                 || !medicines.LookupTokens[2].IsCancellationRequested)
                                 throw new Exception("Barcode edit did not cancel both owned barcode and selected-stock reads.");
-                            medicines.Lookups[2].SetResult(PosMedicine("باء 250 mg", 16m, 12m));
+                            medicines.Lookups[2].SetResult(PosMedicine("باء 250 mg", 16, 12));
                             FinishMovementRead(staleStock);
                             if (staleStock.GetAwaiter().GetResult() || add.Enabled)
                                 throw new Exception("Edited scan retained valid stale stock.");
@@ -371,7 +371,7 @@ namespace telvitia
                             reads.Pending[8].SetResult(new MedicineMatch("ألف 500 mg", "شركة"));
                             PumpBarcodeUntil(() => medicines.Lookups.Count == 4,
                                 "Enter did not request fresh selected stock.");
-                            medicines.Lookups[3].SetResult(PosMedicine("ألف 500 mg", 20m, 25m));
+                            medicines.Lookups[3].SetResult(PosMedicine("ألف 500 mg", 20, 25));
                             // Only a completed Enter validation clears the barcode text. The
                             // polling waits for the UI-thread continuation.
                             PumpBarcodeUntil(() => barcode.Text.Length == 0,

@@ -72,7 +72,7 @@ namespace telvitia
                             MedicineRecord row = new MedicineRecord
                             {
                                 MedName = "باراسيتامول 500 mg", Barcode = "00000912",
-                                BuyingPrice = 100m, SellingPrice = 150m, Quantity = 5,
+                                BuyingPrice = 100, SellingPrice = 150, Quantity = 5,
                                 ProductionDate = DateTime.Today, ExpiryDate = DateTime.Today.AddYears(1),
                                 CompanyName = "شركة Pharma"
                             };
