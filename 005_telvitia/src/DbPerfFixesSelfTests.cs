@@ -352,7 +352,7 @@ EXEC sys.sp_executesql @DailySql,N'@Take int,@Search nvarchar(200),@FromDate dat
                     "mapped fact money matches raw aggregation: " + pair.Key);
             }
 
-            foreach (DashboardAttributionMode mode in new[] { DashboardAttributionMode.OriginalSeller, DashboardAttributionMode.MovementActor })
+            foreach (DashboardAttributionMode mode in new[] { DashboardAttributionMode.SellerPerformance, DashboardAttributionMode.MovementOperator })
             {
                 IReadOnlyList<DashboardFinancialTotal> beforeTotals = DashboardFinancialProjection.Summarize(legacyFacts, mode, string.Empty);
                 IReadOnlyList<DashboardFinancialTotal> afterTotals = DashboardFinancialProjection.Summarize(currentFacts, mode, string.Empty);

@@ -352,7 +352,7 @@ internal static partial class ExcelWorkbookSelfTests
                     "عميل Pharma", "YER", "باراسيتامول 500 mg", "000123",
                     "1.25", "12.345" });
             InvoiceImportCandidate compatibilityDocument = InvoiceImportWorkbook.Parse(
-                legacy, InvoiceImportMode.SalesReturn, "Legacy")[0];
+                legacy, InvoiceImportMode.Draft, "Legacy")[0];
             if (compatibilityDocument.PartyReference != ""
                 || compatibilityDocument.Lines[0].BatchNumber != "")
             {
@@ -365,7 +365,7 @@ internal static partial class ExcelWorkbookSelfTests
             DataTable paymentCompatibility = template.Copy();
             paymentCompatibility.Columns.RemoveAt(21);
             if (InvoiceImportWorkbook.Parse(
-                    paymentCompatibility, InvoiceImportMode.SalesReturn, "Legacy")[0].PaymentMethod != "")
+                    paymentCompatibility, InvoiceImportMode.Draft, "Legacy")[0].PaymentMethod != "")
             {
                 throw new InvalidOperationException(
                     "القالب الموسع السابق لم يُقرأ مع طريقة سداد فارغة.");
@@ -380,7 +380,7 @@ internal static partial class ExcelWorkbookSelfTests
             // mode it was asked for. The localized "شامل"/"نقدي" and the English
             // "Inclusive"/"Cash" both map to "Inclusive" and "Cash".
             foreach (InvoiceImportMode mode in new[]
-                     { InvoiceImportMode.SalesReturn, InvoiceImportMode.PurchaseTransaction })
+                     { InvoiceImportMode.Draft, InvoiceImportMode.ImportAndApprove })
             {
                 IReadOnlyList<InvoiceImportCandidate> candidates =
                     InvoiceImportWorkbook.Parse(imported, mode, "Legacy");
@@ -408,7 +408,7 @@ internal static partial class ExcelWorkbookSelfTests
             // the run if Parse accepts the bad value.
             try
             {
-                InvoiceImportWorkbook.Parse(imported, InvoiceImportMode.SalesReturn, "Legacy");
+                InvoiceImportWorkbook.Parse(imported, InvoiceImportMode.Draft, "Legacy");
                 throw new InvalidOperationException("رقم سطر فاتورة تالف اجتاز معاينة Excel.");
             }
             catch (InvalidOperationException exception)
@@ -515,10 +515,10 @@ internal static partial class ExcelWorkbookSelfTests
         try
         {
             ExcelWorkbookWriter.WriteCompleteFile(table, table.TableName, path);
-            // The mode passed is PurchaseTransaction, yet the sale group is still expected as
+            // The mode passed is ImportAndApprove, yet the sale group is still expected as
             // candidates[0], ahead of the purchase.
             IReadOnlyList<InvoiceImportCandidate> candidates = InvoiceImportWorkbook.Read(
-                path, InvoiceImportMode.PurchaseTransaction, "Legacy");
+                path, InvoiceImportMode.ImportAndApprove, "Legacy");
             if (candidates.Count != 2 || candidates[0].Lines.Count != 2
                 || candidates[1].Lines.Count != 1
                 || candidates[0].Lines[0].Barcode != "000123"

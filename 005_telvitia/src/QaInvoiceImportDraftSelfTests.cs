@@ -53,7 +53,7 @@ namespace telvitia
                     Row("SAME-001", ImportedInvoiceKind.Sales, 1, 12.345678901234567890123456m),
                     Row("SAME-001", ImportedInvoiceKind.Purchase, 1, 12.345678901234567890123456m)
                 };
-                var candidates = InvoiceImportValidation.Validate(InvoiceImportMode.PaidSettled, source, rows);
+                var candidates = InvoiceImportValidation.Validate(InvoiceImportMode.Draft, source, rows);
                 var ids = drafts.SaveBatch(candidates, verifier);
                 if (ids.Count != 2 || ids[0] == ids[1])
                     throw new InvalidOperationException("لم تُحفظ مسودتا البيع والشراء مستقلتين.");
@@ -83,7 +83,7 @@ namespace telvitia
                 if (!duplicateRejected) throw new InvalidOperationException("تكرار مسودة مصدر محفوظة لم يُرفض.");
                 // One new id plus one already saved: the whole batch must be rejected, so NEW-002
                 // must not exist afterwards.
-                var mixed = InvoiceImportValidation.Validate(InvoiceImportMode.PaidSettled, source, new[]
+                var mixed = InvoiceImportValidation.Validate(InvoiceImportMode.Draft, source, new[]
                 {
                     Row("NEW-002", ImportedInvoiceKind.Sales, 1, 12.345678901234567890123456m),
                     Row("SAME-001", ImportedInvoiceKind.Sales, 1, 12.345678901234567890123456m)
