@@ -173,8 +173,8 @@ namespace telvitia
                                 table.Rows.Count == 2 &&
                                     recovery.Pending.HasSameContent(pending.Request),
                                 "New/reset/line command replaced uncertain request.");
-                                Task<int> firstPath = form.RunJournalWriteAsync<int>(
-                                () => recovery.ExecuteAsync(CancellationToken.None));
+                                Task<int> firstPath = form.RunJournalWriteAsync(
+                                () => recovery.ExecuteAsync(CancellationToken.None), false);
                                 Pump(firstPath);
                                 // The first attempt posts once, then reads status once while the
                                 // commit is not yet visible, so it returns 0 and keeps the request
@@ -183,8 +183,8 @@ namespace telvitia
                                 firstPath.Result == 0 && posts == 1 && reads == 1 &&
                                 recovery.Pending != null && table.Rows.Count == 2,
                                 "Lost reply cleared uncertain editor or changed request.");
-                                Task<int> retry = form.RunJournalWriteAsync<int>(
-                                () => recovery.ExecuteAsync(CancellationToken.None));
+                                Task<int> retry = form.RunJournalWriteAsync(
+                                () => recovery.ExecuteAsync(CancellationToken.None), false);
                                 Pump(retry);
                                 // The retry must find id 82 through the status read alone; posts
                                 // staying at 1 is what proves the request was not sent a second
@@ -230,8 +230,8 @@ namespace telvitia
                                 rejectedRecovery.Prepare(pending);
                                 Invoke(form, "RestoreJournalPendingPresentation");
                                 Invoke(form, "ApplyJournalRecoveryLock");
-                                Task<int> confirmedRejection = form.RunJournalWriteAsync<int>(
-                                () => rejectedRecovery.ExecuteAsync(CancellationToken.None));
+                                Task<int> confirmedRejection = form.RunJournalWriteAsync(
+                                () => rejectedRecovery.ExecuteAsync(CancellationToken.None), false);
                                 Pump(confirmedRejection);
                                 // A confirmed rejection means nothing was committed, so the draft
                                 // stays editable for correction instead of locked, and the status
@@ -261,8 +261,8 @@ namespace telvitia
                                 Check(
                                 !Field<Panel>(form, "journalEditorViewport").Enabled,
                                 "Persisted corrected request was not frozen before recheck.");
-                                Task<int> correctedRetry = form.RunJournalWriteAsync<int>(
-                                () => rejectedRecovery.ExecuteAsync(CancellationToken.None));
+                                Task<int> correctedRetry = form.RunJournalWriteAsync(
+                                () => rejectedRecovery.ExecuteAsync(CancellationToken.None), false);
                                 Pump(correctedRetry);
                                 Check(
                                 correctedRetry.Result == 83 && rejectedPosts == 2 &&
@@ -285,8 +285,8 @@ namespace telvitia
                                 conflictRecovery.Prepare(pending);
                                 Invoke(form, "RestoreJournalPendingPresentation");
                                 Invoke(form, "ApplyJournalRecoveryLock");
-                                Task<int> conflicting = form.RunJournalWriteAsync<int>(
-                                () => conflictRecovery.ExecuteAsync(CancellationToken.None));
+                                Task<int> conflicting = form.RunJournalWriteAsync(
+                                () => conflictRecovery.ExecuteAsync(CancellationToken.None), false);
                                 Pump(conflicting);
                                 // Saved data that differs from the current edits counts as
                                 // accepted, yet the edits stay visible and locked, with a status

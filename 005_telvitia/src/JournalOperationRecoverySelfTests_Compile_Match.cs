@@ -75,7 +75,7 @@ namespace telvitia
                     // The post throws after setting committed, which imitates a lost reply. The
                     // request must stay pending with no accepted id, because the outcome is
                     // unknown.
-                    await Reject<IOException>(async () => await recovery.ExecuteAsync()).ConfigureAwait(false);
+                    await Reject<IOException>(async () => await recovery.ExecuteAsync(CancellationToken.None)).ConfigureAwait(false);
                     Check(recovery.Pending.HasSameContent(pending.Request) && recovery.AcceptedId == 0,
                         "Unknown post reply discarded pending request.");
                     // A request that has already been prepared is frozen, so a second Prepare with
@@ -99,7 +99,7 @@ namespace telvitia
                     // The earlier post committed 98 even though its reply was lost. The retry must
                     // read status first, find 98 and return it without posting again, which would
                     // have produced 99.
-                    Check(await restarted.ExecuteAsync().ConfigureAwait(false) == 98 && posts == 1 && reads == 2
+                    Check(await restarted.ExecuteAsync(CancellationToken.None).ConfigureAwait(false) == 98 && posts == 1 && reads == 2
                         && restarted.Pending == null, "Lost reply retry duplicated committed request.");
                     Check(restarted.RetryAcceptedCleanup(), "Accepted cleanup was not idempotent.");
                 }
@@ -114,10 +114,10 @@ namespace telvitia
                     (request, token) => blockedStatus.Task))
                 {
                     recovery.Prepare(pending);
-                    Task<int> first = recovery.ExecuteAsync();
+                    Task<int> first = recovery.ExecuteAsync(CancellationToken.None);
                     // While the first ExecuteAsync is blocked on status, a second concurrent call
                     // must be denied rather than start a parallel dispatch.
-                    await Reject<InvalidOperationException>(async () => await recovery.ExecuteAsync()).ConfigureAwait(false);
+                    await Reject<InvalidOperationException>(async () => await recovery.ExecuteAsync(CancellationToken.None)).ConfigureAwait(false);
                     // The session becomes stale before the status reply is released, so the first
                     // call must fail with UnauthorizedAccessException and never post, while
                     // keeping the request.
@@ -130,7 +130,7 @@ namespace telvitia
                 JournalOperationRecovery duringPost = new JournalOperationRecovery(
                     new JournalPendingStore(directory, context, "Manual"), () => current,
                     request => { posts++; return postCompletion.Task; }, status);
-                Task<int> accepted = duringPost.ExecuteAsync();
+                Task<int> accepted = duringPost.ExecuteAsync(CancellationToken.None);
                 Check(posts == 2 && !accepted.IsCompleted, "Expected pending post not reached.");
                 // Disposal happens while the post is still in flight, and the session goes stale
                 // before the reply arrives. The known committed id must still be returned, with
@@ -150,7 +150,7 @@ namespace telvitia
                     Check(restarted.Pending != null, "Disposal erased unresolved record.");
                     // Status now reports 102 as committed, so the retry must return 102 without a
                     // third post; posts stays at 2.
-                    Check(await restarted.ExecuteAsync().ConfigureAwait(false) == 102 && posts == 2,
+                    Check(await restarted.ExecuteAsync(CancellationToken.None).ConfigureAwait(false) == 102 && posts == 2,
                         "Reopened cleanup posted known committed request again.");
                 }
                 using (JournalOperationRecovery recovery = new JournalOperationRecovery(
@@ -161,7 +161,7 @@ namespace telvitia
                     recovery.Prepare(pending);
                     // A status read that fails leaves the outcome unknown. Nothing may be posted
                     // or removed, so the error is passed on to the caller.
-                    await Reject<IOException>(async () => await recovery.ExecuteAsync()).ConfigureAwait(false);
+                    await Reject<IOException>(async () => await recovery.ExecuteAsync(CancellationToken.None)).ConfigureAwait(false);
                     Check(posts == 2 && recovery.Pending != null,
                         "Unavailable status implicitly posted or removed request.");
                 }
@@ -188,7 +188,7 @@ namespace telvitia
                         // expected payload.
                         return Task.FromResult(new JournalSubmissionStatus(111, false)); }))
                 {
-                    Check(await restarted.ExecuteAsync().ConfigureAwait(false) == 111
+                    Check(await restarted.ExecuteAsync(CancellationToken.None).ConfigureAwait(false) == 111
                         && posts == 2 && !restarted.AcceptedContentMatchesRequest
                         && restarted.Pending == null,
                         "Different accepted content was posted or reported as matching.");
@@ -200,7 +200,7 @@ namespace telvitia
                 {
                     recovery.Prepare(pending);
                     await Reject<InvalidOperationException>(async () =>
-                        await recovery.ExecuteAsync()).ConfigureAwait(false);
+                        await recovery.ExecuteAsync(CancellationToken.None)).ConfigureAwait(false);
                     Check(posts == 2 && recovery.Pending != null,
                         "Unproved acceptance cleared or posted pending request.");
                 }
@@ -210,7 +210,7 @@ namespace telvitia
                         113, request.SourceType, request.SourceId)); },
                     (request, token) => Task.FromResult(new JournalSubmissionStatus(0, null))))
                 {
-                    Check(await restarted.ExecuteAsync().ConfigureAwait(false) == 113
+                    Check(await restarted.ExecuteAsync(CancellationToken.None).ConfigureAwait(false) == 113
                         && posts == 3 && !restarted.AcceptedContentMatchesRequest
                         && restarted.Pending == null,
                         "Known source conflict encouraged another post or claimed matching data.");
@@ -223,7 +223,7 @@ namespace telvitia
                 {
                     recovery.Prepare(pending);
                     await Reject<JournalAcceptedRequestConflictException>(async () =>
-                        await recovery.ExecuteAsync()).ConfigureAwait(false);
+                        await recovery.ExecuteAsync(CancellationToken.None)).ConfigureAwait(false);
                     Check(recovery.AcceptedId == 0 && recovery.Pending.HasSameContent(pending.Request),
                         "Unrelated conflict deleted original pending request.");
                 }
@@ -249,7 +249,7 @@ namespace telvitia
                     { recovery.CorrectRejected(corrected); return Task.CompletedTask; })
                         .ConfigureAwait(false);
                     await Reject<JournalPostRejectedException>(async () =>
-                        await recovery.ExecuteAsync()).ConfigureAwait(false);
+                        await recovery.ExecuteAsync(CancellationToken.None)).ConfigureAwait(false);
                     Check(recovery.CanCorrectRejected && recovery.Pending.HasSameContent(pending.Request),
                         "Acknowledged rejection discarded original or failed to allow correction.");
                     // Even after a rejection, a correction with a different source id must be
@@ -293,7 +293,7 @@ namespace telvitia
                         "Restart silently unlocked a persisted request.");
                     // correctedPosts reaches 2 here: one rejected post plus this resolving post of
                     // the corrected payload.
-                    Check(await restarted.ExecuteAsync().ConfigureAwait(false) == 115
+                    Check(await restarted.ExecuteAsync(CancellationToken.None).ConfigureAwait(false) == 115
                         && correctedPosts == 2 && restarted.Pending == null,
                         "Corrected same-ID request did not resolve.");
                 }
@@ -305,7 +305,7 @@ namespace telvitia
                 {
                     recovery.Prepare(pending);
                     await Reject<JournalPostRejectedException>(async () =>
-                        await recovery.ExecuteAsync()).ConfigureAwait(false);
+                        await recovery.ExecuteAsync(CancellationToken.None)).ConfigureAwait(false);
                     Check(!recovery.CanCorrectRejected && recovery.Pending.HasSameContent(pending.Request),
                         "Unrelated rejection unlocked frozen request.");
                 }
