@@ -10,7 +10,7 @@ internal static partial class AccountingReportsSessionSelfTests
 {
     internal static void Run()
     {
-        var request = new AccountingReportReadRequest("Tax", System.DateTime.Today, System.DateTime.Today);
+        var request = new AccountingReportReadRequest("Tax", System.DateTime.Today, System.DateTime.Today, null, false, false);
         bool current = true;
         var actor = new OperationActor { UserName = "report", UserRole = "Manager" };
         var repository = new Probe();

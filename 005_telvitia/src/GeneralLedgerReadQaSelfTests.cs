@@ -49,7 +49,7 @@ namespace telvitia
             // The period starts at most 30 days after the first seeded date, so earlier lines feed
             // the previous balance. For example, dates spanning 10 days give from = min + 10,
             // which is max. Spanning 90 days gives min + 30.
-            request = new GeneralLedgerReadRequest(account, min.AddDays(Math.Min(30, (max - min).Days)), max, null, true, true);
+            request = new GeneralLedgerReadRequest(account, min.AddDays(Math.Min(30, (max - min).Days)), max, null, true, true, null);
         }
 
         internal static GeneralLedgerReadQaSelfTests Create(string token, int acceptedId) { return new GeneralLedgerReadQaSelfTests(token, acceptedId); }
@@ -92,7 +92,7 @@ ORDER BY e.EntryDate,e.JournalEntryId,l.JournalEntryLineId", connection))
             }
             // This period starts after the last seeded date, so it has no rows, but the previous
             // balance still covers the whole seed.
-            GeneralLedgerReadRequest empty = new GeneralLedgerReadRequest(account, request.ToDate.AddDays(1), request.ToDate.AddDays(2), null, true, true);
+            GeneralLedgerReadRequest empty = new GeneralLedgerReadRequest(account, request.ToDate.AddDays(1), request.ToDate.AddDays(2), null, true, true, null);
             VerifyResult(empty, Await(original.LoadAsync(empty, CancellationToken.None)));
             if (positiveCenter.HasValue)
             {
@@ -317,7 +317,7 @@ WHERE r.wait_type LIKE N'LCK%' AND t.text LIKE N'%DECLARE @OpeningBalance DECIMA
                 GeneralLedgerReadQaSelfTests scoped = Create(token, openingId);
                 // A one-day request on the period document's day, with the previous balance
                 // included.
-                GeneralLedgerReadRequest contended = new GeneralLedgerReadRequest(account, oldest.Date, oldest.Date, null, true, true);
+                GeneralLedgerReadRequest contended = new GeneralLedgerReadRequest(account, oldest.Date, oldest.Date, null, true, true, null);
                 GeneralLedgerReadResult oldResult = Await(scoped.original.LoadAsync(contended, CancellationToken.None));
                 scoped.VerifyResult(contended, oldResult);
                 using (SqlConnection observer = Database.CreateConnection()) using (SqlConnection blocker = Database.CreateConnection())
@@ -475,7 +475,7 @@ CONVERT(nvarchar(max),(SELECT * FROM dbo.JournalEntryLinesTb WHERE JournalEntryI
                 using (SqlCommand command = new SqlCommand(@"SELECT TOP (3) l.AccountCode,MIN(e.EntryDate),MAX(e.EntryDate)
 FROM dbo.JournalEntryLinesTb l JOIN dbo.JournalEntriesTb e ON e.JournalEntryId=l.JournalEntryId
 GROUP BY l.AccountCode ORDER BY COUNT_BIG(*) DESC,l.AccountCode", connection)) using (SqlDataReader reader = command.ExecuteReader())
-                    while (reader.Read()) { DateTime start = reader.GetDateTime(1).Date, end = reader.GetDateTime(2).Date; corpus.Add(new GeneralLedgerReadRequest(reader.GetString(0), start.AddDays(Math.Min(30, (end-start).Days)), end, null, true, true)); }
+                    while (reader.Read()) { DateTime start = reader.GetDateTime(1).Date, end = reader.GetDateTime(2).Date; corpus.Add(new GeneralLedgerReadRequest(reader.GetString(0), start.AddDays(Math.Min(30, (end-start).Days)), end, null, true, true, null)); }
             }
             Check(corpus.Count == 3, "Ledger performance requires three existing account samples.");
             GeneralLedgerReadSession scoped = ApplicationServices.CreateGeneralLedgerReadSession(); Check(scoped.IsCurrent, "Ledger measurement session is not current.");

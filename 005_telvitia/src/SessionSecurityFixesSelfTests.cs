@@ -252,7 +252,7 @@ namespace telvitia
                 PharmacyManagement.Application.GeneralLedgerReadRequest request =
                     new PharmacyManagement.Application.GeneralLedgerReadRequest(
                         "1000", DateTime.Today.AddDays(-1), DateTime.Today, source,
-                        true, true);
+                        true, true, null);
                 // The constructor validates the source type, so creating the request object is
                 // enough to prove the source is accepted.
                 Require(request.SourceType == source,
@@ -265,7 +265,7 @@ namespace telvitia
             {
                 new PharmacyManagement.Application.GeneralLedgerReadRequest(
                     "1000", DateTime.Today.AddDays(-1), DateTime.Today,
-                    "UnknownSource", true, true);
+                    "UnknownSource", true, true, null);
             }
             catch (ArgumentException) { unknownRejected = true; }
             Require(unknownRejected, "ML-01 general ledger whitelist still rejects an unknown source");
