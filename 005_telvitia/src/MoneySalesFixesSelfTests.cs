@@ -774,7 +774,7 @@ WHERE e.SourceType=N'CommercialSalesReturn' AND e.SourceId=@Id;", "@Id", returnB
         private static void RunSupplierActivityGuardLiveScenario(SqlConnection connection, SqlTransaction transaction, string runToken, List<string> trackedJournalSources)
         {
             string notes = "QA-MS3-" + runToken;
-            Step("purchase-journal", () => AccountingService.PostPurchaseInvoiceWithCurrency(connection, transaction, notes, 100m, "QA MoneySales purchase " + notes, DateTime.UtcNow, QaUser, "Payable"));
+            Step("purchase-journal", () => AccountingService.PostPurchaseInvoiceWithCurrency(connection, transaction, notes, 100m, "QA MoneySales purchase " + notes, DateTime.UtcNow, QaUser, "Payable", null));
             trackedJournalSources.Add(notes);
             System.Collections.Generic.List<JournalLineInput> originalJournal = new System.Collections.Generic.List<JournalLineInput>
             {
@@ -796,7 +796,7 @@ WHERE e.SourceType=N'CommercialSalesReturn' AND e.SourceId=@Id;", "@Id", returnB
                 "2000",
                 "1000",
                 50m,
-                "QA MS-03 payment " + runToken);
+                "QA MS-03 payment " + runToken, null);
             VoucherPostResult payment = Step("supplier-payment-voucher", () => SqlVoucherPostRepository.PostInTransaction(
                 connection,
                 transaction,

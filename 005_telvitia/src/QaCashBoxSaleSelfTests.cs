@@ -36,7 +36,7 @@ namespace telvitia
                 // live database.
                 connection.Open(); Require(connection.Database == databaseName, "Actual connection is not the owned temporary QA clone.");
                 QaTaxPolicySelfTests.VerifyBackup(connection, backupPath);
-                Require(!CommercialSchemaInstaller.IsFullCommercialMode(connection), "This roundtrip targets legacy mapped sales only.");
+                Require(!CommercialSchemaInstaller.IsFullCommercialMode(connection, null), "This roundtrip targets legacy mapped sales only.");
                 // COL_LENGTH returns NULL when the column is absent, so a schema without reversal
                 // links on cash box journal links stops here instead of failing later inside the
                 // cancellation.

@@ -51,7 +51,7 @@ namespace telvitia
                 // The backup is checked before any query, so a wrong backup stops the run before a
                 // purchase is written.
                 QaTaxPolicySelfTests.VerifyBackup(connection, backupPath);
-                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection);
+                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection, null);
                 // The bounds equal the dates of the test lines, today minus 30 days and today plus
                 // two years. Because they are strict, the chosen item's stored dates always differ
                 // from the lines' dates, and the date-restore check after cancellation shows a
@@ -92,7 +92,7 @@ namespace telvitia
                 }
                 currency = Text(connection,
                     "SELECT TOP(1) CurrencyCode FROM dbo.CurrencySettingsTb WHERE IsSystemCurrency=1 ORDER BY CurrencyId;");
-                taxRate = AccountingService.GetEffectiveTaxRate(connection);
+                taxRate = AccountingService.GetEffectiveTaxRate(connection, null);
                 // An empty string here means no system currency row exists, because Text returns
                 // empty when the query finds no row.
                 Require(currency.Length > 0, "عملة النظام غير محددة في QA.");
@@ -601,7 +601,7 @@ namespace telvitia
                 Require(connection.Database == clone,
                     "اتصال فاتورة الواجهة ليس بنسخة QA المملوكة.");
                 QaTaxPolicySelfTests.VerifyBackup(connection, backupPath);
-                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection);
+                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection, null);
                 // Unlike Run, this filter has no upper expiry bound, because no date-restore check
                 // follows.
                 using (var command = new SqlCommand(commercial
@@ -620,7 +620,7 @@ namespace telvitia
                 }
                 currency = Text(connection,
                     "SELECT TOP(1) CurrencyCode FROM dbo.CurrencySettingsTb WHERE IsSystemCurrency=1 ORDER BY CurrencyId;");
-                taxRate = AccountingService.GetEffectiveTaxRate(connection);
+                taxRate = AccountingService.GetEffectiveTaxRate(connection, null);
                 Require(currency.Length > 0, "عملة النظام غير محددة في نسخة QA.");
             }
             // The prefix plus 16 uppercase hex characters gives a 26-character id that the caller
