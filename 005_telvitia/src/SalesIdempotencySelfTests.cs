@@ -126,7 +126,7 @@ namespace telvitia
                     bool timedOut = false;
                     try
                     {
-                        coordinator.Submit(Request());
+                        coordinator.Submit(Request(), false);
                     }
                     catch (TimeoutException)
                     {
@@ -140,7 +140,7 @@ namespace telvitia
                     Require(Directory.GetFiles(directory, "*.pending").Length == 1, "The pending attempt must stay durable after the lost response.");
 
                     // Тот же оператор повторяет попытку же достоверным отработанным снимком продажи.
-                    var retried = coordinator.Submit(Request());
+                    var retried = coordinator.Submit(Request(), false);
                     // The retry must be answered through Observe, which reads the server receipt,
                     // and not through Issue. IssueCalls stays at 1 and ObserveCalls becomes 1.
                     Require(port.IssueCalls == 1, "A retry after a lost response must not issue a second invoice.");
@@ -170,7 +170,7 @@ namespace telvitia
                 {
                     try
                     {
-                        coordinator.Submit(Request(2, 400m));
+                        coordinator.Submit(Request(2, 400m), false);
                     }
                     catch (TimeoutException)
                     {
@@ -182,7 +182,7 @@ namespace telvitia
                     bool refused = false;
                     try
                     {
-                        coordinator.Submit(Request(3, 600m));
+                        coordinator.Submit(Request(3, 600m), false);
                     }
                     catch (InvalidOperationException ex)
                     {
@@ -217,7 +217,7 @@ namespace telvitia
                 {
                     try
                     {
-                        coordinator.Submit(Request());
+                        coordinator.Submit(Request(), false);
                     }
                     catch (TimeoutException)
                     {
@@ -226,7 +226,7 @@ namespace telvitia
                     bool uncertain = false;
                     try
                     {
-                        coordinator.Submit(Request());
+                        coordinator.Submit(Request(), false);
                     }
                     catch (InvalidOperationException ex)
                     {
@@ -246,7 +246,7 @@ namespace telvitia
 
                     // ...и только после этого допустима новая попытка.
                     port.LoseResponseAfterCommit = false;
-                    Require(coordinator.Submit(Request()) != null && port.IssueCalls == 2, "After closing the unposted attempt a new attempt may be issued.");
+                    Require(coordinator.Submit(Request(), false) != null && port.IssueCalls == 2, "After closing the unposted attempt a new attempt may be issued.");
                 }
             }
             finally
@@ -268,7 +268,7 @@ namespace telvitia
                 {
                     try
                     {
-                        coordinator.Submit(Request());
+                        coordinator.Submit(Request(), false);
                     }
                     catch (TimeoutException)
                     {
@@ -331,7 +331,7 @@ namespace telvitia
                 {
                     try
                     {
-                        coordinator.Submit(Request());
+                        coordinator.Submit(Request(), false);
                     }
                     catch (TimeoutException)
                     {
