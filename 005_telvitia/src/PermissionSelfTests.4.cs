@@ -158,7 +158,7 @@ internal static partial class PermissionSelfTests
                 "Authenticated cashier synchronous accounting integrity denied");
             ExpectEmployeeAdministrationDenied(
                 () => ApplicationServices.CreateAccountingIntegrityReadSession()
-                    .Service.LoadAsync(integrityFrom, integrityTo).GetAwaiter().GetResult(),
+                    .Service.LoadAsync(integrityFrom, integrityTo, CancellationToken.None).GetAwaiter().GetResult(),
                 "Authenticated cashier async accounting integrity denied");
             // A snapshot taken before the denied calls must match one taken after, showing the
             // calls made no SQL writes.
@@ -168,7 +168,7 @@ internal static partial class PermissionSelfTests
                 = ApplicationServices.CreateAccountingIntegrityReadSession();
             OperationalReportResult integritySync = authenticatedManagerIntegrity.Service.Load(integrityFrom, integrityTo);
             OperationalReportResult integrityAsync = authenticatedManagerIntegrity.Service
-                .LoadAsync(integrityFrom, integrityTo).GetAwaiter().GetResult();
+                .LoadAsync(integrityFrom, integrityTo, CancellationToken.None).GetAwaiter().GetResult();
             authenticatedManagerIntegrity.EnsureContext();
             // The sync and async paths of the integrity read must return the same 10 columns, the
             // same types and the same raw cells.
@@ -211,7 +211,7 @@ internal static partial class PermissionSelfTests
                 () => authenticatedManagerReport.Load(synchronousReportRequest),
                 "Captured manager synchronous report denied after real cashier authentication");
             ExpectEmployeeAdministrationDenied(
-                () => authenticatedManagerIntegrity.Service.LoadAsync(integrityFrom, integrityTo)
+                () => authenticatedManagerIntegrity.Service.LoadAsync(integrityFrom, integrityTo, CancellationToken.None)
                     .GetAwaiter().GetResult(),
                 "Captured manager accounting integrity denied after real cashier authentication");
             ExpectEmployeeAdministrationDenied(

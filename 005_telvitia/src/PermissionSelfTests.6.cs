@@ -594,7 +594,7 @@ namespace telvitia
                         new AccountBalanceReadRequest(
                             code,
                             endDate),
-                        session.Actor).GetAwaiter().GetResult();
+                        session.Actor, CancellationToken.None).GetAwaiter().GetResult();
                     AssertAllowed(
                         "Owned balance independent decimal line sum " +
                         code + " " + endDate.Year,
@@ -613,7 +613,7 @@ namespace telvitia
                     {
                         UserName = "forged",
                         UserRole = "Manager"
-                    }).GetAwaiter().GetResult(),
+                    }, CancellationToken.None).GetAwaiter().GetResult(),
                 "Owned balance forged actor");
             using (CancellationTokenSource cancelled =
                 new CancellationTokenSource())

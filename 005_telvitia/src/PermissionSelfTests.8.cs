@@ -90,7 +90,7 @@ namespace telvitia
                 }
                 AssertAllowed("Voucher raw row fixture count", raw.Rows.Count == 2);
                 VoucherHistoryReadSession session = ApplicationServices.CreateVoucherHistoryReadSession();
-                IEnumerable<VoucherDocumentSnapshot> loaded = session.Service.LoadAsync(new VoucherHistoryReadRequest(DateTime.Today, DateTime.Today), session.Actor, CancellationToken.None).GetAwaiter().GetResult();
+                IEnumerable<VoucherDocumentSnapshot> loaded = session.Service.LoadAsync(new VoucherHistoryReadRequest(DateTime.Today, DateTime.Today, string.Empty), session.Actor, CancellationToken.None).GetAwaiter().GetResult();
                 // The service returns every voucher for today, so only rows carrying this run's
                 // marker are compared.
                 VoucherDocumentSnapshot[] rows = loaded.Where(row => row.Notes == marker).ToArray();
@@ -304,7 +304,7 @@ namespace telvitia
                     int writerCalls = 0;
                     // The writer returns 700 only if it is invoked; a result of 0 with writerCalls
                     // 0 shows the denial happened before dispatch.
-                    Task<int> denied = form.RunJournalWriteAsync(() => { writerCalls++; return Task.FromResult(700); });
+                    Task<int> denied = form.RunJournalWriteAsync(() => { writerCalls++; return Task.FromResult(700); }, false);
                     wait(denied);
                     AssertAllowed("Actual relogin full/opening cached editor denied before dispatch", denied.Result == 0 && writerCalls == 0 && lines.Rows.Count == 0 && description.Text.Length == 0 && account.Items.Count == 0 && currency.Items.Count == 0);
                     load = form.LoadInitialLookupsAsync(); wait(load);
@@ -329,7 +329,7 @@ namespace telvitia
             // A fixed start date well in the past makes the history range cover every journal up
             // to today, so it can be compared with the service's full result.
             DateTime from = new DateTime(2020, 1, 1), to = DateTime.Today;
-            using (DataTable expectedHistory = JournalEntriesQuickReadService.Load(from, to))
+            using (DataTable expectedHistory = JournalEntriesQuickReadService.Load(from, to, string.Empty))
             using (DataTable expectedAccounts = AccountingLookupDesktopService.LoadAccounts(true))
             using (JournalEntriesQuickForm form = new JournalEntriesQuickForm(false, null, text => { }))
             {
