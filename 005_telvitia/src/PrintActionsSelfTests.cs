@@ -28,7 +28,7 @@ namespace telvitia
                     table, !english))
                 {
                     DataTablePrintPreview.ConfigurePdfAction(dialog, document, layout,
-                        null, english);
+                        null, english, null);
                     dialog.ShowInTaskbar = false;
                     dialog.StartPosition = FormStartPosition.Manual;
                     // The far off-screen position keeps the shown dialog out of sight. It still
@@ -89,7 +89,7 @@ namespace telvitia
                 };
                 using (PrintPreviewDialog dialog = new PrintPreviewDialog { Document = invoiceDocument })
                 {
-                    InvoicePreviewOutput.Configure(dialog, invoiceDocument, "invoice.pdf");
+                    InvoicePreviewOutput.Configure(dialog, invoiceDocument, "invoice.pdf", null, false, null);
                     dialog.ShowInTaskbar = false; dialog.StartPosition = FormStartPosition.Manual;
                     dialog.Location = new Point(-20000, -20000); dialog.Size = new Size(900, 600);
                     dialog.Show(); Application.DoEvents();

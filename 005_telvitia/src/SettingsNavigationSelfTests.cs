@@ -132,7 +132,7 @@ namespace telvitia
                     // The counters are reset for each scenario, so "opens == 1" proves exactly one
                     // factory call per command, even after a failed or reentrant open.
                     phase = scenario; opens = 0; callbackFailure = null;
-                    List<string> messages = WorkspaceWriteFollowUpSelfTests.Capture(() => Invoke(form, route[1]), true);
+                    List<string> messages = WorkspaceWriteFollowUpSelfTests.Capture(() => Invoke(form, route[1]), true, false);
                     if(callbackFailure != null) throw new InvalidOperationException("Owned navigation callback failed.", callbackFailure);
                     Assert(opens == 1, "Navigation opened duplicate dialogs or failed to reset its guard.");
                     // Session loss must dispose the owner silently, with no failure notice.
@@ -159,7 +159,7 @@ namespace telvitia
                 // The session expires after the owner is shown but before the command, so the
                 // command must dispose the owner without ever calling the factory.
                 SessionContext.Clear();
-                List<string> messages = WorkspaceWriteFollowUpSelfTests.Capture(() => Invoke(form, route[1]), true);
+                List<string> messages = WorkspaceWriteFollowUpSelfTests.Capture(() => Invoke(form, route[1]), true, false);
                 Assert(opens == 0 && form.IsDisposed && messages.Count == 0, "Expired session reached a settings factory.");
                 cases++;
             }
@@ -175,7 +175,7 @@ namespace telvitia
                 Prepare(form);
                 foreach(string[] route in Routes)
                 {
-                    List<string> messages = WorkspaceWriteFollowUpSelfTests.Capture(() => Invoke(form, route[1]), true);
+                    List<string> messages = WorkspaceWriteFollowUpSelfTests.Capture(() => Invoke(form, route[1]), true, false);
                     // A preview owner must swallow every route: both factories count and throw,
                     // and no notice may appear.
                     Assert(opens == 0 && messages.Count == 0 && !form.IsDisposed, "Preview opened a real settings path.");
@@ -404,7 +404,7 @@ namespace telvitia
                 {
                     Prepare(form);
                     List<string> messages = WorkspaceWriteFollowUpSelfTests.Capture(() =>
-                        UiTheme.ShowOperationIssue(form, "فتح إعدادات النظام", new InvalidOperationException("QA secret owner language")), true);
+                        UiTheme.ShowOperationIssue(form, "فتح إعدادات النظام", new InvalidOperationException("QA secret owner language")), true, false);
                     // The source text passed in is Arabic. In English the notice must show the
                     // translated title, so the form's language, not the text, decides
                     // presentation.
@@ -413,7 +413,7 @@ namespace telvitia
                     {
                         // The private help handler is called directly with a null sender, as a
                         // button click would call it.
-                        List<string> help = WorkspaceWriteFollowUpSelfTests.Capture(() => form.GetType().GetMethod("btnHelp_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty }), true);
+                        List<string> help = WorkspaceWriteFollowUpSelfTests.Capture(() => form.GetType().GetMethod("btnHelp_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty }), true, false);
                         Assert(help.Count == 1 && help[0].Contains(english ? "Enter the business details" : "أدخل بيانات الشركة"), "Actual company help did not retain its explicit owner presentation.");
                         cases++;
                     }
