@@ -408,9 +408,9 @@ internal static partial class ResponsiveLayoutSelfTests
                 "Unprintable page must fail instead of generating endless pages.");
 
         using var rightToLeft = new DataTablePrintPreview.TablePrintLayout(
-            "تقرير", "اختبار RTL", table, rightToLeft: true);
+            "تقرير", "اختبار RTL", table, useRightToLeft: true);
         using var leftToRight = new DataTablePrintPreview.TablePrintLayout(
-            "Report", "LTR test", table, rightToLeft: false);
+            "Report", "LTR test", table, useRightToLeft: false);
         if (!rightToLeft.IsRightToLeft || leftToRight.IsRightToLeft)
             throw new InvalidOperationException(
                 "Printed report direction does not follow the requested language direction.");

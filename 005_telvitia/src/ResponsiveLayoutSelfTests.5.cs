@@ -278,7 +278,7 @@ namespace telvitia
                 using (var popup = new Form { Size = new Size(640, 420), MinimumSize = new Size(360, 300) })
                 {
                     global::telvitia.Properties.Setings.Default.OpenScreensMaximized = false;
-                    ScreenModeSettings.ApplyOpeningPreference(popup);
+                    ScreenModeSettings.ApplyOpeningPreference(popup, null);
                     // The restore size is the form's own size capped at the working area less a
                     // 48-pixel margin, with at least 1 pixel kept so a tiny area never gives zero
                     // or a negative value. For example, a 1920x1040 area leaves 640x420 unchanged,
@@ -301,7 +301,7 @@ namespace telvitia
                     }
 
                     global::telvitia.Properties.Setings.Default.OpenScreensMaximized = true;
-                    ScreenModeSettings.ApplyOpeningPreference(popup);
+                    ScreenModeSettings.ApplyOpeningPreference(popup, null);
                     // Maximised state is used instead of a borderless full-screen size, so the
                     // working area and taskbar stay visible.
                     if (popup.WindowState != FormWindowState.Maximized)
@@ -540,7 +540,7 @@ namespace telvitia
                     {
                         UiTheme.Apply(owner);
                         if (preApplyBeforeFirstShow)
-                            ScreenModeSettings.ApplyOpeningPreference(owner);
+                            ScreenModeSettings.ApplyOpeningPreference(owner, null);
                         // Reading Handle creates the native window without showing it, so the
                         // check below observes the geometry set before the form first becomes
                         // visible.
@@ -570,7 +570,7 @@ namespace telvitia
                         {
                             if (application > 0)
                             {
-                                ScreenModeSettings.ApplyOpeningPreference(owner);
+                                ScreenModeSettings.ApplyOpeningPreference(owner, null);
                                 Application.DoEvents();
                             }
                             if (maximizeRequested)
