@@ -24,7 +24,7 @@ namespace telvitia
                 foreach (var mode in new[] { "Manual", "OpeningEntry" }) {
                     Properties.Setings.Default.ThemeMode = theme;
                     SessionContext.Start("journal-session-fixture", "Manager", "QA-JOURNAL");
-                    using (var form = new JournalEntriesForm("القيود", mode, startupAuthorized: true)) {
+                    using (var form = new JournalEntriesForm("القيود", mode, previewMode: true)) {
                         form.ShowInTaskbar = false;
                         form.StartPosition = FormStartPosition.Manual;
                         form.Location = new Point(-20000, -20000);
@@ -171,18 +171,18 @@ namespace telvitia
                 foreach (var theme in new[] { "Light", "Dark" })
                 foreach (var mode in new[] { "Manual", "OpeningEntry" }) {
                     Properties.Setings.Default.ThemeMode = theme;
-                    using (var form = new JournalEntriesForm("معاينة قيد", mode, startupAuthorized: true)) {
+                    using (var form = new JournalEntriesForm("معاينة قيد", mode, previewMode: true)) {
                         form.ShowInTaskbar = false; form.StartPosition = FormStartPosition.Manual; form.Location = new Point(-20000, -20000);
                         form.Show(); System.Windows.Forms.Application.DoEvents();
                         var status = Require<System.Windows.Forms.Label>(form, "journalStatus"); var grid = Require<DataGridView>(form, "journalLinesGrid");
                         var acceptedId = typeof(JournalEntriesForm).GetField("acceptedJournalId", BindingFlags.Instance | BindingFlags.NonPublic);
                         var pending = new TaskCompletionSource<int>(); var calls = 0;
-                        var first = form.RunJournalWriteAsync(() => { calls++; return pending.Task; }, printAfterSuccess: false);
+                        var first = form.RunJournalWriteAsync(() => { calls++; return pending.Task; }, printAfterSave: false);
                         // BeginInvoke followed by DoEvents shows that the message loop keeps
                         // running while the save is pending. The write must not block the UI
                         // thread.
                         var dispatched = false; form.BeginInvoke((Action)(() => dispatched = true)); System.Windows.Forms.Application.DoEvents();
-                        var duplicate = form.RunJournalWriteAsync(() => { calls++; return Task.FromResult(7); }, printAfterSuccess: false);
+                        var duplicate = form.RunJournalWriteAsync(() => { calls++; return Task.FromResult(7); }, printAfterSave: false);
                         // A second save while the first is pending must return 0 without calling
                         // its delegate. The grid must stay locked until the first save settles.
                         if (!dispatched || first.IsCompleted || duplicate.Result != 0 || calls != 1 || grid.Enabled) throw new InvalidOperationException("Journal pending write blocks dispatch or permits duplicate/editing.");
@@ -200,16 +200,16 @@ namespace telvitia
                         // save-failed message instead.
                         if (postingFailure.Result != 0 || (int)acceptedId.GetValue(form) != 42 || !grid.Enabled || !status.Text.Contains("تعذر حفظ")) throw new InvalidOperationException("Failed journal changed known acceptance.");
                         var saved = new JournalDocumentSnapshot(43, new DateTime(2024,2,29), mode, null, "Saved header", "qa", new[] {
-                            new JournalDocumentLine(1,"1000","Saved cash",10m,0m,"Saved debit"),
-                            new JournalDocumentLine(2,"2000","Saved partner",0m,10m,"Saved credit")
+                            new JournalDocumentLine(1,"1000","Saved cash",10m,0m,"Saved debit", null, null),
+                            new JournalDocumentLine(2,"2000","Saved partner",0m,10m,"Saved credit", null, null)
                         });
                         int requested = 0, printed = 0;
                         // The printed rows are built from the document read back by its id (43),
                         // not from the grid. The amount 10 and the text "Saved debit" exist only
                         // in that saved snapshot.
-                        var write = form.RunJournalWriteAsync(() => Task.FromResult(43), printAfterSuccess: true,
-                            readDocument: id => { requested = id; return Task.FromResult(saved); },
-                            printDocument: document => {
+                        var write = form.RunJournalWriteAsync(() => Task.FromResult(43), printAfterSave: true,
+                            read: id => { requested = id; return Task.FromResult(saved); },
+                            print: document => {
                                 using(var printed0 = JournalDocumentDesktopService.PrintLines(document)) {
                                     if(printed0.Rows.Count != 2 || (decimal)printed0.Rows[0]["مدين محلي"]!=10m || (string)printed0.Rows[0]["البيان"]!="Saved debit") throw new InvalidOperationException("Journal print used draft values.");
                                 }
@@ -219,11 +219,11 @@ namespace telvitia
                         // The read returns document 43 for save 44. Because the ids do not match,
                         // nothing is printed, but the status still reports 44 as saved, with the
                         // do-not-save-again warning.
-                        var wrongRead = form.RunJournalWriteAsync(() => Task.FromResult(44), printAfterSuccess: true, readDocument: id => Task.FromResult(saved), printDocument: doc => printed++);
+                        var wrongRead = form.RunJournalWriteAsync(() => Task.FromResult(44), printAfterSave: true, read: id => Task.FromResult(saved), print: doc => printed++);
                         CompleteUiTask(wrongRead); if (wrongRead.Result != 44 || printed != 1 || !status.Text.Contains("44") || !status.Text.Contains("لا تعِد الحفظ")) throw new InvalidOperationException("Wrong print identity hides acceptance or prints a different document.");
                         // acceptedJournalId is already 45 when onClear runs. A failure during
                         // clearing therefore cannot lose the fact that the save went through.
-                        var idFail = form.RunJournalWriteAsync(() => Task.FromResult(45), onClear: () => {
+                        var idFail = form.RunJournalWriteAsync(() => Task.FromResult(45), false, clearEditor: () => {
                             if ((int)acceptedId.GetValue(form) != 45) throw new Exception("Acceptance not captured");
                             throw new InvalidOperationException("Controlled clear failure");
                         });
@@ -231,7 +231,7 @@ namespace telvitia
                         int retries = 0;
                         // After the clear fails, the form keeps the accepted draft and refuses to
                         // save it again. The delegate never runs and the call returns 0.
-                        var noResave = form.RunJournalWriteAsync(() => { retries++; return Task.FromResult(99); });
+                        var noResave = form.RunJournalWriteAsync(() => { retries++; return Task.FromResult(99); }, false);
                         if (idFail.Result != 45 || noResave.Result != 0 || retries != 0 || !status.Text.Contains("45") || !status.Text.Contains("لا تعِد الحفظ")) throw new InvalidOperationException("Accepted draft can be reposted after editor failure.");
                         foreach (var viewport in new[] { new Size(760,600), new Size(960,640), new Size(1366,768) }) {
                             Prepare(form, viewport); form.ApplyResponsiveLayout(); System.Windows.Forms.Application.DoEvents();
