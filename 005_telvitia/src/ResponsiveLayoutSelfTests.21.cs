@@ -23,9 +23,9 @@ namespace telvitia
                     foreach (bool english in new[] { false, true })
                     {
                         using (ChartOfAccountsForm form = new ChartOfAccountsForm(
-                            allowParentSelection: true,
-                            englishMode: english,
-                            reportSaveRequest: null))
+                            previewMode: true,
+                            presentationLeftToRight: english,
+                            contextFactory: null))
                         {
                             form.ShowInTaskbar = false;
                             form.StartPosition = FormStartPosition.Manual;
@@ -90,7 +90,7 @@ namespace telvitia
                             bool clearedEditorSeen = false;
                             int postSaveReads = 0;
                             CompleteUiTask(form.CompleteSavedAccountPresentationAsync(
-                                new AccountWriteResult("A", true), deleted: false,
+                                new AccountWriteResult("A", true), deletion: false,
                                 () => { postSaveReads++; return Task.FromResult(fresh.Copy()); },
                                 () =>
                                 {
@@ -104,7 +104,7 @@ namespace telvitia
                                     "Accepted chart operation became a posting failure after cleanup failed.");
                             // A deletion is accepted even when its later synchronization fails.
                             CompleteUiTask(form.CompleteSavedAccountPresentationAsync(
-                                new AccountWriteResult("A", true), deleted: true,
+                                new AccountWriteResult("A", true), deletion: true,
                                 () => { throw new InvalidOperationException("after delete read"); }));
                             // After a deletion whose re-read fails, the form must still hold the
                             // deleted code "A", report the deletion, and keep the last tree of 6
@@ -117,7 +117,7 @@ namespace telvitia
                             // A result with false for an unknown code must be reported as a
                             // missing account and never as a completed deletion.
                             CompleteUiTask(form.CompleteSavedAccountPresentationAsync(
-                                new AccountWriteResult("absent", false), deleted: true,
+                                new AccountWriteResult("absent", false), deletion: true,
                                 () => Task.FromResult(fresh.Copy())));
                             if (!status.AccessibleDescription.Contains(english ? "does not exist" : "غير موجود"))
                                 throw new InvalidOperationException(
@@ -125,8 +125,7 @@ namespace telvitia
                             AntdUI.Button save = Require<AntdUI.Button>(form, "chartSaveAccount");
                             AntdUI.Button delete = Require<AntdUI.Button>(form, "chartDeleteAccount");
                             AntdUI.Button refresh = Require<AntdUI.Button>(form, "chartRefreshAccount");
-                            // The form was built with reportSaveRequest set to null, which puts it
-                            // in preview mode. Save and delete must stay disabled while refresh
+                            // The form was built in preview mode. Save and delete must stay disabled while refresh
                             // stays enabled and keeps its icon.
                             if (save.Enabled || delete.Enabled || !refresh.Enabled || refresh.IconSvg == null)
                                 throw new InvalidOperationException("Chart preview write guard or semantic refresh action failed.");
@@ -148,7 +147,7 @@ namespace telvitia
                             // makes it longer still, so this is the worst case the wrapping check
                             // measures.
                             CompleteUiTask(form.CompleteSavedAccountPresentationAsync(
-                                new AccountWriteResult("12345678901234567890", true), deleted: false,
+                                new AccountWriteResult("12345678901234567890", true), deletion: false,
                                 () => { throw new InvalidOperationException("status wrap fixture"); }));
                             status.Text += english
                                 ? " Support code: 20261001-230501-A1B2C3D4"
@@ -200,7 +199,7 @@ namespace telvitia
         private static void VerifyChartOfAccountsLayout()
         {
             VerifyChartSharedSurfaces();
-            using (var form = new ChartOfAccountsForm(allowParentSelection: true))
+            using (var form = new ChartOfAccountsForm(previewMode: true))
             {
                 form.ShowInTaskbar = false;
                 form.StartPosition = FormStartPosition.Manual;
@@ -310,7 +309,7 @@ namespace telvitia
                     using (Form applyTarget = new Form()) { UiTheme.Apply(applyTarget); }
                     foreach (bool english in new[] { false, true })
                     {
-                        using (var form = new ChartOfAccountsForm(allowParentSelection: true, englishMode: english))
+                        using (var form = new ChartOfAccountsForm(previewMode: true, presentationLeftToRight: english))
                         {
                             form.ShowInTaskbar = false; form.StartPosition = FormStartPosition.Manual; form.Location = new Point(-20000, -20000); form.Show();
                             // The form starts at its minimum outer size, so the first viewport

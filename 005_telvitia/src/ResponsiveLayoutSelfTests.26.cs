@@ -24,7 +24,7 @@ internal static partial class ResponsiveLayoutSelfTests
                 telvitia.Properties.Setings.Default.ThemeMode = theme;
                 // The whole scenario is built in each theme, because both themes have to pass the
                 // same behaviour checks.
-                using var form = new JournalEntriesQuickForm(canWrite: true);
+                using var form = new JournalEntriesQuickForm(previewMode: true);
                 form.ShowInTaskbar = false;
                 form.StartPosition = FormStartPosition.Manual;
                 // A far negative location keeps the window off-screen while it still gets real
@@ -341,7 +341,7 @@ internal static partial class ResponsiveLayoutSelfTests
 
     private static void VerifyJournalEntriesQuickLayout()
     {
-        using var form = new JournalEntriesQuickForm(canWrite: true);
+        using var form = new JournalEntriesQuickForm(previewMode: true);
         form.ShowInTaskbar = false;
         form.StartPosition = FormStartPosition.Manual;
         form.Location = new Point(-20000, -20000);
