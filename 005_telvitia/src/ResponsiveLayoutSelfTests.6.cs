@@ -22,7 +22,7 @@ namespace telvitia
                         telvitia.Properties.Setings.Default.ThemeMode = mode;
                         // Placing the form at -20000 keeps it off-screen while it is still really
                         // shown and laid out.
-                        using var form = new CommercialSalesReturnForm(Guid.NewGuid(), manager: true, english: english);
+                        using var form = new CommercialSalesReturnForm(Guid.NewGuid(), previewMode: true, presentationLeftToRight: english);
                         form.ShowInTaskbar = false; form.StartPosition = FormStartPosition.Manual;
                         form.Location = new Point(-20000, -20000); form.Show();
                         var reason = Require<TextBox>(form, "commercialReturnReason");
@@ -113,7 +113,7 @@ namespace telvitia
             {
                 // English is tested first here, the reverse of the other checks, so language state
                 // left over from an earlier form is also exercised.
-                using var form = new CommercialSalesReturnHistoryForm(Guid.NewGuid(), manager: true, english);
+                using var form = new CommercialSalesReturnHistoryForm(Guid.NewGuid(), previewMode: true, english);
                 form.ShowInTaskbar = false; form.StartPosition = FormStartPosition.Manual;
                 form.Location = new Point(-20000, -20000); form.Show();
                 var grid = Require<DataGridView>(form, "commercialReturnHistoryGrid");
@@ -163,7 +163,7 @@ namespace telvitia
                     foreach (bool english in new[] { false, true })
                     {
                         telvitia.Properties.Setings.Default.ThemeMode = mode;
-                        using var form = new QuarantineResolutionForm(manager: true, english: english);
+                        using var form = new QuarantineResolutionForm(previewMode: true, presentationLeftToRight: english);
                         form.ShowInTaskbar = false; form.StartPosition = FormStartPosition.Manual;
                         form.Location = new Point(-20000, -20000); form.Show();
                         var reason = Require<TextBox>(form, "quarantineResolutionReason");

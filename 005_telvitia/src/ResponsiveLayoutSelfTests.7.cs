@@ -194,7 +194,7 @@ namespace telvitia
                     // The English variant is checked separately. It must drop right-to-left both
                     // on the form and in its mirrored layout, and its action flow must run left to
                     // right.
-                    using (var englishForm = new CommercialSalesReturnForm(Guid.NewGuid(), true, isEnglish: true))
+                    using (var englishForm = new CommercialSalesReturnForm(Guid.NewGuid(), true, presentationLeftToRight: true))
                     {
                         englishForm.ShowInTaskbar = false;
                         englishForm.StartPosition = FormStartPosition.Manual;
@@ -322,7 +322,7 @@ namespace telvitia
                         }
                     }
 
-                    using (var englishForm = new CommercialSalesReturnHistoryForm(Guid.NewGuid(), true, isEnglish: true))
+                    using (var englishForm = new CommercialSalesReturnHistoryForm(Guid.NewGuid(), true, presentationLeftToRight: true))
                     {
                         englishForm.ShowInTaskbar = false;
                         englishForm.StartPosition = FormStartPosition.Manual;
@@ -468,7 +468,7 @@ namespace telvitia
                         }
                     }
 
-                    using (var englishForm = new QuarantineResolutionForm(true, isEnglish: true))
+                    using (var englishForm = new QuarantineResolutionForm(true, presentationLeftToRight: true))
                     {
                         englishForm.ShowInTaskbar = false;
                         englishForm.StartPosition = FormStartPosition.Manual;
