@@ -151,7 +151,7 @@ internal static partial class ResponsiveLayoutSelfTests
 
             // English must left-align the title and collapse the cards to one reading column. The
             // button's accessible name must follow the language too.
-            localized.ApplyPresentation(useEnglish: true);
+            localized.ApplyPresentation(true);
             antdSettingsHost.PerformLayout();
             if (localized.Text != "Settings" ||
                 Require<Label>(localized, "lblTitle").Text != "Settings" ||
@@ -162,7 +162,7 @@ internal static partial class ResponsiveLayoutSelfTests
                 throw new InvalidOperationException("English settings presentation or card order is incomplete.");
             // Switching back must restore the Arabic text and right alignment. This proves the
             // presentation swap works in both directions, not just once.
-            localized.ApplyPresentation(useEnglish: false);
+            localized.ApplyPresentation(false);
             if (localized.Text != "الإعدادات" ||
                 Require<Label>(localized, "lblTitle").Text != "الإعدادات" ||
                 Require<Label>(localized, "lblTitle").TextAlign != ContentAlignment.MiddleRight ||
@@ -198,7 +198,7 @@ internal static partial class ResponsiveLayoutSelfTests
         VerifyTaxSharedShell();
 
         // This form is created without a database-backed save. Save must therefore start disabled.
-        using (var form = new TaxSettingsForm(defaultsAreEditable: true))
+        using (var form = new TaxSettingsForm(previewMode: true))
         {
             var save = Require<AntdUI.Button>(form, "btnSaveTaxSettings");
             if (save.Enabled)
@@ -297,7 +297,7 @@ internal static partial class ResponsiveLayoutSelfTests
 
         // This is the English instance of the form. Both the window and the country combo must be
         // LTR, and the status text must start with the preview notice.
-        using (var form = new TaxSettingsForm(defaultsAreEditable: true, isEnglish: true))
+        using (var form = new TaxSettingsForm(previewMode: true, presentationLeftToRight: true))
         {
             Prepare(form, new Size(640, 500));
             var title = Require<Label>(form, "taxSettingsTitle");
@@ -321,7 +321,7 @@ internal static partial class ResponsiveLayoutSelfTests
                 throw new InvalidOperationException("Tax settings English preview must explain the policy without enabling save.");
         }
 
-        using (var form = new EmployeeOperationPermissionsForm("preview", "مستخدم المعاينة", showPreviewHint: true))
+        using (var form = new EmployeeOperationPermissionsForm("preview", "مستخدم المعاينة", previewMode: true))
         {
             form.ShowInTaskbar = false;
             form.StartPosition = FormStartPosition.Manual;
@@ -382,7 +382,7 @@ internal static partial class ResponsiveLayoutSelfTests
             // The override cell stores the Arabic code, not display text. The English pass below
             // expects the same stored value with only its formatted value translated.
             permissionsGrid.Rows[0].Cells["Override"].Value = "سماح";
-            form.ApplyPresentation(useEnglish: true);
+            form.ApplyPresentation(true);
             foreach (var size in new[] { new Size(620, 500), new Size(960, 640), new Size(1366, 768) })
             {
                 Prepare(form, size);
@@ -425,7 +425,7 @@ internal static partial class ResponsiveLayoutSelfTests
 
             // Returning to Arabic must mirror the layout and keep the same stored override code.
             // It must not raise any combo errors along the way.
-            form.ApplyPresentation(useEnglish: false);
+            form.ApplyPresentation(false);
             Prepare(form, new Size(620, 500));
             if (form.RightToLeft != RightToLeft.Yes ||
                 !form.RightToLeftLayout ||
@@ -468,7 +468,7 @@ internal static partial class ResponsiveLayoutSelfTests
 
         VerifySaudiSharedComponents();
 
-        using (var form = new SaudiCommercialSettingsForm(propertyFallbackPreview: true))
+        using (var form = new SaudiCommercialSettingsForm(previewMode: true))
         {
             form.ShowInTaskbar = false;
             form.StartPosition = FormStartPosition.Manual;
@@ -546,7 +546,7 @@ internal static partial class ResponsiveLayoutSelfTests
 
         // This is the English instance of the compliance form. It must show English titles and
         // mode names in an LTR grid, with save still disabled.
-        using (var englishForm = new SaudiCommercialSettingsForm(propertyFallbackPreview: true, isEnglish: true))
+        using (var englishForm = new SaudiCommercialSettingsForm(previewMode: true, presentationLeftToRight: true))
         {
             Prepare(englishForm, new Size(960, 640));
             var englishTitle = Require<Label>(englishForm, "saudiCommercialTitle");
