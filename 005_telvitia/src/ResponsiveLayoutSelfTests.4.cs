@@ -184,11 +184,11 @@ internal static partial class ResponsiveLayoutSelfTests
         try
         {
             using var cancelAction = DesktopComponents.Action(
-                "styleCancel", "إلغاء", AppIcon.Close, compact: false);
+                "styleCancel", "إلغاء", AppIcon.Close);
             using var deleteAction = DesktopComponents.Action(
-                "styleDelete", "حذف", AppIcon.Delete, compact: false);
+                "styleDelete", "حذف", AppIcon.Delete);
             using var dismissAction = DesktopComponents.Action(
-                "styleDismiss", "Close", AppIcon.Close, compact: false);
+                "styleDismiss", "Close", AppIcon.Close);
             // The style is applied once, before any loop, so every later pass tests whether it
             // persists and not whether it can be set again.
             DesktopComponents.StyleOutlinedFooterAction(cancelAction, false);

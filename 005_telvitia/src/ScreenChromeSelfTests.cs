@@ -50,7 +50,7 @@ namespace telvitia
                                 header.Controls.Add(subtitle);
                                 form.ClientSize = new Size(width, 480);
                                 form.CreateControl();
-                                ScreenChrome.Apply(form, header, title, subtitle, 0, sizeBody: true, icon: AppIcon.Settings);
+                                ScreenChrome.Apply(form, header, title, subtitle, 0, dockTop: true, icon: AppIcon.Settings);
                                 // Synthetic text is deliberately long and may wrap at 320px, so
                                 // single-line rendering is not required here; only production
                                 // screens must fit on one line.
@@ -107,7 +107,7 @@ namespace telvitia
                 new Case("Medicine", english => new Medicine(true, english)),
                 new Case("Employees", english => new Agent(true, english)),
                 new Case("Manufacturers", english => new Manufacturer(true, english)),
-                new Case("Customers", english => new CustomerSupplierManagementForm(retailAsExclusionDefault: false, compactHistoryDisclosure: true, englishSource: english)),
+                new Case("Customers", english => new CustomerSupplierManagementForm(selectionMode: false, previewMode: true, presentationLeftToRight: english)),
                 new Case("ChartOfAccounts", english => new ChartOfAccountsForm(true, english)),
                 new Case("Journal", _ => new JournalEntriesForm("Page header contract", "Manual", true)),
                 new Case("ReceiptVoucher", _ => new ReceiptVoucherForm("ReceiptExternal", true)),
