@@ -32,7 +32,7 @@ namespace telvitia
                         checks++;
                     }
                     foreach (string kind in new[] { "ReceiptInternal", "ReceiptExternal", "ReceiptMulti", "PaymentInternal", "PaymentExternal", "PaymentMulti" })
-                        using (var voucher = new VoucherForm(kind, hidden: true, englishOverride: english))
+                        using (var voucher = new VoucherForm(kind, true, english))
                         {
                             if (!TryVerify(voucher, theme, english, kind)) failures++;
                             checks++;

@@ -153,7 +153,7 @@ namespace telvitia
                         FileShare.ReadWrite | FileShare.Delete);
                     producer.Write(First, 0, First.Length);
                     producer.Flush(true);
-                }, timeoutMilliseconds: 10000);
+                }, completionTimeoutMilliseconds: 10000);
                 // Sampled before the remaining bytes are written, so completing here would mean
                 // the helper committed a partial file.
                 bool finishedWhileWriting = export.IsCompleted;
@@ -184,7 +184,7 @@ namespace telvitia
             using (new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 export = PdfExportHelper.WritePdfCompleteFileAsync(target,
-                    path => File.WriteAllBytes(path, First), timeoutMilliseconds: 10000);
+                    path => File.WriteAllBytes(path, First), completionTimeoutMilliseconds: 10000);
                 Check(!export.IsCompleted && File.ReadAllBytes(target).SequenceEqual(Previous),
                     "Locked destination was overwritten or completed early.");
             }

@@ -200,7 +200,7 @@ namespace telvitia
                     new InventoryContextProbe(),
                     new OperationActor { UserName = "original-user", UserRole = "original-role" },
                     () => context,
-                    readService: async));
+                    contextKey: null, reads: async));
                 var load = typeof(InventoryMovementForm).GetMethod("LoadMovementAsync", Flags);
                 var lookup = new TaskCompletionSource<IReadOnlyList<InventoryMedicineLookupRow>>();
                 async.Lookup = () => lookup.Task;

@@ -30,7 +30,7 @@ namespace telvitia
             // The Arabic form runs first, and it leaves the fakes' counters and the LowStock list
             // changed for the forms that come after it.
             using (var arabic = new SolrorioInsightsForm(catalog, insights, invoices,
-                DatabaseCatalogKind.Solrorio, verificationMode: true, english: false))
+                DatabaseCatalogKind.Solrorio, previewOnly: true, leftToRight: false))
             {
                 Wait(arabic.LoadForVerificationAsync());
                 assert(catalog.BranchCalls == 1, "Branches were not read exactly once");
@@ -116,7 +116,7 @@ namespace telvitia
                     "Empty low stock message is missing");
             }
             using (var english = new SolrorioInsightsForm(catalog, insights, invoices,
-                DatabaseCatalogKind.Solrorio, verificationMode: true, english: true))
+                DatabaseCatalogKind.Solrorio, previewOnly: true, leftToRight: true))
             {
                 Wait(english.LoadForVerificationAsync());
                 assert(english.Text == "Inventory insights" && english.RightToLeft == RightToLeft.No,
@@ -130,7 +130,7 @@ namespace telvitia
             // The SolrorioLite catalog kind is expected to report insights as unavailable and to
             // leave printing disabled.
             using (var lite = new SolrorioInsightsForm(catalog, insights, invoices,
-                DatabaseCatalogKind.SolrorioLite, verificationMode: true, english: false))
+                DatabaseCatalogKind.SolrorioLite, previewOnly: true, leftToRight: false))
             {
                 Wait(lite.LoadForVerificationAsync());
                 assert(Find<System.Windows.Forms.Label>(lite, "solrorioInsightsStatus").Text.Contains("SolrorioLite"),
@@ -141,7 +141,7 @@ namespace telvitia
             // Passing null insight and invoice services covers the form's message for a service
             // that could not be set up.
             using (var missing = new SolrorioInsightsForm(catalog, null, null,
-                DatabaseCatalogKind.Solrorio, verificationMode: true, english: false))
+                DatabaseCatalogKind.Solrorio, previewOnly: true, leftToRight: false))
             {
                 Wait(missing.LoadForVerificationAsync());
                 assert(Find<System.Windows.Forms.Label>(missing, "solrorioInsightsStatus").Text.Contains("تعذر تهيئة"),
