@@ -359,7 +359,7 @@ FROM dbo.AccountingVouchersTb WHERE VoucherType=N'ReceiptExternal' AND VoucherDa
                 // be denied before any SQL runs.
                 AssertAllowed("Old pinned voucher writer denies without SQL", !writer.IsCurrent);
                 ExpectEmployeeAdministrationDenied(() => writer.Service.Post(new VoucherPostRequest(
-                    "ReceiptExternal", DateTime.Today, "QA", "1000", 1m, "", "1000"), writer.Actor), "Old voucher writer session");
+                    "ReceiptExternal", DateTime.Today, "QA", "1000", 1m, "", "1000", null), writer.Actor), "Old voucher writer session");
                 // Re-login must clear the selected history, disable the editor, unbind the grid,
                 // empty the draft fields, and reset the date to today.
                 AssertAllowed("Live voucher retained editor/history is invalidated",
