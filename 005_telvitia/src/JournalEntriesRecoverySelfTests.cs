@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Resources;
 using System.Windows.Forms;
+using Panel = System.Windows.Forms.Panel;
 
 namespace telvitia
 {

@@ -9,6 +9,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Panel = System.Windows.Forms.Panel;
 using AntdUI;
 using PharmacyManagement.Application;
 using Settings = telvitia.Properties.Setings;
