@@ -813,7 +813,7 @@ internal static partial class ExcelWorkbookSelfTests
             if (ExcelDataExportService.GetSources().Count != 8
                 || ExcelDataExportService.GetSheetName("LegacySalesLines") != "سطور البيع القديمة (دون تاريخ محفوظ)"
                 || ExcelDataExportService.GetSources().Single(item => item.Key == "LegacySalesLines").UsesDateRange
-                || ExcelDataTransferForm.ImportDestinationForSource("LegacySalesLines") != ExcelDataTransferForm.ImportDestination.InvoiceLedger
+                || ExcelDataTransferForm.ImportDestinationForSource("LegacySalesLines") != ExcelDataTransferForm.ImportDestination.Invoices
                 || ExcelDataExportService.GetSheetName("CashLedger") != "حركات النقد المشترك"
                 || ExcelDataExportService.GetSheetName("CashBoxes") != "تعريفات صناديق النقد")
             {

@@ -1,4 +1,5 @@
 using AntdUI;
+using Panel = System.Windows.Forms.Panel;
 using PharmacyManagement.Domain;
 using PharmacyManagement.Application;
 using PharmacyManagement.Infrastructure.SqlServer;
@@ -14,7 +15,6 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Resources;
 using System.Windows.Forms;
-using Panel = System.Windows.Forms.Panel;
 
 namespace telvitia
 {

@@ -317,7 +317,7 @@ namespace telvitia
             }
             AuthenticationResult authenticated = ApplicationServices.Authentication.Authenticate(
                 new AuthenticationRequest { UserName = (string)job.Element("User"), Password = (string)job.Element("Password") });
-            Check(authenticated.Status == AuthenticationStatus.Authenticated && authenticated.EmployeeId == (string)job.Element("Employee") &&
+            Check(authenticated.Status == AuthenticationStatus.Success && authenticated.EmployeeId == (string)job.Element("Employee") &&
                 authenticated.Role == "Manager", "Quick restart actor not verified from owned SQL.");
             SessionContext.Start(authenticated.UserName, authenticated.Role, authenticated.EmployeeId);
             try
