@@ -18,22 +18,10 @@ namespace telvitia
 {
     public partial class Billing : Form, ICommerceShortcutHints
     {
-        private InvoicePrintSelection invoicePrintSelection;
-        private bool invoicePrintSelectionPending;
-        private int? selectedStockPreview;
-        private MedicineUnitPicker medicineUnitPicker;
+        // The other Billing fields, and the computed SalesRecoveryLocked, are declared in Billing.cs.
         private readonly Dictionary<DataGridViewRow, PharmacyManagement.Domain.MedicineUnitSelection> cartUnits =
             new();
-        private Dictionary<string, PharmacyManagement.Domain.MedicineUnitSelection>
-            savedUnitPresentation;
-        private MedicineUnitPresentationContext acceptedUnitOrigin;
-        private bool medicineBarcodeApplyingSelection;
-        private bool medicineCartPending;
-        private readonly bool previewMode;
-        private readonly bool presentationLeftToRight;
         private readonly List<(string itemName, int quantity)> tempTransaction = new List<(string, int)>();
-
-        internal bool SalesRecoveryLocked { get; }
 
         internal async Task<bool> TrySelectMedicineByBarcodeAsync()
         {
@@ -93,6 +81,9 @@ namespace telvitia
             await AddMedicineToCartAsync();
         }
 
+        // An older copy of AddMedicineToCartAsync. The fuller one (cancellation, currency context,
+        // read-actor checks) is in Billing.8.cs and is the one built; this copy stays out of the build.
+#if BILLING_LEGACY_CART_ADD
         internal async Task<bool> AddMedicineToCartAsync()
         {
             if (SalesRecoveryLocked) return false;
@@ -326,6 +317,7 @@ namespace telvitia
                 medicineCartPending = false;
             }
         }
+#endif
 
         private bool CanSellMedicineByExpiry(
             PharmacyManagement.Application.MedicineRecord medicine)

@@ -19,7 +19,7 @@ namespace telvitia
         /// Returns true only when a line was added or a duplicate replaced; every guard, refusal or
         /// cancellation returns false and leaves the cart unchanged.
         /// </summary>
-        private async Task<bool> AddMedicineToCartAsync()
+        internal async Task<bool> AddMedicineToCartAsync()
         {
             if (SalesRecoveryLocked)
                 return false;
@@ -315,7 +315,7 @@ namespace telvitia
             }
         }
 
-        private async Task<bool> LoadMedicineNamesAsync()
+        internal async Task<bool> LoadMedicineNamesAsync()
         {
             if (IsDisposed || Disposing)
                 return false;

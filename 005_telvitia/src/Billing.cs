@@ -40,7 +40,6 @@ namespace telvitia
         private readonly AntdUI.Button btnRefreshMedicineNames;
         private int? selectedStockPreview;
         private MedicineUnitPicker medicineUnitPicker;
-        private readonly Dictionary<DataGridViewRow, MedicineUnitSelection> cartUnits;
         private readonly bool unitCatalogEnabled;
         private Dictionary<string, MedicineUnitSelection> savedUnitPresentation;
         private MedicineUnitPresentationContext acceptedUnitOrigin;
@@ -101,7 +100,6 @@ namespace telvitia
         private Button historyAdvanced;
         private const string V = "اختر الدواء";
         private bool unifiedBarcodeNotFound;
-        private readonly List<(string, int)> tempTransaction;
         private readonly HashSet<string> _sessionBillLineIds;
         private string _currentCustomerId;
         private string _creditCustomerId;

@@ -34,8 +34,6 @@ namespace telvitia
 
         void OpenQuickSearch(object sender, EventArgs e) => OpenMedicineQuickSearch();
 
-        private bool isSavingPurchase;
-
         // Prints from the immutable snapshot taken at the first page. Live stock/profit refreshes and
         // printer/language changes after spooling starts cannot alter remaining pages.
         private void BeginPurchaseA4Print(object sender, System.Drawing.Printing.PrintEventArgs args)
