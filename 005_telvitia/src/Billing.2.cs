@@ -225,7 +225,7 @@ namespace telvitia
                     {
                         connection.Open();
                         fullCommercialMode = CommercialSchemaInstaller.IsFullCommercialModeRequested(
-                            connection);
+                            connection, null);
                     }
                     return salesRecovery.Submit(request, fullCommercialMode);
                 });
@@ -577,9 +577,9 @@ namespace telvitia
                 btnBillingCustomerType.AccessibleDescription = Present("يعرض نوع العميل فقط. اضغط لاختيار سجل محفوظ من شاشة العملاء والموردين.");
                 btnBillingCustomerType.IconSvg = OutlinedIcons.Svg(AppIcon.User, !presentationLeftToRight);
             }
-            SetPresentationText("lblCheckoutTitle", "ملخص الفاتورة", translate: true);
-            SetPresentationText("lblCheckoutPayment", "الدفع عند اعتماد الفاتورة", translate: true);
-            SetPresentationText("lblInvoiceNotes", "ملاحظة داخلية", translate: true);
+            SetPresentationText("lblCheckoutTitle", "ملخص الفاتورة", translateText: true);
+            SetPresentationText("lblCheckoutPayment", "الدفع عند اعتماد الفاتورة", translateText: true);
+            SetPresentationText("lblInvoiceNotes", "ملاحظة داخلية", translateText: true);
             SetPresentationText("btnSavePdf", presentationLeftToRight ? "Save PDF" : "حفظ PDF");
             ConfigureBillingAction(flowFooterButtons.Controls["btnSavePdf"] as AntdUI.Button,
                 "حفظ PDF", "حفظ PDF", AppIcon.Save);

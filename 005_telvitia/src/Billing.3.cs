@@ -233,7 +233,7 @@ namespace telvitia
         private void InitializeCustomerTypeIndicator()
         {
             btnBillingCustomerType = DesktopComponents.Action("btnBillingCustomerType", "نوع العميل: عميل عام",
-                AppIcon.User, accent: false);
+                AppIcon.User, primary: false);
             btnBillingCustomerType.AccessibleName = Present("نوع العميل: عميل عام");
             btnBillingCustomerType.AccessibleDescription = Present(
                 "يعرض نوع العميل فقط. اضغط لاختيار سجل محفوظ من شاشة العملاء والموردين.");

@@ -25,19 +25,9 @@ namespace telvitia
 
         internal async Task<bool> TrySelectMedicineByBarcodeAsync()
         {
-            string barcode = txtBarcode.Text.TrimEnd();
-            var found = ApplyMedicineBarcodeConnection();
-            if (found == null)
-            {
-                AppNotifications.Show(
-                    PresentFormat("لم يُحدد صنف للباركود {0}. حدّده يدوياً للمرة الأولى.", barcode),
-                    Present("الباركود"),
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Asterisk);
-                return false;
-            }
-
-            await RefreshSelectedMedicineAsync();
+            // The staged read (Billing.9.cs) looks the barcode up, selects the matching medicine
+            // and refreshes its stock; a missing or ambiguous barcode is reported in the status.
+            if (!await ProcessStagedMedicineBarcodeCoreAsync()) return false;
             txtBarcode.Clear();
             txtQuantity.Focus();
             txtQuantity.SelectAll();

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 using AntdUI;
+using Panel = System.Windows.Forms.Panel;
 
 namespace telvitia
 {

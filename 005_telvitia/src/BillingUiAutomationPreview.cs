@@ -12,7 +12,7 @@ namespace telvitia
         /// Billing screen forced into preview mode with the caller's language choice.
         /// </summary>
         internal BillingUiAutomationPreview(bool english)
-            : base(previewOnly: true, englishExperience: english)
+            : base(true, english)
         {
         }
 

@@ -1,8 +1,4 @@
 using AntdUI;
-using Execution;
-using PharmacyManagement.Application.Abstractions;
-using PharmacyManagement.Domain.Models;
-using Presentation.Desktop.Theming;
 using System;
 using System.Data;
 using System.Drawing;

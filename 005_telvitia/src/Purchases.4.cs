@@ -838,7 +838,7 @@ namespace telvitia
 
         private async void btnAddToPurchase_Click(object sender, EventArgs e)
         {
-            await AddMedicineToPurchaseAsync();
+            await AddMedicineToCartAsync();
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using _dgv2print;
 using telvitia.Properties;
 using PharmacyManagement.Application;
 using PharmacyManagement.Domain;

@@ -49,7 +49,7 @@ namespace telvitia
         private readonly bool presentationLeftToRight;
         private bool purchasesPresentationReady;
         private bool _commercialInventoryEnabled;
-        private SalesShortcutProfile shortcutProfile = SalesShortcutProfile.Default;
+        private SalesShortcutProfile shortcutProfile = SalesShortcutProfile.Defaults;
         private Action<string> cartCopyWriter = System.Windows.Forms.Clipboard.SetText;
         private bool purchaseHistoryRequiresReload;
         private readonly Func<IReadOnlyList<PharmacyManagement.Application.PurchaseHistoryRecord>>? purchaseHistoryLoader;
@@ -295,7 +295,7 @@ namespace telvitia
                 // line being added.
                 CancelSelectionRead();
                 CancelQuantityRead();
-                await AddMedicineToPurchaseAsync();
+                await AddMedicineToCartAsync();
             }
             finally { keyboardAddPending = false; }
         }

@@ -12,7 +12,7 @@ namespace telvitia
         /// chooses.
         /// </summary>
         internal PurchasesUiAutomationPreview(bool english)
-            : base(previewOnly: true, englishExperience: english)
+            : base(true, english)
         {
         }
     }
