@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using AntdUI;
 using PharmacyManagement.Application;
+using Panel = System.Windows.Forms.Panel;
 
 namespace telvitia
 {
@@ -531,6 +532,51 @@ namespace telvitia
         private bool ConfirmSave(int count)
         {
             return AppNotifications.Show(this, string.Format(T("حفظ {0} تعريف صندوق وإسناده؟ لن تُنشأ أرصدة أو قيود نقدية.", "Save {0} cashbox definitions and assignments? No balance or journal will be created."), count), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+        }
+
+        /// <summary>
+        /// Saves a pending import preview as one batch, or else the definition in the editor (the
+        /// selected stored box, or a new one). The list is read again afterwards; a failed re-read
+        /// after a committed save locks the screen instead of inviting a second save.
+        /// </summary>
+        private async Task SaveAsync()
+        {
+            if (previewOnly || busy || reloadRequired || !schemaAvailable) return;
+            IReadOnlyList<CashBoxInput> batch = pendingImport ?? new[]
+            {
+                new CashBoxInput
+                {
+                    CashBoxId = selectedId,
+                    Code = code.Text.Trim(),
+                    Name = boxName.Text.Trim(),
+                    IsActive = active.Checked,
+                    EmployeeId = (employee.SelectedItem as EmployeeChoice)?.Id ?? string.Empty
+                }
+            };
+            if (!confirmSave(batch.Count)) return;
+            SetBusy(true);
+            try
+            {
+                var actor = Actor();
+                await Task.Run(() => ApplicationServices.CashBoxes.SaveBatch(batch, actor));
+                pendingImport = null;
+                try
+                {
+                    saved = await Task.Run(() => ApplicationServices.CashBoxes.GetAll(actor));
+                }
+                catch (Exception reloadError)
+                {
+                    ApplyConfirmedReloadFailure(reloadError);
+                    return;
+                }
+                ClearEditor();
+                SetStatus("حُفظ {0} تعريف صندوق؛ لم تُنشأ أرصدة أو قيود نقدية.", "Saved {0} cashbox definitions; no cash balance or journal was created.", true, batch.Count);
+            }
+            catch (Exception ex)
+            {
+                UiTheme.ShowOperationIssue(this, Text, ex, english, status);
+            }
+            finally { SetBusy(false); }
         }
 
         private async Task ImportPreviewAsync()
