@@ -295,7 +295,7 @@ namespace telvitia
                 // line being added.
                 CancelSelectionRead();
                 CancelQuantityRead();
-                await AddMedicineToPurchaseAsync();
+                await AddMedicineToCartAsync();
             }
             finally { keyboardAddPending = false; }
         }
