@@ -53,6 +53,26 @@ namespace telvitia
         /// Any kind other than Purchase or Voucher, including CommercialSale, is labeled as a sale.
         /// </summary>
         internal static string KindText(string kind, bool english) { return kind == "Purchase" ? (english ? "Purchase" : "شراء") : kind == "Voucher" ? (english ? "Voucher" : "سند") : (english ? "Sale" : "بيع"); }
+        // Line columns come back under their SQL names (SqlDailyOperationsReadRepository); unknown names show as they are.
+        internal static string ColumnText(string name, bool english)
+        {
+            switch (name)
+            {
+                case "MedName": return english ? "Medicine" : "الصنف";
+                case "BuyingPrice": return english ? "Purchase price" : "سعر الشراء";
+                case "Sprice": case "UnitPrice": return english ? "Unit price" : "سعر الوحدة";
+                case "Quantity": return english ? "Quantity" : "الكمية";
+                case "TotalAmount": case "LineTotal": return english ? "Total" : "الإجمالي";
+                case "ProdDate": return english ? "Production date" : "تاريخ الإنتاج";
+                case "ExpDate": return english ? "Expiry date" : "تاريخ الانتهاء";
+                case "VoucherType": return english ? "Voucher type" : "نوع السند";
+                case "AccountCode": return english ? "Account code" : "رمز الحساب";
+                case "Amount": return english ? "Amount" : "المبلغ";
+                case "Notes": return english ? "Notes" : "ملاحظات";
+                case "JournalEntryId": return english ? "Journal entry" : "رقم القيد";
+                default: return name;
+            }
+        }
         void Require(string kind) { if (!CanRead(kind)) throw new UnauthorizedAccessException("تغيرت الجلسة أو صلاحية قراءة المستند."); }
         internal async Task<List<DailyOperation>> LoadAsync(DateTime day, CancellationToken token)
         {
