@@ -665,8 +665,16 @@ namespace telvitia
                 (AppIcon.Database, new[] { "قاعدة البيانات", "database" }),
                 (AppIcon.User, new[] { "مستخدم", "موظف", "user", "employee" }),
             };
+            string[] tokens = value.Split(new[] { ' ', '\t', '\n', '(', ')', '-', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            // English keys match a whole word, or the start of one for stems of five letters or
+            // more ("add" never matches "address"); Arabic keys may carry a joined prefix such as
+            // "و" or "ال", so they match inside a word.
+            Func<string, bool> matches = word => word.Contains(" ")
+                ? value.Contains(word)
+                : tokens.Any(token => word[0] >= 128 ? token.Contains(word)
+                    : token == word || (word.Length >= 5 && token.StartsWith(word, StringComparison.Ordinal)));
             foreach (var rule in rules)
-                if (rule.Words.Any(word => value.Contains(word))) return rule.Icon;
+                if (rule.Words.Any(matches)) return rule.Icon;
             return null;
         }
 
