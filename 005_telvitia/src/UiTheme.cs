@@ -1135,9 +1135,11 @@ namespace telvitia
 
         private static bool IsWriteOperation(string operation)
         {
-            string value = (operation ?? string.Empty).Trim().ToLowerInvariant();
-            return WriteVerbs.Any(verb => value.StartsWith(verb, StringComparison.Ordinal)
-                || value.Contains(" " + verb + " ") || value.StartsWith("ال" + verb, StringComparison.Ordinal));
+            // The operation names start with their verb: "حفظ الفاتورة", "save QA item".
+            string[] words = (operation ?? string.Empty).Trim().ToLowerInvariant()
+                .Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return false;
+            return WriteVerbs.Any(verb => words[0] == verb || words[0] == "ال" + verb);
         }
 
         private static bool ContainsArabic(string text)
