@@ -529,7 +529,13 @@ namespace telvitia
                 title.Font = AppFonts.CreateShared(11f, FontStyle.Bold);
                 title.Cursor = Cursors.Hand;
             }
-            if (subtitle != null) { subtitle.BackColor = Color.Transparent; subtitle.ForeColor = MutedText; subtitle.Cursor = Cursors.Hand; }
+            if (subtitle != null)
+            {
+                subtitle.BackColor = Color.Transparent;
+                subtitle.ForeColor = MutedText;
+                subtitle.Font = AppFonts.CreateShared(9.5f);
+                subtitle.Cursor = Cursors.Hand;
+            }
             if (chevron != null) { chevron.BackColor = Color.Transparent; chevron.ForeColor = MutedText; chevron.Cursor = Cursors.Hand; }
             if (click == null) return;
             // The whole card and each of its parts open the section. The previous handler is
