@@ -124,7 +124,7 @@ namespace telvitia
 
         private static Label NewLabel(string name, Font font)
         {
-            return new Label { Name = name, Font = font, AutoSize = false, BackColor = Color.Transparent, UseMnemonic = false };
+            return new Label { Name = name, Font = font, AutoSize = false, BackColor = Color.Transparent, UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft };
         }
 
         private void ApplyTheme()
@@ -469,6 +469,8 @@ namespace telvitia
                 if (!signedIn) return;
                 Throttle.Reset(user, connection);
                 SaveRememberedLogin(user, secret);
+                // The attempt is over; Home runs with this window idle behind it.
+                EndSignInAttempt();
                 OpenHome();
             }
             catch (UnauthorizedAccessException)
@@ -489,10 +491,15 @@ namespace telvitia
             }
             finally
             {
-                signingIn = false;
-                UseWaitCursor = false;
-                if (!IsDisposed) button1.Enabled = true;
+                EndSignInAttempt();
             }
+        }
+
+        private void EndSignInAttempt()
+        {
+            signingIn = false;
+            UseWaitCursor = false;
+            if (!IsDisposed) button1.Enabled = true;
         }
 
         private static bool IsConnectionFailure(Exception exception)
