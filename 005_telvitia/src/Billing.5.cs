@@ -18,38 +18,16 @@ namespace telvitia
 {
     public partial class Billing : Form, ICommerceShortcutHints
     {
-        private InvoicePrintSelection invoicePrintSelection;
-        private bool invoicePrintSelectionPending;
-        private int? selectedStockPreview;
-        private MedicineUnitPicker medicineUnitPicker;
+        // The other Billing fields, and the computed SalesRecoveryLocked, are declared in Billing.cs.
         private readonly Dictionary<DataGridViewRow, PharmacyManagement.Domain.MedicineUnitSelection> cartUnits =
             new();
-        private Dictionary<string, PharmacyManagement.Domain.MedicineUnitSelection>
-            savedUnitPresentation;
-        private MedicineUnitPresentationContext acceptedUnitOrigin;
-        private bool medicineBarcodeApplyingSelection;
-        private bool medicineCartPending;
-        private readonly bool previewMode;
-        private readonly bool presentationLeftToRight;
         private readonly List<(string itemName, int quantity)> tempTransaction = new List<(string, int)>();
-
-        internal bool SalesRecoveryLocked { get; }
 
         internal async Task<bool> TrySelectMedicineByBarcodeAsync()
         {
-            string barcode = txtBarcode.Text.TrimEnd();
-            var found = ApplyMedicineBarcodeConnection();
-            if (found == null)
-            {
-                AppNotifications.Show(
-                    PresentFormat("لم يُحدد صنف للباركود {0}. حدّده يدوياً للمرة الأولى.", barcode),
-                    Present("الباركود"),
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Asterisk);
-                return false;
-            }
-
-            await RefreshSelectedMedicineAsync();
+            // The staged read (Billing.9.cs) looks the barcode up, selects the matching medicine
+            // and refreshes its stock; a missing or ambiguous barcode is reported in the status.
+            if (!await ProcessStagedMedicineBarcodeCoreAsync()) return false;
             txtBarcode.Clear();
             txtQuantity.Focus();
             txtQuantity.SelectAll();
@@ -93,6 +71,9 @@ namespace telvitia
             await AddMedicineToCartAsync();
         }
 
+        // An older copy of AddMedicineToCartAsync. The fuller one (cancellation, currency context,
+        // read-actor checks) is in Billing.8.cs and is the one built; this copy stays out of the build.
+#if BILLING_LEGACY_CART_ADD
         internal async Task<bool> AddMedicineToCartAsync()
         {
             if (SalesRecoveryLocked) return false;
@@ -326,6 +307,7 @@ namespace telvitia
                 medicineCartPending = false;
             }
         }
+#endif
 
         private bool CanSellMedicineByExpiry(
             PharmacyManagement.Application.MedicineRecord medicine)

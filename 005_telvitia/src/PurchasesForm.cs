@@ -9,7 +9,6 @@ using PharmacyManagement.Domain;
 using PharmacyManagement.Infrastructure.SqlServer;
 using Panel = System.Windows.Forms.Panel;
 using TabControl = AntdUI.Tabs;
-using TabPage = AntdUI.TabPage;
 
 namespace telvitia
 {
@@ -33,8 +32,6 @@ namespace telvitia
         }
 
         void OpenQuickSearch(object sender, EventArgs e) => OpenMedicineQuickSearch();
-
-        private bool isSavingPurchase;
 
         // Prints from the immutable snapshot taken at the first page. Live stock/profit refreshes and
         // printer/language changes after spooling starts cannot alter remaining pages.
