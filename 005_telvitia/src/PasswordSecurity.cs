@@ -1,6 +1,6 @@
 // Password hashing for EmployeeTb1.EmpPassword, and the adapter that gives it to 004's EmployeeService.
 // Stored forms (SqlEmployeeRepository reports the two PBKDF2 forms as protected):
-//   PBKDF2-SHA256$iterations$salt$hash   current form, base64 salt (16 bytes) and hash (32 bytes)
+//   PBKDF2-SHA256$iterations$salt$hash   current form, base64 salt (16 bytes) and hash (32 bytes), 100000 iterations like the older form
 //   PBKDF2$iterations$salt$hash          older form, HMAC-SHA1; verifies and asks for an upgrade
 //   anything else                        plain text from old databases; verifies and asks for an upgrade
 using System;
@@ -14,7 +14,7 @@ namespace telvitia
         internal const int MinimumPasswordLength = EmployeeService.MinimumPasswordLength;
         private const string CurrentPrefix = "PBKDF2-SHA256$";
         private const string LegacyPrefix = "PBKDF2$";
-        private const int Iterations = 210000;
+        private const int Iterations = 100000;
         private const int SaltBytes = 16;
         private const int HashBytes = 32;
 
