@@ -515,7 +515,7 @@ internal static partial class ExcelWorkbookSelfTests
         try
         {
             ExcelWorkbookWriter.WriteCompleteFile(table, table.TableName, path);
-            // The mode passed is PurchaseTransaction, yet the sale group is still expected as
+            // The mode passed is ImportAndApprove, yet the sale group is still expected as
             // candidates[0], ahead of the purchase.
             IReadOnlyList<InvoiceImportCandidate> candidates = InvoiceImportWorkbook.Read(
                 path, InvoiceImportMode.ImportAndApprove, "Legacy");
@@ -641,6 +641,17 @@ internal static partial class ExcelWorkbookSelfTests
             return;
         }
         throw new InvalidOperationException("EXCEL_AMBIGUOUS_CELL_ACCEPTED: " + description);
+    }
+
+    /// <summary>
+    /// The export path must refuse with TException or a subtype; any other exception escapes and
+    /// fails the run, and completing normally is a failure.
+    /// </summary>
+    private static void ExpectExportRejection<TException>(Action action) where TException : Exception
+    {
+        try { action(); }
+        catch (TException) { return; }
+        throw new InvalidOperationException("EXCEL_EXPORT_NOT_REJECTED: " + typeof(TException).Name);
     }
 
     /// <summary>

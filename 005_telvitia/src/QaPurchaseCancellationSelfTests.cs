@@ -51,7 +51,7 @@ namespace telvitia
                 // The backup is checked before any query, so a wrong backup stops the run before a
                 // purchase is written.
                 QaTaxPolicySelfTests.VerifyBackup(connection, backupPath);
-                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection);
+                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection, null);
                 // The bounds equal the dates of the test lines, today minus 30 days and today plus
                 // two years. Because they are strict, the chosen item's stored dates always differ
                 // from the lines' dates, and the date-restore check after cancellation shows a
@@ -92,7 +92,7 @@ namespace telvitia
                 }
                 currency = Text(connection,
                     "SELECT TOP(1) CurrencyCode FROM dbo.CurrencySettingsTb WHERE IsSystemCurrency=1 ORDER BY CurrencyId;");
-                taxRate = AccountingService.GetEffectiveTaxRate(connection);
+                taxRate = AccountingService.GetEffectiveTaxRate(connection, null);
                 // An empty string here means no system currency row exists, because Text returns
                 // empty when the query finds no row.
                 Require(currency.Length > 0, "عملة النظام غير محددة في QA.");
@@ -126,7 +126,7 @@ namespace telvitia
                             // after the prefix, so each lot is distinct.
                             LineNumber = 1,
                             MedicineName = medicine,
-                            BuyingPrice = 1m,
+                            BuyingPrice = 1,
                             Quantity = 1,
                             BatchNumber = commercial ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                             ProductionDate = DateTime.Today.AddDays(-30),
@@ -276,7 +276,7 @@ namespace telvitia
                     PurchaseDate = DateTime.Now.Date,
                     CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 2m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 2, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddYears(2) } },
                 };
@@ -313,7 +313,7 @@ namespace telvitia
                     Notes = "QA later supplier debit blocks cancellation (MS-03); temporary owned clone",
                     PurchaseDate = DateTime.Now.Date, CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 2m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 2, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddYears(2) } },
                 };
@@ -356,7 +356,7 @@ namespace telvitia
                     Notes = "QA supplier settlement cancellation guard; temporary owned clone",
                     PurchaseDate = DateTime.Now.Date, CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 2m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 2, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddYears(2) } },
                 };
@@ -410,7 +410,7 @@ namespace telvitia
                         ActorRole = "Manager", Notes = "QA partial-lot consumption cancellation guard; temporary owned clone",
                         PurchaseDate = DateTime.Now, CommercialInventoryExpected = true,
                         Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                            BuyingPrice = 2m, Quantity = 2, BatchNumber = "QA-CXL-" + Guid.NewGuid().ToString("N"),
+                            BuyingPrice = 2, Quantity = 2, BatchNumber = "QA-CXL-" + Guid.NewGuid().ToString("N"),
                             ProductionDate = DateTime.Today.AddDays(-30), ExpiryDate = DateTime.Today.AddDays(14) } },
                     };
                     Require(partialPurchaseOperation.IssueForVerificationCommitted(partialPurchase).TotalAmount == 4m
@@ -490,7 +490,7 @@ namespace telvitia
                         {
                             new PurchaseInvoiceLineRequest
                             {
-                                LineNumber = 1, MedicineName = medicine, BuyingPrice = 1m, Quantity = 1,
+                                LineNumber = 1, MedicineName = medicine, BuyingPrice = 1, Quantity = 1,
                                 BatchNumber = commercial
                                     ? "QA-CXL-" + Guid.NewGuid().ToString("N") : string.Empty,
                                 ProductionDate = DateTime.Today.AddDays(-30),
@@ -601,7 +601,7 @@ namespace telvitia
                 Require(connection.Database == clone,
                     "اتصال فاتورة الواجهة ليس بنسخة QA المملوكة.");
                 QaTaxPolicySelfTests.VerifyBackup(connection, backupPath);
-                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection);
+                commercial = CommercialSchemaInstaller.IsFullCommercialMode(connection, null);
                 // Unlike Run, this filter has no upper expiry bound, because no date-restore check
                 // follows.
                 using (var command = new SqlCommand(commercial
@@ -620,7 +620,7 @@ namespace telvitia
                 }
                 currency = Text(connection,
                     "SELECT TOP(1) CurrencyCode FROM dbo.CurrencySettingsTb WHERE IsSystemCurrency=1 ORDER BY CurrencyId;");
-                taxRate = AccountingService.GetEffectiveTaxRate(connection);
+                taxRate = AccountingService.GetEffectiveTaxRate(connection, null);
                 Require(currency.Length > 0, "عملة النظام غير محددة في نسخة QA.");
             }
             // The prefix plus 16 uppercase hex characters gives a 26-character id that the caller
@@ -640,7 +640,7 @@ namespace telvitia
                     Notes = "QA-only live purchase cancellation UI fixture",
                     PurchaseDate = DateTime.Now, CommercialInventoryExpected = commercial,
                     Lines = new[] { new PurchaseInvoiceLineRequest { LineNumber = 1, MedicineName = medicine,
-                        BuyingPrice = 1m, Quantity = 1, BatchNumber = commercial
+                        BuyingPrice = 1, Quantity = 1, BatchNumber = commercial
                             ? "QA-CXL-UI-" + Guid.NewGuid().ToString("N") : string.Empty,
                         ProductionDate = DateTime.Today.AddDays(-30),
                         ExpiryDate = DateTime.Today.AddYears(2) } },

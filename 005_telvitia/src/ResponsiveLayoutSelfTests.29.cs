@@ -9,8 +9,8 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using AntdUI;
 using Panel = System.Windows.Forms.Panel;
+using AntdUI;
 using PharmacyManagement.Application;
 using Settings = telvitia.Properties.Setings;
 
