@@ -84,12 +84,12 @@ namespace telvitia
                                 "1000",
                                 1250.50m,
                                 0,
-                                "باراسيتامول 500 mg A&B"),
+                                "باراسيتامول 500 mg A&B", null),
                             new JournalLineValues(
                                 "2000",
                                 0,
                                 1250.50m,
-                                costCenterId: 7)
+                                null, costCenterId: 7)
                         });
                         int reads = 0;
                         int posts = 0;

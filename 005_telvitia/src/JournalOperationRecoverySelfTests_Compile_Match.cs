@@ -39,7 +39,7 @@ namespace telvitia
                 new DateTime(2026, 10, 5), "Manual", "قيد Cash 500 mg",
                 new[]
                 {
-                    new JournalLineValues("1000", 1250.50m, 0m, "مدين A&B"),
+                    new JournalLineValues("1000", 1250.50m, 0m, "مدين A&B", null),
                     new JournalLineValues("2000", 0m, 1250.50m, null, 7)
                 });
             int posts = 0; int reads = 0; int committed = 0;

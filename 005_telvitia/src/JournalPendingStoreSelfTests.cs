@@ -47,7 +47,7 @@ namespace telvitia
             var file = Path.Combine(directory, context + "-Manual.pending");
             var lines = new[]
             {
-                new JournalLineValues("1000", 1250.50m, 0, " باراسيتامول 500 mg\r\nA&B "),
+                new JournalLineValues("1000", 1250.50m, 0, " باراسيتامول 500 mg\r\nA&B ", null),
                 new JournalLineValues("2000", 0, 1250.50m, null, 7)
             };
             var pending = JournalPendingRequest.Create(

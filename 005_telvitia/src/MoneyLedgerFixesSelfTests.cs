@@ -78,8 +78,8 @@ namespace telvitia
             // Negative controls give hand-made broken lines to the contract to prove that it
             // rejects a missing entry, a wrong account and an unbalanced entry.
             Require(!SatisfiesMl04LedgerContract(new JournalLineValues[0], "1200", "4200", 10.00m), "العقدة لم تكشف السلوك المعطوب: حركة بقيمة 10 بلا قيد.");
-            Require(!SatisfiesMl04LedgerContract(new[] { new JournalLineValues("5000", 10.00m, 0m, "إتلاف"), new JournalLineValues("1200", 0m, 10.00m, "إتلاف") }, "5200", "1200", 10.00m), "العقدة لم تكشف استخدام حساب المصروفات 5000 بدل خسائر المخزون 5200.");
-            Require(!SatisfiesMl04LedgerContract(new[] { new JournalLineValues("5200", 10.00m, 0m, "إتلاف"), new JournalLineValues("1200", 0m, 9.00m, "إتلاف") }, "5200", "1200", 10.00m), "العقدة لم تكشف قيدًا غير متوازن.");
+            Require(!SatisfiesMl04LedgerContract(new[] { new JournalLineValues("5000", 10.00m, 0m, "إتلاف", null), new JournalLineValues("1200", 0m, 10.00m, "إتلاف", null) }, "5200", "1200", 10.00m), "العقدة لم تكشف استخدام حساب المصروفات 5000 بدل خسائر المخزون 5200.");
+            Require(!SatisfiesMl04LedgerContract(new[] { new JournalLineValues("5200", 10.00m, 0m, "إتلاف", null), new JournalLineValues("1200", 0m, 9.00m, "إتلاف", null) }, "5200", "1200", 10.00m), "العقدة لم تكشف قيدًا غير متوازن.");
         }
 
         /// <summary>

@@ -51,8 +51,8 @@ namespace telvitia
                 Func<string, string, JournalPostRequest> request = (id, account) => new JournalPostRequest(date,
                     "QAJournalAcceptance", id, "قيد مُتوازن 500 mg", new[]
                     {
-                        new JournalLineValues(debit, 1250.50m, 0m, "مدين"),
-                        new JournalLineValues(account, 0m, 1250.50m, "دائن")
+                        new JournalLineValues(debit, 1250.50m, 0m, "مدين", null),
+                        new JournalLineValues(account, 0m, 1250.50m, "دائن", null)
                     });
 
                 // Taken after login so the bootstrap employee and its login audit are already part

@@ -354,7 +354,7 @@ namespace telvitia
                 AssertAllowed("Quick actual old editor input denied", !form.TryReadQuickManualInput(out staleAmount, out staleCurrency, out staleError));
                 // One line with debit 1 and credit 0 is unbalanced, so an accepted session must
                 // fail in validation before any SQL write.
-                JournalPostRequest unbalanced = new JournalPostRequest(DateTime.Now, "Manual", null, "QA no SQL validation", new[] { new JournalLineValues("1000", 1m, 0m) });
+                JournalPostRequest unbalanced = new JournalPostRequest(DateTime.Now, "Manual", null, "QA no SQL validation", new[] { new JournalLineValues("1000", 1m, 0m, null, null) });
                 // The old session was created before relogin, so it must be refused before
                 // validation runs.
                 ExpectEmployeeAdministrationDenied(() => oldWriter.Service.Post(unbalanced, oldWriter.Actor), "Old pinned journal posting session rejected before validation/SQL");

@@ -37,7 +37,7 @@ namespace telvitia
             string medicine;
             string supplier;
             int initialStock;
-            decimal initialBuying;
+            int initialBuying;
             object initialProduction;
             object initialExpiry;
             string currency;

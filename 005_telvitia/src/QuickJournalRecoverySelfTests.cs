@@ -131,8 +131,8 @@ namespace telvitia
                             new DateTime(2026, 10, 5, 13, 45, 6), "Manual", "قيد مُشكّل Cash 500 mg A&B",
                             new[]
                             {
-                                new JournalLineValues("1000", amount, 0, "قيد مُشكّل Cash 500 mg A&B"),
-                                new JournalLineValues("2000", 0, amount, "قيد مُشكّل Cash 500 mg A&B")
+                                new JournalLineValues("1000", amount, 0, "قيد مُشكّل Cash 500 mg A&B", null),
+                                new JournalLineValues("2000", 0, amount, "قيد مُشكّل Cash 500 mg A&B", null)
                             });
                         var reads = 0;
                         var posts = 0;
@@ -335,7 +335,7 @@ namespace telvitia
                                     pending.Request.Date, "Manual", pending.Request.SourceId,
                                     "بيان مُصحح 500 mg",
                                     pending.Request.Lines
-                                        .Select(line => new JournalLineValues(line.AccountCode, line.Debit, line.Credit, "بيان مُصحح 500 mg"))
+                                        .Select(line => new JournalLineValues(line.AccountCode, line.Debit, line.Credit, "بيان مُصحح 500 mg", null))
                                         .ToArray()));
                                 rejected.CorrectRejected(corrected);
                                 // The correction changes the recovery state behind the form's
