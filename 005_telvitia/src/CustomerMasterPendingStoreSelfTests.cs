@@ -15,6 +15,11 @@ namespace telvitia
         /// Counts only passing checks, and the first failure aborts the run with its message.
         /// </summary>
         static void Check(bool v, string m) { if (!v) throw new Exception(m); checks++; }
+        /// <summary>
+        /// Fails unless the action throws T. Other exception types propagate unchanged.
+        /// </summary>
+        static void Throws<T>(Action run) where T : Exception
+        { try { run(); Check(false, typeof(T).Name + " expected"); } catch (T) { } }
 
         static CustomerMasterWriteAttempt Attempt(
             string source, string user = "owner", string role = "Manager",
