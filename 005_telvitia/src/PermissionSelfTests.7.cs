@@ -1,7 +1,6 @@
 namespace telvitia
 {
 	using PharmacyManagement.Application;
-	using PharmacyManagement.Domain.Security;
 	using System;
 	using System.Collections.Generic;
 	using System.Data;

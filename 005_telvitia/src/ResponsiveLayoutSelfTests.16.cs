@@ -1,4 +1,3 @@
-using telvitia.Common;
 using telvitia.Properties;
 using System;
 using System.Drawing;

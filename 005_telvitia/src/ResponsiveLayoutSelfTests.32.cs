@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PharmacyManagement.Application.SelfTests;
 using Button = AntdUI.Button;
 using Label = System.Windows.Forms.Label;
 using Panel = System.Windows.Forms.Panel;

@@ -7,22 +7,6 @@ using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using telvitia.Properties;
-using PharmacyManagement.Application.Constants;
-using PharmacyManagement.Application.Services.Companies;
-using PharmacyManagement.Application.Services.DrugItems;
-using PharmacyManagement.Application.Services.ExportTemplates;
-using PharmacyManagement.Application.Services.FiscalPeriods;
-using PharmacyManagement.Application.Services.Inventory;
-using PharmacyManagement.Application.Services.InventoryWarehouses;
-using PharmacyManagement.Application.Services.Journals;
-using PharmacyManagement.Application.Services.JournalTemplates;
-using PharmacyManagement.Application.Services.OpeningBalances;
-using PharmacyManagement.Application.Services.OwnData;
-using PharmacyManagement.Application.Services.Parties;
-using PharmacyManagement.Application.Services.PartyCategories;
-using PharmacyManagement.Application.Services.TreasuryAccounts;
-using PharmacyManagement.Application.Services.Users;
-using PharmacyManagement.Infrastructure.Persistence.Repositories;
 using PharmacyManagement.Infrastructure.SqlServer;
 
 namespace telvitia

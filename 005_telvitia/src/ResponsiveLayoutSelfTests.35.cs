@@ -4,9 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PharmacyManagement.Application.Accounting;
-using PharmacyManagement.Domain.Entities;
-using PharmacyManagement.Domain.ValueObjects;
 using telvitia.Properties;
 
 namespace telvitia

@@ -11,12 +11,6 @@ using System.Windows.Forms;
 using AntdUI;
 using telvitia.Properties;
 using PharmacyManagement.Application;
-using PharmacyManagement.Application.Invoices;
-using PharmacyManagement.Application.Inventory;
-using PharmacyManagement.Domain.Customers;
-using PharmacyManagement.Domain.Invoices;
-using PharmacyManagement.Domain.Inventory;
-using PharmacyManagement.Domain.Suppliers;
 using PharmacyManagement.Infrastructure.SqlServer;
 
 namespace telvitia

@@ -5,8 +5,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AntdUI;
-using PharmacyManagement.Application.Contracts;
-using PharmacyManagement.Domain.Entities;
 using PharmacyManagement.Infrastructure.SqlServer;
 using Button = AntdUI.Button;
 using Form = System.Windows.Forms.Form;

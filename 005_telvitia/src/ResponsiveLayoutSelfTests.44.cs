@@ -1,4 +1,3 @@
-using AccessAntdControlLibrary;
 using AntdUI;
 using PharmacyManagement.Application;
 using System;

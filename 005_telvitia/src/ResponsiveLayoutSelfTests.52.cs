@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using AntdUI;
 using PharmacyManagement.Application;
-using PharmacyManagement.Domain.Entities;
 using telvitia.Properties;
 using Label = System.Windows.Forms.Label;
 using Panel = System.Windows.Forms.Panel;

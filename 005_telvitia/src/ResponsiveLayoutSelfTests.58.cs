@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using PharmacyManagement.Domain;
-using PharmacyManagement.Domain.Entities;
 
 namespace telvitia
 {

@@ -1,4 +1,3 @@
-using PharmacyManagement.Domain.Enums;
 using System;
 using System.Data;
 using System.Drawing;

@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using AntdUI;
 using PharmacyManagement.Application;
 using Domain = PharmacyManagement.Domain;
-using Logging = PharmacyManagement.Domain.Logging;
 
 namespace telvitia
 {
