@@ -48,7 +48,7 @@ namespace telvitia
                 MedicineRecord record = Record(name, service.GenerateAvailableBarcode(name, actor), company);
                 // Full commercial mode keeps aggregate stock under batch control, so the legacy
                 // medicine write must be refused there with nothing stored.
-                if (Convert.ToInt32(Scalar("SELECT CASE WHEN OBJECT_ID('dbo.CommercialOperationalSettingsTb','U') IS NOT NULL AND EXISTS (SELECT 1 FROM dbo.CommercialOperationalSettingsTb WHERE SettingKey=N'Mode' AND SettingValue=N'FullCommercial') THEN 1 ELSE 0 END;", null)) == 1)
+                if (Convert.ToInt32(Scalar("IF OBJECT_ID('dbo.CommercialOperationalSettingsTb','U') IS NULL SELECT 0 ELSE SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.CommercialOperationalSettingsTb WHERE SettingKey=N'Mode' AND SettingValue=N'FullCommercial') THEN 1 ELSE 0 END;", null)) == 1)
                 {
                     Boolean refused = false;
                     try { service.Create(record, actor); }
