@@ -343,6 +343,32 @@ internal sealed partial class InventoryOperationForm : InventoryDataForm
 
     public InventoryOperationForm(InventoryOperationMode mode) : this(mode, true) { }
 
+    /// <summary>
+    /// Builds one operation screen. Without loadData it is a preview that reads and posts nothing.
+    /// </summary>
+    internal InventoryOperationForm(InventoryOperationMode mode, bool loadData)
+        : base(GetTitle(mode), loadData)
+    {
+        this.mode = mode;
+        this.loadData = loadData;
+        medicine = new ComboBox { Name = "inventoryOperationMedicine", DropDownStyle = ComboBoxStyle.DropDownList };
+        currentQuantity = new Label { Name = "inventoryOperationBalance", Text = "-" };
+        currentQuantityFrame = DesktopComponents.ReadOnlyLabelFrame(currentQuantity, "inventoryOperationBalanceFrame");
+        quantity = DesktopComponents.Input("inventoryOperationQuantity", GetQuantityCaption(mode));
+        unitAmount = DesktopComponents.Input("inventoryOperationUnitAmount", mode == InventoryOperationMode.Receipt ? "تكلفة الوحدة" : "سعر الوحدة");
+        notes = new TextBox { Name = "inventoryOperationNotes", Multiline = true, WordWrap = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical };
+        notesFrame = DesktopComponents.NativeTextFrame(notes, "inventoryOperationNotesFrame", true);
+        preview = new Label { Name = "inventoryOperationPreview", Text = "-" };
+        previewFrame = DesktopComponents.ReadOnlyLabelFrame(preview, "inventoryOperationPreviewFrame");
+        inventoryStatusDetails = new ToolTip();
+        InitializeComponent(mode);
+        FormClosing += HandleInventoryFormClosing;
+        FormClosed += HandleInventoryFormClosed;
+        // A user-session change ends every read and write path of this window.
+        UiSessionSubscription.Attach(this, HandleDataSessionEnded);
+        ApplyPresentation(UiDirection.IsLeftToRight);
+    }
+
     internal void ApplyPresentation(bool useLeftToRight)
     {
         ApplyInventoryPresentation(useLeftToRight);
