@@ -10,7 +10,7 @@ internal static partial class AccountingReportsSessionSelfTests
 {
     internal static void Run()
     {
-        var request = new AccountingReportReadRequest("Tax", System.DateTime.Today, System.DateTime.Today);
+        var request = new AccountingReportReadRequest("Tax", System.DateTime.Today, System.DateTime.Today, null, false, false);
         bool current = true;
         var actor = new OperationActor { UserName = "report", UserRole = "Manager" };
         var repository = new Probe();
@@ -103,6 +103,17 @@ internal static partial class AccountingReportsSessionSelfTests
     static void Check(bool condition, string message)
     {
         if (!condition) throw new System.Exception(message);
+    }
+
+    /// <summary>
+    /// Passes only when the action throws TException or a subtype; any other exception escapes
+    /// and fails the run.
+    /// </summary>
+    static void Reject<TException>(System.Action action) where TException : System.Exception
+    {
+        try { action(); }
+        catch (TException) { return; }
+        throw new System.Exception("Expected " + typeof(TException).Name + " was not thrown");
     }
 
     sealed class Probe : IAccountingReportsReadRepository

@@ -13,7 +13,7 @@ namespace telvitia
         }
 
         private readonly TextBox search = new() { Name = "inventoryStockSearch", BorderStyle = UiMetrics.HiddenBorder, Font = UiMetrics.BodyFont };
-        private readonly AntdUI.Panel searchFrame = new() { Name = "inventoryStockSearchFrame", Radius = UiMetrics.ControlRadius, Padding = new System.Drawing.Padding(2, 0, 2, 0), TabStop = false };
+        private readonly AntdUI.Panel searchFrame = new() { Name = "inventoryStockSearchFrame", Radius = UiMetrics.ControlRadius, Padding = new System.Windows.Forms.Padding(2, 0, 2, 0), TabStop = false };
         private readonly AntdUI.Checkbox includeZero = new() { Name = "inventoryStockIncludeZero", Text = "إظهار الأرصدة الصفرية", Checked = false, AutoFocus = false, Font = UiMetrics.CaptionFont };
         private InventoryStockReadSession? stockReadSession;
         private System.Threading.CancellationTokenSource? stockReadCancellation;
@@ -87,8 +87,8 @@ namespace telvitia
             ClearStockResult();
             var request = new PharmacyManagement.Application.InventoryStockReadRequest(
                 lotMode
-                    ? PharmacyManagement.Application.InventoryStockReadMode.Lots
-                    : PharmacyManagement.Application.InventoryStockReadMode.Items,
+                    ? PharmacyManagement.Application.InventoryStockReadMode.CommercialLots
+                    : PharmacyManagement.Application.InventoryStockReadMode.Basic,
                 search.Text,
                 includeZero.Checked);
             UiTheme.SetStatus(StatusLabel, Present("جارٍ تحميل بيانات المخزون..."));

@@ -64,7 +64,7 @@ namespace telvitia
         {
             return new InvoiceTotals
             {
-                PriceTaxMode = CommercialPriceTaxMode.TaxInclusive,
+                PriceTaxMode = CommercialPriceTaxMode.Inclusive,
                 GrossTotal = net,
                 DiscountTotal = 0m,
                 TaxableTotal = InvoiceTotalsCalculator.Round(net - tax),
@@ -542,7 +542,7 @@ VALUES (@Id,@Name,N'000000000',N'QA MoneySales',@Total,GETDATE(),@User,N'QA Mone
                         UnitPrice = unitPrice,
                         LineDiscount = 0m,
                         TaxRatePercent = 0m,
-                        PriceTaxMode = CommercialPriceTaxMode.TaxInclusive
+                        PriceTaxMode = CommercialPriceTaxMode.Inclusive
                     }
                 }
             };
@@ -608,7 +608,7 @@ VALUES (@Id,@Name,N'000000000',N'QA MoneySales',@Total,GETDATE(),@User,N'QA Mone
                             {
                                 OriginalSaleAllocationId = sale.AllocationId,
                                 Quantity = 1m,
-                                Disposition = CommercialReturnDisposition.Sellable
+                                Disposition = CommercialReturnDisposition.Restock
                             }
                         }
                     }
@@ -774,7 +774,7 @@ WHERE e.SourceType=N'CommercialSalesReturn' AND e.SourceId=@Id;", "@Id", returnB
         private static void RunSupplierActivityGuardLiveScenario(SqlConnection connection, SqlTransaction transaction, string runToken, List<string> trackedJournalSources)
         {
             string notes = "QA-MS3-" + runToken;
-            Step("purchase-journal", () => AccountingService.PostPurchaseInvoiceWithCurrency(connection, transaction, notes, 100m, "QA MoneySales purchase " + notes, DateTime.UtcNow, QaUser, "Payable"));
+            Step("purchase-journal", () => AccountingService.PostPurchaseInvoiceWithCurrency(connection, transaction, notes, 100m, "QA MoneySales purchase " + notes, DateTime.UtcNow, QaUser, "Payable", null));
             trackedJournalSources.Add(notes);
             System.Collections.Generic.List<JournalLineInput> originalJournal = new System.Collections.Generic.List<JournalLineInput>
             {
@@ -796,7 +796,7 @@ WHERE e.SourceType=N'CommercialSalesReturn' AND e.SourceId=@Id;", "@Id", returnB
                 "2000",
                 "1000",
                 50m,
-                "QA MS-03 payment " + runToken);
+                "QA MS-03 payment " + runToken, null);
             VoucherPostResult payment = Step("supplier-payment-voucher", () => SqlVoucherPostRepository.PostInTransaction(
                 connection,
                 transaction,
