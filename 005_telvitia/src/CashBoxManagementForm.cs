@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using AntdUI;
 using Panel = System.Windows.Forms.Panel;
 using PharmacyManagement.Application;
-using Panel = System.Windows.Forms.Panel;
 
 namespace telvitia
 {
