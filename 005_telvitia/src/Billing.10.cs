@@ -501,16 +501,16 @@ namespace telvitia
             string phone = cmbCustomerPhone.Text.Trim();
             string name = cmbCustomerName.Text.Trim();
             if (!string.IsNullOrWhiteSpace(phone))
-                await SelectCustomerAsync(CustomerReferenceKind.PhoneNumber, phone);
+                await SelectCustomerAsync(CustomerReferenceKind.ByPhone, phone);
             else
-                await SelectCustomerAsync(CustomerReferenceKind.CustomerName,
+                await SelectCustomerAsync(CustomerReferenceKind.ByName,
                     string.IsNullOrWhiteSpace(name) ? "عميل عام" : name);
         }
 
         private async void cmbCustomerName_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (customerApplying != 0) return;
-            await SelectCustomerAsync(CustomerReferenceKind.CustomerName, cmbCustomerName.Text.Trim());
+            await SelectCustomerAsync(CustomerReferenceKind.ByName, cmbCustomerName.Text.Trim());
         }
 
         private void btnApplyDiscount_Click(object sender, EventArgs e)

@@ -12,6 +12,33 @@ namespace telvitia
         {
         }
 
+        /// <summary>
+        /// Without loadData the form is a preview that never reads. The factory is the read session
+        /// a refresh uses; the real screen captures the application's session for the signed-in
+        /// user.
+        /// </summary>
+        internal InventoryStockReportForm(bool lotMode, bool loadData,
+            Func<InventoryStockReadSession>? stockSessionFactory = null)
+            : base(lotMode ? "جرد التشغيلات والصلاحيات" : "كشف جرد المخزن", loadData)
+        {
+            this.lotMode = lotMode;
+            this.loadData = loadData;
+            this.stockSessionFactory = stockSessionFactory ?? ApplicationServices.CreateInventoryStockReadSession;
+            InitializeComponent();
+            SetStockOutputReady(false);
+            // A session change drops the shown balances and the read session, so the next refresh
+            // reads under the new user.
+            UiSessionSubscription.Attach(this, () =>
+            {
+                if (!loadData) return;
+                CancelStockRead();
+                stockReadSession = null;
+                ClearStockResult();
+                UiTheme.SetStatus(StatusLabel, Present("تغيرت جلسة المستخدم. أعد تحميل القائمة."), false);
+            });
+            ApplyPresentation(UiDirection.IsLeftToRight);
+        }
+
         private readonly TextBox search = new() { Name = "inventoryStockSearch", BorderStyle = UiMetrics.HiddenBorder, Font = UiMetrics.BodyFont };
         private readonly AntdUI.Panel searchFrame = new() { Name = "inventoryStockSearchFrame", Radius = UiMetrics.ControlRadius, Padding = new System.Windows.Forms.Padding(2, 0, 2, 0), TabStop = false };
         private readonly AntdUI.Checkbox includeZero = new() { Name = "inventoryStockIncludeZero", Text = "إظهار الأرصدة الصفرية", Checked = false, AutoFocus = false, Font = UiMetrics.CaptionFont };

@@ -37,6 +37,41 @@ namespace telvitia
         {
         }
 
+        /// <summary>
+        /// Builds a short receipt or payment voucher editor for the given type. A preview shows the
+        /// editor without reading options or saving; leftToRight overrides the application
+        /// direction for this window only.
+        /// </summary>
+        internal VoucherForm(string type, bool preview, bool? leftToRight = null)
+            : base(GetVoucherTitle(type))
+        {
+            voucherType = type;
+            voucherPreview = preview;
+            voucherLeftToRight = leftToRight ?? UiDirection.IsLeftToRight;
+            voucherDate = DesktopComponents.DatePicker("legacyVoucherDate", "تاريخ السند", DateTime.Today);
+            party = CreateLegacyVoucherText("legacyVoucherParty", "الطرف");
+            account = new ComboBox { Name = "legacyVoucherAccount", DropDownStyle = ComboBoxStyle.DropDownList, Font = AppFonts.Create(10F) };
+            amount = DesktopComponents.Input("legacyVoucherAmount", "المبلغ");
+            notes = CreateLegacyVoucherText("legacyVoucherNotes", "ملاحظات");
+            voucherStatus = new Label();
+            BuildEditor();
+            party.TextChanged += OnVoucherTextChanged;
+            notes.TextChanged += OnVoucherTextChanged;
+            // Ctrl+C on the history goes through SelectedVoucherHistoryText only.
+            Grid.ClipboardCopyMode = DataGridViewClipboardCopyMode.Disable;
+            Grid.KeyDown += OnVoucherGridKeyDown;
+            Grid.CellFormatting += OnVoucherGridCellFormatting;
+            Grid.RightToLeftChanged += OnVoucherGridRightToLeftChanged;
+            Shown += OnVoucherShown;
+            Activated += OnVoucherActivated;
+            DpiChanged += OnVoucherPresentationChanged;
+            FormClosing += OnVoucherFormClosing;
+            FormClosed += OnVoucherFormClosed;
+            // A logout or login elsewhere clears the draft of the old session at once.
+            UiSessionSubscription.Attach(this, CheckVoucherContext);
+            ApplyVoucherPresentation();
+        }
+
         private string VoucherText(string arabic, string english) => voucherLeftToRight ? english : arabic;
         private string VoucherText(string text) => voucherLeftToRight ? UiLanguageCatalog.Translate(text) : text;
 
