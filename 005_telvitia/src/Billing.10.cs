@@ -568,6 +568,48 @@ namespace telvitia
             }
         }
 
+        /// <summary>
+        /// QA verification: builds the real POS request for one unit of a medicine at a 5%
+        /// discount, with the draft currency frozen as the screen does, without issuing it.
+        /// </summary>
+        internal SalesInvoiceIssueRequest PrepareQaVerificationSalesRequest(string medicine, int price, string ownerToken)
+        {
+            PrepareQaVerificationCart(medicine, price, ownerToken);
+            return CreateSalesIssueRequest(string.Empty, "عميل عام", "000000000", "عام",
+                CalculateNetTotal(CalculateGrossTotal()), SessionContext.CurrentUser, DateTime.Now, "QA verification");
+        }
+
+        /// <summary>
+        /// QA verification: issues that same one-line invoice through the screen's save path and
+        /// returns the saved reference.
+        /// </summary>
+        internal string SaveQaVerificationInvoice(string medicine, int price, string ownerToken)
+        {
+            PrepareQaVerificationCart(medicine, price, ownerToken);
+            SaveDetailsToDatabase(string.Empty, "عميل عام", "000000000", "عام",
+                CalculateNetTotal(CalculateGrossTotal()), SessionContext.CurrentUser, DateTime.Now, "QA verification");
+            return GetSavedSalesReference();
+        }
+
+        private void PrepareQaVerificationCart(string medicine, int price, string ownerToken)
+        {
+            // Writes are allowed only against the owned temporary QA clone.
+            QaSalesInvoiceSelfTests.RequireOwnedTemporaryQa(ownerToken);
+            var actor = MedicineReadActor();
+            // Read on a worker thread, so the wait cannot block on this form's UI context.
+            var snapshot = System.Threading.Tasks.Task.Run(() => (currencyReadService ?? ApplicationServices.CurrencyRead)
+                .GetSystemCurrencySnapshotAsync(actor, System.Threading.CancellationToken.None)).GetAwaiter().GetResult();
+            currencySnapshot = snapshot ?? throw new CurrencySnapshotUnavailableException();
+            currencyActor = actor;
+            currencyEmployee = SessionContext.CurrentEmployeeId;
+            currencyConnectionIsCurrent = ApplicationServices.CaptureRuntimeConnectionContext();
+            InitializeBillingGrid();
+            int row = BillingGV.Rows.Add(GenerateDraftBillId(), medicine, price, 1, (decimal)price);
+            BillingGV.Rows[row].Tag = 1;
+            _appliedDiscountPercent = 5m;
+            UpdateTotalAmount();
+        }
+
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Preview forms hold sample rows only; a running save check is held open by the
