@@ -39,10 +39,12 @@ namespace telvitia
             PurchasesGV.RowsRemoved += OnPurchaseRowsRemoved;
             PurchasesGV.RowsRemoved += PruneRemovedCartUnits;
             PurchaseHistoryGV.SelectionChanged += RefreshPurchaseHistoryActions;
-            // Each input cancels the reads that depend on it: the barcode its own read, the item
-            // text the selection and quantity reads, and the supplier the medicine names read.
+            // Each input cancels the reads that depend on it: the barcode its own read, typing in
+            // the item box the selection and quantity reads, and the supplier the names read.
+            // TextUpdate is raised only by typing, so a queued direction change of the item box
+            // leaves a barcode read running.
             txtBarcode.TextChanged += OnBarcodeInputChanged;
-            MediComboCb.TextChanged += OnSelectionInputChanged;
+            MediComboCb.TextUpdate += OnSelectionInputChanged;
             cmbSupplier.TextChanged += OnNamesInputChanged;
             lblProductSection.Click += OpenQuickSearch;
             // Only a close that went ahead stops the reads and releases recovery.
