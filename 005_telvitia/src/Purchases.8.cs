@@ -47,8 +47,10 @@ namespace telvitia
             MediComboCb.TextUpdate += OnSelectionInputChanged;
             cmbSupplier.TextChanged += OnNamesInputChanged;
             lblProductSection.Click += OpenQuickSearch;
-            // Only a close that went ahead stops the reads and releases recovery.
+            // A close that went ahead, or disposal without a close, stops the reads and releases
+            // recovery.
             FormClosed += OnPurchaseFormClosing;
+            Disposed += OnPurchaseFormClosing;
             SalesShortcutProfileStore.Changed += OnShortcutProfileChanged;
             Disposed += OnShortcutHintsDisposed;
 
