@@ -114,6 +114,8 @@ namespace AntdUI
         {
             base.OnLayout(levent);
             var editor = Editor;
+            // A derived input's own editor does not exist yet while the base constructor adds the box.
+            if (editor == null) return;
             int side = Math.Max(Padding.Left, radius / 2 + 2), end = EndSpace;
             bool rtl = RightToLeft == RightToLeft.Yes;
             var inner = new Rectangle(side + (rtl ? end : 0), Padding.Top + 1, Math.Max(1, Width - side * 2 - end), Math.Max(1, Height - Padding.Vertical - 2));
