@@ -33,7 +33,7 @@ namespace telvitia
             // with no cooldown.
             var remaining = new DateTime(state.NextAttemptUtcTicks, DateTimeKind.Utc) - DateTime.UtcNow;
             // Rounds up, so 0.2 s left reports 1; an expired cooldown reports 0.
-            remainingSeconds = Math.Max(0, (int)Math.Ceiling(remaining.TotalSeconds));
+            remainingSeconds = (int)Math.Ceiling(Math.Max(0, remaining.TotalSeconds));
             return remainingSeconds > 0;
         }
 
