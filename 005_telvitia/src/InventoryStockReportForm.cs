@@ -24,6 +24,21 @@ namespace telvitia
             this.lotMode = lotMode;
             this.loadData = loadData;
             this.stockSessionFactory = stockSessionFactory ?? ApplicationServices.CreateInventoryStockReadSession;
+            // The search box lives inside its frame, centred as DesktopComponents.NativeTextFrame
+            // places its editor, so the frame draws the border and the box stays borderless.
+            search.AccessibleRole = AccessibleRole.Text;
+            searchFrame.Controls.Add(search);
+            searchFrame.Resize += (s, e) =>
+            {
+                search.SetBounds(8, Math.Max(0, (searchFrame.ClientSize.Height - search.PreferredHeight) / 2), Math.Max(1, searchFrame.ClientSize.Width - 16), search.PreferredHeight);
+                searchFrame.Radius = DesktopDesignTokens.ActionRadius(searchFrame.Height);
+            };
+            search.Enter += (s, e) => searchFrame.BorderColor = UiTheme.Primary;
+            search.Leave += (s, e) => searchFrame.BorderColor = UiTheme.Border;
+            searchFrame.Click += (s, e) => search.Focus();
+            // The option is the accessible checkbox the other screens use; zero balances are shown
+            // until the user clears it, so a count sheet lists every item.
+            includeZero = new AccessibleAntdCheckbox { Name = includeZero.Name, Text = includeZero.Text, Checked = true, AutoFocus = false, Font = includeZero.Font };
             InitializeComponent();
             SetStockOutputReady(false);
             // A session change drops the shown balances and the read session, so the next refresh
