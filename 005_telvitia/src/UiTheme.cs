@@ -1196,8 +1196,8 @@ namespace telvitia
         }
 
         /// <summary>
-        /// Logs the failure, then tells the user which operation failed and the support code; the
-        /// status control, when given, keeps the same message with the code for screen readers.
+        /// Logs the failure, then tells the user which operation failed and the support code: in
+        /// the status control when one is given (inline, no dialog), otherwise in a notification.
         /// </summary>
         internal static void ShowOperationIssue(IWin32Window owner, string operation, Exception exception, bool leftToRight, Control status)
         {
@@ -1212,6 +1212,8 @@ namespace telvitia
             {
                 SetStatus(status, message.Replace("\n\n", " ").Replace('\n', ' '), false);
                 status.AccessibleDescription = supportCode ?? string.Empty;
+                // The screen's own status line carries the message and code; no dialog is raised.
+                return;
             }
             const string caption = "تعذر إكمال العملية";
             AppNotifications.Show(owner, message, leftToRight ? UiLanguageCatalog.Translate(caption) : caption,
