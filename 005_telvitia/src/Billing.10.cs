@@ -87,6 +87,9 @@ namespace telvitia
                 CancelPendingReadsOnDispose();
             };
             ConfigureWorkflowEnhancements();
+            // A new sign-in stops the medicine, customer and currency reads begun for the previous
+            // user, so none of their results reaches the new session's screen.
+            UiSessionSubscription.Attach(this, CancelMedicineReads);
 
             UiTheme.Apply(this);
             CommerceWorkspaceTheme.ApplyBilling(this);
