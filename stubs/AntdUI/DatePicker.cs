@@ -22,10 +22,12 @@ namespace AntdUI
             set
             {
                 var v = Clamp(value);
+                // The value is stored before the text is written, so a Text override already sees it.
+                bool changed = v != this.value;
+                this.value = v;
                 string text = v.HasValue ? v.Value.ToString(format, CultureInfo.InvariantCulture) : string.Empty;
                 if (box.Text != text && !(v.HasValue && Parse(box.Text) == v)) SetTextQuietly(text);
-                if (v == this.value) return;
-                this.value = v;
+                if (!changed) return;
                 OnValueChanged(new DateTimeNEventArgs(v));
             }
         }

@@ -71,11 +71,12 @@ namespace AntdUI
         /// <summary>Called when the text changes from outside (typed, pasted or set by code).</summary>
         protected virtual void OnSetText(string text, bool isempty) { }
 
-        /// <summary>Rewrites the text without reporting it to OnSetText.</summary>
+        /// <summary>Rewrites the text without reporting it to OnSetText. It goes through Text, so a
+        /// derived control that overrides Text sees the control's own writes too.</summary>
         internal void SetTextQuietly(string text)
         {
             settingText = true;
-            try { box.Text = text ?? string.Empty; } finally { settingText = false; }
+            try { Text = text ?? string.Empty; } finally { settingText = false; }
         }
 
         protected override void OnGotFocus(EventArgs e)
