@@ -12,6 +12,7 @@ namespace AntdUI
         DateTime? value, minDate, maxDate;
         string format = "yyyy-MM-dd";
         LayeredFormDatePicker popup;
+        bool expandDrop;
 
         public DatePicker() { SetStyle(ControlStyles.StandardClick, true); }
 
@@ -43,11 +44,12 @@ namespace AntdUI
         public bool EnabledValueTextChange { get; set; }
         public bool ShowIcon { get; set; } = true;
         public bool ShowButtonToDay { get; set; }
-        /// <summary>True while the calendar is open; setting it opens or closes the calendar.</summary>
+        /// <summary>True while the calendar is open; setting it opens or closes the calendar. The
+        /// state is kept even before the control has a handle; the calendar then shows no window.</summary>
         public bool ExpandDrop
         {
-            get { return popup != null && !popup.IsDisposed; }
-            set { if (value) OpenCalendar(); else CloseCalendar(); }
+            get { return expandDrop; }
+            set { if (value == expandDrop) return; expandDrop = value; if (value) OpenCalendar(); else CloseCalendar(); }
         }
         public event DateTimeNEventHandler ValueChanged;
         protected virtual void OnValueChanged(DateTimeNEventArgs e) { ValueChanged?.Invoke(this, e); }
@@ -121,15 +123,18 @@ namespace AntdUI
 
         void OpenCalendar()
         {
-            if (ExpandDrop || !IsHandleCreated) return;
-            popup = new LayeredFormDatePicker(this, d => { Value = d; Editor.Focus(); }, null, null);
-            popup.FormClosed += (s, e) => { popup = null; };
-            popup.Show(FindForm());
+            if (popup != null || !IsHandleCreated) return;
+            var opened = new LayeredFormDatePicker(this, d => { Value = d; Editor.Focus(); }, null, null);
+            opened.FormClosed += (s, e) => { if (popup == opened) { popup = null; expandDrop = false; } };
+            popup = opened;
+            opened.Show(FindForm());
         }
         void CloseCalendar()
         {
-            if (ExpandDrop) popup.Close();
+            var opened = popup;
             popup = null;
+            expandDrop = false;
+            if (opened != null && !opened.IsDisposed) opened.Close();
         }
 
         protected override void Dispose(bool disposing) { if (disposing) CloseCalendar(); base.Dispose(disposing); }
