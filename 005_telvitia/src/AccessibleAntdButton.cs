@@ -145,6 +145,12 @@ namespace telvitia
             {
                 get { return owner.RightToLeft != RightToLeft.No ? "تنفيذ" : "Activate"; }
             }
+
+            public override void DoDefaultAction()
+            {
+                // The default action clicks the button, as Enter and Space do.
+                if (!owner.IsDisposed && owner.Enabled) owner.PerformClick();
+            }
         }
     }
 }
