@@ -61,6 +61,8 @@ namespace telvitia
             leftToRight = english;
             BuildInterface();
             UiTheme.Apply(this);
+            // Sign-in messages have their own line in the card, so no status strip.
+            UiTheme.UseDedicatedStatus(this);
             ApplyTheme();
             if (previewMode && userSource == null)
             {
