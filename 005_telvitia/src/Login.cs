@@ -103,7 +103,7 @@ namespace telvitia
             rememberHint = NewLabel("rememberHint", AppFonts.Create(8.5f));
             loginStatus = NewLabel("loginStatus", AppFonts.Create(9f));
             username = new ComboBox { Name = "username", Font = AppFonts.Create(10.5f), MaxLength = 200 };
-            loginUsernameFrame = DesktopComponents.NativeSelectFrame(username, "loginUsernameFrame", P("اسم المستخدم"), false, true);
+            loginUsernameFrame = DesktopComponents.NativeSelectFrame(username, "loginUsernameFrame", P("اسم المستخدم"), true, true);
             // '*' rather than the system mask, and no reveal action anywhere on the form.
             password = new TextBox { Name = "password", Font = AppFonts.Create(10.5f), PasswordChar = '*', UseSystemPasswordChar = false, MaxLength = 128 };
             loginPasswordFrame = DesktopComponents.NativeTextFrame(password, "loginPasswordFrame");
@@ -133,7 +133,8 @@ namespace telvitia
         {
             BackColor = UiTheme.Background;
             loginHero.BackColor = UiTheme.Primary;
-            heroTitle.ForeColor = Color.White;
+            // White on a dark primary, the page colour on a light (dark-theme) primary.
+            heroTitle.ForeColor = UiTheme.Primary.GetBrightness() > 0.5f ? UiTheme.Background : Color.White;
             loginCard.Back = UiTheme.Surface;
             loginCard.BackColor = UiTheme.Background;
             loginCard.BorderColor = UiTheme.Border;
