@@ -1859,7 +1859,7 @@ namespace telvitia
             {
                 // Sizes scale from 96 DPI. Example: at 144 DPI scale is 1.5, so the gap is 15 and
                 // the card minimum is 360.
-                float scale = DeviceDpi / 96F;
+                float scale = ControlDpi.Of(this) / 96F;
                 int gap = Math.Max(1, (int)Math.Round(10F * scale));
                 int available = Math.Max(
                     1,

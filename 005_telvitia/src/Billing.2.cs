@@ -624,7 +624,7 @@ namespace telvitia
             button.AccessibleName = Present(accessibleName);
             button.IconSvg = OutlinedIcons.Svg(icon, !presentationLeftToRight);
             // Scales an 18 px icon by DPI, never below 18. At 144 DPI it becomes 27.
-            int iconSize = (int)Math.Round(18 * Math.Max(96, button.DeviceDpi) / 96.0);
+            int iconSize = (int)Math.Round(18 * Math.Max(96, ControlDpi.Of(button)) / 96.0);
             button.IconSize = new Size(iconSize, iconSize);
             button.IconPosition = presentationLeftToRight ? AntdUI.TAlignMini.Left : AntdUI.TAlignMini.Right;
         }

@@ -42,7 +42,7 @@ namespace telvitia
             // Converts a 96-DPI logical size to device pixels, never scaling below 96 DPI and
             // never returning less than 1. At 144 DPI a logical 18 becomes 27; at 72 DPI it stays
             // 18.
-            return Math.Max(1, (int)Math.Round(logicalValue * Math.Max(96, control.DeviceDpi) / 96.0));
+            return Math.Max(1, (int)Math.Round(logicalValue * Math.Max(96, ControlDpi.Of(control)) / 96.0));
         }
 
         private static Control LayoutReference(Control control, Form form)
@@ -55,7 +55,7 @@ namespace telvitia
             // Inverse of DpiScale: device pixels back to 96-DPI units, again treating anything
             // under 96 DPI as 96. A 540-pixel control at 144 DPI reports 360, which is what the
             // logical breakpoints such as 340 and 1100 compare against.
-            return (int)Math.Round(control.Width * 96.0 / Math.Max(96, control.DeviceDpi));
+            return (int)Math.Round(control.Width * 96.0 / Math.Max(96, ControlDpi.Of(control)));
         }
 
         private static int MeasureTextHeight(Control control, string text, int width, TextFormatFlags flags)
@@ -351,7 +351,7 @@ namespace telvitia
             Panel main = Find<Panel>(form, "pnlBillingMain") ?? Find<Panel>(form, "pnlPurchasesMain");
             // Main padding is also converted back to logical units, so the available width and the
             // breakpoints are compared at the same scale.
-            int availableWidth = main != null ? LogicalWidth(main) - (int)Math.Round(main.Padding.Horizontal * 96.0 / Math.Max(96, main.DeviceDpi)) : LogicalWidth(form);
+            int availableWidth = main != null ? LogicalWidth(main) - (int)Math.Round(main.Padding.Horizontal * 96.0 / Math.Max(96, ControlDpi.Of(main))) : LogicalWidth(form);
             bool compactPurchases = form is Purchases && LogicalWidth(form) < 1100;
             // Sidebar width picks a logical breakpoint: narrow purchase forms get 300, then 330,
             // 360 or 390 as the main area widens.
@@ -488,7 +488,7 @@ namespace telvitia
                 // The radius is derived from the height in logical units so the corner shape is
                 // the same at every DPI.
                 if (candidate is AntdUI.Button actionButton) actionButton.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(actionButton.Height * 96.0 / Math.Max(96, actionButton.DeviceDpi)));
+                    (int)Math.Round(actionButton.Height * 96.0 / Math.Max(96, ControlDpi.Of(actionButton))));
             }
 
             if (actions != null && actionCount > 0)
@@ -738,7 +738,7 @@ namespace telvitia
             button.Padding = new Padding(DpiScale(button, 10), 0, DpiScale(button, 10), 0);
             button.Type = AntdUI.TTypeMini.Default;
             button.Radius = DesktopDesignTokens.ActionRadius(
-                (int)Math.Round(button.Height * 96.0 / Math.Max(96, button.DeviceDpi)));
+                (int)Math.Round(button.Height * 96.0 / Math.Max(96, ControlDpi.Of(button))));
             bool showBorder = outlined || reset;
             button.BorderWidth = showBorder ? 1F : 0F;
             // This setter can throw NotSupportedException; when it does, the border is dropped
@@ -1052,7 +1052,7 @@ namespace telvitia
             {
                 addButton.Height = actionRowHeight;
                 addButton.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(addButton.Height * 96.0 / Math.Max(96, addButton.DeviceDpi)));
+                    (int)Math.Round(addButton.Height * 96.0 / Math.Max(96, ControlDpi.Of(addButton))));
             }
             y += actionRowHeight + gap;
 
@@ -1068,7 +1068,7 @@ namespace telvitia
             {
                 discountButton.Height = discountRowHeight;
                 discountButton.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(discountButton.Height * 96.0 / Math.Max(96, discountButton.DeviceDpi)));
+                    (int)Math.Round(discountButton.Height * 96.0 / Math.Max(96, ControlDpi.Of(discountButton))));
             }
             y += discountRowHeight + gap;
 
@@ -1148,7 +1148,7 @@ namespace telvitia
             {
                 add.Height = actionHeight;
                 add.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(add.Height * 96.0 / Math.Max(96, add.DeviceDpi)));
+                    (int)Math.Round(add.Height * 96.0 / Math.Max(96, ControlDpi.Of(add))));
             }
             y += actionHeight + DpiScale(strip, 6);
             int statusHeight = SetStatus(Find<Label>(form, "lblStockStatus"), inset, y, width, 24);
@@ -1215,7 +1215,7 @@ namespace telvitia
             {
                 discountButton.Height = discountRowHeight;
                 discountButton.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(discountButton.Height * 96.0 / Math.Max(96, discountButton.DeviceDpi)));
+                    (int)Math.Round(discountButton.Height * 96.0 / Math.Max(96, ControlDpi.Of(discountButton))));
             }
             y += discountRowHeight + DpiScale(LayoutReference(sidebar, form), 12);
 
@@ -1242,7 +1242,7 @@ namespace telvitia
             int width = totals == null ? DpiScale(form, 860) : Math.Max(DpiScale(totals, 280), totals.ClientSize.Width - padding * 2);
             // Two summary columns are used only when the content is at least 760 logical pixels
             // wide.
-            bool twoColumnTotals = width * 96.0 / Math.Max(96, LayoutReference(totals, form).DeviceDpi) >= 760;
+            bool twoColumnTotals = width * 96.0 / Math.Max(96, ControlDpi.Of(LayoutReference(totals, form))) >= 760;
             if (totals != null) totals.Padding = new Padding(padding, DpiScale(totals, 16), padding, DpiScale(totals, 14));
             if (!twoColumnTotals)
             {
@@ -1371,7 +1371,7 @@ namespace telvitia
                 int controlHeight = GetActionHeight(control, 38);
                 control.SetBounds(left, y, buttonWidth, controlHeight);
                 if (control is AntdUI.Button action) action.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(controlHeight * 96.0 / Math.Max(96, action.DeviceDpi)));
+                    (int)Math.Round(controlHeight * 96.0 / Math.Max(96, ControlDpi.Of(action))));
                 rowHeight = Math.Max(rowHeight, controlHeight);
                 bottom = Math.Max(bottom, control.Bottom);
                 x += buttonWidth + gap;
@@ -1538,14 +1538,14 @@ namespace telvitia
             {
                 addButton.Height = actionRowHeight;
                 addButton.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(addButton.Height * 96.0 / Math.Max(96, addButton.DeviceDpi)));
+                    (int)Math.Round(addButton.Height * 96.0 / Math.Max(96, ControlDpi.Of(addButton))));
             }
             y += actionRowHeight + gap;
 
             int fieldGap = DpiScale(sidebar, 12);
             // Below 360 logical pixels the production and expiry dates stack on top of each other;
             // otherwise they share a row in two halves.
-            bool collapseBatchFields = width * 96.0 / Math.Max(96, sidebar.DeviceDpi) < 360;
+            bool collapseBatchFields = width * 96.0 / Math.Max(96, ControlDpi.Of(sidebar)) < 360;
             int dateWidth = collapseBatchFields ? width : (width - fieldGap) / 2;
             int productionLabelHeight = SetLabel(Find<Label>(form, "lblProdDate"), x, y, false, dateWidth);
             int productionY = y + productionLabelHeight + labelGap;
@@ -1726,7 +1726,7 @@ namespace telvitia
             int standardHeight = Math.Max(DpiScale(button, height), GetActionHeight(button, height));
             button.SetBounds(x, y, width, standardHeight);
             button.Radius = DesktopDesignTokens.ActionRadius(
-                (int)Math.Round(button.Height * 96.0 / Math.Max(96, button.DeviceDpi)));
+                (int)Math.Round(button.Height * 96.0 / Math.Max(96, ControlDpi.Of(button))));
             return button.Height;
         }
 

@@ -190,7 +190,7 @@ namespace telvitia
         /// <summary>
         /// Converts 96-DPI logical pixels to device pixels. For example, 44 at 144 DPI becomes 66.
         /// </summary>
-        private int Scale(int logical) => (int)Math.Round(logical * DeviceDpi / 96f);
+        private int Scale(int logical) => (int)Math.Round(logical * ControlDpi.Of(this) / 96f);
 
         internal void ApplyPresentation(bool useLeftToRight)
         {

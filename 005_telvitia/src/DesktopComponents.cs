@@ -26,7 +26,7 @@ internal static class DesktopComponents
         button.IconSvg = OutlinedIcons.Svg(icon, !english);
         // Converts the height to 96-DPI units, but the divisor never drops below 96, so screens
         // under 96 DPI use the raw height. At 144 DPI a 120-pixel button gives 80 DIP.
-        var iconDip = (int)Math.Round(button.Height * 96d / Math.Max(96, button.DeviceDpi));
+        var iconDip = (int)Math.Round(button.Height * 96d / Math.Max(96, ControlDpi.Of(button)));
         // Half the DIP height, clamped to 40..84. The 80 DIP above gives 40, and a 200 DIP button
         // would give 84.
         var iconSize = Math.Max(40, Math.Min(84, iconDip / 2));
@@ -133,8 +133,8 @@ internal static class DesktopComponents
             {
                 // All insets scale with the frame DPI and have a floor, so they stay at least a
                 // few pixels even at low DPI.
-                var horizontalInset = Math.Max(2, (int)Math.Round(3 * frame.DeviceDpi / 96d));
-                var right = Math.Max(24, (int)Math.Round(32 * frame.DeviceDpi / 96d));
+                var horizontalInset = Math.Max(2, (int)Math.Round(3 * ControlDpi.Of(frame) / 96d));
+                var right = Math.Max(24, (int)Math.Round(32 * ControlDpi.Of(frame) / 96d));
                 selector.SetBounds(
                     horizontalInset,
                     Math.Max(0, (frame.Height - selector.PreferredHeight) / 2),
@@ -147,8 +147,8 @@ internal static class DesktopComponents
                     : Math.Max(horizontalInset, frame.ClientSize.Width - horizontalInset - right);
                 if (viewport is not null)
                 {
-                    var viewportInset = Math.Max(8, (int)Math.Round(8 * frame.DeviceDpi / 96d));
-                    var nativeChromeInset = Math.Max(3, (int)Math.Round(3 * frame.DeviceDpi / 96d));
+                    var viewportInset = Math.Max(8, (int)Math.Round(8 * ControlDpi.Of(frame) / 96d));
+                    var nativeChromeInset = Math.Max(3, (int)Math.Round(3 * ControlDpi.Of(frame) / 96d));
                     var nativeFrameHeight = Math.Max(1, selector.PreferredHeight - nativeChromeInset * 2);
                     var rtl = selector.RightToLeft == RightToLeft.Yes;
                     viewport.SetBounds(
@@ -215,7 +215,7 @@ internal static class DesktopComponents
         WinFormsShapeAdapter.RemoveInputShape(selector);
         // Item height is the font height plus 6 pixels, or 28 DIP scaled to the selector's DPI,
         // whichever is larger.
-        selector.ItemHeight = Math.Max(selector.Font.Height + 6, (int)Math.Round(28 * selector.DeviceDpi / 96d));
+        selector.ItemHeight = Math.Max(selector.Font.Height + 6, (int)Math.Round(28 * ControlDpi.Of(selector) / 96d));
         UiDirection.ApplyContentDirection(selector, leftToRight);
         frame.Back = frame.BackColor = selector.BackColor = UiTheme.Surface;
         // The viewport is found by the name NativeSelectFrame gives it, so renaming either the
@@ -300,7 +300,7 @@ internal static class DesktopComponents
         Action layout = () =>
         {
             // Inset is 10 DIP scaled, with a floor of 8 pixels; at 144 DPI it is 15.
-            var inset = Math.Max(8, (int)Math.Round(10 * frame.DeviceDpi / 96d));
+            var inset = Math.Max(8, (int)Math.Round(10 * ControlDpi.Of(frame) / 96d));
             editor.SetBounds(
                 inset,
                 Math.Max(0, (frame.ClientSize.Height - editor.PreferredHeight) / 2),
@@ -361,7 +361,7 @@ internal static class DesktopComponents
         frame.Controls.Add(editor);
         Action layout = () =>
         {
-            var inset = Math.Max(8, (int)Math.Round(12 * frame.DeviceDpi / 96d));
+            var inset = Math.Max(8, (int)Math.Round(12 * ControlDpi.Of(frame) / 96d));
             // Only a multiline editor given fillMultiline fills the frame. Otherwise the editor
             // keeps its preferred height and is centred vertically.
             if (fillMultiline && editor.Multiline)
@@ -522,7 +522,7 @@ internal static class DesktopComponents
         button.BackHover = UiTheme.Selection;
         // The radius is computed from the DIP height, using the same 96-DPI floor as the icon
         // sizing.
-        button.Radius = DesktopDesignTokens.ActionRadius((int)Math.Round(button.Height * 96d / Math.Max(96, button.DeviceDpi)));
+        button.Radius = DesktopDesignTokens.ActionRadius((int)Math.Round(button.Height * 96d / Math.Max(96, ControlDpi.Of(button))));
         // An explicit accessible name is kept; one is derived from the localized caption only when
         // missing.
         if (string.IsNullOrWhiteSpace(button.AccessibleName))
@@ -675,7 +675,7 @@ internal static class DesktopComponents
         // elsewhere.
         input.SizeChanged += (_, _) =>
         {
-            var dip = (int)Math.Round(input.Height * 96d / Math.Max(96, input.DeviceDpi));
+            var dip = (int)Math.Round(input.Height * 96d / Math.Max(96, ControlDpi.Of(input)));
             input.Radius = DesktopDesignTokens.ActionRadius(dip);
         };
     }

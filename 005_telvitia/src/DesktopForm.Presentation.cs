@@ -85,7 +85,7 @@ namespace telvitia {
         private static int Scale(System.Windows.Forms.Control control, int logicalValue) {
             return Math.Max(
                 1,
-                (int)Math.Round(logicalValue * Math.Max(96, control.DeviceDpi) / 96.0));
+                (int)Math.Round(logicalValue * Math.Max(96, ControlDpi.Of(control)) / 96.0));
         }
 
         private static void SetRegion(System.Windows.Forms.Control control, int radius) {
@@ -336,7 +336,7 @@ namespace telvitia {
                 // Pixel height is converted back to 96-DPI logical units before choosing the
                 // radius. For example, 48 px at 144 DPI gives 32.
                 input.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(input.Height * 96.0 / Math.Max(96, input.DeviceDpi)));
+                    (int)Math.Round(input.Height * 96.0 / Math.Max(96, ControlDpi.Of(input))));
                 return true;
             }
             var select = control as AntdUI.Select;
@@ -344,7 +344,7 @@ namespace telvitia {
                 select.BackColor = UiTheme.Surface;
                 select.ForeColor = UiTheme.Text;
                 select.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(select.Height * 96.0 / Math.Max(96, select.DeviceDpi)));
+                    (int)Math.Round(select.Height * 96.0 / Math.Max(96, ControlDpi.Of(select))));
                 return true;
             }
             var table = control as AntdUI.Table;
@@ -393,7 +393,7 @@ namespace telvitia {
                     button.IconPosition = AntdUI.TAlignMini.Right;
                 }
                 button.Radius = DesktopDesignTokens.ActionRadius(
-                    (int)Math.Round(button.Height * 96.0 / button.DeviceDpi));
+                    (int)Math.Round(button.Height * 96.0 / ControlDpi.Of(button)));
                 return true;
             }
             var panel = control as AntdUI.Panel;
@@ -601,7 +601,7 @@ namespace telvitia {
             int diameter = safeRadius * 2;
             using (var path = new System.Drawing.Drawing2D.GraphicsPath())
             using (var pen = new System.Drawing.Pen(
-                UiTheme.Primary, Math.Max(1F, DeviceDpi / 96F))) {
+                UiTheme.Primary, Math.Max(1F, ControlDpi.Of(this) / 96F))) {
                 path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180F, 90F);
                 path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270F, 90F);
                 path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0F, 90F);

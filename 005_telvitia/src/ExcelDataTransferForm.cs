@@ -396,7 +396,7 @@ namespace telvitia
 
         private int Scale(int logical)
         {
-            return (int)Math.Round(logical * DeviceDpi / 96F);
+            return (int)Math.Round(logical * ControlDpi.Of(this) / 96F);
         }
 
         private static int MeasureHeight(Label label, int width)

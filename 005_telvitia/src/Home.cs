@@ -530,7 +530,7 @@ namespace telvitia
 
         private int Scale(int logicalValue)
         {
-            return ScaleForDpi(logicalValue, DeviceDpi);
+            return ScaleForDpi(logicalValue, ControlDpi.Of(this));
         }
 
         private Size Scale(Size logicalSize)
@@ -622,7 +622,7 @@ namespace telvitia
             if (visibleGroupCount == 0)
                 return;
             int clientWidth = Math.Max(1, panelContent.ClientRectangle.Width);
-            double scaleFactor = Math.Max(96, DeviceDpi) / 96d;
+            double scaleFactor = Math.Max(96, ControlDpi.Of(this)) / 96d;
             // Column thresholds are tested in logical units, so a given window width chooses the
             // same column count at any DPI.
             int logicalClientWidth = Math.Max(1, (int)Math.Round(clientWidth / scaleFactor));

@@ -238,7 +238,7 @@ namespace telvitia
                 ? logout.Left == toolbar.ClientSize.Width - ScaleForTest(logout, 58) : logout.Left == ScaleForTest(logout, 12))
                 && toolbar.ClientRectangle.Contains(logout.Bounds) && logout.Size == ScaleForTest(logout, new Size(44, 44)), "Logout direction/viewport lost");
             Check(logout.DefaultBack == UiTheme.Surface && logout.ForeColor == UiTheme.Primary
-                && logout.BorderWidth == 1F && logout.Radius == DesktopDesignTokens.ActionRadius((int)Math.Round(logout.Height * 96D / Math.Max(96, logout.DeviceDpi))), "Logout theme/radius lost");
+                && logout.BorderWidth == 1F && logout.Radius == DesktopDesignTokens.ActionRadius((int)Math.Round(logout.Height * 96D / Math.Max(96, ControlDpi.Of(logout)))), "Logout theme/radius lost");
             Rectangle logoutBounds = new Rectangle(logout.PointToScreen(Point.Empty), logout.Size);
             Rectangle titleBounds = new Rectangle(title.PointToScreen(Point.Empty), title.Size), subtitleBounds = new Rectangle(subtitle.PointToScreen(Point.Empty), subtitle.Size);
             Check(!logoutBounds.IntersectsWith(titleBounds) && !logoutBounds.IntersectsWith(subtitleBounds), "Logout overlaps home title");
@@ -700,7 +700,7 @@ namespace telvitia
         {
             // Logical values are scaled by DeviceDpi/96, with DPI below 96 treated as 96 and a
             // floor of 1. For example, 12 at 120 DPI gives 15.
-            return Math.Max(1, (int)Math.Round(logicalValue * Math.Max(96, control.DeviceDpi) / 96D));
+            return Math.Max(1, (int)Math.Round(logicalValue * Math.Max(96, ControlDpi.Of(control)) / 96D));
         }
 
         private static Size ScaleForTest(Control control, Size logicalSize)

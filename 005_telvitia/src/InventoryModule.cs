@@ -553,7 +553,7 @@ namespace telvitia
             // down below 96 DPI. The result is at least 1, so callers can divide by it safely.
             return Math.Max(
                 1,
-                (int)Math.Round(logicalValue * Math.Max(96, control.DeviceDpi) / 96d));
+                (int)Math.Round(logicalValue * Math.Max(96, ControlDpi.Of(control)) / 96d));
         }
 
         private InventoryTile[] GetPageTiles(int page)

@@ -286,7 +286,7 @@ namespace telvitia
         {
             // Converts 96-DPI logical pixels to device pixels. For example, 22 becomes 33 at 144
             // DPI.
-            return (int)Math.Round(logical * DeviceDpi / 96F);
+            return (int)Math.Round(logical * ControlDpi.Of(this) / 96F);
         }
 
         private AntdUI.Panel BuildGroup(string key, string title, string description, CheckBox[] target)

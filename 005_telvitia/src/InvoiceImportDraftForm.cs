@@ -592,7 +592,7 @@ internal sealed class InvoiceImportDraftForm : Form
     /// </summary>
     private int ScaleLogical(int value) =>
         Math.Max(1, (int)Math.Round(
-            value * Math.Max(96, DeviceDpi) / 96d));
+            value * Math.Max(96, ControlDpi.Of(this)) / 96d));
 
     private void LayoutShell()
     {

@@ -253,7 +253,7 @@ namespace telvitia
 
         private int Scale(int logical)
         {
-            return Math.Max(1, (int)Math.Round(logical * Math.Max(96, DeviceDpi) / 96d));
+            return Math.Max(1, (int)Math.Round(logical * Math.Max(96, ControlDpi.Of(this)) / 96d));
         }
 
         /// <summary>

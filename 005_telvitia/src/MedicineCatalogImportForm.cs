@@ -167,7 +167,7 @@ namespace telvitia
         {
             if (Controls["catalogImportFooter"] is not FlowLayoutPanel actions) return;
             int width = Math.Max(1, actions.ClientSize.Width - actions.Padding.Horizontal);
-            double scale = DeviceDpi / 96.0;
+            double scale = ControlDpi.Of(this) / 96.0;
             int buttonHeight = Math.Max(44, (int)Math.Round(44 * scale));
             int buttonGap = Math.Max(4, (int)Math.Round(4 * scale));
             int verticalGap = Math.Max(6, (int)Math.Round(6 * scale));
@@ -220,7 +220,7 @@ namespace telvitia
                 const double oneInchPadding = 124.0;
                 const int oneInchStatusMaximum = 32;
                 const int controlGap = 4;
-                double dpiScale = Math.Max(96, DeviceDpi) / 96.0;
+                double dpiScale = Math.Max(96, ControlDpi.Of(this)) / 96.0;
                 var statusFlags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | (leftToRight ? TextFormatFlags.Left : TextFormatFlags.RightToLeft);
                 ScreenChrome.Relayout(header);
                 fileName.Height = (int)Math.Round(29 * dpiScale);

@@ -163,7 +163,7 @@ namespace telvitia
                     // The minimum size and scale baseline are checked only at 96 DPI, because on
                     // other DPI settings Windows Forms scales the minimum size after Show and the
                     // expected 960x640 would not hold.
-                    if (commerce.DeviceDpi == 96 && (commerce.MinimumSize != new Size(960, 640) || commerce.AutoScaleMode != AutoScaleMode.Dpi || commerce.AutoScaleDimensions != new SizeF(96F, 96F)))
+                    if (ControlDpi.Of(commerce) == 96 && (commerce.MinimumSize != new Size(960, 640) || commerce.AutoScaleMode != AutoScaleMode.Dpi || commerce.AutoScaleDimensions != new SizeF(96F, 96F)))
                         throw new InvalidOperationException("Commerce first Show must preserve its 96-DPI minimum and scale baseline.");
                     // The size list ends back at 960x640 so the check also catches layout state
                     // that a larger size leaves behind and that fails to shrink again.

@@ -105,7 +105,7 @@ namespace telvitia
             button.IconSvg = OutlinedIcons.Svg(icon, !presentationLeftToRight);
             // The icon is 18 px at 96 DPI and scales up with the button's DPI, never below that
             // base. For example, 144 DPI gives 27 px.
-            int side = (int)Math.Round(18 * Math.Max(96, button.DeviceDpi) / 96d);
+            int side = (int)Math.Round(18 * Math.Max(96, ControlDpi.Of(button)) / 96d);
             button.IconSize = new Size(side, side);
             button.IconPosition = presentationLeftToRight ? TAlignMini.Left : TAlignMini.Right;
         }

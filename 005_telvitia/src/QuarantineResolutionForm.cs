@@ -325,7 +325,7 @@ internal sealed class QuarantineResolutionForm : Form
         reasonFrame.Anchor = AnchorStyles.Left | AnchorStyles.Right;
         // Scales a 44-pixel height at 96 DPI to the current DPI. Example: at 144 DPI this gives 44
         // × 1.5 = 66.
-        reasonFrame.Height = (int)Math.Round(44f * DeviceDpi / 96f);
+        reasonFrame.Height = (int)Math.Round(44f * ControlDpi.Of(this) / 96f);
         reasonFrame.Margin = new Padding(4, 0, 4, 0);
         editor.ResumeLayout(true);
     }

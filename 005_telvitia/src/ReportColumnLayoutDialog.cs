@@ -231,7 +231,7 @@ namespace telvitia
                 return;
             // Sizes scale from 96 DPI and never drop below 1x. For example, at 144 DPI the scale
             // is 1.5, so buttons are 66 px tall and get 78 px of padding added to the text width.
-            var scale = Math.Max(96, DeviceDpi) / 96d;
+            var scale = Math.Max(96, ControlDpi.Of(this)) / 96d;
             int controlHeight = (int)Math.Round(44 * scale);
             // All three move buttons share the width of the widest caption, so they line up in the
             // column.

@@ -337,7 +337,7 @@ namespace telvitia {
                         // At 144 DPI a 66-pixel button counts as 44, and below 96 DPI no scaling
                         // is applied.
                         var expectedRadius = DesktopDesignTokens.ActionRadius((int)Math.Round(
-                            action.Height * 96d / Math.Max(96, action.DeviceDpi)));
+                            action.Height * 96d / Math.Max(96, ControlDpi.Of(action))));
                         if (action.Radius != expectedRadius) {
                             throw new InvalidOperationException(
                                 "BILLING_RADIUS_NOT_REFRESHED control=" + actionName + ".");

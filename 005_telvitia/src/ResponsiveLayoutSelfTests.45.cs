@@ -384,7 +384,7 @@ namespace telvitia
                                         .ActionRadius((int)Math.Round(
                                             action.Height * 96D /
                                             Math.Max(96,
-                                                action.DeviceDpi)))
+                                                ControlDpi.Of(action))))
                                     || action.BorderWidth != 1F
                                     || String.IsNullOrWhiteSpace(action.IconSvg)
                                     || action.DefaultBack != UiTheme.Surface
@@ -402,7 +402,7 @@ namespace telvitia
                                         + DesktopDesignTokens.ActionRadius((int)Math.Round(
                                             action.Height * 96D /
                                             Math.Max(96,
-                                                action.DeviceDpi)))
+                                                ControlDpi.Of(action))))
                                         + "; border=" + action.BorderWidth
                                         + "; icon=" + String.IsNullOrWhiteSpace(
                                             action.IconSvg)

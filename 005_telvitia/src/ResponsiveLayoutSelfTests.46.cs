@@ -187,7 +187,7 @@ namespace telvitia
                     // The button height is first converted to 96-dpi units before the token is
                     // applied. For example, 48 px at 144 dpi becomes 32. Math.Max(96, …) stops
                     // screens below 96 dpi from inflating the height.
-                    int expectedRadius = DesktopDesignTokens.ActionRadius((int)Math.Round(confirmButton.Height * 96.0 / Math.Max(96, confirmButton.DeviceDpi)));
+                    int expectedRadius = DesktopDesignTokens.ActionRadius((int)Math.Round(confirmButton.Height * 96.0 / Math.Max(96, ControlDpi.Of(confirmButton))));
                     if (confirmButton.Radius != expectedRadius)
                         throw new InvalidOperationException("Purchase confirmation did not refresh its rounded radius.");
                 }

@@ -356,11 +356,11 @@ namespace telvitia
                                 if (!status.Visible || native.Width > status.Width || native.Height > status.Height || !status.Parent.ClientRectangle.Contains(status.Bounds))
                                     throw new Exception("Barcode recovery message is hidden or clipped at supported POS size.");
                             }
-                            Console.WriteLine("POS render requested=" + size + " actualClient=" + form.ClientSize + " minimum=" + form.MinimumSize + " dpi=" + form.DeviceDpi + "");
+                            Console.WriteLine("POS render requested=" + size + " actualClient=" + form.ClientSize + " minimum=" + form.MinimumSize + " dpi=" + ControlDpi.Of(form) + "");
                             // At 96 DPI the minimum height must stay at or below 700. Otherwise
                             // font autoscaling would push the window past the 640-pixel-high
                             // compact size used here.
-                            if (form.DeviceDpi == 96 && form.MinimumSize.Height > 700)
+                            if (ControlDpi.Of(form) == 96 && form.MinimumSize.Height > 700)
                                 throw new Exception("POS font autoscale inflates minimum height beyond the supported compact screen.");
                             using (var bitmap = new Bitmap(form.Width, form.Height))
                             {

@@ -1058,7 +1058,7 @@ namespace telvitia
         /// </summary>
         private static int EmbeddedScale(Form section, int logicalValue)
         {
-            return Math.Max(1, (int)Math.Round(logicalValue * Math.Max(96, section.DeviceDpi) / 96d));
+            return Math.Max(1, (int)Math.Round(logicalValue * Math.Max(96, ControlDpi.Of(section)) / 96d));
         }
         private void LayoutEmbeddedSection()
         {

@@ -346,8 +346,8 @@ namespace telvitia
             if (navigationButtons[0] is null) { return; }
             // Sizes are given at 96 DPI and scaled to the current DPI. At 144 DPI an 8-pixel edge
             // becomes 12 and a 44-pixel height becomes 66.
-            int edge = (int)Math.Round(8f * DeviceDpi / 96f);
-            int height = (int)Math.Round(44f * DeviceDpi / 96f);
+            int edge = (int)Math.Round(8f * ControlDpi.Of(this) / 96f);
+            int height = (int)Math.Round(44f * ControlDpi.Of(this) / 96f);
             navigation.SuspendLayout();
             // The panel's own direction is fixed, and order comes only from FlowDirection, so
             // right-to-left inheritance cannot reverse the buttons a second time.
@@ -418,10 +418,10 @@ namespace telvitia
 
         static void InstallDataCard(TabPage page, DataGridView grid, Label status, string name)
         {
-            page.Padding = new Padding((int)Math.Round(4f * page.DeviceDpi / 96f));
+            page.Padding = new Padding((int)Math.Round(4f * ControlDpi.Of(page) / 96f));
             var card = DesktopComponents.Card(name);
             card.Dock = DockStyle.Fill;
-            int cardPadding = (int)Math.Round(12f * page.DeviceDpi / 96f);
+            int cardPadding = (int)Math.Round(12f * ControlDpi.Of(page) / 96f);
             card.Padding = new Padding(cardPadding);
             page.Controls.Remove(grid);
             page.Controls.Remove(status);

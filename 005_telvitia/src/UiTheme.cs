@@ -850,7 +850,7 @@ namespace telvitia
             bool show = rows <= 0 && !string.IsNullOrWhiteSpace(label.Text);
             if (show)
             {
-                int pad = Math.Max(4, (int)Math.Round(12 * grid.DeviceDpi / 96d));
+                int pad = Math.Max(4, (int)Math.Round(12 * ControlDpi.Of(grid) / 96d));
                 int top = (grid.ColumnHeadersVisible ? grid.ColumnHeadersHeight : 0) + pad;
                 int width = Math.Max(1, grid.ClientSize.Width - pad * 2);
                 int textHeight = TextRenderer.MeasureText(label.Text, label.Font, new Size(width, int.MaxValue),
@@ -1025,7 +1025,7 @@ namespace telvitia
             clock.ForeColor = MutedText;
             info.ForeColor = StatusColor(state.Success, false);
             info.TextAlign = ltr ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight;
-            int width = form == null ? strip.Width : (int)Math.Round(form.ClientSize.Width * 96.0 / Math.Max(96, form.DeviceDpi));
+            int width = form == null ? strip.Width : (int)Math.Round(form.ClientSize.Width * 96.0 / Math.Max(96, ControlDpi.Of(form)));
             if (width < CompactStatusWidth)
             {
                 // Compact windows keep one short line; the tooltip still carries every detail.

@@ -149,7 +149,7 @@ namespace telvitia
         /// <summary>
         /// Converts 96 DPI logical pixels to device pixels, for example Scale(12) is 18 at 144 DPI.
         /// </summary>
-        private int Scale(int logical) { return (int)Math.Round(logical * DeviceDpi / 96F); }
+        private int Scale(int logical) { return (int)Math.Round(logical * ControlDpi.Of(this) / 96F); }
 
         private void ApplyPresentation()
         {
