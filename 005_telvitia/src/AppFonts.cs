@@ -344,8 +344,31 @@ namespace telvitia
                 activeFontFamily = FontFamily.GenericSansSerif;
             }
 
+            // libgdiplus (Mono on Linux) lists the private families but its text backend never sees
+            // the private fonts, so measuring one throws (FontFamilyNotFound) in Font.Height. There
+            // the same family installed through fontconfig is used, else the generic family.
+            if (!CanMeasure(activeFontFamily))
+            {
+                activeFontFamily = FindFamily(EnsureInstalledFonts(), activeFontFamily.Name) ?? FontFamily.GenericSansSerif;
+            }
+
             // The flag is set last, so lock-free readers in EnsureLoaded see a ready family.
             initialized = true;
+        }
+
+        private static bool CanMeasure(FontFamily family)
+        {
+            try
+            {
+                using (Font probe = new Font(family, 10F, ResolveAvailableStyle(family, FontStyle.Regular)))
+                {
+                    return probe.Height > 0;
+                }
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         private static FontFamily[] EnsureInstalledFonts()
