@@ -32,8 +32,10 @@ namespace telvitia
             // A default state has zero ticks, a time in the past, so an unknown account starts
             // with no cooldown.
             var remaining = new DateTime(state.NextAttemptUtcTicks, DateTimeKind.Utc) - DateTime.UtcNow;
-            // Rounds up, so 0.2 s left reports 1; an expired cooldown reports 0.
-            remainingSeconds = Math.Max(0, (int)Math.Ceiling(remaining.TotalSeconds));
+            // Rounds up, so 0.2 s left reports 1; an expired cooldown reports 0. The negative span
+            // is clamped before the cast: for the default state it is beyond int's range, and that
+            // cast wraps to a large positive number on some runtimes (Mono on ARM64).
+            remainingSeconds = (int)Math.Ceiling(Math.Max(0, remaining.TotalSeconds));
             return remainingSeconds > 0;
         }
 
