@@ -262,6 +262,8 @@ namespace telvitia
             ApplyFont(form);
             foreach (Control child in form.Controls.Cast<Control>().ToArray())
                 ApplyTree(child, Background);
+            // The catalog's page header is (re)applied with the theme, so a theme switch keeps it.
+            ScreenChromeCatalog.Apply(form);
             bool removedEarlier = StripForms.TryGetValue(form, out _) && !(form.Controls[StatusStripName] is StatusStrip);
             if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _))
                 EnsureStatusStrip(form);
