@@ -624,7 +624,7 @@ namespace telvitia
                             fixture.Save();
                             Guid second = fixture.Attempt.Request.RequestId;
                             fixture.Resolve();
-                            Check(fixture.Attempt.Phase == CustomerMasterWritePhase.Accepted
+                            Check(fixture.Attempt.Phase == CustomerMasterWritePhase.Ready
                                 && !fixture.Attempt.CanDiscard, "negative not discard");
                             Check(((Control)Field(fixture.Form, "saveButton")).Enabled
                                 && ((TextBox)Field(fixture.Form, "name")).ReadOnly, "same retry frozen");
