@@ -44,6 +44,7 @@ namespace AntdUI
         ColumnCollection columns;
         object dataSource;
         int radius, lastSelected;
+        bool binding;
         bool bordered, clipboardCopy = true;
         Color? borderColor, columnBack, columnFore, rowHoverBg, rowSelectedBg, rowSelectedFore;
         string emptyText = "No data";
@@ -75,7 +76,7 @@ namespace AntdUI
             Controls.Add(grid);
             Padding = new Padding(1);
             grid.SelectionChanged += (s, e) => SelectionMoved();
-            grid.DataBindingComplete += (s, e) => { ApplyColumns(); grid.ClearSelection(); SelectionMoved(); };
+            grid.DataBindingComplete += (s, e) => { binding = true; try { ApplyColumns(); grid.ClearSelection(); } finally { binding = false; } SelectionMoved(true); };
             grid.KeyDown += (s, e) => { OnKeyDown(e); if (!e.Handled) CopyKey(e); };
             grid.KeyUp += (s, e) => OnKeyUp(e);
             grid.KeyPress += (s, e) => OnKeyPress(e);
@@ -164,9 +165,12 @@ namespace AntdUI
         public bool EnableFocusNavigation { get { return grid.StandardTab; } set { grid.StandardTab = value; } }
         public int Radius { get { return radius; } set { radius = value; Padding = new Padding(Math.Max(1, value / 3)); Invalidate(); } }
 
-        void SelectionMoved()
+        /// <summary>Raises SelectIndexChanged when the chosen row moves. Binding new data is not a
+        /// choice: the selection it clears is recorded without the event.</summary>
+        void SelectionMoved(bool quiet = false)
         {
             int index = SelectedIndex;
+            if (binding || quiet) { lastSelected = index; return; }
             if (index == lastSelected) return;
             lastSelected = index;
             SelectIndexChanged?.Invoke(this, EventArgs.Empty);
@@ -175,16 +179,21 @@ namespace AntdUI
         void Rebind()
         {
             bool custom = columns != null && columns.Count > 0;
-            grid.DataSource = null;
-            grid.Columns.Clear();
-            grid.AutoGenerateColumns = !custom;
-            if (custom)
-                foreach (var c in columns)
-                    grid.Columns.Add(new DataGridViewTextBoxColumn { Name = c.Key, DataPropertyName = c.Key, HeaderText = c.Title, SortMode = DataGridViewColumnSortMode.NotSortable });
-            grid.DataSource = dataSource;
-            ApplyColumns();
-            grid.ClearSelection();
-            SelectionMoved();
+            binding = true;
+            try
+            {
+                grid.DataSource = null;
+                grid.Columns.Clear();
+                grid.AutoGenerateColumns = !custom;
+                if (custom)
+                    foreach (var c in columns)
+                        grid.Columns.Add(new DataGridViewTextBoxColumn { Name = c.Key, DataPropertyName = c.Key, HeaderText = c.Title, SortMode = DataGridViewColumnSortMode.NotSortable });
+                grid.DataSource = dataSource;
+                ApplyColumns();
+                grid.ClearSelection();
+            }
+            finally { binding = false; }
+            SelectionMoved(true);
             grid.Invalidate();
         }
 
