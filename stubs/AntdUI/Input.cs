@@ -10,6 +10,7 @@ namespace AntdUI
     public class Input : IControl
     {
         internal readonly InnerBox box;
+        internal HorizontalAlignment textAlign = HorizontalAlignment.Left;
         int radius = 6;
         Color? borderColor, borderActive, borderHover, placeholderColor;
         bool hover, allowClear;
@@ -49,7 +50,9 @@ namespace AntdUI
         internal virtual Control Editor => box;
 
         public override string Text { get { return box.Text; } set { box.Text = value ?? string.Empty; } }
-        public HorizontalAlignment TextAlign { get { return box.TextAlign; } set { box.TextAlign = value; } }
+        /// <summary>Kept by the control itself: the inner editor is a child only in this stand-in, so
+        /// a pass over child controls that realigns it is undone (see InnerBox).</summary>
+        public HorizontalAlignment TextAlign { get { return textAlign; } set { textAlign = value; box.TextAlign = value; } }
         public int Radius { get { return radius; } set { radius = value; Invalidate(); } }
         public bool Multiline { get { return box.Multiline; } set { box.Multiline = value; box.ScrollBars = value ? ScrollBars.Vertical : ScrollBars.None; PerformLayout(); } }
         public string PlaceholderText { get { return box.Placeholder; } set { box.Placeholder = value; box.Invalidate(); } }
@@ -154,6 +157,19 @@ namespace AntdUI
             readonly Input owner;
             internal string Placeholder;
             internal InnerBox(Input owner) { this.owner = owner; }
+
+            // The real control draws its own text and has no child editor, so a direction or
+            // alignment given to this child from outside is put back to the owner's.
+            protected override void OnTextAlignChanged(EventArgs e)
+            {
+                if (owner != null && TextAlign != owner.textAlign) { TextAlign = owner.textAlign; return; }
+                base.OnTextAlignChanged(e);
+            }
+            protected override void OnRightToLeftChanged(EventArgs e)
+            {
+                if (owner != null && RightToLeft != owner.RightToLeft) { RightToLeft = RightToLeft.Inherit; return; }
+                base.OnRightToLeftChanged(e);
+            }
 
             protected override void WndProc(ref Message m)
             {
