@@ -268,6 +268,9 @@ namespace telvitia
             if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _))
                 EnsureStatusStrip(form);
             EnsureAutoCloseButton(form);
+            // A themed screen opens centred, or maximized when the user prefers, from its first
+            // handle on (Home and Login size themselves).
+            ScreenModeSettings.InstallOpeningPreference(form);
         }
 
         /// <summary>Paints one control and its children with the current palette.</summary>
