@@ -12,6 +12,7 @@ namespace AntdUI
         DateTime? value, minDate, maxDate;
         string format = "yyyy-MM-dd";
         LayeredFormDatePicker popup;
+        bool expandDrop;
 
         public DatePicker() { SetStyle(ControlStyles.StandardClick, true); }
 
@@ -22,10 +23,12 @@ namespace AntdUI
             set
             {
                 var v = Clamp(value);
+                // The value is stored before the text is written, so a Text override already sees it.
+                bool changed = v != this.value;
+                this.value = v;
                 string text = v.HasValue ? v.Value.ToString(format, CultureInfo.InvariantCulture) : string.Empty;
                 if (box.Text != text && !(v.HasValue && Parse(box.Text) == v)) SetTextQuietly(text);
-                if (v == this.value) return;
-                this.value = v;
+                if (!changed) return;
                 OnValueChanged(new DateTimeNEventArgs(v));
             }
         }
@@ -41,11 +44,12 @@ namespace AntdUI
         public bool EnabledValueTextChange { get; set; }
         public bool ShowIcon { get; set; } = true;
         public bool ShowButtonToDay { get; set; }
-        /// <summary>True while the calendar is open; setting it opens or closes the calendar.</summary>
+        /// <summary>True while the calendar is open; setting it opens or closes the calendar. The
+        /// state is kept even before the control has a handle; the calendar then shows no window.</summary>
         public bool ExpandDrop
         {
-            get { return popup != null && !popup.IsDisposed; }
-            set { if (value) OpenCalendar(); else CloseCalendar(); }
+            get { return expandDrop; }
+            set { if (value == expandDrop) return; expandDrop = value; if (value) OpenCalendar(); else CloseCalendar(); }
         }
         public event DateTimeNEventHandler ValueChanged;
         protected virtual void OnValueChanged(DateTimeNEventArgs e) { ValueChanged?.Invoke(this, e); }
@@ -119,15 +123,18 @@ namespace AntdUI
 
         void OpenCalendar()
         {
-            if (ExpandDrop || !IsHandleCreated) return;
-            popup = new LayeredFormDatePicker(this, d => { Value = d; Editor.Focus(); }, null, null);
-            popup.FormClosed += (s, e) => { popup = null; };
-            popup.Show(FindForm());
+            if (popup != null || !IsHandleCreated) return;
+            var opened = new LayeredFormDatePicker(this, d => { Value = d; Editor.Focus(); }, null, null);
+            opened.FormClosed += (s, e) => { if (popup == opened) { popup = null; expandDrop = false; } };
+            popup = opened;
+            opened.Show(FindForm());
         }
         void CloseCalendar()
         {
-            if (ExpandDrop) popup.Close();
+            var opened = popup;
             popup = null;
+            expandDrop = false;
+            if (opened != null && !opened.IsDisposed) opened.Close();
         }
 
         protected override void Dispose(bool disposing) { if (disposing) CloseCalendar(); base.Dispose(disposing); }
