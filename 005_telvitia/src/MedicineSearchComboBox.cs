@@ -1,4 +1,4 @@
-#nullable enable
+﻿#nullable enable
 using PharmacyManagement.Application;
 using PharmacyManagement.Domain;
 using System;
@@ -177,8 +177,13 @@ internal sealed class MedicineSearchComboBox : ComboBox, IMessageFilter
 
     private void ApplyCueBanner()
     {
-        if (IsHandleCreated && !string.IsNullOrEmpty(cueBanner))
-            _ = SendMessage(Handle, SetCueBannerMessage, IntPtr.Zero, cueBanner);
+        if (!IsHandleCreated || string.IsNullOrEmpty(cueBanner))
+            return;
+        // The banner is a Windows edit-control message; Mono's WinForms has no user32 entry for
+        // it, and the field works without the banner.
+        try { _ = SendMessage(Handle, SetCueBannerMessage, IntPtr.Zero, cueBanner); }
+        catch (EntryPointNotFoundException) { }
+        catch (DllNotFoundException) { }
     }
 
     internal event EventHandler? CommitRequested;
