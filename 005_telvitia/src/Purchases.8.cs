@@ -65,6 +65,8 @@ namespace telvitia
             {
                 Load -= Purchases_Load;
                 PopulatePreviewData();
+                // The sample supplier and medicine lists stand in for the startup lookups.
+                startupLookupsReady = true;
             }
         }
 
