@@ -631,7 +631,7 @@ namespace telvitia
                 int stock = medicine == null ? 0 : medicine.StockQuantity;
                 // Warns when the quantity exceeds ten times the current stock. Example: with stock
                 // 12, a quantity of 121 warns and 120 does not.
-                if (stock > 0 && quantity > stock * 10)
+                if (stock > 0 && quantity > (long)stock * 10)
                 {
                     UiTheme.SetStatus(lblStockInfo,
                         Present("تنبيه: الكمية المطلوبة كبيرة جداً!"),
