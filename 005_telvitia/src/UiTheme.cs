@@ -1232,9 +1232,12 @@ namespace telvitia
         internal static void ShowOperationFailure(IWin32Window owner, string operation, Exception exception, bool userMessage = false, Control status = null)
         {
             bool leftToRight = AppNotifications.ResolvePresentationDirection(owner);
-            if (userMessage && IsUserMessage(exception))
+            // A validation exception is a user message by its type; it formats itself in either
+            // language.
+            if ((userMessage || exception is UiValidationException) && IsUserMessage(exception))
             {
-                string text = leftToRight ? UiLanguageCatalog.Translate(exception.Message) : exception.Message;
+                string text = exception is UiValidationException validation ? validation.DisplayMessage(leftToRight)
+                    : leftToRight ? UiLanguageCatalog.Translate(exception.Message) : exception.Message;
                 if (status != null && !status.IsDisposed) SetStatus(status, text, false);
                 string caption = string.IsNullOrWhiteSpace(operation) ? "تعذر إكمال العملية" : operation;
                 AppNotifications.Show(owner, text, leftToRight ? UiLanguageCatalog.Translate(caption) : caption,
