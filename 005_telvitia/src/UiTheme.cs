@@ -259,6 +259,8 @@ namespace telvitia
             }
             form.BackColor = Background;
             form.ForeColor = Text;
+            // Themed windows carry no legacy caption icon (ScreenModeSettings does the same).
+            form.ShowIcon = false;
             ApplyFont(form);
             foreach (Control child in form.Controls.Cast<Control>().ToArray())
                 ApplyTree(child, Background);
