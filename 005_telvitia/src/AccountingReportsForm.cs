@@ -1827,6 +1827,9 @@ namespace telvitia
                     new TableLayoutPanelCellPosition(index, 0));
                 filters.SetColumnSpan(visibleControls[index], 1);
             }
+            // Mono's TableLayout also places hidden controls; the designer's three-column span of
+            // the hidden inventory option does not fit a two- or three-column grid there.
+            filters.SetColumnSpan(excludeInventoryValue, 1);
             if (showPreviousBalance)
             {
                 filters.SetCellPosition(
