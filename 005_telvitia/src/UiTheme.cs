@@ -914,6 +914,13 @@ namespace telvitia
             }
             Label own = FindStatusLabel(form);
             if (own != null) SetStatus(own, text, success);
+            // A window that took the shared strip away for its own layout (Medicine) and has no
+            // status label of its own gets the strip back, so its message is not lost.
+            else if (form.TopLevel && !string.IsNullOrWhiteSpace(text) && !DedicatedStatusForms.TryGetValue(form, out _))
+            {
+                EnsureStatusStrip(form);
+                SetFormStatus(form, text, success);
+            }
         }
 
         private static Label FindStatusLabel(Control root)
