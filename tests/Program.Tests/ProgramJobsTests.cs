@@ -124,11 +124,36 @@ namespace Program.Tests
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
             using (var process = Process.Start(info))
             {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                exitCode = process.ExitCode;
-                return output;
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEndAsync();
+                // A check that hangs is stopped rather than left running after the test.
+                if (!process.WaitForExit(120000)) { process.Kill(); process.WaitForExit(); }
+                exitCode = process.HasExited ? process.ExitCode : -1;
+                return output.Result + error.Result;
             }
+        }
+
+        // The program's own in-memory self-checks (no SQL Server), one or two per job, run from its start.
+        [Theory]
+        [InlineData("--verify-sales-idempotency")]
+        [InlineData("--verify-billing-currency-snapshot")]
+        [InlineData("--verify-purchase-barcode-async")]
+        [InlineData("--verify-customer-write-recovery")]
+        [InlineData("--verify-inventory-report-output-states")]
+        [InlineData("--verify-accounting-reports-session")]
+        [InlineData("--verify-ledger-presentation")]
+        [InlineData("--verify-voucher-status-session")]
+        [InlineData("--verify-operational-reports")]
+        [InlineData("--verify-excel-workbook")]
+        [InlineData("--verify-review-fixes-security")]
+        [InlineData("--verify-login-directory")]
+        [InlineData("--verify-data-file-connection")]
+        [InlineData("--verify-device-settings")]
+        [InlineData("--verify-solrorio-catalog")]
+        public void SelfCheckPasses(string check)
+        {
+            string output = Run(check, out int exitCode);
+            Assert.True(exitCode == 0, output);
         }
 
         [Fact]
