@@ -32,6 +32,30 @@ namespace telvitia
             return 96;
         }
 
+        /// <summary>
+        /// Form.DpiChanged where the framework has it; under Mono the event and its handler type
+        /// are missing, and there is no DPI change to follow.
+        /// </summary>
+        internal static void WhenChanged(Form form, EventHandler handler)
+        {
+            try
+            {
+                Subscribe(form, handler);
+            }
+            catch (TypeLoadException)
+            {
+            }
+            catch (MissingMemberException)
+            {
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Subscribe(Form form, EventHandler handler)
+        {
+            form.DpiChanged += (sender, args) => handler(sender, args);
+        }
+
         // Kept out of line: the missing method is reported when the caller is JIT-compiled, so
         // only a separate method lets Of catch it.
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -64,7 +64,7 @@ namespace telvitia
             Grid.RightToLeftChanged += OnVoucherGridRightToLeftChanged;
             Shown += OnVoucherShown;
             Activated += OnVoucherActivated;
-            DpiChanged += OnVoucherPresentationChanged;
+            ControlDpi.WhenChanged(this, OnVoucherPresentationChanged);
             FormClosing += OnVoucherFormClosing;
             FormClosed += OnVoucherFormClosed;
             // A logout or login elsewhere clears the draft of the old session at once.
