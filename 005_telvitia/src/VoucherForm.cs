@@ -69,7 +69,11 @@ namespace telvitia
             FormClosed += OnVoucherFormClosed;
             // A logout or login elsewhere clears the draft of the old session at once.
             UiSessionSubscription.Attach(this, CheckVoucherContext);
+            // A preview reads no options, so its editor is ready at once for the login it opened
+            // under; a later logout or login still clears it through the context check.
+            if (preview) { voucherEditorCurrent = CaptureVoucherContext(); voucherOptionsReady = true; }
             ApplyVoucherPresentation();
+            SetVoucherAvailability();
         }
 
         private string VoucherText(string arabic, string english) => voucherLeftToRight ? english : arabic;
