@@ -262,12 +262,25 @@ namespace AntdUI
             int index = combo.SelectedIndex;
             if (index == lastIndex) return;
             lastIndex = index;
+            shown = null;
             SelectedIndexChanged?.Invoke(this, new IntEventArgs(index));
             SelectedValueChanged?.Invoke(this, new ObjectNEventArgs(SelectedValue));
         }
 
-        public override string Text { get { return combo.Text; } set { combo.Text = value ?? string.Empty; } }
-        public override void Clear() { combo.SelectedIndex = -1; if (!list) combo.Text = string.Empty; Changed(); }
+        // A list-only combo cannot hold text outside its items, but AntdUI's Select shows any text set
+        // in code (a recovered value no longer offered), so that text is kept here until the choice changes.
+        string shown;
+        public override string Text
+        {
+            get { return shown ?? combo.Text; }
+            set
+            {
+                shown = null;
+                combo.Text = value ?? string.Empty;
+                if (list && combo.Text != (value ?? string.Empty)) { shown = value; OnTextChanged(EventArgs.Empty); }
+            }
+        }
+        public override void Clear() { shown = null; combo.SelectedIndex = -1; if (!list) combo.Text = string.Empty; Changed(); }
 
         protected override void OnBackColorChanged(EventArgs e)
         {
