@@ -111,7 +111,17 @@ namespace telvitia
         /// </summary>
         private static readonly Mutex Gate = new Mutex(
             false,
-            @"Local\PharmacyTaxSettings-" + WindowsIdentity.GetCurrent().User.Value);
+            @"Local\PharmacyTaxSettings-" + CurrentUserKey());
+
+        /// <summary>
+        /// The user SID where Windows gives one; Mono's WindowsIdentity has no User, and there the
+        /// user name keys the mutex, as the pending path is per user as well.
+        /// </summary>
+        private static string CurrentUserKey()
+        {
+            try { return WindowsIdentity.GetCurrent().User.Value; }
+            catch (NotImplementedException) { return Environment.UserName; }
+        }
 
         private sealed class GateLease : IDisposable
         {
