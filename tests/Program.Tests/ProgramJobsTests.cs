@@ -143,6 +143,7 @@ namespace Program.Tests
         [InlineData("--verify-accounting-reports-session")]
         [InlineData("--verify-ledger-presentation")]
         [InlineData("--verify-voucher-status-session")]
+        [InlineData("--verify-voucher-editors-recovery")]
         [InlineData("--verify-operational-reports")]
         [InlineData("--verify-excel-workbook")]
         [InlineData("--verify-review-fixes-security")]
