@@ -2010,6 +2010,7 @@ UPDATE dbo.EmployeeTb1 SET EmpName = N'Samir' WHERE EmpName = N'Samir ';";
                         MigrateEmployeeOperationPermissions(connection, transaction);
                         MigrateMedicineBarcode(connection, transaction);
                         MigratePharmacyProfileTable(connection, transaction);
+                        MigrateLedgerReadIndexes(connection, transaction);
                         transaction.Commit();
                     }
                     catch
@@ -2126,6 +2127,30 @@ IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'UX_MedicineTb1_Barcode' A
    )
 BEGIN
     CREATE UNIQUE INDEX UX_MedicineTb1_Barcode ON dbo.MedicineTb1 (Barcode) WHERE Barcode IS NOT NULL AND Barcode <> N'';
+END;");
+        }
+
+        /// <summary>
+        /// Migration 0032: the ledger read indexes that ValidateCoreSchema requires. Key columns are
+        /// listed in the key order it compares, and the included columns are the ones it expects.
+        /// An index that already exists under its name is left as it is.
+        /// </summary>
+        private static void MigrateLedgerReadIndexes(SqlConnection connection, SqlTransaction transaction)
+        {
+            ExecuteNonQuery(connection, transaction, @"
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_JournalEntriesTb_EntryDate' AND object_id = OBJECT_ID('dbo.JournalEntriesTb'))
+BEGIN
+    CREATE INDEX IX_JournalEntriesTb_EntryDate ON dbo.JournalEntriesTb (EntryDate, JournalEntryId) INCLUDE (Description, SourceId, SourceType);
+END;");
+            ExecuteNonQuery(connection, transaction, @"
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_JournalEntryLinesTb_JournalEntry_Account' AND object_id = OBJECT_ID('dbo.JournalEntryLinesTb'))
+BEGIN
+    CREATE INDEX IX_JournalEntryLinesTb_JournalEntry_Account ON dbo.JournalEntryLinesTb (JournalEntryId, AccountCode) INCLUDE (CostCenterId, Credit, Debit);
+END;");
+            ExecuteNonQuery(connection, transaction, @"
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_JournalEntryLinesTb_Account_JournalEntry' AND object_id = OBJECT_ID('dbo.JournalEntryLinesTb'))
+BEGIN
+    CREATE INDEX IX_JournalEntryLinesTb_Account_JournalEntry ON dbo.JournalEntryLinesTb (AccountCode, JournalEntryId) INCLUDE (CostCenterId, Credit, Debit, JournalEntryLineId);
 END;");
         }
 
