@@ -32,13 +32,13 @@ namespace PharmacyManagement.Infrastructure.SqlServer
                 sourceType, sourceId, unitCost, unitPrice, notes, createdBy, null);
         }
 
-        /// <summary>The business date is stored in UTC, so costing order follows invoice order.</summary>
+        /// <summary>The business date is stored as given; the caller passes UTC (InventoryMovementService.Record).</summary>
         public static void Record(SqlConnection connection, SqlTransaction transaction, string medicineName,
             int quantityDelta, int quantityBefore, int quantityAfter, string sourceType, string sourceId,
             decimal? unitCost, decimal? unitPrice, string notes, string createdBy, DateTime businessDateUtc)
         {
             Write(connection, transaction, medicineName, quantityDelta, quantityBefore, quantityAfter,
-                sourceType, sourceId, unitCost, unitPrice, notes, createdBy, businessDateUtc.ToUniversalTime());
+                sourceType, sourceId, unitCost, unitPrice, notes, createdBy, businessDateUtc);
         }
 
         /// <summary>The time read from the database is stored as given, with no UTC conversion.</summary>
