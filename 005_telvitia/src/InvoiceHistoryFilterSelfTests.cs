@@ -65,7 +65,7 @@ namespace telvitia
             // Showing the form is enough: details are an internal view, not a separate window.
             billing.Show();
             var history = (Panel)billing.Controls.Find("pnlInvoiceHistory", true).Single();
-            var host = (TableLayoutPanel)billing.Controls.Find("pnlCartHost", true).Single();
+            var host = (Panel)billing.Controls.Find("pnlCartHost", true).Single();
             host.Visible = false;
             history.Visible = true;
             string details = string.Join(Environment.NewLine,
