@@ -127,10 +127,10 @@ namespace telvitia
                 assert(((Control)Find<AntdUI.Button>(english, "solrorioInsightsPrint")).Text == "Print / PDF",
                     "English print caption changed");
             }
-            // The SolrorioLite catalog kind is expected to report insights as unavailable and to
-            // leave printing disabled.
+            // A catalog other than SolrorioLite (here the pharmacy's own) is expected to report
+            // insights as unavailable and to leave printing disabled.
             using (var lite = new SolrorioInsightsForm(catalog, insights, invoices,
-                DatabaseCatalogKind.SolrorioLite, previewOnly: true, leftToRight: false))
+                DatabaseCatalogKind.Pharmacy, previewOnly: true, leftToRight: false))
             {
                 Wait(lite.LoadForVerificationAsync());
                 assert(Find<System.Windows.Forms.Label>(lite, "solrorioInsightsStatus").Text.Contains("SolrorioLite"),
