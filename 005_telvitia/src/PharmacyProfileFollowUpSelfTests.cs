@@ -184,9 +184,11 @@ namespace telvitia
                     Assert(form.IsDisposed && reads == 1 && audits == 0 && failures.Count == 0, "Late profile result reused a disposed/unauthorized owner.");
                     return;
                 }
-                // Exactly one message must be shown, and it must not leak the exception text
-                // marked "QA secret".
-                Assert(failures.Count == 1 && !failures[0].Contains("QA secret"), "Profile result must be singular and avoid technical details.");
+                // A verified save (also with a failed audit, a repeated click or an unreadable logo)
+                // is reported only in the status strip; any other outcome shows exactly one
+                // message, and it must not leak the exception text marked "QA secret".
+                bool reportedInStrip = scenario == "success" || scenario == "auditFailure" || scenario == "reentry" || scenario == "unreadableLogo";
+                Assert(failures.Count == (reportedInStrip ? 0 : 1) && failures.All(f => !f.Contains("QA secret")), "Profile result must be singular and avoid technical details.");
                 Assert(Equal(before, Current(form)), "Profile save changed raw input values.");
                 bool readbackFailed = scenario == "readFailure" || scenario == "nullRead" || scenario.StartsWith("mismatch:", System.StringComparison.Ordinal);
                 if (readbackFailed || scenario == "uiFailure")
