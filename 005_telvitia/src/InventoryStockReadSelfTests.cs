@@ -82,8 +82,12 @@ namespace telvitia
                                 // Pending and Tokens are indexed in dispatch order, so each index
                                 // below is the n-th LoadAsync call; inserting a refresh shifts
                                 // every later index.
-                                reader.Pending[0].SetResult(Fixture(lotMode, "باراسيتامول 500 mg")); Finish(reader.Tasks[0]); Application.DoEvents();
+                                reader.Pending[0].SetResult(Fixture(lotMode, "باراسيتامول 500 mg")); Finish(reader.Tasks[0]);
                                 DataGridView grid=Require<DataGridView>(form, "inventoryDataGrid"); AntdUI.Button print=Require<AntdUI.Button>(form, "inventoryStockPrint"), export=Require<AntdUI.Button>(form, "inventoryStockExport");
+                                // The form's continuation reaches the UI thread after the reader's
+                                // task completes, so messages are pumped until the rows arrive, for
+                                // at most ten seconds.
+                                for(DateTime deadline=DateTime.UtcNow.AddSeconds(10); grid.Rows.Count==0&&DateTime.UtcNow<deadline; Thread.Sleep(1)) Application.DoEvents();
                                 if(grid.Rows.Count!=1||!print.Enabled) throw new Exception("Stock notification fixture was not loaded.");
                                 // Restarting the session while output is loaded must clear the
                                 // grid and disable print and export at once, without waiting for a
