@@ -89,12 +89,12 @@ namespace telvitia
                             {
                                 var action = Require<AntdUI.Button>(footer, actionName);
                                 RequireInside(footer, action, "Supplier footer " + actionName);
-                                // Icons sit on the trailing side of the text: right in English,
-                                // left in Arabic. The corner radius must follow the shared formula
+                                // Icons sit on the leading side of the text: left in English,
+                                // right in Arabic. The corner radius must follow the shared formula
                                 // for the button's current height.
                                 if (action.Height < 44 || action.IconPosition != (english
-                                    ? TAlignMini.Right
-                                    : TAlignMini.Left)
+                                    ? TAlignMini.Left
+                                    : TAlignMini.Right)
                                     || action.Radius != DesktopDesignTokens.ActionRadius(action.Height))
                                     throw new InvalidOperationException("Supplier action shape or direction changed: " + actionName);
                             }
@@ -353,7 +353,7 @@ namespace telvitia
                                 RequireInside(action.Parent, action, "Customer action " + name);
                                 if (action.Height < 44 || action.BorderWidth != 1
                                     || action.Radius != DesktopDesignTokens.ActionRadius(action.Height)
-                                    || action.IconPosition != (english ? TAlignMini.Right : TAlignMini.Left))
+                                    || action.IconPosition != (english ? TAlignMini.Left : TAlignMini.Right))
                                 {
                                     Console.WriteLine("Customer action mismatch: " + name
                                         + "; english=" + english
