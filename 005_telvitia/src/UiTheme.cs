@@ -883,8 +883,6 @@ namespace telvitia
             state.Dominant = visuallyDominant;
             label.Text = text ?? string.Empty;
             label.AccessibleName = label.Text;
-            // A new status replaces any support code left by an earlier failure.
-            label.AccessibleDescription = string.Empty;
             label.ForeColor = StatusColor(success, visuallyDominant);
             Font font = label.Font;
             if (visuallyDominant && !font.Bold)
