@@ -1096,7 +1096,9 @@ namespace telvitia
 
         private static void EnsureAutoCloseButton(Form form)
         {
-            Button button = form.Controls[AutoCloseName] as Button;
+            // Searched in the whole tree: a screen may move the button into its own container
+            // (Dashboard's viewport).
+            Button button = form.Controls.Find(AutoCloseName, true).OfType<Button>().FirstOrDefault();
             if (form.FormBorderStyle != FormBorderStyle.None || !form.TopLevel)
             {
                 if (button != null) button.Visible = false;
@@ -1129,7 +1131,7 @@ namespace telvitia
 
         private static void AutoCloseOwner_Changed(object sender, EventArgs e)
         {
-            if (sender is Form form && form.Controls[AutoCloseName] is Button button) PlaceAutoClose(form, button);
+            if (sender is Form form && form.Controls.Find(AutoCloseName, true).OfType<Button>().FirstOrDefault() is Button button) PlaceAutoClose(form, button);
         }
 
         private static void PlaceAutoClose(Form form, Button button)
