@@ -159,6 +159,10 @@ namespace telvitia
         // Forms that have had the shared strip. A screen that later removes it (a preview, for
         // example) does not get it back from a later theme pass.
         private static readonly ConditionalWeakTable<Form, object> StripForms = new ConditionalWeakTable<Form, object>();
+        // Screens laid out without the shared strip: the inventory home keeps its footer on the
+        // bottom edge, and the permissions editor shows its status in its own line above its
+        // footer (ResponsiveLayoutSelfTests.20 and .18).
+        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(EmployeeOperationPermissionsForm) };
         private static readonly ConditionalWeakTable<Control, object> PrimaryButtons = new ConditionalWeakTable<Control, object>();
         private static readonly ConditionalWeakTable<Control, EventHandler> MenuCardClicks = new ConditionalWeakTable<Control, EventHandler>();
         private static readonly object Marker = new object();
@@ -267,7 +271,8 @@ namespace telvitia
             // The catalog's page header is (re)applied with the theme, so a theme switch keeps it.
             ScreenChromeCatalog.Apply(form);
             bool removedEarlier = StripForms.TryGetValue(form, out _) && !(form.Controls[StatusStripName] is StatusStrip);
-            if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _))
+            if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _)
+                && !StriplessForms.Contains(form.GetType()))
                 EnsureStatusStrip(form);
             EnsureAutoCloseButton(form);
             // A themed screen opens centred, or maximized when the user prefers, from its first
