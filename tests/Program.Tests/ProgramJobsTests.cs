@@ -151,6 +151,10 @@ namespace Program.Tests
         [InlineData("--verify-data-file-connection")]
         [InlineData("--verify-device-settings")]
         [InlineData("--verify-solrorio-catalog")]
+        [InlineData("--verify-invoice-history-filter")]
+        [InlineData("--verify-pharmacy-profile-followup")]
+        [InlineData("--verify-inventory-stock-async")]
+        [InlineData("--verify-stock-session-notification")]
         public void SelfCheckPasses(string check)
         {
             string output = Run(check, out int exitCode);
