@@ -159,6 +159,10 @@ namespace telvitia
         // Forms that have had the shared strip. A screen that later removes it (a preview, for
         // example) does not get it back from a later theme pass.
         private static readonly ConditionalWeakTable<Form, object> StripForms = new ConditionalWeakTable<Form, object>();
+        // Screens laid out without the shared strip: the inventory home keeps its footer on the
+        // bottom edge, and the permissions editor shows its status in its own line above its
+        // footer (ResponsiveLayoutSelfTests.20 and .18).
+        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(EmployeeOperationPermissionsForm) };
         private static readonly ConditionalWeakTable<Control, object> PrimaryButtons = new ConditionalWeakTable<Control, object>();
         private static readonly ConditionalWeakTable<Control, EventHandler> MenuCardClicks = new ConditionalWeakTable<Control, EventHandler>();
         private static readonly object Marker = new object();
@@ -267,7 +271,8 @@ namespace telvitia
             // The catalog's page header is (re)applied with the theme, so a theme switch keeps it.
             ScreenChromeCatalog.Apply(form);
             bool removedEarlier = StripForms.TryGetValue(form, out _) && !(form.Controls[StatusStripName] is StatusStrip);
-            if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _))
+            if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _)
+                && !StriplessForms.Contains(form.GetType()))
                 EnsureStatusStrip(form);
             EnsureAutoCloseButton(form);
             // A themed screen opens centred, or maximized when the user prefers, from its first
@@ -883,8 +888,6 @@ namespace telvitia
             state.Dominant = visuallyDominant;
             label.Text = text ?? string.Empty;
             label.AccessibleName = label.Text;
-            // A new status replaces any support code left by an earlier failure.
-            label.AccessibleDescription = string.Empty;
             label.ForeColor = StatusColor(success, visuallyDominant);
             Font font = label.Font;
             if (visuallyDominant && !font.Bold)
@@ -1098,7 +1101,9 @@ namespace telvitia
 
         private static void EnsureAutoCloseButton(Form form)
         {
-            Button button = form.Controls[AutoCloseName] as Button;
+            // Searched in the whole tree: a screen may move the button into its own container
+            // (Dashboard's viewport).
+            Button button = form.Controls.Find(AutoCloseName, true).OfType<Button>().FirstOrDefault();
             if (form.FormBorderStyle != FormBorderStyle.None || !form.TopLevel)
             {
                 if (button != null) button.Visible = false;
@@ -1131,7 +1136,7 @@ namespace telvitia
 
         private static void AutoCloseOwner_Changed(object sender, EventArgs e)
         {
-            if (sender is Form form && form.Controls[AutoCloseName] is Button button) PlaceAutoClose(form, button);
+            if (sender is Form form && form.Controls.Find(AutoCloseName, true).OfType<Button>().FirstOrDefault() is Button button) PlaceAutoClose(form, button);
         }
 
         private static void PlaceAutoClose(Form form, Button button)
