@@ -14,11 +14,25 @@ namespace AntdUI
 
         public int Radius { get { return radius; } set { radius = value; Invalidate(); } }
         /// <summary>Width of the soft shadow drawn inside the edges (only while Config.ShadowEnabled).</summary>
-        public int Shadow { get { return shadow; } set { shadow = Math.Max(0, value); Invalidate(); } }
+        public int Shadow { get { return shadow; } set { shadow = Math.Max(0, value); PerformLayout(); Invalidate(); } }
         /// <summary>Fill of the rounded card; BackColor shows outside its corners.</summary>
         public Color? Back { get { return back; } set { back = value; Invalidate(); } }
-        public float BorderWidth { get { return borderWidth; } set { borderWidth = value; Invalidate(); } }
+        public float BorderWidth { get { return borderWidth; } set { borderWidth = value; PerformLayout(); Invalidate(); } }
         public Color? BorderColor { get { return borderColor; } set { borderColor = value; Invalidate(); } }
+
+        /// <summary>A container, not a focus target: Tab passes over it and a click on it leaves the focus where it is.</summary>
+        public Panel() { SetStyle(ControlStyles.Selectable, false); }
+
+        /// <summary>Children dock inside the padding, the shadow and the border, as in AntdUI.</summary>
+        public override Rectangle DisplayRectangle
+        {
+            get
+            {
+                var area = base.DisplayRectangle;
+                int edge = (Config.ShadowEnabled ? shadow : 0) + (int)Math.Ceiling(borderWidth);
+                return new Rectangle(area.X + edge, area.Y + edge, Math.Max(0, area.Width - edge * 2), Math.Max(0, area.Height - edge * 2));
+            }
+        }
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
@@ -60,6 +74,24 @@ namespace AntdUI
             get { return pause; }
             set { if (pause == value) return; pause = value; if (!value) PerformLayout(); }
         }
+
+        /// <summary>
+        /// The size is the visible area inside the padding, as AntdUI gives it and callers size
+        /// content to; the scrolled extent is YScroll.Maximum. The location is the scroll position:
+        /// Mono reads it back as AutoScrollPosition, and ScrollableControl's own adds the padding.
+        /// </summary>
+        public override Rectangle DisplayRectangle
+        {
+            get
+            {
+                var extent = base.DisplayRectangle;
+                return new Rectangle(extent.X - Padding.Left, extent.Y - Padding.Top,
+                    Math.Max(0, ClientSize.Width - Padding.Horizontal), Math.Max(0, ClientSize.Height - Padding.Vertical));
+            }
+        }
+
+        /// <summary>The whole scrolled extent (ScrollableControl's display rectangle).</summary>
+        internal Rectangle ScrolledExtent { get { return base.DisplayRectangle; } }
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
@@ -133,13 +165,13 @@ namespace AntdUI
     /// </summary>
     public class YScrollBar : IControl
     {
-        readonly ScrollableControl owner;
-        internal YScrollBar(ScrollableControl owner) { this.owner = owner; }
+        readonly FlowPanel owner;
+        internal YScrollBar(FlowPanel owner) { this.owner = owner; }
 
         public bool Back { get; set; } = true;
         public int Radius { get; set; }
         /// <summary>Furthest offset the content can scroll to.</summary>
-        public int Maximum { get { return Math.Max(0, owner.DisplayRectangle.Height - owner.ClientSize.Height); } }
+        public int Maximum { get { return Math.Max(0, owner.ScrolledExtent.Height - owner.ClientSize.Height); } }
         /// <summary>True while the content is taller than the panel.</summary>
         public new bool Visible { get { return owner.AutoScroll && Maximum > 0; } set { base.Visible = value; } }
         public int Value
