@@ -104,6 +104,9 @@ namespace telvitia
             loginStatus = NewLabel("loginStatus", AppFonts.Create(9f));
             username = new ComboBox { Name = "username", Font = AppFonts.Create(10.5f), MaxLength = 200 };
             loginUsernameFrame = DesktopComponents.NativeSelectFrame(username, "loginUsernameFrame", P("اسم المستخدم"), true, true);
+            // The name is typed into a frame drawn as one field while the combo fills only its middle
+            // strip; a click on the rest of the frame gives it the caret, as the password frame does.
+            loginUsernameFrame.Click += (sender, args) => username.Focus();
             // '*' rather than the system mask, and no reveal action anywhere on the form.
             password = new TextBox { Name = "password", Font = AppFonts.Create(10.5f), PasswordChar = '*', UseSystemPasswordChar = false, MaxLength = 128 };
             loginPasswordFrame = DesktopComponents.NativeTextFrame(password, "loginPasswordFrame");
