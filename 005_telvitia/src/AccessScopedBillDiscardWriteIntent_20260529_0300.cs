@@ -172,6 +172,8 @@ namespace telvitia
         /// </remarks>
         [DllImport("user32.dll")] private static extern bool PrintWindow(IntPtr hwnd, IntPtr hdc, uint flags);
         [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
+        // Mono's user32 has no PrintWindow; there the form draws itself into the bitmap instead.
+        private static readonly bool NativePrint = NativeEntryPoint.Exists(typeof(LiveAccessibilitySelfTests), nameof(PrintWindow));
 
         /// <summary>
         /// Runs each screen in a child process of this executable and collects pass, fail and
@@ -613,7 +615,12 @@ namespace telvitia
             using (var bitmap = new Bitmap(Math.Max(1, bounds.Width), Math.Max(1, bounds.Height), PixelFormat.Format32bppArgb))
             {
                 var captured = false;
-                using (var graphics = Graphics.FromImage(bitmap))
+                if (!NativePrint)
+                {
+                    form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bounds.Size));
+                    captured = true;
+                }
+                else using (var graphics = Graphics.FromImage(bitmap))
                 {
                     var context = graphics.GetHdc();
                     try

@@ -20,6 +20,8 @@ internal static class ChartMixedTextSelfTests
     /// </summary>
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr character, IntPtr flags);
+    // Mono's user32 has no SendMessage; there the character is typed in through the text box itself.
+    private static readonly bool NativeTyping = NativeEntryPoint.Exists(typeof(ChartMixedTextSelfTests), nameof(SendMessage));
 
     internal static void Verify()
     {
@@ -126,7 +128,8 @@ internal static class ChartMixedTextSelfTests
                     accountName.SelectionLength = 3;
                     // 0x0102 is WM_CHAR. Typing '7' over the three selected digits must turn "500"
                     // into "7" and leave an undo step.
-                    SendMessage(accountName.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
+                    if (NativeTyping) SendMessage(accountName.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
+                    else accountName.SelectedText = "7";
                     Require(accountName.Text == "صندوق النقد 7 mg" && accountName.CanUndo,
                         "Owned selected edit did not replace the intended digits or retain undo.");
                     accountName.Undo();

@@ -15,6 +15,8 @@ internal static class ComponentMixedTextSelfTests
 {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr character, IntPtr flags);
+    // Mono's user32 has no SendMessage; there the character is typed in through the text box itself.
+    private static readonly bool NativeTyping = NativeEntryPoint.Exists(typeof(ComponentMixedTextSelfTests), nameof(SendMessage));
 
     internal static void Verify(AntdComponentsForm form, string evidenceDirectory, string theme)
     {
@@ -52,7 +54,8 @@ internal static class ComponentMixedTextSelfTests
             editor.Focus();
             editor.SelectionStart = telephoneIndex;
             editor.SelectionLength = 3;
-            SendMessage(editor.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
+            if (NativeTyping) SendMessage(editor.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
+            else editor.SelectedText = "7";
             Require(editor.Text == "باراسيتامول 7 mg" && editor.CanUndo, "Guide selected edit or undo unavailable.");
             editor.Undo();
             Require(editor.Text == "باراسيتامول 500 mg", "Guide undo did not preserve exact text.");

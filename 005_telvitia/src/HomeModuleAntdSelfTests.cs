@@ -491,9 +491,9 @@ namespace telvitia
             AntdUI.Button logout = Find<AntdUI.Button>(form, "pictureBox5");
             // The logout click handler is stored in Component.Events under Control's private
             // EventClick key. It is taken out there so the real sign-out never runs, and a counter
-            // handler stands in for it.
+            // handler stands in for it. Mono's WinForms names that key ClickEvent.
             EventHandlerList events = (EventHandlerList)typeof(Component).GetProperty("Events", PrivateInstance).GetValue(logout, null);
-            object key = typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            object key = (typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic) ?? typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic)).GetValue(null);
             Delegate original = events[key]; int calls = 0;
             EventHandler handler = delegate { calls++; };
             events.RemoveHandler(key, original);
@@ -571,7 +571,7 @@ namespace telvitia
                     finally { tile.Tag = originalTileAction; label.Tag = originalLabelAction; }
                     AntdUI.Button logout = Find<AntdUI.Button>(form, "pictureBox5");
                     EventHandlerList events = (EventHandlerList)typeof(Component).GetProperty("Events", PrivateInstance).GetValue(logout, null);
-                    object clickKey = typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                    object clickKey = (typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic) ?? typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic)).GetValue(null);
                     Delegate originalClick = events[clickKey];
                     int logoutCalls = 0;
                     EventHandler countClicks = delegate { logoutCalls++; };

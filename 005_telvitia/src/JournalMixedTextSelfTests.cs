@@ -16,6 +16,8 @@ internal static class JournalMixedTextSelfTests
 {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr character, IntPtr flags);
+    // Mono's user32 has no SendMessage; there the character is typed in through the text box itself.
+    private static readonly bool NativeTyping = NativeEntryPoint.Exists(typeof(JournalMixedTextSelfTests), nameof(SendMessage));
 
     internal static void Verify()
     {
@@ -82,7 +84,8 @@ internal static class JournalMixedTextSelfTests
                         edit.Focus();
                         edit.SelectionStart = telephoneIndex;
                         edit.SelectionLength = 3;
-                        SendMessage(edit.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
+                        if (NativeTyping) SendMessage(edit.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
+                        else edit.SelectedText = "7";
                         // Replace gives the expected text, for example "صرف 500 mg" becomes "صرف 7
                         // mg".
                         Require(edit.Text == text.Replace("500", "7") && edit.CanUndo,

@@ -22,6 +22,12 @@ internal static class OwnedTestWindowViewport
     [DllImport("user32.dll", SetLastError = true)]
     static extern bool GetWindowRect(IntPtr handle, out NativeRect rectangle);
     /// <summary>
+    /// False under Mono, whose user32 lacks GetClientRect and GetWindowRect and whose SetWindowPos
+    /// only logs; there the form's Bounds are set and its Size and ClientSize read instead.
+    /// </summary>
+    static readonly bool NativeWindow =
+        NativeEntryPoint.Exists(typeof(OwnedTestWindowViewport), nameof(GetClientRect));
+    /// <summary>
     /// Form.SizeFromClientSize is non-public, so it is reached by reflection; the null-forgiving
     /// operator assumes the method exists on this framework's Form.
     /// </summary>
@@ -83,7 +89,9 @@ internal static class OwnedTestWindowViewport
             // The window is placed at (-20000, -20000) so it stays off every screen; 0x0004 |
             // 0x0010 are SWP_NOZORDER | SWP_NOACTIVATE, so stacking order and focus stay as they
             // are.
-            if (!SetWindowPos(form.Handle, IntPtr.Zero,
+            if (!NativeWindow)
+                form.Bounds = new Rectangle(-20_000, -20_000, requested.Width, requested.Height);
+            else if (!SetWindowPos(form.Handle, IntPtr.Zero,
                 -20_000, -20_000, requested.Width, requested.Height, 0x0004 | 0x0010))
             {
                 throw new System.ComponentModel.Win32Exception();
@@ -92,7 +100,9 @@ internal static class OwnedTestWindowViewport
             // Pumps the pending WM_SIZE and layout messages so Form.Size and ClientSize catch up
             // with the native window before the comparison.
             Application.DoEvents();
-            if (!GetClientRect(form.Handle, out actualClient) ||
+            if (!NativeWindow)
+                (actualClient, actualWindow) = (Rect(form.ClientSize), Rect(form.Size));
+            else if (!GetClientRect(form.Handle, out actualClient) ||
                 !GetWindowRect(form.Handle, out actualWindow))
             {
                 throw new System.ComponentModel.Win32Exception();
@@ -263,7 +273,9 @@ internal static class OwnedTestWindowViewport
             form.MaximumSize = new Size(
                 Math.Max(frameRequest.Width, SystemInformation.MaxWindowTrackSize.Width),
                 Math.Max(frameRequest.Height, SystemInformation.MaxWindowTrackSize.Height));
-            if (!SetWindowPos(form.Handle, IntPtr.Zero,
+            if (!NativeWindow)
+                form.Bounds = new Rectangle(-20_000, -20_000, frameRequest.Width, frameRequest.Height);
+            else if (!SetWindowPos(form.Handle, IntPtr.Zero,
                 -20_000, -20_000, frameRequest.Width, frameRequest.Height,
                 0x0004 | 0x0010))
             {
@@ -274,7 +286,9 @@ internal static class OwnedTestWindowViewport
             // Checked straight after pumping and before the handle is used again, since
             // Form.Handle on a disposed form would throw something less useful.
             CheckLifetime(form, lifetime);
-            if (!GetClientRect(form.Handle, out actualClient) ||
+            if (!NativeWindow)
+                (actualClient, actualWindow) = (Rect(form.ClientSize), Rect(form.Size));
+            else if (!GetClientRect(form.Handle, out actualClient) ||
                 !GetWindowRect(form.Handle, out actualWindow))
             {
                 throw new System.ComponentModel.Win32Exception();
@@ -320,6 +334,8 @@ internal static class OwnedTestWindowViewport
         escapeFilterInstalled = true;
         Application.AddMessageFilter(EscapeFilter);
     }
+
+    static NativeRect Rect(Size size) => new() { Right = size.Width, Bottom = size.Height };
 
     struct NativeRect
     {

@@ -341,7 +341,8 @@ namespace telvitia
         private static string SanitizeFileName(string fileName)
         {
             string result = string.IsNullOrWhiteSpace(fileName) ? "invoice.pdf" : fileName.Trim();
-            foreach (char invalid in Path.GetInvalidFileNameChars())
+            // Windows' reserved name characters are added, since on Linux the set is only NUL and '/'.
+            foreach (char invalid in Path.GetInvalidFileNameChars().Concat("\"<>|:*?\\"))
                 result = result.Replace(invalid, '-');
             if (!result.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                 return result + ".pdf";

@@ -269,6 +269,8 @@ namespace telvitia
 
         [DllImport("user32.dll", EntryPoint = "SendMessage", CharSet = CharSet.Unicode)]
         private static extern IntPtr SendMessage(IntPtr handle, int message, IntPtr parameter, string text);
+        // Mono's user32 has no SendMessage; there the text goes in through the box's SelectedText.
+        private static readonly bool NativeReplace = NativeEntryPoint.Exists(typeof(UiDirectionSelfTests), nameof(SendMessage));
 
         /// <summary>
         /// Throws InvalidOperationException on the first failed expectation. On success nothing is
@@ -381,8 +383,9 @@ namespace telvitia
                             ? "TEST-123"
                             : "صيدلية المُهندس 500 mg";
                         input.SelectAll();
-                        SendMessage(input.Handle, EditMessageReplaceSelection,
+                        if (NativeReplace) SendMessage(input.Handle, EditMessageReplaceSelection,
                             new IntPtr(CanUndoCommand), replacement);
+                        else input.SelectedText = replacement;
                         Require(input.Text == replacement && input.CanUndo && input.Handle == handle,
                             "Mixed-script replacement must preserve native undo and the edit handle.");
                         Require(input.RightToLeft == initialDirection
@@ -405,8 +408,9 @@ namespace telvitia
                         // With an empty original the replacement is the Arabic text, so Length - 1
                         // is never negative here.
                         input.Select(input.Text.Length - 1, 1);
-                        SendMessage(input.Handle, EditMessageReplaceSelection,
+                        if (NativeReplace) SendMessage(input.Handle, EditMessageReplaceSelection,
                             new IntPtr(CanUndoCommand), string.Empty);
+                        else input.SelectedText = string.Empty;
                         Require(input.Text == replacement.Substring(0, replacement.Length - 1) && input.CanUndo,
                             "Deleting the final character must remain undoable.");
                         input.Undo();

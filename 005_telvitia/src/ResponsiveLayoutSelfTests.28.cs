@@ -288,7 +288,8 @@ private static void VerifyReceiptVoucherMixedFields()
                     // Message 0x00C2 replaces the selected text with wParam 1, so the replacement
                     // is recorded for undo; undo must bring back the exact mixed string including
                     // its diacritics.
-                    ReplaceVoucherSelection(native.Handle, 0x00c2, new IntPtr(1), "QA");
+                    if (NativeReplace) ReplaceVoucherSelection(native.Handle, 0x00c2, new IntPtr(1), "QA");
+                    else native.SelectedText = "QA";
                     if (!native.CanUndo)
                     {
                         throw new InvalidOperationException("Voucher native editing has no undo record.");

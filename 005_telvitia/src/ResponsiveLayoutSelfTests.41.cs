@@ -14,6 +14,20 @@ namespace telvitia
         // The gdi32 imports (CreateCompatibleDC, SelectObject, GetTextFace, DeleteObject, DeleteDC)
         // are declared once, in ResponsiveLayoutSelfTests.cs.
         /// <summary>
+        /// The face that a bitmap's Graphics realises for font, where no screen DC can be made (Mono).
+        /// </summary>
+        private static string BitmapFace(Font font)
+        {
+            using (var bitmap = new Bitmap(1, 1))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                var logFont = new LogFont();
+                font.ToLogFont(logFont, graphics);
+                return logFont.FaceName;
+            }
+        }
+
+        /// <summary>
         /// Runs two checks and throws InvalidOperationException on the first failure. First, the
         /// face name that GDI reports for the configured font has to match the name GDI+ resolved,
         /// compared without regard to case. Second, applying the theme to a label with a
@@ -26,19 +40,20 @@ namespace telvitia
             {
                 // Passing IntPtr.Zero gives a memory DC compatible with the screen. It is enough
                 // for asking GDI which face it realises, and no window is needed.
-                IntPtr dc = CreateCompatibleDC(IntPtr.Zero);
+                IntPtr dc = NativeFace ? CreateCompatibleDC(IntPtr.Zero) : IntPtr.Zero;
                 // ToHfont creates a new GDI handle that this method owns. It has to be passed to
                 // DeleteObject or it leaks.
-                IntPtr handle = font.ToHfont();
+                IntPtr handle = NativeFace ? font.ToHfont() : IntPtr.Zero;
                 // The previous object is kept so it can be selected back before the font is
                 // deleted. A GDI object must not be deleted while it is still selected into a DC.
-                IntPtr previous = SelectObject(dc, handle);
+                IntPtr previous = NativeFace ? SelectObject(dc, handle) : IntPtr.Zero;
                 try
                 {
                     var face = new System.Text.StringBuilder(128);
                     // Capacity is passed as the buffer size, so the returned face name can never
                     // overrun the 128-character builder.
-                    GetTextFace(dc, face.Capacity, face);
+                    if (NativeFace) GetTextFace(dc, face.Capacity, face);
+                    else face.Append(BitmapFace(font));
                     Console.WriteLine("Configured font: " + UiTheme.LoadFontFamily()
                         + "; resolved: " + font.FontFamily.Name
                         + "; GDI: " + face);
@@ -57,9 +72,12 @@ namespace telvitia
                     // The order matters. Restoring the old object frees the HFONT, then the HFONT
                     // from ToHfont is deleted, because GDI+ does not release it. The DC is deleted
                     // last.
-                    SelectObject(dc, previous);
-                    DeleteObject(handle);
-                    DeleteDC(dc);
+                    if (NativeFace)
+                    {
+                        SelectObject(dc, previous);
+                        DeleteObject(handle);
+                        DeleteDC(dc);
+                    }
                 }
             }
 

@@ -34,6 +34,20 @@ namespace telvitia
         private static extern bool DeleteObject(IntPtr value);
         [DllImport("gdi32.dll")]
         private static extern bool DeleteDC(IntPtr dc);
+        // Mono has neither SendMessageW nor these gdi32 calls; there the selection is replaced
+        // through the text box's SelectedText and the face is read from a bitmap's Graphics.
+        private static readonly bool NativeReplace = NativeEntryPoint.Exists(typeof(ResponsiveLayoutSelfTests), nameof(ReplaceVoucherSelection));
+        private static readonly bool NativeFace = NativeEntryPoint.Exists(typeof(ResponsiveLayoutSelfTests), nameof(CreateCompatibleDC));
+        /// <summary>
+        /// LOGFONT as Font.ToLogFont fills it; Auto matches the face name's encoding on each platform.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+        private sealed class LogFont
+        {
+            internal int Height, Width, Escapement, Orientation, Weight;
+            internal byte Italic, Underline, StrikeOut, CharacterSet, OutPrecision, ClipPrecision, Quality, PitchAndFamily;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] internal string FaceName = "";
+        }
         /// <summary>
         /// Runs the inventory integrity screen through both themes and both languages. For each
         /// pass it plants a stale grid, a pending token and a read session, then restarts the
