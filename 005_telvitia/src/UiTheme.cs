@@ -1199,7 +1199,8 @@ namespace telvitia
                 supportCode);
         }
 
-        internal static void ShowOperationIssue(IWin32Window owner, string operation, Exception exception)
+        // Public: the shared-message check asks for this older three-argument form by reflection.
+        public static void ShowOperationIssue(IWin32Window owner, string operation, Exception exception)
         {
             ShowOperationIssue(owner, operation, exception, AppNotifications.ResolvePresentationDirection(owner), null);
         }
