@@ -155,10 +155,37 @@ namespace Program.Tests
         [InlineData("--verify-pharmacy-profile-followup")]
         [InlineData("--verify-inventory-stock-async")]
         [InlineData("--verify-stock-session-notification")]
+        // Screens laid out and typed into on a sized window (the managed fallbacks where Mono lacks user32/gdi32).
+        [InlineData("--verify-billing-layout")]
+        [InlineData("--verify-tax-layout")]
+        [InlineData("--verify-home-module-cards")]
+        [InlineData("--verify-inventory-operation-frames")]
+        [InlineData("--verify-voucher-balance-async")]
+        [InlineData("--verify-general-ledger-async")]
+        [InlineData("--verify-pdf-output-presentation")]
         public void SelfCheckPasses(string check)
         {
             string output = Run(check, out int exitCode);
             Assert.True(exitCode == 0, output);
+        }
+
+        // The preview writers lay out each screen and save it as a picture into the folder they are given.
+        [Theory]
+        [InlineData("--verify-period-previews")]
+        [InlineData("--render-receipt-caption-previews")]
+        public void PreviewWriterSavesItsScreens(string writer)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "telvitia-previews-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string output = Run(writer + " \"" + folder + "\"", out int exitCode);
+                Assert.True(exitCode == 0, output);
+                Assert.NotEmpty(Directory.GetFiles(folder, "*.png", SearchOption.AllDirectories));
+            }
+            finally
+            {
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            }
         }
 
         [Fact]
