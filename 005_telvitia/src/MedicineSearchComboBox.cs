@@ -1,4 +1,4 @@
-﻿#nullable enable
+#nullable enable
 using PharmacyManagement.Application;
 using PharmacyManagement.Domain;
 using System;
