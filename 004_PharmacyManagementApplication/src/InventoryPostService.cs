@@ -13,6 +13,8 @@ namespace PharmacyManagement.Application
         {
             Kind = kind; SourceId = sourceId; MedicineName = medicineName; Quantity = quantity; UnitAmount = unitAmount; Notes = notes;
         }
+        // Each request is one persistence attempt, so a restored request carries a new identity.
+        private readonly string attemptIdentity = Guid.NewGuid().ToString("N");
         public InventoryPostKind Kind { get; }
         public string SourceId { get; }
         public string MedicineName { get; }

@@ -356,7 +356,7 @@ internal sealed partial class InventoryOperationForm : InventoryDataForm
         currentQuantityFrame = DesktopComponents.ReadOnlyLabelFrame(currentQuantity, "inventoryOperationBalanceFrame");
         quantity = DesktopComponents.Input("inventoryOperationQuantity", GetQuantityCaption(mode));
         unitAmount = DesktopComponents.Input("inventoryOperationUnitAmount", mode == InventoryOperationMode.Receipt ? "تكلفة الوحدة" : "سعر الوحدة");
-        notes = new TextBox { Name = "inventoryOperationNotes", Multiline = true, WordWrap = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical };
+        notes = new TextBox { Name = "inventoryOperationNotes", Multiline = true, WordWrap = true, AcceptsReturn = true };
         notesFrame = DesktopComponents.NativeTextFrame(notes, "inventoryOperationNotesFrame", true);
         preview = new Label { Name = "inventoryOperationPreview", Text = "-" };
         previewFrame = DesktopComponents.ReadOnlyLabelFrame(preview, "inventoryOperationPreviewFrame");

@@ -350,9 +350,9 @@ namespace telvitia
                         throw new InvalidOperationException("A custom AntdUI action name must survive a caption change.");
                 }
 
-                // Only Medicines, the invoice line types and CashBoxes can be imported. SalesLines
-                // and PurchaseLines share the Invoices destination. Journal, inventory movement,
-                // cash ledger and legacy sales data are export-only.
+                // Only Medicines, the invoice line types and CashBoxes can be imported. SalesLines,
+                // PurchaseLines and LegacySalesLines share the Invoices destination. Journal,
+                // inventory movement and cash ledger data are export-only.
                 if (ExcelDataTransferForm.ImportDestinationForSource("Medicines") != ExcelDataTransferForm.ImportDestination.Medicines
                     || ExcelDataTransferForm.ImportDestinationForSource("SalesLines") != ExcelDataTransferForm.ImportDestination.Invoices
                     || ExcelDataTransferForm.ImportDestinationForSource("PurchaseLines") != ExcelDataTransferForm.ImportDestination.Invoices
@@ -360,7 +360,7 @@ namespace telvitia
                     || ExcelDataTransferForm.ImportDestinationForSource("JournalLines") != ExcelDataTransferForm.ImportDestination.None
                     || ExcelDataTransferForm.ImportDestinationForSource("InventoryMovements") != ExcelDataTransferForm.ImportDestination.None
                     || ExcelDataTransferForm.ImportDestinationForSource("CashLedger") != ExcelDataTransferForm.ImportDestination.None
-                    || ExcelDataTransferForm.ImportDestinationForSource("LegacySalesLines") != ExcelDataTransferForm.ImportDestination.None)
+                    || ExcelDataTransferForm.ImportDestinationForSource("LegacySalesLines") != ExcelDataTransferForm.ImportDestination.Invoices)
                     throw new InvalidOperationException("Excel import routes do not match the supported data categories.");
 
                 // false builds a non-preview form, so the import button's Enabled state reflects

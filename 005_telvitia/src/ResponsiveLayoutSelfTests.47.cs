@@ -200,7 +200,7 @@ namespace telvitia
                                 UiTheme.ApplyDataGridQuality(table, "لا توجد بيانات حالياً"); Application.DoEvents();
                                 // Applying the shared grid styling must not reverse the direction
                                 // or reformat stored phone text.
-                                if (table.RightToLeft != (english ? RightToLeft.No : RightToLeft.Yes) || Convert.ToString(table.Rows[0].Cells["Phone"].Value) != "+967 711 222 333")
+                                if (table.RightToLeft != (english ? RightToLeft.No : RightToLeft.Yes) || Convert.ToString(table.Rows[0].Cells["Phone"].Value) != "+967 700 000 001")
                                     throw new InvalidOperationException("Employee shared grid formatting changed direction or phone data.");
                                 foreach (DataGridViewColumn column in table.Columns)
                                 {

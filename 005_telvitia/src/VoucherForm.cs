@@ -49,6 +49,9 @@ namespace telvitia
             voucherPreview = preview;
             voucherLeftToRight = leftToRight ?? UiDirection.IsLeftToRight;
             voucherDate = DesktopComponents.DatePicker("legacyVoucherDate", "تاريخ السند", DateTime.Today);
+            // 1753-01-01 is the earliest date the SQL Server datetime type accepts.
+            voucherDate.MinDate = new DateTime(1753, 1, 1);
+            voucherDate.MaxDate = DateTimePicker.MaximumDateTime;
             party = CreateLegacyVoucherText("legacyVoucherParty", "الطرف");
             account = new ComboBox { Name = "legacyVoucherAccount", DropDownStyle = ComboBoxStyle.DropDownList, Font = AppFonts.Create(10F) };
             amount = DesktopComponents.Input("legacyVoucherAmount", "المبلغ");

@@ -21,7 +21,10 @@ namespace AntdUI
         public Color? BorderColor { get { return borderColor; } set { borderColor = value; Invalidate(); } }
 
         /// <summary>A container, not a focus target: Tab passes over it and a click on it leaves the focus where it is.</summary>
-        public Panel() { SetStyle(ControlStyles.Selectable, false); }
+        public Panel() { SetStyle(ControlStyles.Selectable, false); IPanel = this; }
+
+        /// <summary>The control in which the content scrolls; this stand-in scrolls itself.</summary>
+        readonly ScrollableControl IPanel;
 
         /// <summary>Children dock inside the padding, the shadow and the border, as in AntdUI.</summary>
         public override Rectangle DisplayRectangle
