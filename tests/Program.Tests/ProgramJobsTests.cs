@@ -169,6 +169,20 @@ namespace Program.Tests
             Assert.True(exitCode == 0, output);
         }
 
+        // The program's layout checks, one of 155 groups at a time: the Excel transfer body, the voucher
+        // date bounds, the inventory notes box, a restored inventory post's attempt identity, the employee grid.
+        [Theory]
+        [InlineData(17)]
+        [InlineData(82)]
+        [InlineData(107)]
+        [InlineData(108)]
+        [InlineData(154)]
+        public void LayoutCheckGroupPasses(int group)
+        {
+            string output = Run("--verify-responsive-layout-group " + group + " 155", out int exitCode);
+            Assert.True(exitCode == 0, output);
+        }
+
         // The preview writers lay out each screen and save it as a picture into the folder they are given.
         [Theory]
         [InlineData("--verify-period-previews")]
