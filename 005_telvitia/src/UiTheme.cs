@@ -161,8 +161,9 @@ namespace telvitia
         private static readonly ConditionalWeakTable<Form, object> StripForms = new ConditionalWeakTable<Form, object>();
         // Screens laid out without the shared strip: the inventory home keeps its footer on the
         // bottom edge, and the permissions editor shows its status in its own line above its
-        // footer (ResponsiveLayoutSelfTests.20 and .18).
-        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(EmployeeOperationPermissionsForm) };
+        // footer (ResponsiveLayoutSelfTests.20 and .18). A plain Form is a dialog its caller lays
+        // out to fill the window (Home's alert details, ResponsiveLayoutSelfTests.45).
+        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(EmployeeOperationPermissionsForm), typeof(Form) };
         private static readonly ConditionalWeakTable<Control, object> PrimaryButtons = new ConditionalWeakTable<Control, object>();
         private static readonly ConditionalWeakTable<Control, EventHandler> MenuCardClicks = new ConditionalWeakTable<Control, EventHandler>();
         private static readonly object Marker = new object();
@@ -271,8 +272,10 @@ namespace telvitia
             // The catalog's page header is (re)applied with the theme, so a theme switch keeps it.
             ScreenChromeCatalog.Apply(form);
             bool removedEarlier = StripForms.TryGetValue(form, out _) && !(form.Controls[StatusStripName] is StatusStrip);
+            // A form with a status label of its own (GeneralLedgerForm's generalLedgerStatus, for
+            // example) owns its status; its layout fills the client area without the strip.
             if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _)
-                && !StriplessForms.Contains(form.GetType()))
+                && !StriplessForms.Contains(form.GetType()) && FindStatusLabel(form) == null)
                 EnsureStatusStrip(form);
             EnsureAutoCloseButton(form);
             // A themed screen opens centred, or maximized when the user prefers, from its first
