@@ -890,7 +890,10 @@ namespace telvitia
             state.Success = success;
             state.Dominant = visuallyDominant;
             label.Text = text ?? string.Empty;
-            label.AccessibleName = label.Text;
+            // A name the caller gave for this very text stays (LanguageSettingsForm names it
+            // "حالة توفر اللغة: " + text); any other name follows the text.
+            if (label.Text.Length == 0 || (label.AccessibleName ?? string.Empty).IndexOf(label.Text, StringComparison.Ordinal) < 0)
+                label.AccessibleName = label.Text;
             label.ForeColor = StatusColor(success, visuallyDominant);
             Font font = label.Font;
             if (visuallyDominant && !font.Bold)
