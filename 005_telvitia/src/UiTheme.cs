@@ -362,6 +362,7 @@ namespace telvitia
             {
                 control.BackColor = Surface;
                 control.ForeColor = Text;
+                if (control is NativeThemedSelect select && select.DropDownStyle == ComboBoxStyle.DropDownList) ApplyOwnerDrawnFace(select);
                 return Surface;
             }
             if (control is Form nested)
@@ -414,6 +415,33 @@ namespace telvitia
                 return control.BackColor == Color.Transparent ? inherited : control.BackColor;
             }
             return inherited;
+        }
+
+        /// <summary>
+        /// A closed-list select draws its items, and its face (NativeThemedSelect.WndProc redraws
+        /// the face through this handler), in the theme colours instead of the system ones.
+        /// </summary>
+        private static void ApplyOwnerDrawnFace(NativeThemedSelect select)
+        {
+            if (select.DrawMode != DrawMode.OwnerDrawFixed) select.DrawMode = DrawMode.OwnerDrawFixed;
+            // Detached first, so a repeated theme pass leaves a single handler.
+            select.DrawItem -= NativeSelect_DrawItem;
+            select.DrawItem += NativeSelect_DrawItem;
+        }
+
+        private static void NativeSelect_DrawItem(object sender, DrawItemEventArgs e)
+        {
+            var select = (ComboBox)sender;
+            // The face (ComboBoxEdit) keeps the field colour; a highlighted list row takes the
+            // selection colour.
+            bool selected = (e.State & DrawItemState.Selected) != 0 && (e.State & DrawItemState.ComboBoxEdit) == 0;
+            using (var brush = new SolidBrush(selected ? Selection : Surface))
+                e.Graphics.FillRectangle(brush, e.Bounds);
+            if (e.Index < 0 || e.Index >= select.Items.Count) return;
+            TextFormatFlags flags = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
+            if (select.RightToLeft == RightToLeft.Yes) flags |= TextFormatFlags.Right | TextFormatFlags.RightToLeft;
+            TextRenderer.DrawText(e.Graphics, select.GetItemText(select.Items[e.Index]), select.Font, Rectangle.Inflate(e.Bounds, -4, 0),
+                select.Enabled ? Text : MutedText, flags);
         }
 
         private static void ApplyLabel(Label label, Color inherited)
