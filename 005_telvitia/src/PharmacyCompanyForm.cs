@@ -54,6 +54,9 @@ namespace telvitia
             RightToLeft = presentationLeftToRight ? RightToLeft.No : RightToLeft.Yes;
             RightToLeftLayout = !presentationLeftToRight;
             UiTheme.Apply(this);
+            // A preview writes no status, and its action bar keeps the bottom edge (as the other
+            // preview screens do).
+            if (previewMode) UiTheme.RemoveStatusStrip(this);
             ApplyPresentation();
             ApplyPharmacyCompanyTheme();
             ApplyFieldInputDirection();
