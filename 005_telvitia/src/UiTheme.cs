@@ -161,8 +161,9 @@ namespace telvitia
         private static readonly ConditionalWeakTable<Form, object> StripForms = new ConditionalWeakTable<Form, object>();
         // Screens laid out without the shared strip: the inventory home keeps its footer on the
         // bottom edge, and the permissions editor shows its status in its own line above its
-        // footer (ResponsiveLayoutSelfTests.20 and .18).
-        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(EmployeeOperationPermissionsForm) };
+        // footer (ResponsiveLayoutSelfTests.20 and .18). A plain Form is a dialog its caller lays
+        // out to fill the window (Home's alert details, ResponsiveLayoutSelfTests.45).
+        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(EmployeeOperationPermissionsForm), typeof(Form) };
         private static readonly ConditionalWeakTable<Control, object> PrimaryButtons = new ConditionalWeakTable<Control, object>();
         private static readonly ConditionalWeakTable<Control, EventHandler> MenuCardClicks = new ConditionalWeakTable<Control, EventHandler>();
         private static readonly object Marker = new object();
@@ -271,8 +272,10 @@ namespace telvitia
             // The catalog's page header is (re)applied with the theme, so a theme switch keeps it.
             ScreenChromeCatalog.Apply(form);
             bool removedEarlier = StripForms.TryGetValue(form, out _) && !(form.Controls[StatusStripName] is StatusStrip);
+            // A form with a status label of its own (GeneralLedgerForm's generalLedgerStatus, for
+            // example) owns its status; its layout fills the client area without the strip.
             if (form.TopLevel && !removedEarlier && !DedicatedStatusForms.TryGetValue(form, out _)
-                && !StriplessForms.Contains(form.GetType()))
+                && !StriplessForms.Contains(form.GetType()) && FindStatusLabel(form) == null)
                 EnsureStatusStrip(form);
             EnsureAutoCloseButton(form);
             // A themed screen opens centred, or maximized when the user prefers, from its first
@@ -359,6 +362,7 @@ namespace telvitia
             {
                 control.BackColor = Surface;
                 control.ForeColor = Text;
+                if (control is NativeThemedSelect select && select.DropDownStyle == ComboBoxStyle.DropDownList) ApplyOwnerDrawnFace(select);
                 return Surface;
             }
             if (control is Form nested)
@@ -411,6 +415,33 @@ namespace telvitia
                 return control.BackColor == Color.Transparent ? inherited : control.BackColor;
             }
             return inherited;
+        }
+
+        /// <summary>
+        /// A closed-list select draws its items, and its face (NativeThemedSelect.WndProc redraws
+        /// the face through this handler), in the theme colours instead of the system ones.
+        /// </summary>
+        private static void ApplyOwnerDrawnFace(NativeThemedSelect select)
+        {
+            if (select.DrawMode != DrawMode.OwnerDrawFixed) select.DrawMode = DrawMode.OwnerDrawFixed;
+            // Detached first, so a repeated theme pass leaves a single handler.
+            select.DrawItem -= NativeSelect_DrawItem;
+            select.DrawItem += NativeSelect_DrawItem;
+        }
+
+        private static void NativeSelect_DrawItem(object sender, DrawItemEventArgs e)
+        {
+            var select = (ComboBox)sender;
+            // The face (ComboBoxEdit) keeps the field colour; a highlighted list row takes the
+            // selection colour.
+            bool selected = (e.State & DrawItemState.Selected) != 0 && (e.State & DrawItemState.ComboBoxEdit) == 0;
+            using (var brush = new SolidBrush(selected ? Selection : Surface))
+                e.Graphics.FillRectangle(brush, e.Bounds);
+            if (e.Index < 0 || e.Index >= select.Items.Count) return;
+            TextFormatFlags flags = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
+            if (select.RightToLeft == RightToLeft.Yes) flags |= TextFormatFlags.Right | TextFormatFlags.RightToLeft;
+            TextRenderer.DrawText(e.Graphics, select.GetItemText(select.Items[e.Index]), select.Font, Rectangle.Inflate(e.Bounds, -4, 0),
+                select.Enabled ? Text : MutedText, flags);
         }
 
         private static void ApplyLabel(Label label, Color inherited)
@@ -887,7 +918,10 @@ namespace telvitia
             state.Success = success;
             state.Dominant = visuallyDominant;
             label.Text = text ?? string.Empty;
-            label.AccessibleName = label.Text;
+            // A name the caller gave for this very text stays (LanguageSettingsForm names it
+            // "حالة توفر اللغة: " + text); any other name follows the text.
+            if (label.Text.Length == 0 || (label.AccessibleName ?? string.Empty).IndexOf(label.Text, StringComparison.Ordinal) < 0)
+                label.AccessibleName = label.Text;
             label.ForeColor = StatusColor(success, visuallyDominant);
             Font font = label.Font;
             if (visuallyDominant && !font.Bold)
