@@ -169,13 +169,17 @@ namespace Program.Tests
             Assert.True(exitCode == 0, output);
         }
 
-        // The program's layout checks, one of 155 groups at a time: the Excel transfer body, the voucher
-        // date bounds, the inventory notes box, a restored inventory post's attempt identity, the employee grid.
+        // The program's layout checks, one of 155 groups at a time: the Excel transfer body, Home's alert
+        // details, the voucher date bounds, the language status name, the inventory notes box, a restored
+        // inventory post's attempt identity, the owner-drawn template select, the employee grid.
         [Theory]
         [InlineData(17)]
+        [InlineData(30)]
         [InlineData(82)]
+        [InlineData(93)]
         [InlineData(107)]
         [InlineData(108)]
+        [InlineData(138)]
         [InlineData(154)]
         public void LayoutCheckGroupPasses(int group)
         {
