@@ -1142,7 +1142,9 @@ namespace telvitia
         private static void PlaceAutoClose(Form form, Button button)
         {
             bool needed = form.FormBorderStyle == FormBorderStyle.None;
-            if (button.Visible != needed) button.Visible = needed;
+            // Hiding is not compared first: Visible reads false while the form itself is hidden,
+            // and a button left visible on its own still widens an AutoScroll parent (Dashboard).
+            if (!needed || !button.Visible) button.Visible = needed;
             if (!needed) return;
             // With RightToLeftLayout the same logical corner is mirrored to the left edge.
             button.Location = new Point(Math.Max(0, form.ClientSize.Width - button.Width - 8), 8);
