@@ -159,11 +159,11 @@ namespace telvitia
         // Forms that have had the shared strip. A screen that later removes it (a preview, for
         // example) does not get it back from a later theme pass.
         private static readonly ConditionalWeakTable<Form, object> StripForms = new ConditionalWeakTable<Form, object>();
-        // Screens laid out without the shared strip: the inventory home keeps its footer on the
-        // bottom edge, and the permissions editor shows its status in its own line above its
-        // footer (ResponsiveLayoutSelfTests.20 and .18). A plain Form is a dialog its caller lays
-        // out to fill the window (Home's alert details, ResponsiveLayoutSelfTests.45).
-        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(EmployeeOperationPermissionsForm), typeof(Form) };
+        // Screens laid out without the shared strip that have no status label of their own: the
+        // inventory home keeps its footer on the bottom edge (ResponsiveLayoutSelfTests.20), and a
+        // plain Form is a dialog its caller lays out to fill the window (Home's alert details,
+        // ResponsiveLayoutSelfTests.45).
+        private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(Form) };
         private static readonly ConditionalWeakTable<Control, object> PrimaryButtons = new ConditionalWeakTable<Control, object>();
         private static readonly ConditionalWeakTable<Control, EventHandler> MenuCardClicks = new ConditionalWeakTable<Control, EventHandler>();
         private static readonly object Marker = new object();
