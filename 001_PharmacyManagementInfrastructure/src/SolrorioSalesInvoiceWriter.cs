@@ -189,7 +189,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
             // Soft-deleted invoices are ignored, so a uuid whose invoice was deleted can be
             // written again; if several match, the newest proc_id wins.
             command.CommandText =
-                "SELECT TOP (1) [proc_id] FROM [dbo].[Inv]\n" +
+                "SELECT TOP (1) [proc_id] FROM [dbo].[Inv] WITH (UPDLOCK, HOLDLOCK)\n" +
                 "WHERE [branch] = @branch AND [uuid] = @uuid AND ISNULL([IS_Deleted], 0) = 0\n" +
                 "ORDER BY [proc_id] DESC;";
             command.Parameters.Add("@branch", SqlDbType.Int).Value = branch;
