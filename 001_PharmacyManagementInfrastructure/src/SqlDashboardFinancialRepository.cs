@@ -119,13 +119,7 @@ DECLARE @DailySql nvarchar(max)=N';WITH LegacyUnits AS
  OUTER APPLY (
   SELECT COUNT_BIG(*) AS DocumentCount,MIN(x.Seller) AS Seller,MIN(x.Currency) AS Currency
   FROM (
-   SELECT NULLIF(LTRIM(RTRIM(CASE WHEN r.SourceType=N''CommercialSalesReturn'' THEN original.IssuedBy ELSE s.IssuedBy END)),N'''') AS Seller,
-          NULLIF(UPPER(LTRIM(RTRIM(CASE WHEN r.SourceType=N''CommercialSalesReturn'' THEN original.CurrencyCode ELSE s.CurrencyCode END))),N'''') AS Currency
-   FROM dbo.SalesInvoicesTb s
-   LEFT JOIN dbo.SalesInvoicesTb original ON original.InvoiceId=s.OriginalInvoiceId AND original.InvoiceType=N''Sale''
-   WHERE s.InvoiceId=TRY_CONVERT(uniqueidentifier,r.SourceId) AND CONVERT(nvarchar(50),s.InvoiceId)=r.SourceId
-     AND ((r.SourceType IN(N''SalesInvoice'',N''SalesInvoiceCancellation'') AND s.InvoiceType=N''Sale'')
-          OR (r.SourceType=N''CommercialSalesReturn'' AND s.InvoiceType=N''CreditNote''))
+   __COMMERCIAL_SELLERS__
    UNION ALL
    SELECT NULLIF(LTRIM(RTRIM(l.EmployeeName)),N''''),CAST(NULL AS nvarchar(10))
    FROM dbo.LegacySalesInvoiceHeadersTb l
@@ -160,6 +154,14 @@ IF COL_LENGTH(N'dbo.SalesInvoicesTb',N'CurrencyCode') IS NOT NULL AND COL_LENGTH
     FROM dbo.SalesInvoicesTb h WHERE h.InvoiceId=TRY_CONVERT(uniqueidentifier,e.SourceId) AND CONVERT(nvarchar(50),h.InvoiceId)=e.SourceId
       AND ((e.SourceType IN(N''SalesInvoice'',N''SalesInvoiceCancellation'') AND h.InvoiceType=N''Sale'')
            OR (e.SourceType=N''CommercialSalesReturn'' AND h.InvoiceType=N''CreditNote''))) i';
+DECLARE @CommercialSellers nvarchar(max)=N'SELECT CAST(NULL AS nvarchar(4000)) AS Seller,CAST(NULL AS nvarchar(10)) AS Currency WHERE 1=0';
+IF COL_LENGTH(N'dbo.SalesInvoicesTb',N'CurrencyCode') IS NOT NULL AND COL_LENGTH(N'dbo.SalesInvoicesTb',N'InvoiceType') IS NOT NULL SET @CommercialSellers=N'SELECT NULLIF(LTRIM(RTRIM(CASE WHEN r.SourceType=N''CommercialSalesReturn'' THEN original.IssuedBy ELSE s.IssuedBy END)),N'''') AS Seller,
+          NULLIF(UPPER(LTRIM(RTRIM(CASE WHEN r.SourceType=N''CommercialSalesReturn'' THEN original.CurrencyCode ELSE s.CurrencyCode END))),N'''') AS Currency
+   FROM dbo.SalesInvoicesTb s
+   LEFT JOIN dbo.SalesInvoicesTb original ON original.InvoiceId=s.OriginalInvoiceId AND original.InvoiceType=N''Sale''
+   WHERE s.InvoiceId=TRY_CONVERT(uniqueidentifier,r.SourceId) AND CONVERT(nvarchar(50),s.InvoiceId)=r.SourceId
+     AND ((r.SourceType IN(N''SalesInvoice'',N''SalesInvoiceCancellation'') AND s.InvoiceType=N''Sale'')
+          OR (r.SourceType=N''CommercialSalesReturn'' AND s.InvoiceType=N''CreditNote''))';
 DECLARE @LegacyUnits nvarchar(max)=N'SELECT CAST(NULL AS nvarchar(100)) AS InvoiceReference,CAST(1 AS int) AS HasDocument,CAST(NULL AS nvarchar(10)) AS CurrencyCode WHERE 1=0';
 IF OBJECT_ID(N'dbo.LegacySalesInvoiceHeadersTb',N'U') IS NOT NULL BEGIN
  SET @LegacyUnits=N'SELECT InvoiceReference,CAST(1 AS int) AS HasDocument,CAST(NULL AS nvarchar(10)) AS CurrencyCode FROM dbo.LegacySalesInvoiceHeadersTb';
@@ -177,7 +179,7 @@ IF OBJECT_ID(N'dbo.LegacySalesInvoiceHeadersTb',N'U') IS NOT NULL BEGIN
  LEFT JOIN dbo.InvoiceUnitSnapshotsTb u ON u.DocumentKind=N''Sale'' AND u.LineKey=b.BillId
  GROUP BY h.InvoiceReference';
 END;
-SET @DailySql=REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(@DailySql,N'__LEGACY_UNITS__',@LegacyUnits),N'__JOURNAL_CURRENCY__',@JournalCurrency),N'__COMMERCIAL_JOIN__',@CommercialJoin),N'__ORIGINAL_JOIN__',@OriginalJoin),N'__JOURNAL_GROUP__',@JournalGroup);
+SET @DailySql=REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(@DailySql,N'__LEGACY_UNITS__',@LegacyUnits),N'__JOURNAL_CURRENCY__',@JournalCurrency),N'__COMMERCIAL_JOIN__',@CommercialJoin),N'__ORIGINAL_JOIN__',@OriginalJoin),N'__JOURNAL_GROUP__',@JournalGroup),N'__COMMERCIAL_SELLERS__',@CommercialSellers);
 -- معاملا القراءة السابقان كانا ميتين (لم يُشار إليهما في نص الاستعلام) وأُزيلا مع هذا التوثيق؛
 -- التجميع اليومي يحدّ عدد الصفوف ببنائه، فلا حاجة إلى سقف صناعي يُغيّر القيم المعروضة.
 EXEC sys.sp_executesql @DailySql,N'@FromDate datetime,@ToDate datetime',@FromDate=@FromDate,@ToDate=@ToDate;"; }
