@@ -107,6 +107,7 @@ namespace telvitia
                 // pick.
                 await RefreshSelectedMedicineAsync();
                 var selectedUnit = medicineUnitPicker?.SelectedUnit;
+                decimal unitQuantity = enteredQuantity;
                 if (selectedUnit != null)
                 {
                     // A quantity entered in a packaging unit is turned into base units before any
@@ -171,7 +172,7 @@ namespace telvitia
 
                 int rowBaseQuantity = quantity;
                 decimal unitPriceBase = Convert.ToDecimal(medicine.SPrice);
-                var rowUnit = selectedUnit?.WithQuantity(quantity);
+                var rowUnit = selectedUnit?.WithQuantity(unitQuantity);
                 decimal rowTotal = rowUnit?.GrossTotal ?? unitPriceBase * rowBaseQuantity;
                 // Money caps are checked after rounding, so a total that only rounds over the
                 // maximum is still refused. The thrown message is shown by
@@ -185,10 +186,11 @@ namespace telvitia
                     rowUnit?.Name);
                 if (existing != null)
                 {
-                    int currentRowQuantity =
-                        Convert.ToInt32(
+                    decimal currentRowQuantity =
+                        Convert.ToDecimal(
                             NumericInputNormalizer.Normalize(
-                                Convert.ToString(existing.Cells["Quantity"].Value)));
+                                Convert.ToString(existing.Cells["Quantity"].Value)),
+                            System.Globalization.CultureInfo.InvariantCulture);
                     decimal currentRowBaseQuantity =
                         CartUnit(existing)?.BaseQuantity ?? currentRowQuantity;
                     decimal requestedBaseQuantity =
@@ -218,14 +220,15 @@ namespace telvitia
 
                     // Rows without a unit add the new line total to the stored total, for example
                     // 3 + 2 at 5.00 gives 15.00 + 10.00 = 25.00. Rows with a unit recompute from
-                    // the unit price times the merged base quantity instead.
+                    // the unit selection at the merged unit quantity instead.
                     decimal nextTotal = existing.Cells["MedicineUnit"].Value == null
                         ? rowTotal + Convert.ToDecimal(existing.Cells["TotalAmount"].Value)
-                        : rowUnitPrice * requested;
+                        : rowUnit?.WithQuantity(currentRowQuantity + unitQuantity).GrossTotal
+                            ?? rowUnitPrice * requested;
                     if (RoundMoney(nextTotal) > MaximumMonetaryValue)
                         throw new InvalidOperationException(
                             "إجمالي السطر المدمج أكبر من الحد المسموح.");
-                    var mergedUnit = rowUnit?.WithQuantity(requested) ?? CartUnit(existing);
+                    var mergedUnit = rowUnit?.WithQuantity(currentRowQuantity + unitQuantity) ?? CartUnit(existing);
                     SetCartUnit(existing, mergedUnit);
                     existing.Cells["Quantity"].Value =
                         mergedUnit?.QuantityText ?? requested.ToString();
@@ -244,6 +247,17 @@ namespace telvitia
                             PresentFormat(
                                 "لا يمكن تجاوز {0} صنفاً في فاتورة واحدة. افتح فاتورة جديدة لبقية العمليات.",
                                 MaximumInvoiceLines));
+                        return false;
+                    }
+
+                    if (quantity + OtherCartBaseQuantity(medicine.MedName, null) > availableRecheck)
+                    {
+                        UiTheme.SetStatus(
+                            lblStockStatus,
+                            PresentFormat(
+                                "مجموع الكمية في السلة يتجاوز المتاح ({0} وحدة).",
+                                availableRecheck),
+                            false);
                         return false;
                     }
 
@@ -702,7 +716,7 @@ namespace telvitia
                 return;
             }
 
-            // The cell is stored in normalized form so that later Convert.ToInt32 reads, as in the
+            // The cell is stored in normalized form so that later numeric reads, as in the
             // merge path, parse it.
             row.Cells["Quantity"].Value = NumericInputNormalizer.Normalize(
                 Convert.ToString(row.Cells["Quantity"].Value));
