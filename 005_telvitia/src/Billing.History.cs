@@ -295,6 +295,7 @@ namespace telvitia
             return value.Replace("'", "''")
                 .Replace("[", "[[]")
                 .Replace("%", "[%]")
+                .Replace("*", "[*]")
                 .Replace("_", "[_]");
         }
 
@@ -324,10 +325,11 @@ namespace telvitia
             }
 
             string selectedCustomer = (customer ?? string.Empty).Trim();
-            // The customer filter is an exact match, unlike the free-text LIKE, and is skipped
-            // when the table has no customer column.
+            // The customer filter is an exact match, unlike the free-text LIKE, so only its quotes are
+            // doubled (an = comparison reads brackets as text). It is skipped when the table has no
+            // customer column.
             if (selectedCustomer.Length > 0 && rows.Columns.Contains("اسم العميل"))
-                parts.Add("[اسم العميل] = '" + EscapeHistoryLiteral(selectedCustomer) + "'");
+                parts.Add("[اسم العميل] = '" + selectedCustomer.Replace("'", "''") + "'");
 
             string invoiceFilter = (invoiceNumber ?? string.Empty).Trim();
             if (invoiceFilter.Length > 0)
