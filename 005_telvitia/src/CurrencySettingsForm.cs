@@ -792,6 +792,7 @@ namespace telvitia
             if (previewOnly) { SetCurrencyStatus(Present("معاينة فقط: لن تُحفظ تغييرات العملات.")); return; }
             if (!CurrencyWorkspaceService.CanManageCurrencies) { Close(); return; }
             CurrencyDraft draft = CaptureCurrencyDraft();
+            CurrencyDraft baseline = editorBaseline;
             reloadingCurrencies = true; UpdateCurrencyMutationActions();
             try
             {
@@ -799,6 +800,7 @@ namespace telvitia
                 // then deliberately left unrestored.
                 if (!ReloadCurrencies()) return;
                 RestoreCurrencyDraft(draft, true);
+                editorBaseline = baseline;
                 UpdateCurrencyMutationActions();
                 // The warning appears only the first time the draft becomes orphaned, not on every
                 // later refresh of a draft that was already orphaned.
