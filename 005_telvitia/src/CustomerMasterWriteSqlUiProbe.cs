@@ -56,7 +56,7 @@ namespace telvitia
             // Both tables are serialized to XML in key order, with binary columns as base64, so
             // two snapshots compare equal as strings only when every row in both tables is
             // unchanged.
-            return Convert.ToString(Scalar(c,"SELECT CONVERT(nvarchar(max),(SELECT * FROM dbo.CustomersBillsTb ORDER BY CustomerId FOR XML RAW,ROOT('customers'),BINARY BASE64))+CONVERT(nvarchar(max),(SELECT * FROM dbo.AuditLogTb ORDER BY AuditId FOR XML RAW,ROOT('audit'),BINARY BASE64));"));
+            return Convert.ToString(Scalar(c,"SELECT ISNULL(CONVERT(nvarchar(max),(SELECT * FROM dbo.CustomersBillsTb ORDER BY CustomerId FOR XML RAW,ROOT('customers'),BINARY BASE64)),N'')+ISNULL(CONVERT(nvarchar(max),(SELECT * FROM dbo.AuditLogTb ORDER BY AuditId FOR XML RAW,ROOT('audit'),BINARY BASE64)),N'');"));
         }
         private static CustomerSupplierManagementForm Open(string directory, bool delayed)
         {
