@@ -730,12 +730,13 @@ FROM dbo.EmployeeTb1 WHERE EmpId=@EmpId;";
                 connection.Open();
                 using (var reader = command.ExecuteReader())
                 {
-                    if (!reader.Read() || reader.Read()) { return string.Empty; }
-                    return EmployeeSecurityStamp.Compute(
+                    if (!reader.Read()) { return string.Empty; }
+                    var stamp = EmployeeSecurityStamp.Compute(
                         Convert.ToString(reader[0]),
                         Convert.ToString(reader[1]),
                         Convert.ToString(reader[2]),
                         Convert.ToString(reader[3]));
+                    return reader.Read() ? string.Empty : stamp;
                 }
             }
         }
