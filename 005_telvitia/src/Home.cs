@@ -694,7 +694,7 @@ namespace telvitia
                     // In the uniform work-center layout, row 0 uses the taller first-row height.
                     // Every later row is offset by that height plus the normal row height for each
                     // row after the first.
-                    int groupTop = top + (uniformWorkCenter && row > 0
+                    int groupTop = panelContent.AutoScrollPosition.Y + top + (uniformWorkCenter && row > 0
                         ? firstRowTileHeight + labelHeight + verticalGap + (row - 1) * groupHeight
                         : row * groupHeight);
                     int currentTileHeight = uniformWorkCenter && row == 0 ? firstRowTileHeight : tileHeight;
