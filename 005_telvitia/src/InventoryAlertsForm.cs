@@ -312,9 +312,26 @@ internal sealed class InventoryAlertsForm : InventoryDataForm
         }
         // Saving waits for the stored limits first, so visible defaults never overwrite a saved
         // value unless the load fell back to them.
+        var wasLoaded = alertPreferencesLoaded;
+        var editedStock = lowStockThreshold.Text;
+        var editedExpiry = expiringDays.Text;
         if (!await EnsureAlertPreferencesLoadedAsync())
         {
             return;
+        }
+
+        // Values the user changed away from the defaults before the load stay the values saved.
+        if (!wasLoaded)
+        {
+            if (editedStock != "10")
+            {
+                lowStockThreshold.Text = editedStock;
+            }
+
+            if (editedExpiry != "30")
+            {
+                expiringDays.Text = editedExpiry;
+            }
         }
 
         int stockLimit;
