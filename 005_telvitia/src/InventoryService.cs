@@ -274,7 +274,7 @@ VALUES (@LotId, @MedName, @Batch, @Expiry, @UnitCost, @Received, @Remaining, 0);
                     if (available.Rows.Count != 1 ||
                         Convert.ToDecimal(available.Rows[0]["الكمية الحالية"]) != 22.500M ||
                         Convert.ToDecimal(available.Rows[0]["الكمية القابلة للصرف"]) != 22.500M ||
-                        Convert.ToDecimal(available.Rows[0]["قيمة التكلفة"]) != 3.38M ||
+                        Convert.ToDecimal(available.Rows[0]["قيمة التكلفة"]) != 33.75M ||
                         Convert.ToString(available.Rows[0]["حالة التشغيلة"]) != "متاحة")
                     {
                         throw new InvalidOperationException("جرد التشغيلة المتاحة غيّر الكمية أو التقريب أو الحالة.");
