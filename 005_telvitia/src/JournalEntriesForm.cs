@@ -1055,10 +1055,10 @@ namespace telvitia
         private void RemoveSelectedLine()
         {
             if (journalWriteBusy || !EnsureJournalEditor() || HasPendingJournal()) return;
-            // The grid index is used as the table index. This holds while the grid stays bound,
-            // unsorted, to the same table.
-            if (linesGrid.CurrentRow == null || linesGrid.CurrentRow.Index < 0 || linesGrid.CurrentRow.Index >= lines.Rows.Count) return;
-            lines.Rows.RemoveAt(linesGrid.CurrentRow.Index);
+            // The bound row behind the current grid row is removed, so sorting the grid does not
+            // change which table row is deleted.
+            if (linesGrid.CurrentRow == null || linesGrid.CurrentRow.Index < 0 || !(linesGrid.CurrentRow.DataBoundItem is DataRowView view)) return;
+            lines.Rows.Remove(view.Row);
             UpdateTotals();
         }
 
