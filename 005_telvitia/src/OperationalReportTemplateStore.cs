@@ -54,7 +54,12 @@ namespace telvitia
                                 "Invalid operational report template list.");
                         // Entries that fail Normalize are dropped silently on load, and the list
                         // is re-sorted by name. A later save writes only the surviving entries.
-                        templates = loaded.Select(Normalize)
+                        templates = loaded.Select(item =>
+                            {
+                                var copy = Normalize(item);
+                                if (copy != null) copy.UpdatedAtUtc = item.UpdatedAtUtc;
+                                return copy;
+                            })
                             .Where(item => item != null)
                             .OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
                             .ToList();
