@@ -319,7 +319,7 @@ namespace telvitia
                         // The closed period covers only the business date. Every new posting dated
                         // that day must then be refused.
                         Execute(outerConnection, transaction, "INSERT dbo.AccountingPeriodsTb(PeriodId,StartDate,EndDate,Status,ClosedAtUtc,ClosedBy,Notes) VALUES('"
-                            + closedPeriodId.ToString("D") + "','" + businessDate.ToString("yyyyMMdd") + "','" + businessDate.ToString("yyyyMMdd") + "',N'Closed',SYSUTCDATETIME(),N'QA Commercial Return Verifier',N'QA rollback verification');");
+                            + closedPeriodId.ToString("D") + "','" + businessDate.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + "','" + businessDate.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + "',N'Closed',SYSUTCDATETIME(),N'QA Commercial Return Verifier',N'QA rollback verification');");
                         bool closedRejected = false;
                         try
                         {
