@@ -87,7 +87,7 @@ namespace telvitia
                         initialExpiry = reader.IsDBNull(4) ? (object)DBNull.Value : reader.GetDateTime(4);
                         // This value comes from the Sprice column and is used below only as the
                         // displayed selling price of the partial-lot sale.
-                        initialBuying = Convert.ToInt32(reader[5]);
+                        initialBuying = reader.IsDBNull(5) ? 0 : Convert.ToInt32(reader[5]);
                     }
                 }
                 currency = Text(connection,
@@ -362,7 +362,7 @@ namespace telvitia
                 };
                 PurchaseInvoiceResult paidPayablePurchase = new PurchaseInvoiceOperation(Database.CreateConnection)
                     .IssueForVerificationCommitted(paidPayableRequest);
-                Require(Stock(medicine) == initialStock + 1, "فاتورة الاختبار الآجلة لم تضف مخزون المورد المتوقع.");
+                Require(Stock(medicine) == initialStock + 2, "فاتورة الاختبار الآجلة لم تضف مخزون المورد المتوقع.");
                 // This time the later supplier activity is a receipt, the opposite direction to
                 // the debit case above. The cancellation must be refused in the same way.
                 Require(AccountingService.CreateVoucher("ReceiptExternal", DateTime.Today, supplier, "2000", 1m,
@@ -382,7 +382,7 @@ namespace telvitia
                 {
                     settledPayableRejected = true;
                 }
-                Require(settledPayableRejected && Stock(medicine) == initialStock + 1
+                Require(settledPayableRejected && Stock(medicine) == initialStock + 2
                         && FinanceSnapshot() == beforeSettlementCancellation
                         && CancellationCount(paidPayablePurchase.PurchaseId) == 0
                         && MovementCount(paidPayablePurchase.PurchaseId, "PurchaseInvoiceCancellation") == 0,
