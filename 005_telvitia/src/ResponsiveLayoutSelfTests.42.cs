@@ -839,6 +839,11 @@ namespace telvitia
                 // The dark login capture comes before the dark session starts, matching the
                 // signed-out state of the earlier login captures.
                 Properties.Setings.Default.ThemeMode = "Dark";
+                using (Form form = new Form())
+                {
+                    UiTheme.Apply(form);
+                }
+
                 using (LoginPreview form = new LoginPreview())
                 {
                     SavePreview(form, new Size(820, 600), directory, "login-desktop-dark");
