@@ -317,7 +317,7 @@ namespace telvitia
                 title = new Label { Name = entry.TitleName ?? "screenChromeTitle", Text = form.Text };
                 header.Controls.Add(title);
             }
-            var subtitle = Find<Label>(form, entry.SubtitleName);
+            var subtitle = Find<Label>(form, entry.SubtitleName ?? "screenChromeSubtitle");
             // The catalog's default subtitle text is passed only when no subtitle label exists or
             // the existing one is blank. Text that a screen already set is kept on later calls.
             bool needsDefaultSubtitle = subtitle == null
