@@ -365,6 +365,7 @@ internal sealed class SolrorioInsightsForm : Form
             {
                 loadCancellation = null;
                 SetBusy(false);
+                if (mode == InsightMode.Invoices) await LoadSelectedLinesAsync();
             }
             // Each load disposes its own source. CancelLoad also disposes the source it takes,
             // which is why Cancel there tolerates ObjectDisposedException.
@@ -409,6 +410,7 @@ internal sealed class SolrorioInsightsForm : Form
             {
                 loadCancellation = null;
                 SetBusy(false);
+                if (mode == InsightMode.Invoices) await LoadSelectedLinesAsync();
             }
             cts.Dispose();
         }
@@ -501,8 +503,9 @@ internal sealed class SolrorioInsightsForm : Form
         if (index < 0 || index >= invoiceRows.Count) return;
         var entry = invoiceRows[index];
         if (invoiceService is null) return;
+        CancelLoad();
         var cts = new CancellationTokenSource();
-        // This takes loadCancellation without cancelling what was there, so a main load started
+        // This cancels any earlier read and takes loadCancellation, so a main load started
         // afterwards will cancel this lines read through CancelLoad.
         loadCancellation = cts;
         try
@@ -667,8 +670,8 @@ internal sealed class SolrorioInsightsForm : Form
                 FormatNumber(entry.Remain),
                 entry.CustomerName ?? string.Empty,
                 entry.LineCount.ToString(CultureInfo.InvariantCulture));
-        // Lines of the previous selection are cleared; new lines come only from the selection
-        // handler.
+        // Lines of the previous selection are cleared; new lines come from the selection handler
+        // or from the load once it ends.
         lineGrid.Rows.Clear();
         ShowLineGrid(rows.Count > 0);
     }
