@@ -1113,7 +1113,8 @@ internal sealed class InvoiceImportDraftForm : Form
         if (busy || previewOnly || candidates is null ||
             grid.SelectedRows.Count == 0) return;
         // MultiSelect is off, so the first selected row is the only one.
-        var index = grid.SelectedRows[0].Index;
+        // The bound row gives the candidate, as the grid's own order changes when it is sorted.
+        var index = grid.SelectedRows[0].DataBoundItem is DataRowView rowView ? rowView.Row.Table.Rows.IndexOf(rowView.Row) : -1;
         if (index < 0 || index >= candidates.Count) return;
         var candidate = candidates[index];
         var actor = CurrentActor();
@@ -1406,7 +1407,8 @@ internal sealed class InvoiceImportDraftForm : Form
         // returns through ShowNew.
         if (busy || view != ViewMode.New || candidates is null ||
             grid.SelectedRows.Count == 0) return;
-        var index = grid.SelectedRows[0].Index;
+        // The bound row gives the candidate, as the grid's own order changes when it is sorted.
+        var index = grid.SelectedRows[0].DataBoundItem is DataRowView rowView ? rowView.Row.Table.Rows.IndexOf(rowView.Row) : -1;
         if (index < 0 || index >= candidates.Count) return;
         var candidate = candidates[index];
         view = ViewMode.CandidateDetail;
