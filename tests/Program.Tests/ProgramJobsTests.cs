@@ -1,9 +1,16 @@
 // The desktop program's jobs that run without SQL Server, through its own classes as Program joins them.
 using System;
+using System.ComponentModel;
+using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Linq;
 using PharmacyManagement.Application;
 using telvitia;
 using Xunit;
@@ -73,6 +80,64 @@ namespace Program.Tests
             Assert.Equal("\"a \"\"b\"\"\"", ReportCsvWriter.Cell("a \"b\""));
             Assert.Equal("\"2026-01-02\"", ReportCsvWriter.Cell(new DateTime(2026, 1, 2)));
         }
+
+        [Fact]
+        public void SavingATemplateKeepsTheOtherTemplatesUpdateTimes()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "telvitia-templates-" + Guid.NewGuid().ToString("N"));
+            string path = Path.Combine(Directory.CreateDirectory(folder).FullName, "templates.xml");
+            OperationalReportTemplate Template(string name) => new OperationalReportTemplate { Name = name, SourceKey = "FastSelling30Days", FromDate = DateTime.Today, ToDate = DateTime.Today };
+            try
+            {
+                Assert.True(OperationalReportTemplateStore.SaveAtPath(path, Template("First")));
+                DateTime firstSaved = OperationalReportTemplateStore.ReadForTest(path).Single().UpdatedAtUtc;
+                Thread.Sleep(50);
+                // The second save reads and rewrites the whole list; the first entry keeps its own time.
+                Assert.True(OperationalReportTemplateStore.SaveAtPath(path, Template("Second")));
+                Assert.Equal(firstSaved, OperationalReportTemplateStore.ReadForTest(path).Single(t => t.Name == "First").UpdatedAtUtc);
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+    }
+
+    public class InvoiceHistoryFilterTests
+    {
+        [Fact]
+        public void StarsInSearchTextAndCustomerNameMatchLiterally()
+        {
+            var rows = new DataTable();
+            rows.Columns.Add("اسم العميل");
+            rows.Columns.Add("مرجع الفاتورة");
+            rows.Rows.Add("a*b", "x*y");
+            rows.Rows.Add("ab", "xy");
+            // Inside a LIKE pattern a bare '*' is not a wildcard but an error when the filter is applied.
+            rows.DefaultView.RowFilter = Billing.BuildHistoryRowFilter(rows, "x*y", null, null, false, DateTime.Today, DateTime.Today);
+            Assert.Equal("x*y", rows.DefaultView.Cast<DataRowView>().Single()["مرجع الفاتورة"]);
+            // The customer is an exact '=' match, where a bracketed "[*]" would be compared as text.
+            rows.DefaultView.RowFilter = Billing.BuildHistoryRowFilter(rows, null, "a*b", null, false, DateTime.Today, DateTime.Today);
+            Assert.Equal("a*b", rows.DefaultView.Cast<DataRowView>().Single()["اسم العميل"]);
+        }
+    }
+
+    public class EInvoiceTests
+    {
+        [Fact]
+        public void SandboxXmlKeepsLineDiscountApartFromTheAllocatedInvoiceDiscount()
+        {
+            var lines = new[]
+            {
+                new CommercialInvoiceLine { MedicineName = "A", Quantity = 1m, UnitPrice = 100m, LineDiscount = 1m, TaxRatePercent = 15m },
+                new CommercialInvoiceLine { MedicineName = "B", Quantity = 2m, UnitPrice = 25m, TaxRatePercent = 15m }
+            };
+            var request = new EInvoiceRequest { InvoiceNumber = 1, Kind = EInvoiceDocumentKind.SimplifiedB2C, SellerName = "Pharmacy", SellerVatNumber = "310000000000003",
+                CurrencyCode = "SAR", IssueDateUtc = new DateTime(2026, 9, 12, 0, 0, 0, DateTimeKind.Utc), InvoiceDiscountPercent = 10m, Totals = InvoiceTotalsCalculator.Calculate(lines, 10m), Lines = lines };
+            var xml = XDocument.Parse(new LocalZatcaSandboxProvider().Create(request, 0, string.Empty, 1, string.Empty).Xml);
+            Assert.Equal(new[] { "1.00", "0.00" }, xml.Descendants("LineDiscount").Select(x => x.Value));
+            // The 10% header discount (14.90 here) is what the lines' allocations add up to.
+            decimal header = decimal.Parse(xml.Descendants("InvoiceDiscountAmount").Single().Value, CultureInfo.InvariantCulture);
+            Assert.Equal(14.90m, header);
+            Assert.Equal(header, xml.Descendants("AllocatedInvoiceDiscount").Sum(x => decimal.Parse(x.Value, CultureInfo.InvariantCulture)));
+        }
     }
 
     public class EmployeePasswordTests
@@ -108,6 +173,111 @@ namespace Program.Tests
             Assert.NotNull(InventoryPostService.PrepareRequest(new InventoryPostRequest(InventoryPostKind.Adjustment, "ADJ-1", "Panadol", 0, null, "count")));
             Assert.Throws<InvalidOperationException>(() => InventoryPostService.PrepareRequest(new InventoryPostRequest(InventoryPostKind.Receipt, "REC-1", "Panadol", 0, 1m, "")));
             Assert.Throws<InvalidOperationException>(() => InventoryPostService.PrepareRequest(new InventoryPostRequest(InventoryPostKind.OpeningStock, "OPN-1", "Panadol", -1, null, "")));
+        }
+    }
+
+    // Helpers for screens built off-screen. Their tests share the "Screens" collection: they create
+    // controls and some start or end the static SessionContext, so they must not run alongside each other.
+    internal static class OffScreen
+    {
+        internal static object Private(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        internal static void Call(object owner, string name)
+        {
+            owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, null);
+        }
+
+        internal static void Show(Form form)
+        {
+            form.ShowInTaskbar = false; form.StartPosition = FormStartPosition.Manual; form.Location = new System.Drawing.Point(-20000, -20000);
+            form.Show(); Application.DoEvents();
+        }
+    }
+
+    [Collection("Screens")]
+    public class InventoryAlertTests
+    {
+        [Fact]
+        public void ThresholdTypedBeforeTheStoredLimitsLoadIsTheOneSaved()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "telvitia-alerts-" + Guid.NewGuid().ToString("N"));
+            var store = new InventoryAlertPreferenceStore(folder);
+            try
+            {
+                store.Save("u", "s", "db", new InventoryAlertPreferences(7, 14), () => true);
+                // A new form has not loaded the stored limits yet, as after a session change resets them.
+                using (var form = new InventoryAlertsForm { AlertPreferenceSessionProvider = () => new InventoryAlertPreferenceSession("u", "s", "db", folder, () => true) })
+                {
+                    form.Controls.Find("inventoryAlertsLowStock", true).Single().Text = "5";
+                    var previous = SynchronizationContext.Current;
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    var save = form.SaveAlertPreferencesAsync();
+                    for (var until = DateTime.UtcNow.AddSeconds(20); !save.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(1)) Application.DoEvents();
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                    Assert.True(save.IsCompleted);
+                    Assert.Null(save.Exception);
+                }
+                Assert.Equal(5, store.Load("u", "s", "db", () => true).LowStock);
+            }
+            finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+        }
+    }
+
+    [Collection("Screens")]
+    public class CurrencySettingsTests
+    {
+        [Fact]
+        public void RefreshWithoutEditsLeavesTheSelectedSecondRowClean()
+        {
+            Func<DataTable> read = () =>
+            {
+                var table = new DataTable();
+                table.Columns.Add("الرقم", typeof(int)); table.Columns.Add("الدولة"); table.Columns.Add("العملة");
+                table.Columns.Add("الرمز"); table.Columns.Add("الاختصار"); table.Columns.Add("عملة النظام", typeof(bool));
+                table.Rows.Add(1, "اليمن", "الريال اليمني", "YER", "ر.ي", true);
+                table.Rows.Add(2, "السعودية", "الريال السعودي", "SAR", "ر.س", false);
+                return table;
+            };
+            SessionContext.Start("currency-refresh-test", "Manager", null);
+            try
+            {
+                using (var form = new CurrencySettingsForm(false, true, read, () => new CurrencyInfo { CurrencyId = 1, CurrencyCode = "YER", IsSystemCurrency = true }, _ => { }, _ => { }, _ => { }, () => true))
+                {
+                    OffScreen.Show(form);
+                    var grid = (DataGridView)OffScreen.Private(form, "gridCurrencies");
+                    grid.CurrentCell = grid.Rows[1].Cells["الدولة"];
+                    Assert.False(form.HasUnsavedCurrencyDraft());
+                    // The reload passes through the first row before the second row's fields are restored.
+                    OffScreen.Call(form, "RefreshCurrencies");
+                    Assert.Equal("السعودية", ((Control)OffScreen.Private(form, "txtCountry")).Text);
+                    Assert.False(form.HasUnsavedCurrencyDraft());
+                }
+            }
+            finally { SessionContext.Clear(); }
+        }
+    }
+
+    [Collection("Screens")]
+    public class JournalEntryTests
+    {
+        [Fact]
+        public void DeletingAfterSortingRemovesTheSelectedLine()
+        {
+            // The preview editor holds two lines, accounts 1000 then 2000, and needs no database.
+            using (var form = new JournalEntriesForm("t", "Manual", true))
+            {
+                OffScreen.Show(form);
+                var grid = (DataGridView)OffScreen.Private(form, "linesGrid");
+                // Sorted descending, the grid's first row is the table's second line.
+                grid.Sort(grid.Columns["رقم الحساب"], ListSortDirection.Descending);
+                grid.CurrentCell = grid.Rows[0].Cells["رقم الحساب"];
+                OffScreen.Call(form, "RemoveSelectedLine");
+                var lines = (DataTable)OffScreen.Private(form, "lines");
+                Assert.Equal("1000", lines.Rows.Cast<DataRow>().Single()["رقم الحساب"]);
+            }
         }
     }
 

@@ -5,6 +5,8 @@ using Xunit;
 
 namespace Program.Tests
 {
+    // Shares the screens' collection: it starts and ends the static SessionContext.
+    [Collection("Screens")]
     public class ScreenChecksTests
     {
         private static void RunCheck(string name)
