@@ -1,5 +1,6 @@
 // The desktop program's jobs that run without SQL Server, through its own classes as Program joins them.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Data.SqlClient;
@@ -9,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using PharmacyManagement.Application;
@@ -278,6 +280,113 @@ namespace Program.Tests
                 var lines = (DataTable)OffScreen.Private(form, "lines");
                 Assert.Equal("1000", lines.Rows.Cast<DataRow>().Single()["رقم الحساب"]);
             }
+        }
+    }
+
+    [Collection("Screens")]
+    public class InvoiceImportScreenTests
+    {
+        [Fact]
+        public void OpeningAfterSortingShowsTheSelectedInvoice()
+        {
+            // The preview form reads no file or database; two invoices replace its one sample.
+            using (var form = new InvoiceImportDraftForm(true))
+            {
+                Func<string, InvoiceImportRow> row = id => new InvoiceImportRow { SourceInvoiceId = id, LineNumber = 1, Kind = ImportedInvoiceKind.Sale, InvoiceDate = new DateTime(2026, 9, 29), PartyName = "P", CurrencyCode = "YER", MedicineName = "M", Quantity = 1m };
+                typeof(InvoiceImportDraftForm).GetField("candidates", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(form, InvoiceImportValidation.Validate(InvoiceImportMode.ImportAndApprove, "Legacy", new[] { row("INV-001"), row("INV-002") }));
+                OffScreen.Show(form);
+                OffScreen.Call(form, "ShowNew");
+                var grid = (DataGridView)OffScreen.Private(form, "grid");
+                // Sorted descending, the grid's first row is the second candidate.
+                grid.Sort(grid.Columns["SourceId"], ListSortDirection.Descending);
+                grid.Rows[0].Selected = true;
+                OffScreen.Call(form, "OpenCandidate");
+                Assert.Contains("INV-002", ((Control)OffScreen.Private(form, "metadata")).Text);
+            }
+        }
+    }
+
+    [Collection("Screens")]
+    public class ScreenChromeTests
+    {
+        [Fact]
+        public void ApplyingTheThemeAgainKeepsOneCatalogSubtitle()
+        {
+            // AccountingHomeForm's catalog entry names no subtitle label, so the catalog makes its own.
+            SessionContext.Start("chrome", "Manager", null);
+            try
+            {
+                using (var form = new AccountingHomeForm())
+                {
+                    // The constructor applies the theme once; a theme switch applies it again.
+                    UiTheme.Apply(form);
+                    UiTheme.Apply(form);
+                    Assert.Single(form.Controls.Find("screenChromeSubtitle", true));
+                }
+            }
+            finally { SessionContext.Clear(); }
+        }
+    }
+
+    [Collection("Screens")]
+    public class SolrorioInsightsTests
+    {
+        private sealed class Catalog : IItemCatalogReadService
+        {
+            public Task<IReadOnlyList<ItemCatalogBranch>> ListBranchesAsync(OperationActor a, CancellationToken t) => Task.FromResult<IReadOnlyList<ItemCatalogBranch>>(new[] { new ItemCatalogBranch(1, "Main", "R1", 2, true, true) });
+            public Task<IReadOnlyList<ItemCatalogGroup>> ListGroupsAsync(int b, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+            public Task<IReadOnlyList<ItemCatalogUnit>> ListUnitsAsync(int b, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+            public Task<ItemCatalogItem> FindByKeyAsync(ItemCatalogKey k, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+            public Task<ItemCatalogItem> FindByBarcodeAsync(int b, string c, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+            public Task<IReadOnlyList<ItemCatalogItem>> SearchAsync(ItemCatalogSearchRequest r, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+            public Task<int> CountAsync(ItemCatalogSearchRequest r, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+        }
+
+        private sealed class Insights : IInventoryInsightReadService
+        {
+            public Task<IReadOnlyList<LowStockItem>> ListLowStockAsync(LowStockRequest r, OperationActor a, CancellationToken t) => Task.FromResult<IReadOnlyList<LowStockItem>>(new LowStockItem[0]);
+            public Task<IReadOnlyList<NearExpiryItem>> ListNearExpiryAsync(NearExpiryRequest r, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+            public Task<InventoryValueSummary> ReadValueAsync(int b, OperationActor a, CancellationToken t) => throw new NotSupportedException();
+        }
+
+        private sealed class Invoices : IInvoiceHistoryReadService
+        {
+            public readonly List<long> LinesRead = new List<long>();
+            public Task<IReadOnlyList<InvoiceHistoryEntry>> SearchAsync(InvoiceHistoryQuery q, OperationActor a, CancellationToken t) => Task.FromResult<IReadOnlyList<InvoiceHistoryEntry>>(new[]
+            {
+                new InvoiceHistoryEntry(5, 900, 2, new DateTime(2026, 11, 1), false, 120.50, 100, 20.5, 7, "C", 2, "02"),
+                new InvoiceHistoryEntry(6, 901, 2, new DateTime(2026, 10, 31), true, 300, 300, 0, null, null, 1, "01")
+            });
+            public Task<IReadOnlyList<InvoiceHistoryLine>> ListLinesAsync(long procId, int b, OperationActor a, CancellationToken t)
+            {
+                LinesRead.Add(procId);
+                return Task.FromResult<IReadOnlyList<InvoiceHistoryLine>>(new[] { new InvoiceHistoryLine(11, "S", "Item", "BC-1", 2, 12.50, 9, null, null) });
+            }
+        }
+
+        [Fact]
+        public void InvoiceModeReadsTheCurrentInvoiceLinesWhenTheLoadEnds()
+        {
+            var invoices = new Invoices();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (var form = new SolrorioInsightsForm(new Catalog(), new Insights(), invoices, PharmacyManagement.Infrastructure.SqlServer.DatabaseCatalogKind.SolrorioLite, false, false))
+                {
+                    // Shown starts the first load (low stock); the mode switch then reloads as invoices.
+                    OffScreen.Show(form);
+                    for (var until = DateTime.UtcNow.AddSeconds(20); form.IsBusy && DateTime.UtcNow < until; Thread.Sleep(1)) Application.DoEvents();
+                    ((ComboBox)OffScreen.Private(form, "modeCombo")).SelectedIndex = 3;
+                    // The rows' selection changes come while the load is busy and are ignored, so only
+                    // the load's end can read the lines of the current (first) invoice.
+                    for (var until = DateTime.UtcNow.AddSeconds(5); invoices.LinesRead.Count == 0 && DateTime.UtcNow < until; Thread.Sleep(1)) Application.DoEvents();
+                    Assert.Equal(new long[] { 900 }, invoices.LinesRead);
+                    Assert.Equal(1, ((DataGridView)OffScreen.Private(form, "lineGrid")).Rows.Count);
+                }
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
     }
 
