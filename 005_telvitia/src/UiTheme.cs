@@ -160,9 +160,9 @@ namespace telvitia
         // example) does not get it back from a later theme pass.
         private static readonly ConditionalWeakTable<Form, object> StripForms = new ConditionalWeakTable<Form, object>();
         // Screens laid out without the shared strip that have no status label of their own: the
-        // inventory home keeps its footer on the bottom edge (ResponsiveLayoutSelfTests.20), and a
+        // inventory home keeps its footer on the bottom edge (ResponsiveLayoutSelfTests.ChartSessionContext.cs), and a
         // plain Form is a dialog its caller lays out to fill the window (Home's alert details,
-        // ResponsiveLayoutSelfTests.45).
+        // ResponsiveLayoutSelfTests.HomeAlertsHeader.cs).
         private static readonly Type[] StriplessForms = { typeof(InventoryHomeForm), typeof(Form) };
         private static readonly ConditionalWeakTable<Control, object> PrimaryButtons = new ConditionalWeakTable<Control, object>();
         private static readonly ConditionalWeakTable<Control, EventHandler> MenuCardClicks = new ConditionalWeakTable<Control, EventHandler>();

@@ -25,7 +25,7 @@ namespace telvitia
 
         internal async Task<bool> TrySelectMedicineByBarcodeAsync()
         {
-            // The staged read (Billing.9.cs) looks the barcode up, selects the matching medicine
+            // The staged read (Billing.StagedBarcode.cs) looks the barcode up, selects the matching medicine
             // and refreshes its stock; a missing or ambiguous barcode is reported in the status.
             if (!await ProcessStagedMedicineBarcodeCoreAsync()) return false;
             txtBarcode.Clear();
@@ -72,7 +72,7 @@ namespace telvitia
         }
 
         // An older copy of AddMedicineToCartAsync. The fuller one (cancellation, currency context,
-        // read-actor checks) is in Billing.8.cs and is the one built; this copy stays out of the build.
+        // read-actor checks) is in Billing.CartAdd.cs and is the one built; this copy stays out of the build.
 #if BILLING_LEGACY_CART_ADD
         internal async Task<bool> AddMedicineToCartAsync()
         {

@@ -1,4 +1,4 @@
-// Owned-QA read-session checks and the blocked-request counter used by PermissionSelfTests.4-8; built with them.
+// Owned-QA read-session checks and the blocked-request counter used by the other owned-QA PermissionSelfTests pieces; built with them.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
