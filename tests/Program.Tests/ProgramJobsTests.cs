@@ -397,7 +397,7 @@ namespace Program.Tests
             string directory = AppContext.BaseDirectory;
             while (directory != null && !File.Exists(Path.Combine(directory, "Program.sln"))) directory = Path.GetDirectoryName(directory);
             string configuration = AppContext.BaseDirectory.Contains(Path.DirectorySeparatorChar + "Release" + Path.DirectorySeparatorChar) ? "Release" : "Debug";
-            string exe = Path.Combine(directory, "005_telvitia", "bin", configuration, "net48", "telvitia.exe");
+            string exe = Path.Combine(directory, "telvitia", "bin", configuration, "net48", "telvitia.exe");
             bool mono = Environment.OSVersion.Platform == PlatformID.Unix;
             var info = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + arguments)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };

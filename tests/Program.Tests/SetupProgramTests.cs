@@ -13,7 +13,7 @@ namespace Program.Tests
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root);
             string configuration = AppContext.BaseDirectory.Contains(Path.DirectorySeparatorChar + "Release" + Path.DirectorySeparatorChar) ? "Release" : "Debug";
-            string exe = Path.Combine(root, "003_part", "bin", configuration, "net48", "SolrorioSetup.exe");
+            string exe = Path.Combine(root, "SolrorioSetup", "bin", configuration, "net48", "SolrorioSetup.exe");
             bool mono = Environment.OSVersion.Platform == PlatformID.Unix;
             var info = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : "") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             if (mono)
