@@ -60,7 +60,7 @@ namespace telvitia
                 // Two themes, two directions and two owners give eight cases; each gets its own
                 // temp directory and session.
                 foreach (string theme in new[] { "Light", "Dark" })
-                    foreach (bool rtl in new[] { false, true })
+                    foreach (bool leftToRight in new[] { false, true })
                         foreach (string owner in new[] { "Manual", "OpeningEntry" })
                         {
                         Properties.Setings.Default.ThemeMode = theme;
@@ -109,7 +109,7 @@ namespace telvitia
                                 form.Location = new Point(-20000, -20000);
                                 form.Show();
                                 System.Windows.Forms.Application.DoEvents();
-                                UiDirection.Apply(form, rtl);
+                                UiDirection.Apply(form, leftToRight);
                                 var recovery = new JournalOperationRecovery(
                                 new JournalPendingStore(directory, salt, owner),
                                 () => true,

@@ -194,12 +194,12 @@ namespace telvitia
         private static void VerifyIdentityDialog(string outputDirectory)
         {
             int cases = 0;
-            foreach (bool rightToLeft in new[] { false, true })
+            foreach (bool leftToRight in new[] { false, true })
             {
                 foreach (bool show in new[] { false, true })
                 {
                     var profile = new PharmacyProfile { NameAr = "صيدلية الرعاية — 500 mg", NameEn = "Care Pharmacy — 500 mg", TaxNo = "000123", CommercialRegNo = "CR-001", Mobile = "777000000", Address = "عدن / Aden", Website = "pharmacy.example", LogoPath = Path.Combine(outputDirectory, "identity-rtl-wide-logo.png") };
-                    using (var dialog = new ReportPrintOptionsDialog(profile, false, null, rightToLeft))
+                    using (var dialog = new ReportPrintOptionsDialog(profile, false, null, leftToRight))
                     {
                         // The dialog is shown far off-screen and kept out of the taskbar so that
                         // real controls are created and clicks work without anything appearing on
@@ -219,19 +219,19 @@ namespace telvitia
                         ((AntdUI.Select)dialog.Controls.Find("reportPrintDensity", true).Single()).SelectedIndex = 1;
                         previewButton.PerformClick();
                         ReportPrintOptions options = dialog.SelectedOptions;
-                        if (dialog.DialogResult != System.Windows.Forms.DialogResult.OK || options == null || options.CompanyName != (rightToLeft ? profile.NameEn : profile.NameAr) || options.TaxNumber != profile.TaxNo || options.CommercialRegistration != profile.CommercialRegNo || options.Mobile != profile.Mobile || options.Address != profile.Address || options.Website != profile.Website || options.LogoPath != profile.LogoPath || options.Orientation != ReportPageOrientation.Landscape || options.Density != ReportDensity.Compact) throw new InvalidOperationException("Dialog identity values changed.");
+                        if (dialog.DialogResult != System.Windows.Forms.DialogResult.OK || options == null || options.CompanyName != (leftToRight ? profile.NameEn : profile.NameAr) || options.TaxNumber != profile.TaxNo || options.CommercialRegistration != profile.CommercialRegNo || options.Mobile != profile.Mobile || options.Address != profile.Address || options.Website != profile.Website || options.LogoPath != profile.LogoPath || options.Orientation != ReportPageOrientation.Landscape || options.Density != ReportDensity.Compact) throw new InvalidOperationException("Dialog identity values changed.");
                         if (new[] { options.ShowCompanyName, options.ShowLogo, options.ShowTaxNumber, options.ShowCommercialRegistration, options.ShowMobile, options.ShowAddress, options.ShowWebsite }.Any(value => value != show)) throw new InvalidOperationException("Dialog choices did not map.");
-                        using (Bitmap bitmap = RenderIdentityForComparison(options, !rightToLeft))
-                            bitmap.Save(Path.Combine(outputDirectory, "identity-dialog-" + (rightToLeft ? "ltr" : "rtl") + (show ? "-shown" : "-hidden") + ".png"), ImageFormat.Png);
+                        using (Bitmap bitmap = RenderIdentityForComparison(options, !leftToRight))
+                            bitmap.Save(Path.Combine(outputDirectory, "identity-dialog-" + (leftToRight ? "ltr" : "rtl") + (show ? "-shown" : "-hidden") + ".png"), ImageFormat.Png);
                         cases++;
                     }
                 }
             }
 
-            foreach (bool rightToLeft in new[] { false, true })
+            foreach (bool leftToRight in new[] { false, true })
             {
                 foreach (bool missing in new[] { false, true })
-                    using (var dialog = new ReportPrintOptionsDialog(missing ? null : new PharmacyProfile(), false, new ReportPrintOptions { ShowCompanyName = true, ShowLogo = true, ShowTaxNumber = true, ShowCommercialRegistration = true, ShowMobile = true, ShowAddress = true, ShowWebsite = true }, rightToLeft))
+                    using (var dialog = new ReportPrintOptionsDialog(missing ? null : new PharmacyProfile(), false, new ReportPrintOptions { ShowCompanyName = true, ShowLogo = true, ShowTaxNumber = true, ShowCommercialRegistration = true, ShowMobile = true, ShowAddress = true, ShowWebsite = true }, leftToRight))
                     {
                         dialog.ShowInTaskbar = false; dialog.StartPosition = System.Windows.Forms.FormStartPosition.Manual; dialog.Location = new Point(-32000, -32000); dialog.Show();
                         foreach (string field in new[] { "CompanyName", "Logo", "TaxNumber", "Registration", "Mobile", "Address", "Website" })
@@ -249,7 +249,7 @@ namespace telvitia
                     }
 
                 PharmacyProfile empty = new PharmacyProfile { NameAr = "صيدلية", NameEn = "Pharmacy" };
-                using (var dialog = new ReportPrintOptionsDialog(empty, false, null, rightToLeft))
+                using (var dialog = new ReportPrintOptionsDialog(empty, false, null, leftToRight))
                 {
                     dialog.ShowInTaskbar = false; dialog.StartPosition = System.Windows.Forms.FormStartPosition.Manual; dialog.Location = new Point(-32000, -32000); dialog.Show();
                     ((AntdUI.Button)dialog.Controls.Find("reportPrintCancel", true).Single()).PerformClick();
@@ -260,12 +260,12 @@ namespace telvitia
                 }
             }
 
-            foreach (bool rightToLeft in new[] { false, true })
+            foreach (bool leftToRight in new[] { false, true })
             {
-                string invalidLogoPath = Path.Combine(outputDirectory, rightToLeft ? "invalid-ltr.png" : "invalid-rtl.png");
+                string invalidLogoPath = Path.Combine(outputDirectory, leftToRight ? "invalid-ltr.png" : "invalid-rtl.png");
                 File.Copy(Path.Combine(outputDirectory, "identity-rtl-wide-logo.png"), invalidLogoPath, true);
                 var profile = new PharmacyProfile { NameAr = "صيدلية", NameEn = "Pharmacy", LogoPath = invalidLogoPath };
-                using (var dialog = new ReportPrintOptionsDialog(profile, false, null, rightToLeft))
+                using (var dialog = new ReportPrintOptionsDialog(profile, false, null, leftToRight))
                 {
                     dialog.ShowInTaskbar = false; dialog.StartPosition = System.Windows.Forms.FormStartPosition.Manual; dialog.Location = new Point(-32000, -32000); dialog.Show();
                     System.Windows.Forms.CheckBox logo = (System.Windows.Forms.CheckBox)dialog.Controls.Find("reportPrintLogo", true).Single();
@@ -286,7 +286,7 @@ namespace telvitia
                 }
 
                 PharmacyProfile onlyInvalidIdentity = new PharmacyProfile { LogoPath = invalidLogoPath };
-                using (var dialog = new ReportPrintOptionsDialog(onlyInvalidIdentity, false, null, rightToLeft))
+                using (var dialog = new ReportPrintOptionsDialog(onlyInvalidIdentity, false, null, leftToRight))
                 {
                     // When a profile holds only an unreadable logo, the dialog must show an
                     // unavailable placeholder instead of a checkbox. This check runs without Show,
@@ -304,9 +304,9 @@ namespace telvitia
             try
             {
                 foreach (string theme in new[] { "Light", "Dark" })
-                    foreach (bool rightToLeft in new[] { false, true })
-                        using (Billing salesForm = new Billing(true, rightToLeft))
-                        using (Purchases purchaseForm = new Purchases(true, rightToLeft))
+                    foreach (bool leftToRight in new[] { false, true })
+                        using (Billing salesForm = new Billing(true, leftToRight))
+                        using (Purchases purchaseForm = new Purchases(true, leftToRight))
                         {
                             // The theme is set after the forms are constructed, so it only takes
                             // effect through UiTheme.Apply inside the loop. The finally block
@@ -348,23 +348,23 @@ namespace telvitia
             try
             {
                 foreach (string theme in new[] { "Light", "Dark" })
-                    foreach (bool rightToLeft in new[] { false, true })
+                    foreach (bool leftToRight in new[] { false, true })
                         foreach (string partyName in new[] { "شركة A:B", "Customer Name: Labs", "اسم العميل: مؤسسة 500 mg" })
                         {
                             // Here the theme is set before the forms are built, so construction
                             // also sees each theme. The finally block restores the previous
                             // setting even when a check throws.
                             telvitia.Properties.Setings.Default.ThemeMode = theme;
-                            using (Billing salesForm = new Billing(true, rightToLeft))
-                            using (Purchases purchaseForm = new Purchases(true, rightToLeft))
+                            using (Billing salesForm = new Billing(true, leftToRight))
+                            using (Purchases purchaseForm = new Purchases(true, leftToRight))
                             {
-                                SetHeaderLabel(salesForm, "CustomerIdLabel", (rightToLeft ? "Customer Id: " : "رقم العميل: ") + "C:123");
-                                SetHeaderLabel(salesForm, "CustomerNameLabel", (rightToLeft ? "Customer Name: " : "اسم العميل: ") + partyName);
-                                SetHeaderLabel(salesForm, "CustomerPhoneLabel", (rightToLeft ? "Customer Phone: " : "هاتف العميل: ") + "+967:777777777");
-                                SetHeaderLabel(salesForm, "CustomerAddressLabel", (rightToLeft ? "Customer Address: " : "عنوان العميل: ") + "شارع A:B - Customer Address: 500 mg");
-                                SetHeaderLabel(salesForm, "EmployeeIdLabel", (rightToLeft ? "Employee Id: " : "رقم الكاشير: ") + "E:12");
-                                SetHeaderLabel(salesForm, "EmployeeLabel", (rightToLeft ? "Cashier: " : "الكاشير: ") + "Cashier: أحمد A:B");
-                                SetHeaderLabel(salesForm, "TimingLabel", (rightToLeft ? UiLanguageCatalog.Translate("التوقيت") : "التوقيت") + ": 2026-10-05 13:45:06");
+                                SetHeaderLabel(salesForm, "CustomerIdLabel", (leftToRight ? "Customer Id: " : "رقم العميل: ") + "C:123");
+                                SetHeaderLabel(salesForm, "CustomerNameLabel", (leftToRight ? "Customer Name: " : "اسم العميل: ") + partyName);
+                                SetHeaderLabel(salesForm, "CustomerPhoneLabel", (leftToRight ? "Customer Phone: " : "هاتف العميل: ") + "+967:777777777");
+                                SetHeaderLabel(salesForm, "CustomerAddressLabel", (leftToRight ? "Customer Address: " : "عنوان العميل: ") + "شارع A:B - Customer Address: 500 mg");
+                                SetHeaderLabel(salesForm, "EmployeeIdLabel", (leftToRight ? "Employee Id: " : "رقم الكاشير: ") + "E:12");
+                                SetHeaderLabel(salesForm, "EmployeeLabel", (leftToRight ? "Cashier: " : "الكاشير: ") + "Cashier: أحمد A:B");
+                                SetHeaderLabel(salesForm, "TimingLabel", (leftToRight ? UiLanguageCatalog.Translate("التوقيت") : "التوقيت") + ": 2026-10-05 13:45:06");
                                 InvoicePrintHeader sales = salesForm.CaptureInvoicePrintHeader();
                                 RequireHeaderText(sales.PartyId, "C:123", "sales id");
                                 RequireHeaderText(sales.PartyName, partyName, "sales name");
@@ -374,15 +374,15 @@ namespace telvitia
                                 RequireHeaderText(sales.EmployeeId, "E:12", "sales cashier id");
                                 RequireHeaderText(sales.Timing, "2026-10-05 13:45:06", "sales timing");
 
-                                SetHeaderLabel(purchaseForm, "lblPurchaseSupplier", (rightToLeft ? "Supplier: " : "المورد: ") + "المورد: Supplier: شركة A:B");
-                                SetHeaderLabel(purchaseForm, "lblPurchaseEmployee", (rightToLeft ? "Employee: " : "الموظف: ") + "Cashier: أحمد A:B");
-                                SetHeaderLabel(purchaseForm, "lblPurchaseTiming", (rightToLeft ? "Date: " : "التاريخ: ") + "2026-10-05 13:45:06");
+                                SetHeaderLabel(purchaseForm, "lblPurchaseSupplier", (leftToRight ? "Supplier: " : "المورد: ") + "المورد: Supplier: شركة A:B");
+                                SetHeaderLabel(purchaseForm, "lblPurchaseEmployee", (leftToRight ? "Employee: " : "الموظف: ") + "Cashier: أحمد A:B");
+                                SetHeaderLabel(purchaseForm, "lblPurchaseTiming", (leftToRight ? "Date: " : "التاريخ: ") + "2026-10-05 13:45:06");
                                 InvoicePrintHeader purchase = purchaseForm.CaptureInvoicePrintHeader();
                                 RequireHeaderText(purchase.PartyName, "المورد: Supplier: شركة A:B", "purchase supplier");
                                 RequireHeaderText(purchase.EmployeeName, "Cashier: أحمد A:B", "purchase employee");
                                 RequireHeaderText(purchase.Timing, "2026-10-05 13:45:06", "purchase timing");
                                 // Capture must never mutate the source user interface labels.
-                                RequireHeaderText(GetHeaderLabel(salesForm, "CustomerNameLabel").Text, (rightToLeft ? "Customer Name: " : "اسم العميل: ") + partyName, "source label unchanged");
+                                RequireHeaderText(GetHeaderLabel(salesForm, "CustomerNameLabel").Text, (leftToRight ? "Customer Name: " : "اسم العميل: ") + partyName, "source label unchanged");
                                 SetHeaderLabel(salesForm, "CustomerNameLabel", "Customer Name Labs A:B");
                                 // A caption the capture does not recognize must be kept whole
                                 // instead of being cut at a colon or guessed at.

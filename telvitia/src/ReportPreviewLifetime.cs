@@ -179,7 +179,7 @@ namespace telvitia
         private static void VerifyEditorContexts()
         {
             foreach (string mode in new[] { "Light", "Dark" })
-            foreach (bool rtl in new[] { false, true })
+            foreach (bool leftToRight in new[] { false, true })
             foreach (string voucher in new[] { "Manual", "OpeningEntry", "ReceiptExternal", "PaymentExternal", "ReceiptInternal", "PaymentInternal", "ReceiptMulti", "PaymentMulti" })
             {
                 const string owner = "editor-preview-owner";
@@ -189,7 +189,7 @@ namespace telvitia
                 using (Form form = journal ? (Form)new JournalEntriesForm("QA", voucher, true)
                     : new ReceiptVoucherForm(voucher, true))
                 {
-                    UiDirection.Apply(form, rtl);
+                    UiDirection.Apply(form, leftToRight);
                     string field = journal ? "journalEditorCurrent" : "receiptOptionsCurrent";
                     Func<bool> originalSource = (Func<bool>)Field(form, field);
                     Func<bool> source;
@@ -269,7 +269,7 @@ namespace telvitia
         private static void VerifyInventoryContexts()
         {
             foreach (string mode in new[] { "Light", "Dark" })
-            foreach (bool rtl in new[] { false, true })
+            foreach (bool leftToRight in new[] { false, true })
             for (int owner = 0; owner < 10; owner++)
             {
                 const string userId = "inventory-preview-owner";
@@ -278,7 +278,7 @@ namespace telvitia
                 using (InventoryDataForm form = InventoryOwner(owner))
                 using (System.Data.DataTable table = new System.Data.DataTable())
                 {
-                    UiDirection.Apply(form, rtl);
+                    UiDirection.Apply(form, leftToRight);
                     table.Columns.Add("Amount", typeof(decimal));
                     // This is 1250375 with scale 3, which is 1250.375. It is compared again at the
                     // end to show that the guard leaves the stored precision unchanged.
@@ -349,7 +349,7 @@ namespace telvitia
             try
             {
                 foreach (string mode in new[] { "Light", "Dark" })
-                foreach (bool rtl in new[] { false, true })
+                foreach (bool leftToRight in new[] { false, true })
                 foreach (bool options in new[] { false, true })
                 for (int kind = 0; kind < 3; kind++)
                 {
@@ -358,7 +358,7 @@ namespace telvitia
                     bool current = true;
                     Form dialog = !options ? (Form)new PrintPreviewDialog() :
                         new ReportPrintOptionsDialog(
-                            new PharmacyProfile(), true, null, rtl, false);
+                            new PharmacyProfile(), true, null, leftToRight, false);
                     try
                     {
                         using (ReportPreviewLifetime lifetime = new ReportPreviewLifetime(dialog, () => current))
@@ -373,7 +373,7 @@ namespace telvitia
                             table.Rows.Add(new decimal(125, 0, 0, false, 2));
                             using (DataTablePrintPreview.TablePrintLayout layout =
                                 new DataTablePrintPreview.TablePrintLayout(
-                                    "QA secret", "QA subtitle", table, !rtl, null, null))
+                                    "QA secret", "QA subtitle", table, !leftToRight, null, null))
                             {
                                 DataTablePrintPreview.ConfigureGuardedPrint(document, layout, lifetime);
                                 PrintEventArgs begin = new PrintEventArgs();

@@ -32,17 +32,15 @@ namespace telvitia
                         // showing to the user.
                         form.Location = new Point(-20000, -20000);
                         form.Show();
-                        foreach (bool rightToLeft in new[] { false, true })
+                        foreach (bool leftToRight in new[] { false, true })
                         {
-                            // When this flag is true, the checks below expect RightToLeft.No and
-                            // English text; when false, RightToLeft.Yes and Arabic.
-                            form.ApplyPresentation(rightToLeft);
+                            form.ApplyPresentation(leftToRight);
 
                             DataGridView immediateGrid = Require<DataGridView>(form, "accountingPeriodsGrid");
                             // The grid direction is checked before any resize, so it must already
                             // be correct without a later layout pass.
-                            if (immediateGrid.RightToLeft != (rightToLeft ? RightToLeft.No : RightToLeft.Yes))
-                                throw new InvalidOperationException("Accounting period grid direction is wrong immediately after presentation: " + rightToLeft);
+                            if (immediateGrid.RightToLeft != (leftToRight ? RightToLeft.No : RightToLeft.Yes))
+                                throw new InvalidOperationException("Accounting period grid direction is wrong immediately after presentation: " + leftToRight);
 
                             // The first viewport is the form's smallest client size, reached by
                             // resizing the outer window to MinimumSize.
@@ -123,7 +121,7 @@ namespace telvitia
                                 }
                                 // Notes follow the display direction but keep left alignment; with
                                 // RightToLeft.Yes that alignment is mirrored to the right edge.
-                                if (notes.RightToLeft != (rightToLeft ? RightToLeft.No : RightToLeft.Yes)
+                                if (notes.RightToLeft != (leftToRight ? RightToLeft.No : RightToLeft.Yes)
                                     || notes.TextAlign != HorizontalAlignment.Left)
                                 {
                                     throw new InvalidOperationException(
@@ -178,7 +176,7 @@ namespace telvitia
                                 // left in the English pass.
                                 if (create.Top > cancel.Top
                                     || (create.Top == cancel.Top
-                                        && (rightToLeft ? create.Left >= cancel.Left : create.Left <= cancel.Left)))
+                                        && (leftToRight ? create.Left >= cancel.Left : create.Left <= cancel.Left)))
                                 {
                                     throw new InvalidOperationException(
                                         "Accounting period actions are on the wrong reading edge at " + viewport + ".");
@@ -194,10 +192,10 @@ namespace telvitia
                                     if (text.Height < fullHeight || text.AccessibleName != text.Text)
                                         throw new InvalidOperationException("Accounting period heading is clipped or inaccessible.");
                                 }
-                                if (title.Text != (rightToLeft ? "Accounting periods" : "إدارة الفترات المحاسبية")
-                                    || title.TextAlign != (rightToLeft ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight)
-                                    || create.Text != (rightToLeft ? "Create open period" : "إنشاء فترة مفتوحة")
-                                    || !help.Text.Contains(rightToLeft ? "Closing blocks" : "الإقفال يمنع"))
+                                if (title.Text != (leftToRight ? "Accounting periods" : "إدارة الفترات المحاسبية")
+                                    || title.TextAlign != (leftToRight ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight)
+                                    || create.Text != (leftToRight ? "Create open period" : "إنشاء فترة مفتوحة")
+                                    || !help.Text.Contains(leftToRight ? "Closing blocks" : "الإقفال يمنع"))
                                 {
                                     throw new InvalidOperationException("Accounting period heading or actions did not follow the display language.");
                                 }
@@ -222,14 +220,14 @@ namespace telvitia
                                 // languages, and only FormattedValue and the header change with
                                 // the display language. The sample data must show exactly two
                                 // rows.
-                                if (!(grid.RightToLeft == (rightToLeft ? RightToLeft.No : RightToLeft.Yes) && grid.Rows.Count == 2
+                                if (!(grid.RightToLeft == (leftToRight ? RightToLeft.No : RightToLeft.Yes) && grid.Rows.Count == 2
                                     && Convert.ToString(grid.Rows[0].Cells["الحالة"].Value) == "مفتوحة"
                                     && Convert.ToString(grid.Rows[0].Cells["الحالة"].FormattedValue)
-                                        == (rightToLeft ? "Open" : "مفتوحة")
-                                    && grid.Columns["الحالة"].HeaderText == (rightToLeft ? "Status" : "الحالة")))
+                                        == (leftToRight ? "Open" : "مفتوحة")
+                                    && grid.Columns["الحالة"].HeaderText == (leftToRight ? "Status" : "الحالة")))
                                 {
                                     throw new InvalidOperationException("Accounting period display translation changed saved status values: ltr="
-                                        + rightToLeft + ", rtl=" + grid.RightToLeft + ", rows=" + grid.Rows.Count
+                                        + leftToRight + ", rtl=" + grid.RightToLeft + ", rows=" + grid.Rows.Count
                                         + ", source=" + grid.Rows[0].Cells["الحالة"].Value
                                         + ", display=" + grid.Rows[0].Cells["الحالة"].FormattedValue
                                         + ", header=" + grid.Columns["الحالة"].HeaderText + ".");
@@ -269,7 +267,7 @@ namespace telvitia
                             // preview in the status label; a status without the preview word
                             // counts as an attempted write.
                             Require<AntdUI.Button>(form, "createAccountingPeriod").PerformClick();
-                            if (!Require<Label>(form, "accountingPeriodsStatus").Text.Contains(rightToLeft ? "Preview" : "المعاينة"))
+                            if (!Require<Label>(form, "accountingPeriodsStatus").Text.Contains(leftToRight ? "Preview" : "المعاينة"))
                                 throw new InvalidOperationException("Accounting period preview attempted a write.");
                         }
                     }

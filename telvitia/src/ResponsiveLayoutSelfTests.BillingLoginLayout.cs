@@ -364,15 +364,15 @@ namespace telvitia {
                     // fresh probe checks the direction a newly built form starts with.
                     using (var directionPreview = new Login(false, true, false, noUserSource, true)) {
                         Require<ComboBox>(directionPreview, "username").Text = "مدير Admin";
-                        foreach (var simplifiedChinese in new[] { false, true }) {
-                            directionPreview.ApplyPresentation(simplifiedChinese);
+                        foreach (var english in new[] { false, true }) {
+                            directionPreview.ApplyPresentation(english);
                             using (var directionProbe = new Login(false, true,
-                                    simplifiedChinese, noUserSource, true)) {
-                                // Chinese is left-to-right with mirroring off; Arabic is
+                                    english, noUserSource, true)) {
+                                // English is left-to-right with mirroring off; Arabic is
                                 // right-to-left with mirrored layout on.
-                                if (directionProbe.RightToLeft != (simplifiedChinese
+                                if (directionProbe.RightToLeft != (english
                                         ? RightToLeft.No : RightToLeft.Yes)
-                                        || directionProbe.RightToLeftLayout == simplifiedChinese) {
+                                        || directionProbe.RightToLeftLayout == english) {
                                     throw new InvalidOperationException(
                                         "Login native window direction does not match its initial presentation.");
                                 }
@@ -398,9 +398,9 @@ namespace telvitia {
                                 // user, labelled in the current language.
                                 if (roleLabels.Items.Count != 2
                                     || roleLabels.Items[0].ToString().IndexOf(
-                                            simplifiedChinese ? "Manager" : "مدير", StringComparison.Ordinal) < 0
+                                            english ? "Manager" : "مدير", StringComparison.Ordinal) < 0
                                     || roleLabels.Items[1].ToString().IndexOf(
-                                            simplifiedChinese ? "User" : "مستخدم", StringComparison.Ordinal) < 0) {
+                                            english ? "User" : "مستخدم", StringComparison.Ordinal) < 0) {
                                     throw new InvalidOperationException(
                                         "Login preview must show manager and regular user choices without passwords.");
                                 }
@@ -486,17 +486,17 @@ namespace telvitia {
                                         "Login AntdUI actions or card tokens are inconsistent at "
                                         + layoutSize + " in " + mode + ".");
                                 }
-                                // Only Chinese is an LTR presentation; Arabic stays RTL.
+                                // Only English is an LTR presentation; Arabic stays RTL.
                                 if (directionPreview.Text != "TelviTia - "
-                                        + (simplifiedChinese ? "Sign in" : "تسجيل الدخول")
-                                        || directionPreview.RightToLeft != (simplifiedChinese
+                                        + (english ? "Sign in" : "تسجيل الدخول")
+                                        || directionPreview.RightToLeft != (english
                                             ? RightToLeft.No : RightToLeft.Yes)
                                         || Require<Label>(directionPreview, "heroTitle").TextAlign
-                                            != (simplifiedChinese ? ContentAlignment.MiddleLeft
+                                            != (english ? ContentAlignment.MiddleLeft
                                                 : ContentAlignment.MiddleRight)
                                         || Require<ComboBox>(directionPreview, "username").Text
-                                            != "مدير Admin — " + (simplifiedChinese ? "Manager" : "مدير")
-                                        || loginAction.AccessibleName != (simplifiedChinese
+                                            != "مدير Admin — " + (english ? "Manager" : "مدير")
+                                        || loginAction.AccessibleName != (english
                                             ? "Sign in to the system" : "دخول إلى النظام")) {
                                     throw new InvalidOperationException(
                                         "Login presentation or mixed username was not preserved at "
@@ -508,8 +508,8 @@ namespace telvitia {
                                 }
                                 if (hero.Visible) {
                                     // When the hero panel is visible, the card sits on the reading
-                                    // edge: left of the hero in Chinese, right of it in Arabic.
-                                    if (simplifiedChinese ? card.Left >= hero.Left : card.Left <= hero.Left) {
+                                    // edge: left of the hero in English, right of it in Arabic.
+                                    if (english ? card.Left >= hero.Left : card.Left <= hero.Left) {
                                         throw new InvalidOperationException(
                                             "Login card is not on the reading edge at " + layoutSize + " in " + mode + ".");
                                     }

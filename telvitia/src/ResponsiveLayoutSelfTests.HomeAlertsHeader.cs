@@ -174,9 +174,9 @@ namespace telvitia
                     using (Form seed = new Form()) UiTheme.Apply(seed);
                     using (HomePreview host = new HomePreview())
                     {
-                        foreach (bool arabic in new[] { false, true })
+                        foreach (bool english in new[] { false, true })
                         {
-                            host.ApplyPresentation(arabic);
+                            host.ApplyPresentation(english);
                             foreach (string type in new[] {
                                 "Expired", "Expiring Soon", "Low Stock" })
                             {
@@ -243,14 +243,14 @@ namespace telvitia
                                             || !dialog.MaximizeBox
                                             || dialog.Owner != null
                                             || dialog.RightToLeft !=
-                                                (arabic ? RightToLeft.No
+                                                (english ? RightToLeft.No
                                                     : RightToLeft.Yes)
                                             || dialog.AcceptButton != close
                                             || dialog.CancelButton != close
-                                            || close.Text != (arabic
+                                            || close.Text != (english
                                                 ? "Close" : "إغلاق")
                                             || (int)close.IconPosition !=
-                                                (arabic ? 40 : 20)
+                                                (english ? 40 : 20)
                                             || close.ForeColor != UiTheme.Primary
                                             || close.BorderWidth != 1F
                                             || String.IsNullOrEmpty(close.IconSvg)
@@ -269,7 +269,7 @@ namespace telvitia
                                             || grid.AllowUserToAddRows
                                             || grid.Columns["Medicine"].Width < 120
                                             || grid.Columns["Medicine"].HeaderText
-                                                != (arabic ? "Medicine" : "الصنف")
+                                                != (english ? "Medicine" : "الصنف")
                                             || grid.Columns["Expiry"]
                                                 .DefaultCellStyle.Format
                                                 != "yyyy-MM-dd"
@@ -281,7 +281,7 @@ namespace telvitia
                                         {
                                             throw new InvalidOperationException(
                                                 "Home alert layout/data contract failed: "
-                                                + mode + "/" + arabic + "/" + type
+                                                + mode + "/" + english + "/" + type
                                                 + "/" + size + "; close=" + close
                                                     .Bounds + "; footer=" + footer
                                                     .ClientSize + "; title=" + title

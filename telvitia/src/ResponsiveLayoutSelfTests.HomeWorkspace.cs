@@ -89,9 +89,9 @@ namespace telvitia
                     throw new InvalidOperationException("Home workspace recovery lost another user's profile during save.");
                 }
 
-                foreach (var arabic in new[] { false, true })
+                foreach (var english in new[] { false, true })
                 {
-                    using (var dialog = new HomeWorkspaceSettingsForm(custom, arabic))
+                    using (var dialog = new HomeWorkspaceSettingsForm(custom, english))
                     {
                         var list = Require<CheckedListBox>(dialog, "homeWorkspaceModuleList");
                         var selectedModule = Convert.ToString(list.Items[0]);
@@ -151,7 +151,7 @@ namespace telvitia
                             // The action button panel sits to the right of the list in
                             // left-to-right layout and to its left in Arabic, so which side counts
                             // as a clear gap depends on direction.
-                            var actionGapIsClear = arabic
+                            var actionGapIsClear = english
                                 ? actions.Right <= moduleList.Left
                                 : actions.Left >= moduleList.Right;
                             // 44 pixels is the minimum button height these checks accept. The 300
@@ -353,11 +353,11 @@ namespace telvitia
                         // label.
                         strip.Controls.Add((Control)create.Invoke(form, new object[] { "مخزون منخفض", 9999, UiTheme.Primary, "Low Stock" })!);
                         strip.Visible = true;
-                        foreach (var arabic in new[] { false, true })
+                        foreach (var english in new[] { false, true })
                         foreach (var hostSize in new[] { new Size(320, 640), new Size(760, 640), new Size(960, 640), new Size(1366, 768) })
                         {
                             Prepare(form, hostSize);
-                            form.ApplyPresentation(arabic);
+                            form.ApplyPresentation(english);
                             Application.DoEvents();
                             // Layout checks only mean something if the form really has the
                             // requested size.
@@ -390,11 +390,11 @@ namespace telvitia
                                     titleWidth > title.Width ||
                                     TextRenderer.MeasureText(count.Text, count.Font).Width > count.Width ||
                                     count.RightToLeft != RightToLeft.No ||
-                                    title.TextAlign != (arabic ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight) ||
-                                    (arabic ? title.Left >= count.Left : title.Left <= count.Left) ||
+                                    title.TextAlign != (english ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight) ||
+                                    (english ? title.Left >= count.Left : title.Left <= count.Left) ||
                                     card.AccessibleName != title.Text + ": " + count.Text)
                                 {
-                                    throw new Exception("Home alert card clipping/direction/style failure: " + themeMode + "/" + arabic + "/" + hostSize + "/" + card.Name);
+                                    throw new Exception("Home alert card clipping/direction/style failure: " + themeMode + "/" + english + "/" + hostSize + "/" + card.Name);
                                 }
                             }
                             var first = strip.Controls[0];
@@ -402,7 +402,7 @@ namespace telvitia
                             // The first card must sit at the row's leading edge: the smallest Left
                             // in Arabic and the largest otherwise, which is the reverse of the
                             // toolbar check above.
-                            if (first.Left != (arabic ? row.Min() : row.Max()))
+                            if (first.Left != (english ? row.Min() : row.Max()))
                             {
                                 throw new Exception("Home alert row starts at wrong language edge.");
                             }
@@ -458,7 +458,7 @@ namespace telvitia
             try
             {
                 foreach (var themeMode in new[] { "Light", "Dark" })
-                foreach (var arabic in new[] { false, true })
+                foreach (var english in new[] { false, true })
                 {
                     Properties.Setings.Default.ThemeMode = themeMode;
                     SessionContext.Start("home-preview", "Manager", null);
@@ -487,7 +487,7 @@ namespace telvitia
                         form.ShowInTaskbar = false;
                         form.Show();
                         Prepare(form, new Size(960, 640));
-                        form.ApplyPresentation(arabic);
+                        form.ApplyPresentation(english);
                         var strip = (FlowLayoutPanel)typeof(Home).GetField("alertStrip", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
                         // Constructing and showing the form must not call the factory; alert reads
                         // may only start through an explicit refresh.

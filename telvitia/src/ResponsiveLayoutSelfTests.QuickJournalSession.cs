@@ -29,7 +29,7 @@ internal static partial class ResponsiveLayoutSelfTests
         bool previousSession = SessionContext.IsAuthenticated;
         try
         {
-            foreach (string theme in new[] { "Light", "Dark" })foreach (bool rtl in new[] { false, true })
+            foreach (string theme in new[] { "Light", "Dark" })foreach (bool leftToRight in new[] { false, true })
                 {
                     Properties.Setings.Default.ThemeMode = theme;
                     using (Form probe = new())
@@ -49,7 +49,7 @@ internal static partial class ResponsiveLayoutSelfTests
                         // Reading Handle forces the window handle to exist before any async load
                         // runs on the UI thread.
                         _ = form.Handle;
-                        form.ApplyQuickPresentation(rtl);
+                        form.ApplyQuickPresentation(leftToRight);
                         CompleteUiTask(form.LoadQuickJournalAccountsAsync(_ => Task.FromResult(QuickAccountRows())));
                         ComboBox debit = Require<ComboBox>(form, "quickJournalDebitAccount");
                         ComboBox credit = Require<ComboBox>(form, "quickJournalCreditAccount");
@@ -195,10 +195,9 @@ internal static partial class ResponsiveLayoutSelfTests
                             foreach (Control action in actions.Controls.OfType<AntdUI.Button>())
                                 if (!actions.ClientRectangle.Contains(action.Bounds) || action.Height < 44)
                                     throw new InvalidOperationException($"Quick journal footer action clipped at {size}");
-                            // The form's direction and the Save caption are compared against the
-                            // rtl flag as the checks below define them.
-                            if (form.RightToLeft != (rtl ? RightToLeft.No : RightToLeft.Yes)
-                                || Require<AntdUI.Button>(form, "quickJournalSave").Text != (rtl ? "Save entry" : "حفظ القيد"))
+                            // The form's direction and the Save caption must follow the presentation language.
+                            if (form.RightToLeft != (leftToRight ? RightToLeft.No : RightToLeft.Yes)
+                                || Require<AntdUI.Button>(form, "quickJournalSave").Text != (leftToRight ? "Save entry" : "حفظ القيد"))
                                 throw new InvalidOperationException("Quick journal direction/actions do not follow presentation language.");
                         }
 

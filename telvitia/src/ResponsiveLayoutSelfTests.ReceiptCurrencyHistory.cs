@@ -26,7 +26,7 @@ namespace telvitia
             try
             {
                 foreach (string theme in new[] { "Light", "Dark" })
-                    foreach (bool rtl in new[] { false, true })
+                    foreach (bool leftToRight in new[] { false, true })
                         foreach (string voucherType in new[] { "ReceiptExternal", "ReceiptInternal", "ReceiptMulti", "PaymentExternal", "PaymentInternal", "PaymentMulti" })
                         {
                             using (var form = new ReceiptVoucherForm(voucherType, true))
@@ -42,8 +42,8 @@ namespace telvitia
                                 Application.DoEvents();
                                 foreach (Size size in new[] { new Size(960, 640), new Size(1024, 768), new Size(1366, 768), new Size(1920, 1080) })
                                 {
-                                    Prepare(form, size); UiDirection.Apply((Form)form, rtl);
-                                    form.ApplyReceiptCurrencyPresentation(rtl);
+                                    Prepare(form, size); UiDirection.Apply((Form)form, leftToRight);
+                                    form.ApplyReceiptCurrencyPresentation(leftToRight);
                                     // The direction and the caption are applied before layout, so
                                     // the measurements below reflect the final text and alignment.
                                     form.PerformLayout(); OwnedTestWindowViewport.Resize(form, size);
@@ -64,7 +64,7 @@ namespace telvitia
                                         // Primary from the previous method fails here.
                                         if (methodButtons.Count(button => button.Type == TTypeMini.Primary) != 1
                                             || methodButtons.Single(button => button.Type == TTypeMini.Primary).Name != "receiptVoucherMethod_" + method
-                                            || methodButtons.Single(button => button.Type == TTypeMini.Primary).AccessibleDescription != (rtl ? "Selected payment method" : "طريقة الدفع المختارة"))
+                                            || methodButtons.Single(button => button.Type == TTypeMini.Primary).AccessibleDescription != (leftToRight ? "Selected payment method" : "طريقة الدفع المختارة"))
                                             throw new InvalidOperationException("Receipt selected payment method is not uniquely exposed to accessibility.");
                                     }
                                     // Cash is re-selected so the caption checks start from the
@@ -77,8 +77,8 @@ namespace telvitia
                                     // depend on the direction flag, while the caption's own
                                     // RightToLeft must stay No. The base value input must be
                                     // read-only.
-                                    if (caption.Text != (rtl ? "Base amount (YER)" : "قيمة النظام (YER)")
-                                        || caption.TextAlign != (rtl ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight)
+                                    if (caption.Text != (leftToRight ? "Base amount (YER)" : "قيمة النظام (YER)")
+                                        || caption.TextAlign != (leftToRight ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight)
                                         || caption.RightToLeft != RightToLeft.No
                                         || caption.AccessibleName != caption.Text || !value.ReadOnly)
                                         throw new InvalidOperationException("Receipt base currency caption semantics/direction/read-only failed.");
@@ -114,13 +114,13 @@ namespace telvitia
                                     new ReceiptVoucherInitialDataSnapshot(new List<string> { "1100 - نقد" },
                                         new List<string>(), new List<string> { "USD" }, "USD",
                                         VoucherTableProjection.Create(Array.Empty<VoucherDocumentSnapshot>())))));
-                                form.ApplyReceiptCurrencyPresentation(rtl);
+                                form.ApplyReceiptCurrencyPresentation(leftToRight);
                                 if (!Require<Label>(form, "receiptVoucherLocalValueCaption").Text.Contains("USD")) throw new InvalidOperationException("Accepted base currency not presented.");
                                 // After relogin, reading the history selection and re-applying the
                                 // caption must drop the previously accepted currency.
                                 SessionContext.Start("caption-session-fixture", "Manager", "fixture");
                                 form.SelectedReceiptHistoryText();
-                                form.ApplyReceiptCurrencyPresentation(rtl);
+                                form.ApplyReceiptCurrencyPresentation(leftToRight);
                                 if (Require<Label>(form, "receiptVoucherLocalValueCaption").Text.Contains("USD")) throw new InvalidOperationException("Old base currency caption retained after relogin.");
                             }
                         }
@@ -139,12 +139,12 @@ namespace telvitia
             try
             {
                 foreach (string theme in new[] { "Light", "Dark" })
-                    foreach (bool rtl in new[] { false, true })
+                    foreach (bool leftToRight in new[] { false, true })
                         foreach (string voucherType in new[] { "ReceiptExternal", "PaymentExternal", "ReceiptInternal", "PaymentInternal", "ReceiptMulti", "PaymentMulti" })
                         {
                             Settings.Default.ThemeMode = theme;
                             SessionContext.Start("short-currency-fixture", "Manager", "fixture");
-                            using (var form = new VoucherForm(voucherType, true, rtl))
+                            using (var form = new VoucherForm(voucherType, true, leftToRight))
                             {
                                 // Reading Handle creates the native window so UI-thread
                                 // continuations can run without showing the form.
