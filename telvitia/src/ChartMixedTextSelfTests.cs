@@ -105,13 +105,13 @@ internal static class ChartMixedTextSelfTests
                     // This is the index of "500" inside the Arabic name. Only the second and third
                     // digits are compared, because the first digit sits on the boundary with the
                     // Arabic run.
-                    var telephoneIndex = mixedName.IndexOf("500", StringComparison.Ordinal);
+                    var digitRunIndex = mixedName.IndexOf("500", StringComparison.Ordinal);
                     Console.WriteLine(
-                        $"POSITION probe: handle={accountName.IsHandleCreated}; visible={accountName.Visible}; enabled={accountName.Enabled}; rect={accountName.Bounds}; p0={accountName.GetPositionFromCharIndex(telephoneIndex)}; p1={accountName.GetPositionFromCharIndex(telephoneIndex + 1)}; p2={accountName.GetPositionFromCharIndex(telephoneIndex + 2)}");
+                        $"POSITION probe: handle={accountName.IsHandleCreated}; visible={accountName.Visible}; enabled={accountName.Enabled}; rect={accountName.Bounds}; p0={accountName.GetPositionFromCharIndex(digitRunIndex)}; p1={accountName.GetPositionFromCharIndex(digitRunIndex + 1)}; p2={accountName.GetPositionFromCharIndex(digitRunIndex + 2)}");
                     // Inside a right-to-left field, a digit run must still lay out left to right,
                     // so each later digit has a larger X.
-                    Require(accountName.GetPositionFromCharIndex(telephoneIndex + 2).X >
-                            accountName.GetPositionFromCharIndex(telephoneIndex + 1).X,
+                    Require(accountName.GetPositionFromCharIndex(digitRunIndex + 2).X >
+                            accountName.GetPositionFromCharIndex(digitRunIndex + 1).X,
                         "Interior digit positions are reversed inside the Arabic account name.");
                     var paddedName = "صندوق النقد 12345 mg";
                     accountName.Text = paddedName;
@@ -124,7 +124,7 @@ internal static class ChartMixedTextSelfTests
                             "Interior five-digit run is not left to right.");
                     accountName.Text = mixedName;
                     accountName.Focus();
-                    accountName.SelectionStart = telephoneIndex;
+                    accountName.SelectionStart = digitRunIndex;
                     accountName.SelectionLength = 3;
                     // 0x0102 is WM_CHAR. Typing '7' over the three selected digits must turn "500"
                     // into "7" and leave an undo step.

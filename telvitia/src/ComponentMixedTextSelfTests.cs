@@ -47,12 +47,12 @@ internal static class ComponentMixedTextSelfTests
                 Require(editor.BackColor == UiTheme.Surface && combo.ForeColor == UiTheme.Text,
                     "Guide fallback lost theme.");
             }
-            var telephoneIndex = editor.Text.IndexOf("500", StringComparison.Ordinal);
-            Require(editor.GetPositionFromCharIndex(telephoneIndex + 2).X >
-                    editor.GetPositionFromCharIndex(telephoneIndex + 1).X,
+            var digitRunIndex = editor.Text.IndexOf("500", StringComparison.Ordinal);
+            Require(editor.GetPositionFromCharIndex(digitRunIndex + 2).X >
+                    editor.GetPositionFromCharIndex(digitRunIndex + 1).X,
                 "Guide digits reversed.");
             editor.Focus();
-            editor.SelectionStart = telephoneIndex;
+            editor.SelectionStart = digitRunIndex;
             editor.SelectionLength = 3;
             if (NativeTyping) SendMessage(editor.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
             else editor.SelectedText = "7";

@@ -108,9 +108,9 @@ internal static class JournalContextValueSelfTests
                             "Caption translation changed a journal business value.");
                         foreach (var value in new[] { number, status })
                         {
-                            var telephoneIndex = value.Text.IndexOf("500", StringComparison.Ordinal);
-                            Require(value.GetPositionFromCharIndex(telephoneIndex + 2).X >
-                                    value.GetPositionFromCharIndex(telephoneIndex + 1).X,
+                            var digitRunIndex = value.Text.IndexOf("500", StringComparison.Ordinal);
+                            Require(value.GetPositionFromCharIndex(digitRunIndex + 2).X >
+                                    value.GetPositionFromCharIndex(digitRunIndex + 1).X,
                                 "Readonly journal digits are reversed.");
                         }
                         using (var bitmap = new Bitmap(form.Width, form.Height))

@@ -77,12 +77,12 @@ internal static class JournalMixedTextSelfTests
                     foreach (var edit in new[] { header, line })
                     {
                         var text = edit.Text;
-                        var telephoneIndex = text.IndexOf("500", StringComparison.Ordinal);
-                        Require(edit.GetPositionFromCharIndex(telephoneIndex + 2).X >
-                                edit.GetPositionFromCharIndex(telephoneIndex + 1).X,
+                        var digitRunIndex = text.IndexOf("500", StringComparison.Ordinal);
+                        Require(edit.GetPositionFromCharIndex(digitRunIndex + 2).X >
+                                edit.GetPositionFromCharIndex(digitRunIndex + 1).X,
                             "Interior journal digits are reversed.");
                         edit.Focus();
-                        edit.SelectionStart = telephoneIndex;
+                        edit.SelectionStart = digitRunIndex;
                         edit.SelectionLength = 3;
                         if (NativeTyping) SendMessage(edit.Handle, 0x0102, new IntPtr('7'), IntPtr.Zero);
                         else edit.SelectedText = "7";
