@@ -440,24 +440,24 @@ namespace telvitia
             private int DrawIdentityHeader(Graphics graphics, Rectangle bounds, int y, StringFormat format)
             {
                 if (!options.HasVisibleIdentity) return 0;
-                List<string> safetyDetails = new List<string>();
-                List<string> locationDetails = new List<string>();
+                List<string> identityLines = new List<string>();
+                List<string> registrationDetails = new List<string>();
                 if (options.ShowTaxNumber && !string.IsNullOrWhiteSpace(options.TaxNumber))
-                    locationDetails.Add((rightToLeft ? "الرقم الضريبي: " : "Tax no.: ") + options.TaxNumber.Trim());
+                    registrationDetails.Add((rightToLeft ? "الرقم الضريبي: " : "Tax no.: ") + options.TaxNumber.Trim());
                 if (options.ShowCommercialRegistration && !string.IsNullOrWhiteSpace(options.CommercialRegistration))
-                    locationDetails.Add((rightToLeft ? "السجل التجاري: " : "Registration: ") +
+                    registrationDetails.Add((rightToLeft ? "السجل التجاري: " : "Registration: ") +
                         options.CommercialRegistration.Trim());
-                if (locationDetails.Count > 0)
-                    safetyDetails.Add(string.Join("  |  ", locationDetails));
+                if (registrationDetails.Count > 0)
+                    identityLines.Add(string.Join("  |  ", registrationDetails));
                 List<string> contactDetails = new List<string>();
                 if (options.ShowMobile && !string.IsNullOrWhiteSpace(options.Mobile))
                     contactDetails.Add((rightToLeft ? "الجوال: " : "Mobile: ") + options.Mobile.Trim());
                 if (options.ShowWebsite && !string.IsNullOrWhiteSpace(options.Website))
                     contactDetails.Add((rightToLeft ? "الموقع: " : "Website: ") + options.Website.Trim());
                 if (contactDetails.Count > 0)
-                    safetyDetails.Add(string.Join("  |  ", contactDetails));
+                    identityLines.Add(string.Join("  |  ", contactDetails));
                 if (options.ShowAddress && !string.IsNullOrWhiteSpace(options.Address))
-                    safetyDetails.Add(options.Address.Trim());
+                    identityLines.Add(options.Address.Trim());
 
                 bool logo = options.ShowLogo && !string.IsNullOrWhiteSpace(options.LogoPath);
                 int reserveWidth = logo ? 66 : 0;
@@ -477,7 +477,7 @@ namespace telvitia
                     int companyHeight = options.ShowCompanyName && !string.IsNullOrWhiteSpace(options.CompanyName)
                         ? MeasureIdentityLine(graphics, options.CompanyName.Trim(), companyFont, textWidth, wrapped, 27)
                         : 0;
-                    int[] detailHeights = safetyDetails.Select(line =>
+                    int[] detailHeights = identityLines.Select(line =>
                         MeasureIdentityLine(graphics, line, detailFont, textWidth, wrapped, 18)).ToArray();
                     int contentHeight = companyHeight + detailHeights.Sum();
                     // The header is at least as tall as the logo slot (70) when a logo is shown,
@@ -502,10 +502,10 @@ namespace telvitia
                             new RectangleF(textBounds.Left, cursor, textBounds.Width, companyHeight), wrapped);
                         cursor += companyHeight;
                     }
-                    for (int i = 0; i < safetyDetails.Count; i++)
+                    for (int i = 0; i < identityLines.Count; i++)
                     {
                         int rowHeight = detailHeights[i];
-                        graphics.DrawString(safetyDetails[i], detailFont, Brushes.DimGray,
+                        graphics.DrawString(identityLines[i], detailFont, Brushes.DimGray,
                             new RectangleF(textBounds.Left, cursor, textBounds.Width, rowHeight), wrapped);
                         cursor += rowHeight;
                     }
