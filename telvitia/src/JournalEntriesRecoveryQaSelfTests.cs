@@ -393,7 +393,7 @@ namespace telvitia
             string employee, string debit, string credit)
         {
             QaSalesInvoiceSelfTests.RequireOwnedTemporaryQa(token);
-            List<int> ids = new List<int>(); List<XElement> competitionDocuments = new List<XElement>();
+            List<int> ids = new List<int>(); List<XElement> journalDocuments = new List<XElement>();
 
             using (JournalEntriesForm manual = Open("Manual"))
             {
@@ -507,7 +507,7 @@ namespace telvitia
                 // its line table.
                 Check(Field<JournalOperationRecovery>(manual, "journalRecovery").Pending == null &&
                     Field<DataTable>(manual, "lines").Rows.Count == 0, "Accepted manual editor did not clear draft/store.");
-                ids.Add(save.Result); competitionDocuments.Add(new XElement("Document", new XAttribute("kind", "Manual"),
+                ids.Add(save.Result); journalDocuments.Add(new XElement("Document", new XAttribute("kind", "Manual"),
                     new XAttribute("id", save.Result), new XAttribute("source", actual.SourceId), new XAttribute("user", user)));
             }
 
@@ -609,7 +609,7 @@ namespace telvitia
                             pendingDirectory, committedStatusReader.ContextKey + "-" + "OpeningEntry" + ".pending"))
                             + ", context=" + committedStatusReader.ContextKey + ".");
                         ids.Add(committedId);
-                        competitionDocuments.Add(new XElement("Document", new XAttribute("kind", "OpeningEntry"),
+                        journalDocuments.Add(new XElement("Document", new XAttribute("kind", "OpeningEntry"),
                             new XAttribute("id", committedId), new XAttribute("source", committed.SourceId),
                             new XAttribute("user", user)));
                         // The restart child receives the committed identity to verify that recovery returns it.
@@ -663,15 +663,15 @@ namespace telvitia
                 XElement settlementVerification = QuickJournalRecoveryQaSelfTests.Verify(backupPath, token,
                     user, password, employee, debit, credit);
                 ids.Add((int)settlementVerification.Attribute("id"));
-                competitionDocuments.Add(settlementVerification);
+                journalDocuments.Add(settlementVerification);
                 XElement correctedVerification = QuickJournalRecoveryQaSelfTests.VerifyCorrected(token,
                     user, debit, credit);
                 ids.Add((int)correctedVerification.Attribute("id"));
-                competitionDocuments.Add(correctedVerification);
+                journalDocuments.Add(correctedVerification);
                 // Records every committed journal from this run beside the backup, tagged with the
                 // token.
                 new XElement("OwnedEditorJournals",
-                    new XAttribute("token", token), competitionDocuments).Save(Path.Combine(
+                    new XAttribute("token", token), journalDocuments).Save(Path.Combine(
                     Path.GetDirectoryName(backupPath), "owned-editor-journals.xml"));
                 Console.WriteLine("PASS owned actual journal editor SQL: Manual SaveEntryAsync corrected a confirmed rejected GUID and committed exact Arabic/local amounts; OpeningEntry real SQL commit with deliberately lost response retained the encrypted request; an independent app process authenticated, restored and called actual SaveEntryAsync without adding a journal. One restart Login audit is expected. No physical input or printing.");
                 return ids.ToArray();
