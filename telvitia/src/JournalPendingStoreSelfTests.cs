@@ -361,11 +361,11 @@ namespace telvitia
             // connections are later checked against this name.
             var qaDatabase = QaSalesInvoiceSelfTests.RequireOwnedTemporaryQa(ownerToken);
             var request = new JournalSubmissionStatusRequest("QAJournalAcceptance", ownerToken);
-            var graphFixture = GeneralLedgerReadQaSelfTests.Create(ownerToken, acceptedId);
-            graphFixture.VerifyCurrent();
-            graphFixture.VerifyPositiveCostCenter(ownerToken, acceptedId);
-            graphFixture.VerifyConcurrentSnapshot(ownerToken, acceptedId);
-            graphFixture.VerifyReadPerformance(ownerToken);
+            var ledgerFixture = GeneralLedgerReadQaSelfTests.Create(ownerToken, acceptedId);
+            ledgerFixture.VerifyCurrent();
+            ledgerFixture.VerifyPositiveCostCenter(ownerToken, acceptedId);
+            ledgerFixture.VerifyConcurrentSnapshot(ownerToken, acceptedId);
+            ledgerFixture.VerifyReadPerformance(ownerToken);
             var session = ApplicationServices.CreateJournalSubmissionStatusSession();
             Check(session.IsCurrent && session.ContextKey.Length == 64,
                 "Recovery session did not capture authenticated context.");
@@ -420,7 +420,7 @@ namespace telvitia
                         catch (OperationCanceledException) { cancelled = true; }
                         Check(cancelled, "SQL recovery read did not cancel under an observed lock.");
                     }
-                    graphFixture.VerifyCancellation(observer, blockerSession);
+                    ledgerFixture.VerifyCancellation(observer, blockerSession);
                     // Rollback releases the lock; this test writes nothing.
                     transaction.Rollback();
                 }
@@ -432,7 +432,7 @@ namespace telvitia
                         blocker, transaction)) command.ExecuteScalar();
                     var pending = session.Service.FindAsync(request, session.Actor, CancellationToken.None);
                     WaitBlocked(observer, blockerSession);
-                    var staleGraphRead = graphFixture.BeginLockedRead(observer, blockerSession);
+                    var staleLedgerRead = ledgerFixture.BeginLockedRead(observer, blockerSession);
                     // Signing in again as the same user while the read is blocked makes the
                     // session stale. Once the lock is released, the pending result must be refused
                     // rather than returned.
@@ -440,7 +440,7 @@ namespace telvitia
                     Check(!session.IsCurrent, "Same-user reauthentication retained old recovery context.");
                     transaction.Rollback();
                     Deny(() => pending.GetAwaiter().GetResult());
-                    graphFixture.VerifyStale(staleGraphRead);
+                    ledgerFixture.VerifyStale(staleLedgerRead);
                 }
             }
             var fresh = ApplicationServices.CreateJournalSubmissionStatusSession();
@@ -451,15 +451,15 @@ namespace telvitia
             Check(fresh.Service.FindAsync(request, fresh.Actor, CancellationToken.None)
                 .GetAwaiter().GetResult().JournalId == acceptedId,
                 "Fresh session did not recover the saved identity.");
-            graphFixture.VerifyFresh();
+            ledgerFixture.VerifyFresh();
             // After sign-out, even a session that was fresh must be denied. Signing in again at
             // the end leaves the shared session in a usable state.
             SessionContext.Clear();
-            graphFixture.VerifySignedOut();
+            ledgerFixture.VerifySignedOut();
             Deny(() => fresh.Service.FindAsync(request, fresh.Actor, CancellationToken.None)
                 .GetAwaiter().GetResult());
             reauthenticate();
-            graphFixture.VerifyFresh();
+            ledgerFixture.VerifyFresh();
             Console.WriteLine("PASS owned QA journal recovery status: committed and absent sources, wrong role/user/record owner denial, observed SQL lock cancellation, stale result rejected after same-user reauthentication, fresh recovery and signed-out denial. Reads only; no new journal/audit rows.");
         }
     }
