@@ -82,12 +82,12 @@ namespace PharmacyManagement.Application
             if (!Enum.IsDefined(typeof(InventoryPostKind), request.Kind)) throw new InvalidOperationException("نوع حركة المخزون غير صالح.");
             // Opening and adjustment quantities are absolute levels and may be zero; receipt and
             // issue are movements and must be at least 1.
-            bool unsigned = request.Kind == InventoryPostKind.OpeningStock || request.Kind == InventoryPostKind.Adjustment;
-            if (unsigned ? request.Quantity < 0 : request.Quantity <= 0)
+            bool isAbsoluteLevel = request.Kind == InventoryPostKind.OpeningStock || request.Kind == InventoryPostKind.Adjustment;
+            if (isAbsoluteLevel ? request.Quantity < 0 : request.Quantity <= 0)
                 throw new InvalidOperationException(request.Kind == InventoryPostKind.OpeningStock ? "مخزون أول المدة لا يمكن أن يكون أقل من صفر." : request.Kind == InventoryPostKind.Adjustment ? "الكمية الفعلية لا يمكن أن تكون أقل من صفر." : request.Kind == InventoryPostKind.Receipt ? "كمية التوريد يجب أن تكون أكبر من صفر." : "كمية الصرف يجب أن تكون أكبر من صفر.");
             // Unit amounts are only allowed for receipt and issue, from 0 up to
             // 9999999999999999.99.
-            if (request.UnitAmount.HasValue && (unsigned || request.UnitAmount.Value < 0 || request.UnitAmount.Value > 9999999999999999.99m)) throw new InvalidOperationException("مبلغ الوحدة غير صالح أو يتجاوز حد التخزين.");
+            if (request.UnitAmount.HasValue && (isAbsoluteLevel || request.UnitAmount.Value < 0 || request.UnitAmount.Value > 9999999999999999.99m)) throw new InvalidOperationException("مبلغ الوحدة غير صالح أو يتجاوز حد التخزين.");
             var prepared = new InventoryPostRequest(
                 request.Kind,
                 Required(request.SourceId, 50, "مرجع الحركة مطلوب.", "مرجع الحركة يتجاوز حد التخزين."),
