@@ -57,7 +57,7 @@ public class Agent : Form
         EmployeeGV.CellPainting += EmployeeGV_CellPainting;
         // Preview mode detaches the load handler so the screen never reads the employee register
         // through the service.
-        if (previewMode) Load -= Ageny_Load;
+        if (previewMode) Load -= Agent_Load;
         FormBorderStyle = FormBorderStyle.Sizable;
         MaximizeBox = true; MinimizeBox = true;
         // The designer's close glyph, sub-title label and bottom bar are hidden; ScreenChrome
@@ -652,7 +652,7 @@ public class Agent : Form
         catch (Exception ex) { UiTheme.ShowOperationIssue(this, Present("البحث عن موظف"), ex); }
     }
 
-    private void Ageny_Load(object sender, EventArgs e)
+    private void Agent_Load(object sender, EventArgs e)
     {
         try { PopulateGrid(EmployeeGV); }
         catch (Exception ex) { UiTheme.ShowOperationIssue(this, Present("تحميل بيانات الموظفين"), ex); }
@@ -1263,7 +1263,7 @@ public class Agent : Form
             RightToLeftLayout = true;
             Text = "الموظفون";
             StartPosition = FormStartPosition.CenterScreen;
-            Load += Ageny_Load;
+            Load += Agent_Load;
             panel1.ResumeLayout(false);
             panel1.PerformLayout();
             panel2.ResumeLayout(false);
