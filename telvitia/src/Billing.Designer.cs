@@ -795,7 +795,7 @@ namespace telvitia
             StartPosition = FormStartPosition.CenterScreen;
             Text = "نقطة البيع";
             WindowState = FormWindowState.Normal;
-            FormClosing += Form1_FormClosing;
+            FormClosing += Billing_FormClosing;
             Load += Billing_Load;
             pnlBillingHeader.ResumeLayout(false);
             pnlBillingHeader.PerformLayout();

@@ -613,7 +613,7 @@ namespace telvitia
             UpdateTotalAmount();
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void Billing_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Preview forms hold sample rows only; a running save check is held open by the
             // recovery handler, and an unresolved attempt is kept for the next opening.
