@@ -32,8 +32,8 @@ namespace telvitia
                 if (MediComboCb.SelectedItem == null) { AppNotifications.Show(Present("يرجى اختيار دواء.")); return; }
                 if (!MedicineUnitPicker.TryQuantity(this.txtQuantity.Text, out decimal quantity)) { AppNotifications.Show(Present("يرجى إدخال كمية صحيحة.")); return; }
                 if (NumericInputNormalizer.ExceedsBaseQuantity(quantity)) { AppNotifications.Show(PresentFormat("الكمية تتجاوز الحد المسموح ({0}). أدخل قيمة أصغر.", NumericInputNormalizer.MaxBaseQuantityText), Present("المشتريات"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-                string medi = Convert.ToString(MediComboCb.SelectedItem);
-                MedicineUnitSelection unit = UnitCatalogEnabled ? medicineUnitPicker.CaptureSelection(medi, quantity) : null;
+                string medicineName = Convert.ToString(MediComboCb.SelectedItem);
+                MedicineUnitSelection unit = UnitCatalogEnabled ? medicineUnitPicker.CaptureSelection(medicineName, quantity) : null;
                 // Without a unit catalogue selection the base quantity is the quantity itself, so
                 // a fraction such as 2.5 is refused rather than truncated to 2.
                 if (unit == null && quantity != decimal.Truncate(quantity)) throw new InvalidOperationException("أدخل كمية صحيحة للصنف بلا وحدات محفوظة.");
@@ -49,16 +49,16 @@ namespace telvitia
                 // stale even when its token was never cancelled.
                 barcodeReadCancellation = readCancellation; readingMedicinePrice = true; long barcodeVersion = barcodeReadVersion;
                 UiTheme.SetStatus(lblStockInfo, Present("جارٍ قراءة الصنف. انتظر اكتمال القراءة أو غيّر الإدخال لإلغائها."), false);
-                PurchaseMedicineSnapshot snapshot = await session.Medicines.FindAsync(medi, session.Actor, readCancellation.Token);
+                PurchaseMedicineSnapshot snapshot = await session.Medicines.FindAsync(medicineName, session.Actor, readCancellation.Token);
                 // Any change to the form, the session or the grid during the lookup abandons the
                 // add without a message. The snapshot would no longer describe what the user sees.
                 if (readCancellation.IsCancellationRequested || IsDisposed || Disposing || barcodeVersion != barcodeReadVersion || !session.IsCurrent || isPurchaseSaved || isSavingPurchase
-                    || currentPurchaseId != expectedPurchase || Convert.ToString(MediComboCb.SelectedItem) != medi || this.txtQuantity.Text != expectedQuantity || this.cmbSupplier.Text != expectedSupplier
+                    || currentPurchaseId != expectedPurchase || Convert.ToString(MediComboCb.SelectedItem) != medicineName || this.txtQuantity.Text != expectedQuantity || this.cmbSupplier.Text != expectedSupplier
                     || PurchasesGV.Rows.Count != expectedRows || dtpProdDate.Value != expectedProduction || dtpExpDate.Value != expectedExpiry
                     || (UnitCatalogEnabled && !MedicineUnitPicker.Same(unit, medicineUnitPicker.SelectedUnit))) return;
                 // The name must still match, ignoring case, so a renamed or deleted medicine is
                 // not added under a stale name.
-                if (snapshot == null || !string.Equals(snapshot.MedicineName, medi, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(Present("لم يعد الصنف المحدد موجودًا. حدّث القائمة ثم أعد المحاولة."));
+                if (snapshot == null || !string.Equals(snapshot.MedicineName, medicineName, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(Present("لم يعد الصنف المحدد موجودًا. حدّث القائمة ثم أعد المحاولة."));
                 // A unit selection carries its own price. Otherwise the snapshot's base buying
                 // price applies.
                 decimal buyingPrice = unit?.UnitPrice ?? (decimal)snapshot.BuyingPrice;
@@ -80,7 +80,7 @@ namespace telvitia
                 foreach (DataGridViewRow row in PurchasesGV.Rows)
                 {
                     if (row.IsNewRow) continue;
-                    bool sameIdentity = row.Cells["MedName"].Value is not null && row.Cells["MedName"].Value.ToString() == medi;
+                    bool sameIdentity = row.Cells["MedName"].Value is not null && row.Cells["MedName"].Value.ToString() == medicineName;
                     bool sameDates = DateTime.TryParse(Convert.ToString(row.Cells["ProdDate"].Value), out DateTime cartProduction)
                         && DateTime.TryParse(Convert.ToString(row.Cells["ExpDate"].Value), out DateTime cartExpiry)
                         && cartProduction.Date == prodDate && cartExpiry.Date == expDate;
@@ -94,10 +94,10 @@ namespace telvitia
                         decimal oldQty = Convert.ToDecimal(row.Cells["Quantity"].Value);
                         // The dialog is modal, so the form can change while it is open. The state
                         // is checked again before the row is written.
-                        if (AppNotifications.Show(PresentFormat("الصنف {0} موجود بكمية {1}. هل تريد استبدالها بالكمية {2}؟", medi, oldQty, quantity), Present("تعديل الكمية"), MessageBoxButtons.YesNo) == DialogResult.Yes)
+                        if (AppNotifications.Show(PresentFormat("الصنف {0} موجود بكمية {1}. هل تريد استبدالها بالكمية {2}؟", medicineName, oldQty, quantity), Present("تعديل الكمية"), MessageBoxButtons.YesNo) == DialogResult.Yes)
                         {
                             if (readCancellation.IsCancellationRequested || !session.IsCurrent || isPurchaseSaved || isSavingPurchase || currentPurchaseId != expectedPurchase
-                                || this.txtQuantity.Text != expectedQuantity || Convert.ToString(MediComboCb.SelectedItem) != medi || this.cmbSupplier.Text != expectedSupplier
+                                || this.txtQuantity.Text != expectedQuantity || Convert.ToString(MediComboCb.SelectedItem) != medicineName || this.cmbSupplier.Text != expectedSupplier
                                 || dtpProdDate.Value != expectedProduction || dtpExpDate.Value != expectedExpiry
                                 || (UnitCatalogEnabled && !MedicineUnitPicker.Same(unit, medicineUnitPicker.SelectedUnit))
                                 || !ReferenceEquals(row.DataGridView, PurchasesGV) || !AcceptPurchaseLineTotal(lineTotal, row)) return;
@@ -132,14 +132,14 @@ namespace telvitia
                     while (occupied.Contains(detailId));
                     generatedDetailId = detailId.ToString();
                     if (readCancellation.IsCancellationRequested || !session.IsCurrent || isPurchaseSaved || isSavingPurchase || currentPurchaseId != expectedPurchase
-                        || this.txtQuantity.Text != expectedQuantity || Convert.ToString(MediComboCb.SelectedItem) != medi || this.cmbSupplier.Text != expectedSupplier
+                        || this.txtQuantity.Text != expectedQuantity || Convert.ToString(MediComboCb.SelectedItem) != medicineName || this.cmbSupplier.Text != expectedSupplier
                         || dtpProdDate.Value != expectedProduction || dtpExpDate.Value != expectedExpiry
                         || (UnitCatalogEnabled && !MedicineUnitPicker.Same(unit, medicineUnitPicker.SelectedUnit)) || PurchasesGV.Rows.Count != expectedRows) return;
                     // Checked again because the grid may have changed during the awaits.
                     if (!AcceptPurchaseLineTotal(lineTotal, null)) return;
                     int addedRow = PurchasesGV.Rows.Add();
                     PurchasesGV.Rows[addedRow].Cells["DetailId"].Value = generatedDetailId;
-                    PurchasesGV.Rows[addedRow].Cells["MedName"].Value = medi;
+                    PurchasesGV.Rows[addedRow].Cells["MedName"].Value = medicineName;
                     PurchasesGV.Rows[addedRow].Tag = buyingPrice;
                     if (unit is not null) cartUnits[PurchasesGV.Rows[addedRow]] = unit;
                     PurchasesGV.Rows[addedRow].Cells["Unit"].Value = unit?.Name ?? "—";
