@@ -170,14 +170,14 @@ namespace telvitia
 
                 // The stripe counter starts from the resumed row, so the alternating shading
                 // continues across pages instead of restarting.
-                int r_idx = job.NextRow; // row counter
+                int rowIndex = job.NextRow;
                 var printedCurrency = job.Currency;
                 int rowHeight = headerHeight;
 
                 Action<string, string, string, string, string, string> drawRow = (bId, mName, sPrice, unit, qty, tot) =>
                 {
                     var rowRect = new Rectangle(x, currentY, w, rowHeight);
-                    g.FillRectangle(r_idx % 2 == 1 ? lightBgBrush : whiteBrush, rowRect);
+                    g.FillRectangle(rowIndex % 2 == 1 ? lightBgBrush : whiteBrush, rowRect);
                     g.DrawRectangle(borderPen, rowRect);
                     var values = new[] { bId, mName, sPrice + " " + printedCurrency, string.IsNullOrWhiteSpace(unit) ? "—" : unit, qty, tot + " " + printedCurrency };
                     var bounds = job.Flow.Columns(x, currentY, w, rowHeight, widths);
@@ -192,7 +192,7 @@ namespace telvitia
                         }
                     }
                     currentY += rowHeight;
-                    r_idx++;
+                    rowIndex++;
                 };
 
                 var bodyStart = job.NextRow;
