@@ -33,13 +33,13 @@ VALUES (@System, @Kind, @SourceId, @PostedReference);";
                     cmd.ExecuteNonQuery();
                 }
             }
-            catch (SqlException sex) when (sex.Number == 2627 || sex.Number == 2601)
+            catch (SqlException sqlException) when (sqlException.Number == 2627 || sqlException.Number == 2601)
             {
-                throw new InvalidOperationException("هذه الفاتورة من النظام المصدر معتمدة سابقًا؛ لا يمكن استيرادها مرتين.", sex);
+                throw new InvalidOperationException("هذه الفاتورة من النظام المصدر معتمدة سابقًا؛ لا يمكن استيرادها مرتين.", sqlException);
             }
-            catch (SqlException sex) when (sex.Number == 208)
+            catch (SqlException sqlException) when (sqlException.Number == 208)
             {
-                throw new InvalidOperationException("مخطط استيراد الفواتير غير مثبت؛ تعذر اعتماد الفاتورة المستوردة.", sex);
+                throw new InvalidOperationException("مخطط استيراد الفواتير غير مثبت؛ تعذر اعتماد الفاتورة المستوردة.", sqlException);
             }
         }
 
