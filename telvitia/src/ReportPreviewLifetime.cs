@@ -436,13 +436,13 @@ namespace telvitia
                 }
 
                 SessionContext.Start("pre-handle", "Manager");
-                using (PrintPreviewDialog handless = new PrintPreviewDialog())
-                using (ReportPreviewLifetime lifetime = new ReportPreviewLifetime(handless, () => true))
+                using (PrintPreviewDialog dialogWithoutHandle = new PrintPreviewDialog())
+                using (ReportPreviewLifetime lifetime = new ReportPreviewLifetime(dialogWithoutHandle, () => true))
                 {
                     // The session changes from another thread while the dialog has no handle. Only
                     // the sticky flag can record this.
                     Task.Run(() => SessionContext.Start("pre-handle", "Manager")).GetAwaiter().GetResult();
-                    Check(!handless.IsHandleCreated && !lifetime.CanUse,
+                    Check(!dialogWithoutHandle.IsHandleCreated && !lifetime.CanUse,
                         "Pre-handle session change was lost.");
                 }
                 using (Form disposable = new Form())
