@@ -163,7 +163,7 @@ namespace telvitia
                 // belongs to the earlier sign-in and must be refused as stale even though the same
                 // user signs in again.
                 var actor = ApplicationServices.CreateJournalPostSession();
-                var finanBeforeDenial = PermissionOwnedSnapshot(true);
+                var financialBeforeDenial = PermissionOwnedSnapshot(true);
                 var adminBeforeDenial = PermissionOwnedSnapshot(false);
                 SessionContext.Start(user, "Manager", employeeId);
                 var oldSessionDenied = false;
@@ -177,7 +177,7 @@ namespace telvitia
                 catch (UnauthorizedAccessException) { signedOutDenied = true; }
                 AssertAllowed("Old session and signed out positive requests denied", oldSessionDenied && signedOutDenied);
                 AssertAllowed("Denied positive requests no SQL/audit effects",
-                    finanBeforeDenial == PermissionOwnedSnapshot(true) && adminBeforeDenial == PermissionOwnedSnapshot(false));
+                    financialBeforeDenial == PermissionOwnedSnapshot(true) && adminBeforeDenial == PermissionOwnedSnapshot(false));
                 Console.WriteLine("PASS owned SQL journal sync/async commit: exact persisted Arabic/date/source/actor/account/1250.50 values, two lines per id, balanced entries, one audit per new entry; same-source retry returns same id without rows/audit; missing second account rolls back inserted header/first line; old session/signed out denied; preexisting financial/catalog snapshot unchanged. No native input.");
             }
             finally { SessionContext.Clear(); }
