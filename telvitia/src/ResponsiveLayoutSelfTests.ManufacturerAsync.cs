@@ -21,7 +21,7 @@ namespace telvitia
             // the theme and layout loops start.
             VerifyManufacturerSessionRevisions();
             string original = Properties.Setings.Default.ThemeMode;
-            var opaque = BindingFlags.NonPublic | BindingFlags.Instance;
+            var privateInstance = BindingFlags.NonPublic | BindingFlags.Instance;
             try
             {
                 foreach (string themeMode in new[] { "Light", "Dark" })
@@ -78,9 +78,9 @@ namespace telvitia
                         // The save handler is invoked twice in a row. Exactly one create must
                         // reach the service, because the first save is still waiting for its
                         // follow-up refresh (Pending[2]).
-                        supplier.GetType().GetMethod("button4_Click", opaque)
+                        supplier.GetType().GetMethod("button4_Click", privateInstance)
                             .Invoke(supplier, new object[] { null, EventArgs.Empty });
-                        supplier.GetType().GetMethod("button4_Click", opaque)
+                        supplier.GetType().GetMethod("button4_Click", privateInstance)
                             .Invoke(supplier, new object[] { null, EventArgs.Empty });
                         if (service.Creates != 1
                             || ((IControl)Require<AntdUI.Button>(supplier, "refreshManufacturers")).Enabled)
@@ -92,7 +92,7 @@ namespace telvitia
                         // while messages are pumped. The 10-second deadline turns a hang into a
                         // test failure.
                         DateTime feedbackDeadline = DateTime.UtcNow.AddSeconds(10);
-                        while ((bool)supplier.GetType().GetField("saving", opaque).GetValue(supplier))
+                        while ((bool)supplier.GetType().GetField("saving", privateInstance).GetValue(supplier))
                         {
                             if (DateTime.UtcNow > feedbackDeadline)
                                 throw new Exception("Supplier save feedback did not complete.");
@@ -166,7 +166,7 @@ namespace telvitia
         private static void VerifyManufacturerModernTable()
         {
             string original = Properties.Setings.Default.ThemeMode;
-            var opaque = BindingFlags.NonPublic | BindingFlags.Instance;
+            var privateInstance = BindingFlags.NonPublic | BindingFlags.Instance;
             try
             {
                 foreach (string themeMode in new[] { "Light", "Dark" })
@@ -250,7 +250,7 @@ namespace telvitia
                         var key = new KeyEventArgs(Keys.C | Keys.Control);
                         // OnKeyDown is protected, so reflection is used to deliver Ctrl+C. Handled
                         // and SuppressKeyPress must both be set so the key goes no further.
-                        table.GetType().GetMethod("OnKeyDown", opaque).Invoke(table, new object[] { key });
+                        table.GetType().GetMethod("OnKeyDown", privateInstance).Invoke(table, new object[] { key });
                         if (copied != expectedRow || !key.Handled || !key.SuppressKeyPress
                             || supplier.SelectedCompanyText() != expectedRow)
                             throw new Exception("Modern supplier copy changes raw field order/text.");
@@ -264,7 +264,7 @@ namespace telvitia
                             Prepare(supplier, viewport);
                             // The layout routine is called directly so the new size takes effect
                             // before the bounds are read.
-                            supplier.GetType().GetMethod("LayoutResponsiveScreen", opaque).Invoke(supplier, null);
+                            supplier.GetType().GetMethod("LayoutResponsiveScreen", privateInstance).Invoke(supplier, null);
                             var editor = Require<AntdUI.Panel>(supplier, "manufacturerEditorCard");
                             var content = Require<System.Windows.Forms.Panel>(supplier, "manufacturerContentHost");
                             var footer = Require<System.Windows.Forms.Panel>(supplier, "manufacturerActionBar");
@@ -289,7 +289,7 @@ namespace telvitia
                         // before.
                         Task<bool> third = supplier.ReloadGridAsync();
                         copied = null;
-                        table.GetType().GetMethod("OnKeyDown", opaque)
+                        table.GetType().GetMethod("OnKeyDown", privateInstance)
                             .Invoke(table, new object[] { new KeyEventArgs(Keys.C | Keys.Control) });
                         if (copied != null || supplier.SelectedCompanyText() != null)
                             throw new Exception("Modern supplier copies a stale row during refresh.");
@@ -342,7 +342,7 @@ namespace telvitia
         private static void VerifyManufacturerSessionRevisions()
         {
             string original = Properties.Setings.Default.ThemeMode;
-            var opaque = BindingFlags.NonPublic | BindingFlags.Instance;
+            var privateInstance = BindingFlags.NonPublic | BindingFlags.Instance;
             try
             {
                 foreach (string themeMode in new[] { "Light", "Dark" })
@@ -382,7 +382,7 @@ namespace telvitia
                         // companyRows is fetched once. The later check on line 318 reads the same
                         // list object, so that check relies on the field keeping this instance.
                         var rows = (List<ManufacturerRecord>)typeof(Manufacturer)
-                            .GetField("companyRows", opaque).GetValue(supplier);
+                            .GetField("companyRows", privateInstance).GetValue(supplier);
                         if (rows.Count != 0)
                             throw new Exception("Supplier accepts pending rows from a prior login generation.");
 
@@ -394,7 +394,7 @@ namespace telvitia
                         // The legacy grid has no selection property, so its cell-click handler is
                         // invoked on row 0 instead.
                         if (modernTable) Require<Table>(supplier, "manufacturerTable").SelectedIndex = 1;
-                        else supplier.GetType().GetMethod("CompanyGV_CellContentClick", opaque)
+                        else supplier.GetType().GetMethod("CompanyGV_CellContentClick", privateInstance)
                             .Invoke(supplier, new object[] { null, new DataGridViewCellEventArgs(0, 0) });
                         if (Require<TextBox>(supplier, "tb2").Text != ready.CompName)
                             throw new Exception("Supplier fresh selection changed raw Arabic.");
@@ -403,7 +403,7 @@ namespace telvitia
                         if (supplier.SelectedCompanyText() != expectedRow)
                             throw new Exception("Supplier table variants do not expose the same raw row copy contract.");
                         var copyKey = new KeyEventArgs(Keys.C | Keys.Control);
-                        supplier.ActiveCompanyGrid.GetType().GetMethod("OnKeyDown", opaque)
+                        supplier.ActiveCompanyGrid.GetType().GetMethod("OnKeyDown", privateInstance)
                             .Invoke(supplier.ActiveCompanyGrid, new object[] { copyKey });
                         if (copiedRow != expectedRow || !copyKey.Handled)
                             throw new Exception("Supplier table Ctrl+C does not route through guarded injected copy.");
@@ -411,7 +411,7 @@ namespace telvitia
                         // selection.
                         Require<TextBox>(supplier, "tb2").Clear();
                         var enterKey = new KeyEventArgs(Keys.Enter);
-                        supplier.ActiveCompanyGrid.GetType().GetMethod("OnKeyDown", opaque)
+                        supplier.ActiveCompanyGrid.GetType().GetMethod("OnKeyDown", privateInstance)
                             .Invoke(supplier.ActiveCompanyGrid, new object[] { enterKey });
                         if (Require<TextBox>(supplier, "tb2").Text != ready.CompName || !enterKey.Handled)
                             throw new Exception("Supplier table Enter does not load current selection.");
@@ -420,15 +420,15 @@ namespace telvitia
                         SessionContext.Start("supplier-test", "Manager", "SUP-E");
                         copiedRow = null;
                         var expiredCopy = new KeyEventArgs(Keys.C | Keys.Control);
-                        supplier.ActiveCompanyGrid.GetType().GetMethod("OnKeyDown", opaque)
+                        supplier.ActiveCompanyGrid.GetType().GetMethod("OnKeyDown", privateInstance)
                             .Invoke(supplier.ActiveCompanyGrid, new object[] { expiredCopy });
                         if (copiedRow != null || supplier.SelectedCompanyText() != null)
                             throw new Exception("Supplier copies previous login rows.");
                         // Update and delete on the stale editor must reach neither the service nor
                         // the confirmation, and must clear the editor.
-                        supplier.GetType().GetMethod("button3_Click", opaque)
+                        supplier.GetType().GetMethod("button3_Click", privateInstance)
                             .Invoke(supplier, new object[] { null, EventArgs.Empty });
-                        supplier.GetType().GetMethod("button1_Click", opaque)
+                        supplier.GetType().GetMethod("button1_Click", privateInstance)
                             .Invoke(supplier, new object[] { null, EventArgs.Empty });
                         if (service.Updates != 0 || service.Deletes != 0
                             || confirmations != 0 || Require<TextBox>(supplier, "tb2").Text.Length != 0)
@@ -438,12 +438,12 @@ namespace telvitia
                         service.Pending[2].SetResult(new[] { ready });
                         FinishMovementRead(afterEditor);
                         if (modernTable) Require<Table>(supplier, "manufacturerTable").SelectedIndex = 1;
-                        else supplier.GetType().GetMethod("CompanyGV_CellContentClick", opaque)
+                        else supplier.GetType().GetMethod("CompanyGV_CellContentClick", privateInstance)
                             .Invoke(supplier, new object[] { null, new DataGridViewCellEventArgs(0, 0) });
                         // From here the confirmation relogs in. Delete must stop after the prompt,
                         // so confirmations becomes 1 while Deletes stays 0.
                         reloginOnConfirm = true;
-                        supplier.GetType().GetMethod("button1_Click", opaque)
+                        supplier.GetType().GetMethod("button1_Click", privateInstance)
                             .Invoke(supplier, new object[] { null, EventArgs.Empty });
                         if (confirmations != 1 || service.Deletes != 0)
                             throw new Exception("Supplier confirmation relogin reaches deletion.");
