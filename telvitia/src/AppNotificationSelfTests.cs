@@ -391,7 +391,7 @@ namespace telvitia
                 // Each owner form is disposed by the using below at the end of its iteration, even
                 // though it is created in the foreach header.
                 foreach (Form owner in new Form[] { new BillingUiAutomationPreview(english), new PurchasesUiAutomationPreview(english),
-                    new CurrencySettingsForm(true, english), new TaxSettingsForm(true, english), new SaudiCommercialSettingsForm(true, english), new DatabaseSetingsForm(true, english) })
+                    new CurrencySettingsForm(true, english), new TaxSettingsForm(true, english), new SaudiCommercialSettingsForm(true, english), new DatabaseSettingsForm(true, english) })
                 using (owner)
                 using (var timer = new Timer { Interval = 10 })
                 {

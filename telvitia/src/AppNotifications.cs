@@ -140,7 +140,7 @@ namespace telvitia
             if (ownerForm is AccessibilitySettingsForm) return ((AccessibilitySettingsForm)ownerForm).PresentationLeftToRight;
             if (ownerForm is TaxSettingsForm) return ((TaxSettingsForm)ownerForm).PresentationLeftToRight;
             if (ownerForm is SaudiCommercialSettingsForm) return ((SaudiCommercialSettingsForm)ownerForm).PresentationLeftToRight;
-            if (ownerForm is DatabaseSetingsForm) return ((DatabaseSetingsForm)ownerForm).PresentationLeftToRight;
+            if (ownerForm is DatabaseSettingsForm) return ((DatabaseSettingsForm)ownerForm).PresentationLeftToRight;
             if (ownerForm is ActiveIngredientManagementForm) return ((ActiveIngredientManagementForm)ownerForm).PresentationLeftToRight;
             // Null means the voucher has no direction of its own, so the catalogue language
             // applies.

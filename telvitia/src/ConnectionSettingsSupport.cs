@@ -445,7 +445,7 @@ namespace telvitia
             // elevated process, because the running session cannot gain rights itself.
             if (LocalAdministratorAccess.IsCurrentUserAdministrator())
             {
-                using (var database = new DatabaseSetingsForm())
+                using (var database = new DatabaseSettingsForm())
                 {
                     database.ShowDialog(owner);
                 }

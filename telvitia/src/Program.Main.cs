@@ -1253,7 +1253,7 @@ namespace telvitia
                     Setings.Default.ThemeMode = args[0].EndsWith("-dark", StringComparison.OrdinalIgnoreCase)
                         ? "Dark" : "Light";
                     bool english = args[0].IndexOf("-english", StringComparison.OrdinalIgnoreCase) >= 0;
-                    using (DatabaseSetingsForm form = new DatabaseSetingsForm(true, english)) Application.Run(form);
+                    using (DatabaseSettingsForm form = new DatabaseSettingsForm(true, english)) Application.Run(form);
                 }
                 finally { Setings.Default.ThemeMode = savedPreviewTheme; }
                 return;
@@ -3502,7 +3502,7 @@ namespace telvitia
                         "إعدادات قاعدة البيانات", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                using (DatabaseSetingsForm form = new DatabaseSetingsForm()) Application.Run(form);
+                using (DatabaseSettingsForm form = new DatabaseSettingsForm()) Application.Run(form);
                 return;
             }
             // The login form is the main form for the application's lifetime. Application.Run

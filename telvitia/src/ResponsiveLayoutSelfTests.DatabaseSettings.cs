@@ -13,7 +13,7 @@ internal static partial class ResponsiveLayoutSelfTests
             VerifyDatabaseSharedActions();
             foreach (bool english in new[] { false, true })
             {
-                using DatabaseSetingsForm form = new(true, english);
+                using DatabaseSettingsForm form = new(true, english);
                 Size editorMinimum = form.MinimumSize;
                 form.ShowInTaskbar = false;
                 form.StartPosition = FormStartPosition.Manual;
@@ -152,7 +152,7 @@ internal static partial class ResponsiveLayoutSelfTests
                         UiTheme.Apply(themeOwner);
                     foreach (bool english in new[] { false, true })
                     {
-                        using DatabaseSetingsForm settings = new(true, english);
+                        using DatabaseSettingsForm settings = new(true, english);
                         using Form form = settings.CreateNewDatabaseConfirmation("preview-server\\INSTANCE", "PreviewDb");
                         form.StartPosition = FormStartPosition.Manual;
                         form.Location = new Point(-20000, -20000);
@@ -251,7 +251,7 @@ internal static partial class ResponsiveLayoutSelfTests
                         UiTheme.Apply(themeOwner);
                     foreach (bool english in new[] { false, true })
                     {
-                        using DatabaseSetingsForm form = new(true, english);
+                        using DatabaseSettingsForm form = new(true, english);
                         form.ShowInTaskbar = false;
                         form.StartPosition = FormStartPosition.Manual;
                         form.Location = new Point(-20000, -20000);
@@ -312,7 +312,7 @@ internal static partial class ResponsiveLayoutSelfTests
                         }
 
                         BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-                        System.Reflection.MethodInfo setBusy = typeof(DatabaseSetingsForm).GetMethod("SetBusy", flags)!;
+                        System.Reflection.MethodInfo setBusy = typeof(DatabaseSettingsForm).GetMethod("SetBusy", flags)!;
                         // The busy flag is switched by reflection because SetBusy is private. The
                         // long status text checks that a wrapping message does not break the busy
                         // state.
@@ -322,7 +322,7 @@ internal static partial class ResponsiveLayoutSelfTests
                         FormClosingEventArgs closing = new(CloseReason.UserClosing, false);
                         // OnFormClosing is called directly so the busy guard is tested without
                         // really closing the form. Cancel must come back true while busy.
-                        typeof(DatabaseSetingsForm).GetMethod("OnFormClosing", flags)!.Invoke(form, new object[] { closing });
+                        typeof(DatabaseSettingsForm).GetMethod("OnFormClosing", flags)!.Invoke(form, new object[] { closing });
                         if (!closing.Cancel)
                             throw new InvalidOperationException("Database write state did not reject window closure.");
                         // Leaving the busy state must restore the preview rules, not a general
@@ -339,7 +339,7 @@ internal static partial class ResponsiveLayoutSelfTests
                         // TargetInvocationException.
                         foreach (string methodName in new[] { "FindServers_Click", "LoadDatabases_Click", "TestConnection_Click", "Save_Click", "SaveAppearance_Click" })
                         {
-                            typeof(DatabaseSetingsForm).GetMethod(methodName, flags)!
+                            typeof(DatabaseSettingsForm).GetMethod(methodName, flags)!
                                 .Invoke(form, new object?[] { null, EventArgs.Empty });
                         }
                     }

@@ -278,12 +278,12 @@ namespace telvitia
                     Setings.Default.ThemeMode = mode;
                     using (Form themeOnly = new Form()) { UiTheme.Apply(themeOnly); }
                     string suffix = mode.ToLowerInvariant();
-                    using (DatabaseSetingsForm settings = new DatabaseSetingsForm(true))
+                    using (DatabaseSettingsForm settings = new DatabaseSettingsForm(true))
                     {
                         SavePreview(settings, new Size(360, 490), directory,
                             "database-settings-compact-" + suffix);
                     }
-                    using (DatabaseSetingsForm settings = new DatabaseSetingsForm(true))
+                    using (DatabaseSettingsForm settings = new DatabaseSettingsForm(true))
                     {
                         SavePreview(settings, new Size(760, 490), directory,
                             "database-settings-desktop-" + suffix);
@@ -295,7 +295,7 @@ namespace telvitia
                         // The prompt comes from the settings form and is disposed before it, since
                         // using blocks dispose in reverse order. The server and database names are
                         // placeholder values only for the capture.
-                        using (DatabaseSetingsForm settings = new DatabaseSetingsForm(true,
+                        using (DatabaseSettingsForm settings = new DatabaseSettingsForm(true,
                             english))
                         using (Form prompt = settings.CreateNewDatabaseConfirmation(
                             "preview-server\\INSTANCE", "PreviewDb"))

@@ -255,10 +255,10 @@ internal static partial class ResponsiveLayoutSelfTests
     private static void VerifyDatabaseWorkflowLanguage()
     {
         foreach (var english in new[] { false, true })
-        using (var form = new DatabaseSetingsForm(true, english))
+        using (var form = new DatabaseSettingsForm(true, english))
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            var setBusy = typeof(DatabaseSetingsForm).GetMethod("SetBusy", flags)!;
+            var setBusy = typeof(DatabaseSettingsForm).GetMethod("SetBusy", flags)!;
             // The status text passed in is always Arabic, so in English mode the form must
             // translate it and not show it unchanged.
             setBusy.Invoke(form, new object[] { true, "جار اختبار الاتصال...", true });
@@ -270,7 +270,7 @@ internal static partial class ResponsiveLayoutSelfTests
             // Closing while busy must be cancelled and explain why. The call is made directly on
             // OnFormClosing so no real window close takes place.
             var closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
-            typeof(DatabaseSetingsForm).GetMethod("OnFormClosing", flags)!.Invoke(
+            typeof(DatabaseSettingsForm).GetMethod("OnFormClosing", flags)!.Invoke(
                 form, new object[] { closing });
             if (!closing.Cancel || status.Text != (english
                 ? "Wait for the current operation to finish before closing this window."

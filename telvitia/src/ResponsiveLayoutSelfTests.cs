@@ -564,7 +564,7 @@ namespace telvitia
                 {
                     Properties.Setings.Default.ThemeMode = theme;
                     Properties.Setings.Default.OpenScreensMaximized = maximizeOpening;
-                    using (DatabaseSetingsForm form = new DatabaseSetingsForm(true, english)
+                    using (DatabaseSettingsForm form = new DatabaseSettingsForm(true, english)
                     {
                         ShowInTaskbar = false,
                         Opacity = 0

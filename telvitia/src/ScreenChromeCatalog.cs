@@ -126,7 +126,7 @@ namespace telvitia
                 createHeader: true),
             new Entry(typeof(CurrencySettingsForm), "panelHeader", "lblTitle",
                 "lblSubtitle", AppIcon.Currency),
-            new Entry(typeof(DatabaseSetingsForm), "databaseSettingsHeader",
+            new Entry(typeof(DatabaseSettingsForm), "databaseSettingsHeader",
                 "databaseSettingsTitle", "databaseSettingsSubtitle",
                 AppIcon.Database),
             new Entry(typeof(DeviceSettingsForm), "deviceSettingsHeader",

@@ -88,7 +88,7 @@ namespace telvitia
                 new Case("Settings", english => new SettingsForm(true, true, english)),
                 new Case("Tax", english => new TaxSettingsForm(true, english)),
                 new Case("Accessibility", english => new AccessibilitySettingsForm(true, english)),
-                new Case("DatabaseSettings", english => new DatabaseSetingsForm(true, english)),
+                new Case("DatabaseSettings", english => new DatabaseSettingsForm(true, english)),
                 new Case("CashBoxes", english => { var form = new CashBoxManagementForm(true); form.ApplyPresentation(english); return form; }),
                 new Case("PeriodReadiness", english => { var form = new PeriodCloseReadinessForm(true); form.ApplyPresentation(english); return form; }),
                 new Case("AccountingIntegrity", english => { var form = new AccountingIntegrityForm(true); form.ApplyPresentation(english); return form; }),

@@ -12,7 +12,7 @@ namespace telvitia
     /// Settings dialog for the runtime database connection plus theme and font. Preview mode builds
     /// the full UI but disables every action; a fixed connection profile allows testing only.
     /// </summary>
-    public class DatabaseSetingsForm : Form
+    public class DatabaseSettingsForm : Form
     {
         private readonly ComboBox txtServer;
         private readonly ComboBox cmbDatabase;
@@ -38,12 +38,12 @@ namespace telvitia
 
         internal bool PresentationLeftToRight => leftToRight;
 
-        public DatabaseSetingsForm()
+        public DatabaseSettingsForm()
             : this(false, UiLanguageCatalog.IsEnglishActive)
         {
         }
 
-        internal DatabaseSetingsForm(bool previewMode)
+        internal DatabaseSettingsForm(bool previewMode)
             : this(previewMode, false)
         {
         }
@@ -52,7 +52,7 @@ namespace telvitia
         /// The direction flag drives translation, text alignment, icon side and footer order; the
         /// single-argument constructor always gives the right-to-left Arabic layout.
         /// </summary>
-        internal DatabaseSetingsForm(bool previewMode, bool leftToRight)
+        internal DatabaseSettingsForm(bool previewMode, bool leftToRight)
         {
             this.previewMode = previewMode;
             this.leftToRight = leftToRight;
