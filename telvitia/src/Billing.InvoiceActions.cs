@@ -86,7 +86,7 @@ namespace telvitia
                 SalesShortcutProfileStore.Changed -= OnShortcutProfileChanged;
                 CancelPendingReadsOnDispose();
             };
-            ConfigureWorkflowEnhancements();
+            ConfigureUnifiedMedicineSearch();
             // A new sign-in stops the medicine, customer and currency reads begun for the previous
             // user, so none of their results reaches the new session's screen.
             UiSessionSubscription.Attach(this, CancelMedicineReads);

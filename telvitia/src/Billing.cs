@@ -606,7 +606,7 @@ namespace telvitia
             }
             finally { unifiedSearchPending = false; }
         }
-        private void ConfigureWorkflowEnhancements()
+        private void ConfigureUnifiedMedicineSearch()
         {
             MediComboCb.ConfigureSearch(presentationLeftToRight);
             MediComboCb.SearchRequested += async (_, request) => await ResolveUnifiedSearchAsync(request);

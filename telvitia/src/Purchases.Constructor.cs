@@ -26,7 +26,7 @@ namespace telvitia
             // The unit picker always exists; CommerceWorkspaceTheme places it in the sidebar.
             medicineUnitPicker = new MedicineUnitPicker("purchaseMedicineUnit", presentationLeftToRight);
             ConfigureAntdPurchaseInputs();
-            ConfigureWorkflowEnhancements();
+            ConfigureUnifiedMedicineSearch();
             AddSavePdfButton();
             AddPurchaseHistoryPreviewButton();
             AddPurchaseHistoryCancelButton();

@@ -226,7 +226,7 @@ namespace telvitia
             }
         }
 
-        private void ConfigureWorkflowEnhancements()
+        private void ConfigureUnifiedMedicineSearch()
         {
             MediComboCb.ConfigureSearch(presentationLeftToRight);
             MediComboCb.SearchRequested += async (s, e) => await ResolveUnifiedSearchAsync(e);
