@@ -13,7 +13,6 @@ using AppButton = AntdUI.Button;
 using AppCard = AntdUI.Panel;
 using AppDrag = AntdUI.Drawer.Drag;
 using AppForm = AntdUI.Window;
-using OddSnowTheme = telvitia.UiTheme;
 
 namespace telvitia
 {
