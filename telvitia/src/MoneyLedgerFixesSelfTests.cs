@@ -14,12 +14,12 @@ namespace telvitia
         internal static void RunAll()
         {
             VerifyAccountMap();
-            VerifyMl04Mapping();
-            VerifyMl04NegativeControls();
-            VerifyMl10Contract();
-            VerifyMl10NegativeControl();
-            VerifyMl05Contract();
-            VerifyMl05NegativeControl();
+            VerifyMovementJournalMapping();
+            VerifyMovementJournalNegativeControls();
+            VerifyExpiryDateUpdateContract();
+            VerifyExpiryDateUpdateNegativeControl();
+            VerifyLotReconciliationContract();
+            VerifyLotReconciliationNegativeControl();
             Console.WriteLine("PASS MoneyLedgerFixes (no SQL): ML-04 mandatory journal mapping and amounts, ML-10 ExpDate rule contract, ML-05 lot reconciliation contract; broken-behavior fixtures are rejected by each contract.");
         }
 
@@ -43,19 +43,19 @@ namespace telvitia
             Require((string)mapping.GetField("OpeningStockSourceType").GetRawConstantValue() == "OpeningStock", "مصدر أول المدة تغيّر.");
         }
 
-        private static void VerifyMl04Mapping()
+        private static void VerifyMovementJournalMapping()
         {
             // Each case is quantity × cost: 2 × 5.0 = 10.00, 3 × 4.5 = 13.50, 1 × 6.0 = 6.00, 4 ×
             // 2.25 = 9.00, 7 × 3.0 = 21.00, 2 × 3.0 = 6.00. Increases debit inventory 1200;
             // decreases credit it.
-            Require(SatisfiesMl04LedgerContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockReceipt", 2, 5.0m, "توريد"), "1200", "4200", 10.00m), "قيد التوريد الصاعد لا يطابق خريطة الحسابات.");
-            Require(SatisfiesMl04LedgerContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockAdjustment", 3, 4.5m, "تسوية"), "1200", "4200", 13.50m), "قيد التسوية الصاعدة لا يطابق خريطة الحسابات.");
-            Require(SatisfiesMl04LedgerContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockIssue", -1, 6.0m, "صرف"), "5200", "1200", 6.00m), "قيد الصرف لا يطابق خريطة الحسابات.");
-            Require(SatisfiesMl04LedgerContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockAdjustment", -4, 2.25m, "تسوية"), "5200", "1200", 9.00m), "قيد التسوية الهابطة لا يطابق خريطة الحسابات.");
+            Require(SatisfiesMovementJournalContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockReceipt", 2, 5.0m, "توريد"), "1200", "4200", 10.00m), "قيد التوريد الصاعد لا يطابق خريطة الحسابات.");
+            Require(SatisfiesMovementJournalContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockAdjustment", 3, 4.5m, "تسوية"), "1200", "4200", 13.50m), "قيد التسوية الصاعدة لا يطابق خريطة الحسابات.");
+            Require(SatisfiesMovementJournalContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockIssue", -1, 6.0m, "صرف"), "5200", "1200", 6.00m), "قيد الصرف لا يطابق خريطة الحسابات.");
+            Require(SatisfiesMovementJournalContract(InventoryMovementJournalMapping.BuildMovementJournalLines("StockAdjustment", -4, 2.25m, "تسوية"), "5200", "1200", 9.00m), "قيد التسوية الهابطة لا يطابق خريطة الحسابات.");
             // Opening stock offsets against capital 3000 in both directions instead of the gain
             // and loss accounts.
-            Require(SatisfiesMl04LedgerContract(InventoryMovementJournalMapping.BuildMovementJournalLines("OpeningStock", 7, 3.0m, "أول مدة"), "1200", "3000", 21.00m), "قيد أول المدة الصاعد لا يستخدم رأس المال.");
-            Require(SatisfiesMl04LedgerContract(InventoryMovementJournalMapping.BuildMovementJournalLines("OpeningStock", -2, 3.0m, "أول مدة"), "3000", "1200", 6.00m), "قيد أول المدة الهابط لا يستخدم رأس المال.");
+            Require(SatisfiesMovementJournalContract(InventoryMovementJournalMapping.BuildMovementJournalLines("OpeningStock", 7, 3.0m, "أول مدة"), "1200", "3000", 21.00m), "قيد أول المدة الصاعد لا يستخدم رأس المال.");
+            Require(SatisfiesMovementJournalContract(InventoryMovementJournalMapping.BuildMovementJournalLines("OpeningStock", -2, 3.0m, "أول مدة"), "3000", "1200", 6.00m), "قيد أول المدة الهابط لا يستخدم رأس المال.");
             // A zero quantity difference must yield no journal lines at all, not a pair of zero
             // lines.
             Require(InventoryMovementJournalMapping.BuildMovementJournalLines("StockAdjustment", 0, 5.0m, "تسوية").Count == 0, "حركة بلا فرق كمية أنشأت قيدًا.");
@@ -73,20 +73,20 @@ namespace telvitia
             Require(negativeRejected, "تكلفة سالبة اعتمدت.");
         }
 
-        private static void VerifyMl04NegativeControls()
+        private static void VerifyMovementJournalNegativeControls()
         {
             // Negative controls give hand-made broken lines to the contract to prove that it
             // rejects a missing entry, a wrong account and an unbalanced entry.
-            Require(!SatisfiesMl04LedgerContract(new JournalLineValues[0], "1200", "4200", 10.00m), "العقدة لم تكشف السلوك المعطوب: حركة بقيمة 10 بلا قيد.");
-            Require(!SatisfiesMl04LedgerContract(new[] { new JournalLineValues("5000", 10.00m, 0m, "إتلاف", null), new JournalLineValues("1200", 0m, 10.00m, "إتلاف", null) }, "5200", "1200", 10.00m), "العقدة لم تكشف استخدام حساب المصروفات 5000 بدل خسائر المخزون 5200.");
-            Require(!SatisfiesMl04LedgerContract(new[] { new JournalLineValues("5200", 10.00m, 0m, "إتلاف", null), new JournalLineValues("1200", 0m, 9.00m, "إتلاف", null) }, "5200", "1200", 10.00m), "العقدة لم تكشف قيدًا غير متوازن.");
+            Require(!SatisfiesMovementJournalContract(new JournalLineValues[0], "1200", "4200", 10.00m), "العقدة لم تكشف السلوك المعطوب: حركة بقيمة 10 بلا قيد.");
+            Require(!SatisfiesMovementJournalContract(new[] { new JournalLineValues("5000", 10.00m, 0m, "إتلاف", null), new JournalLineValues("1200", 0m, 10.00m, "إتلاف", null) }, "5200", "1200", 10.00m), "العقدة لم تكشف استخدام حساب المصروفات 5000 بدل خسائر المخزون 5200.");
+            Require(!SatisfiesMovementJournalContract(new[] { new JournalLineValues("5200", 10.00m, 0m, "إتلاف", null), new JournalLineValues("1200", 0m, 9.00m, "إتلاف", null) }, "5200", "1200", 10.00m), "العقدة لم تكشف قيدًا غير متوازن.");
         }
 
         /// <summary>
         /// The contract requires exactly two lines in order, debit first and credit second, each
         /// one-sided and for the same amount, with accounts compared ordinally.
         /// </summary>
-        private static bool SatisfiesMl04LedgerContract(IReadOnlyList<JournalLineValues> lines, string debitAccount, string creditAccount, decimal amount)
+        private static bool SatisfiesMovementJournalContract(IReadOnlyList<JournalLineValues> lines, string debitAccount, string creditAccount, decimal amount)
         {
             if (lines == null || lines.Count != 2) return false;
             JournalLineValues debit = lines[0];
@@ -98,7 +98,7 @@ namespace telvitia
                 debit.Debit == credit.Credit;
         }
 
-        private static void VerifyMl10Contract()
+        private static void VerifyExpiryDateUpdateContract()
         {
             const string Script =
                 "UPDATE dbo.MedicineTb1\n" +
@@ -108,7 +108,7 @@ namespace telvitia
                 "WHERE MedName=@MedName;";
             // The script is checked twice: against the contract fragments, and for exact text
             // equality with the command that production builds.
-            Require(SatisfiesMl10Contract(Script), "أمر تحديث مخزون المشتريات لا يطبق قاعدة ML-10 للرصيد الصفر.");
+            Require(SatisfiesExpiryDateUpdateContract(Script), "أمر تحديث مخزون المشتريات لا يطبق قاعدة ML-10 للرصيد الصفر.");
             // A null connection and transaction are enough here because the command is only
             // inspected, never executed.
             using (SqlCommand production = PurchaseInvoiceOperation.CreateUpdateStockCommand(null, null, new PurchaseInvoiceLineRequest
@@ -125,7 +125,7 @@ namespace telvitia
             }
         }
 
-        private static bool SatisfiesMl10Contract(string updateStockSql)
+        private static bool SatisfiesExpiryDateUpdateContract(string updateStockSql)
         {
             // Matching is by substring, so whitespace or casing changes inside these fragments
             // break the contract even when the SQL would behave the same.
@@ -135,7 +135,7 @@ namespace telvitia
                 updateStockSql.Contains("MedQty=MedQty+@Quantity");
         }
 
-        private static void VerifyMl10NegativeControl()
+        private static void VerifyExpiryDateUpdateNegativeControl()
         {
             // This is the update without the zero-balance branch; the contract must reject it.
             const string Flawed =
@@ -144,7 +144,7 @@ namespace telvitia
                 "    ProdDate=CASE WHEN ProdDate IS NULL OR ProdDate>@ProdDate THEN @ProdDate ELSE ProdDate END,\n" +
                 "    ExpDate=CASE WHEN ExpDate IS NULL OR ExpDate>@ExpDate THEN @ExpDate ELSE ExpDate END\n" +
                 "WHERE MedName=@MedName;";
-            Require(!SatisfiesMl10Contract(Flawed), "العقدة لم تكشف السلوك المعطوب القديم لتحديث ExpDate.");
+            Require(!SatisfiesExpiryDateUpdateContract(Flawed), "العقدة لم تكشف السلوك المعطوب القديم لتحديث ExpDate.");
             // Simulated rules: the old rule keeps the earlier date, and the new rule takes the
             // incoming date only when the balance before is 0.
             Require(OldExpDateRule(new DateTime(2025, 6, 1), new DateTime(2030, 1, 1)) == new DateTime(2025, 6, 1) &&
@@ -163,17 +163,17 @@ namespace telvitia
             return balanceBefore == 0 ? incoming : OldExpDateRule(current, incoming);
         }
 
-        private static void VerifyMl05Contract()
+        private static void VerifyLotReconciliationContract()
         {
             Type repository = typeof(SqlInventoryIntegrityReadRepository);
             // The SQL texts are private constants read by reflection; renaming either field makes
             // GetField return null and throws here.
             string integritySql = (string)repository.GetField("IntegritySql", BindingFlags.Static | BindingFlags.NonPublic).GetRawConstantValue();
             string lotSql = (string)repository.GetField("LotReconciliationSql", BindingFlags.Static | BindingFlags.NonPublic).GetRawConstantValue();
-            Require(SatisfiesMl05Contract(integritySql, lotSql), "استعلام سلامة المخزون لا يشمل مطابقة MedQty مع مجموع الدفعات.");
+            Require(SatisfiesLotReconciliationContract(integritySql, lotSql), "استعلام سلامة المخزون لا يشمل مطابقة MedQty مع مجموع الدفعات.");
         }
 
-        private static bool SatisfiesMl05Contract(string integritySql, string lotReconciliationSql)
+        private static bool SatisfiesLotReconciliationContract(string integritySql, string lotReconciliationSql)
         {
             return !string.IsNullOrWhiteSpace(integritySql) &&
                 integritySql.Contains("WITH OrderedMovements AS") &&
@@ -184,13 +184,13 @@ namespace telvitia
                 lotReconciliationSql.Contains("UNION ALL");
         }
 
-        private static void VerifyMl05NegativeControl()
+        private static void VerifyLotReconciliationNegativeControl()
         {
             string integritySql = (string)typeof(SqlInventoryIntegrityReadRepository).GetField("IntegritySql", BindingFlags.Static | BindingFlags.NonPublic).GetRawConstantValue();
             // An empty or condition-free reconciliation branch must fail the contract even though
             // the integrity SQL itself is intact.
-            Require(!SatisfiesMl05Contract(integritySql, string.Empty), "العقدة لم تكشف غياب فرع مطابقة الدفعات.");
-            Require(!SatisfiesMl05Contract(integritySql, "SELECT 1"), "العقدة لم تكشف فرع مطابقة بلا شرط مقارنة.");
+            Require(!SatisfiesLotReconciliationContract(integritySql, string.Empty), "العقدة لم تكشف غياب فرع مطابقة الدفعات.");
+            Require(!SatisfiesLotReconciliationContract(integritySql, "SELECT 1"), "العقدة لم تكشف فرع مطابقة بلا شرط مقارنة.");
         }
 
         internal static void RunOwnedQaLive(string serverName, string databaseName)
@@ -227,9 +227,9 @@ namespace telvitia
                     try
                     {
                         InsertTestMedicine(connection, transaction, medicineName);
-                        RunMl04LiveScenarios(connection, transaction, medicineName);
-                        RunMl10LiveScenarios(connection, transaction, medicineName);
-                        RunMl05LiveScenarios(connection, transaction, medicineName);
+                        RunMovementJournalLiveScenarios(connection, transaction, medicineName);
+                        RunExpiryDateLiveScenarios(connection, transaction, medicineName);
+                        RunLotReconciliationLiveScenarios(connection, transaction, medicineName);
                         RunClosedPeriodLiveScenario(connection, transaction, medicineName);
                     }
                     finally
@@ -254,7 +254,7 @@ namespace telvitia
                 "@Name", medicineName, "@Barcode", "QA" + medicineName.Replace("-", string.Empty), "@Prod", new DateTime(2026, 1, 1), "@Exp", new DateTime(2027, 1, 1));
         }
 
-        private static void RunMl04LiveScenarios(SqlConnection connection, SqlTransaction transaction, string medicineName)
+        private static void RunMovementJournalLiveScenarios(SqlConnection connection, SqlTransaction transaction, string medicineName)
         {
             OperationActor actor = new OperationActor { UserName = "QA-MoneyLedger", UserRole = "QAVerifier" };
             // The always-true delegate and the transaction-bound repository make every post join
@@ -313,7 +313,7 @@ namespace telvitia
             Require(InventoryMovementJournalMapping.ComputeMovementAmount(2, 5.0m) == 10.00m, "محاكاة فجوة ML-04 تغيّرت.");
         }
 
-        private static void RunMl10LiveScenarios(SqlConnection connection, SqlTransaction transaction, string medicineName)
+        private static void RunExpiryDateLiveScenarios(SqlConnection connection, SqlTransaction transaction, string medicineName)
         {
             // Resets MedQty and ExpDate so the positive-balance case below starts from a known
             // state, whatever earlier scenarios left.
@@ -338,7 +338,7 @@ namespace telvitia
             Require(earlierBatch.HasValue && earlierBatch.Value == new DateTime(2024, 3, 3), "اعتماد تاريخ الدفعة الجديدة عند الرصيد الصفر لم يكتمل.");
         }
 
-        private static void RunMl05LiveScenarios(SqlConnection connection, SqlTransaction transaction, string medicineName)
+        private static void RunLotReconciliationLiveScenarios(SqlConnection connection, SqlTransaction transaction, string medicineName)
         {
             // Databases without the lots table skip this scenario with a printed notice instead of
             // failing.
