@@ -6,8 +6,7 @@ using PharmacyManagement.Domain;
 namespace telvitia
 {
     /// <summary>
-    /// Batch A/B/C — سبع مشاكل متفق عليها من المشرف (M9-02/03/04/05، M7-29، M9-15،
-    /// M7-32) — هذه الفحوص لا تحتاج SQL ولا نوافذ واجهة. كل فحص "أحمر/أخضر":
+    /// فحوص تطبيع الأرقام والتواريخ وحدود القيم — هذه الفحوص لا تحتاج SQL ولا نوافذ واجهة. كل فحص "أحمر/أخضر":
     /// يثبت أن الإدخال الصريح بالأرقام العربية كان قبل التطبيع مرفوضاً/مختلفاً،
     /// وأن بعد التطبيع صار مقبولاً على جميع الطبقات، وأن القيم المقبولة مسبقاً
     /// بقيت مطابقة بت-لبت.
@@ -21,7 +20,7 @@ namespace telvitia
         /// </summary>
         internal static void RunAll()
         {
-            // Batch A
+            // Digit, date and limit normalization
             VerifyDigitAndSeparatorNormalization();
             VerifyGroupingRuleDocumented();
             VerifyAcceptedValuesUnchanged();
@@ -29,9 +28,9 @@ namespace telvitia
             VerifyParseIntegerIntegration();
             VerifyDateNormalizationAndFailureReasons();
             VerifyLimitHelpers();
-            // Batch B
+            // Catalog keys
             VerifyCatalogKeys();
-            // Batch C
+            // History load
             VerifyHistoryLoadStructure();
             Console.WriteLine("PASS ux fixes self-tests: normalization red/green, grouping rule, value preservation, date reasons, limits, catalog keys, history-load structure; no SQL and no live UI.");
         }
@@ -45,9 +44,7 @@ namespace telvitia
             if (!condition) throw new InvalidOperationException("UxFixesSelfTests: " + message);
         }
 
-        // ---------------- Batch A ----------------
-
-        /// <summary>M9-02.</summary>
+        /// <summary>Arabic-Indic and extended Arabic digits and separators normalize to ASCII.</summary>
         private static void VerifyDigitAndSeparatorNormalization()
         {
             Require(NumericInputNormalizer.Normalize("٠١٢٣٤٥٦٧٨٩") == "0123456789", "Arabic-Indic digits must map to ASCII digits.");
@@ -76,7 +73,7 @@ namespace telvitia
                 "Green direction: the normalized value must parse to 1250.50.");
         }
 
-        /// <summary>M9-03.</summary>
+        /// <summary>Thousands grouping is removed only where every separator is followed by three digits.</summary>
         private static void VerifyGroupingRuleDocumented()
         {
             // Grouping is removed only when every separator is followed by exactly three digits,
@@ -100,7 +97,7 @@ namespace telvitia
             Require(NumericInputNormalizer.Normalize("1,000,") == "1,000,", "A trailing separator must stay untouched.");
         }
 
-        /// <summary>M9-04: values that already passed before the fix have no possible
+        /// <summary>Values that were already accepted have no possible
         /// normalization target, so normalizing must change neither the accept/reject
         /// outcome nor the parsed value at the same culture the parser used before.</summary>
         private static void VerifyAcceptedValuesUnchanged()
@@ -129,7 +126,7 @@ namespace telvitia
             Require(NumericInputNormalizer.Normalize("1000") == "1000", "Plain integer must stay untouched.");
         }
 
-        /// <summary>M9-05 sale screen integration: TryQuantity must accept the Arabic
+        /// <summary>Sale screen integration: TryQuantity must accept the Arabic
         /// digit form.</summary>
         private static void VerifyTryQuantityIntegration()
         {
@@ -147,7 +144,7 @@ namespace telvitia
                 "TryQuantity must keep rejecting empty, zero, negative and non-numeric input.");
         }
 
-        /// <summary>M9-05 form-validation integration: Medicine.ParseInteger is
+        /// <summary>Form-validation integration: Medicine.ParseInteger is
         /// non-public, so the purchase/retail price and quantity field path is
         /// exercised through reflection.</summary>
         private static void VerifyParseIntegerIntegration()
@@ -188,7 +185,7 @@ namespace telvitia
             }
         }
 
-        /// <summary>M7-29 date half: normalization before parsing, distinct failure
+        /// <summary>Dates: normalization before parsing, distinct failure
         /// reasons, and the 2-argument overload kept intact.</summary>
         private static void VerifyDateNormalizationAndFailureReasons()
         {
@@ -245,7 +242,7 @@ namespace telvitia
             }
         }
 
-        /// <summary>M7-32: max-value guards for the three int columns and decimal(18,2).</summary>
+        /// <summary>Max-value guards for the three int columns and decimal(18,2).</summary>
         private static void VerifyLimitHelpers()
         {
             // 5000000000 is above int.MaxValue (2147483647), so a quantity of that size would
@@ -262,8 +259,6 @@ namespace telvitia
                 "The limit shown in validation messages must be culture-independent.");
         }
 
-        // ---------------- Batch B ----------------
-
         /// <summary>Every new/changed operator literal must have an English
         /// UiLanguageCatalog entry; a missing entry reads as Arabic text even
         /// in English mode.</summary>
@@ -271,16 +266,16 @@ namespace telvitia
         {
             string[] keys =
             {
-                // M9-15 sale screen
+                // Sale screen
                 "المتاح فقط {0} وحدة من {1}.",
                 "تأكيد حذف الصنف",
                 "هل تريد حذف الصنف {1} (الكمية {0}) من السلة؟",
                 "هل أنت متأكد أنك تريد الخروج؟ سيتم إلغاء المشتريات الحالية.",
-                // M7-05 history load
+                // History load
                 "جارٍ تحميل سجل الفواتير…",
                 "تم تحميل سجل الفواتير.",
                 "لا توجد بنود قابلة للتحقق لهذه الفاتورة؛ لا يمكن عرض تفاصيلها. الإلغاء محجوب حفاظاً على سلامة المخزون والحسابات.",
-                // M7-32 limits and composed date reasons
+                // Limits and composed date reasons
                 "الكمية تتجاوز الحد المسموح ({0}). أدخل قيمة أصغر.",
                 "الكمية أو القيمة تتجاوز الحد المسموح؛ أدخل قيمة أصغر.",
                 "الكمية أو السعر يتجاوز الحد المسموح؛ أدخل قيمة أصغر.",
@@ -303,9 +298,7 @@ namespace telvitia
             }
         }
 
-        // ---------------- Batch C ----------------
-
-        /// <summary>M7-05 shape pin: the history loader keeps its synchronous body and
+        /// <summary>Shape pin: the history loader keeps its synchronous body and
         /// exposes the background load/launch/completion pipeline.</summary>
         private static void VerifyHistoryLoadStructure()
         {
