@@ -2,7 +2,7 @@
 -- an unknown outcome replays the stored result instead of writing the purchase twice, and a closed
 -- attempt stays closed (PurchaseWriteReceiptStore.cs).
 -- Install/upgrade part: safe to run again. The program itself runs only the validation section
--- (PurchaseWriteReceiptSchema in PuchasEntryAdd.cs executes the text from its marker on, as one
+-- (PurchaseWriteReceiptSchema in PurchaseAsyncWriteServices.cs executes the text from its marker on, as one
 -- batch inside the save transaction), so the marker section must stay last and hold no GO.
 IF OBJECT_ID(N'dbo.PurchaseWriteReceiptsTb',N'U') IS NULL
 CREATE TABLE dbo.PurchaseWriteReceiptsTb
