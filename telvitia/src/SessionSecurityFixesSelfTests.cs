@@ -10,9 +10,9 @@ using PharmacyManagement.Application;
 namespace telvitia
 {
     /// <summary>
-    /// Focused self-tests for the session-security fix set (SS-01/02/04,
-    /// ML-01). Database-free and dialog-free: everything that needs a live
-    /// session is driven through the public seams added with the fixes
+    /// Focused self-tests for session security: stale-session commit gates, the password
+    /// policy, General Ledger sources and publication leases. Database-free and dialog-free:
+    /// everything that needs a live session is driven through the public seams
     /// (CaptureWriteContext / IsCurrent / PublicationLease), and report
     /// destinations are temp files written before the attempt, asserted
     /// unchanged after it, and removed afterwards.
@@ -52,7 +52,7 @@ namespace telvitia
             return 0;
         }
 
-        /// <summary>SS-01: quarantine resolution is a permissioned commit. A
+        /// <summary>Quarantine resolution is a permissioned commit. A
         /// captured manager context is rejected after same-actor, same-role
         /// reauthentication.</summary>
         private static void QuarantineCommitRejectsReplacedSession()
@@ -217,7 +217,7 @@ namespace telvitia
             finally { SessionContext.Clear(); }
         }
 
-        /// <summary>SS-04: the policy answers exist and behave, without changing
+        /// <summary>The password policy answers exist and behave, without changing
         /// VerifyPassword — a legacy short password still logs in.</summary>
         private static void PasswordMinimumAtCreateKeepsLegacyLogin()
         {
@@ -238,7 +238,7 @@ namespace telvitia
                 "SS-04 legacy short password still logs in (VerifyPassword has no length floor)");
         }
 
-        /// <summary>ML-01: the General Ledger request accepts the four new sources,
+        /// <summary>The General Ledger request accepts the four added sources,
         /// still rejects an unknown source, names each new source in Arabic, and an
         /// unknown or empty source keeps its raw-code display.</summary>
         private static void GeneralLedgerSourceWhitelistAndNaming()
@@ -280,7 +280,7 @@ namespace telvitia
                 "ML-01 unknown/empty source keeps raw display (no forced name)");
         }
 
-        /// <summary>SS-01/SS-02: a publication guard captured under one session goes
+        /// <summary>A publication guard captured under one session goes
         /// stale when another session starts, and a rejected Excel publication keeps
         /// the existing destination bytes.</summary>
         private static void PublicationGuardRejectsStaleSessionAndPreservesDestination()
@@ -329,7 +329,7 @@ namespace telvitia
             }
         }
 
-        /// <summary>SS-02: the CSV writer honors a rejecting publication lease and
+        /// <summary>The CSV writer honors a rejecting publication lease and
         /// still writes when no lease is given.</summary>
         private static void ReportWritersRespectPublicationLease()
         {
