@@ -40,7 +40,7 @@ namespace telvitia
 
         public static void SmallDiscountsStayWithinEachLine()
         {
-            // CAL-01: the required small-discount shape, without hard-coded material amounts.
+            // The required small-discount shape, without hard-coded material amounts.
             IReadOnlyList<decimal> allocation = InvoiceTotalsCalculator.CalculateAllocatedInvoiceDiscounts(
                 Enumerable.Range(0, 6).Select(i => Line("Item-" + i, 0.01m)).ToArray(), 50m);
             // Six lines of 0.01 give a displayed total of 0.06, and 50% of that is 0.03. That has
@@ -60,7 +60,7 @@ namespace telvitia
 
         public static void FractionalQuantityWithFullLineDiscountHasZeroTax()
         {
-            // CAL-05: first round quantity x price to integer halalas, then deduct the full displayed line.
+            // First round quantity x price to integer halalas, then deduct the full displayed line.
             foreach (CommercialPriceTaxMode mode in Enum.GetValues(typeof(CommercialPriceTaxMode)))
             {
                 // At quantity 0.5, the 0.01 price gives 0.005, which rounds to 0.01. The 0.01 line
@@ -113,7 +113,7 @@ namespace telvitia
 
         public static void SandboxXmlPreservesRoundedLineAmounts()
         {
-            // CAL-05 applies to the totals-only XML used by the sandbox: no hidden postings may be emitted.
+            // The same rule applies to the totals-only XML used by the sandbox: no hidden postings may be emitted.
             foreach (CommercialPriceTaxMode mode in Enum.GetValues(typeof(CommercialPriceTaxMode)))
             {
                 CommercialInvoiceLine line = Line("HalfUnit", 0.01m, 100m, mode);
