@@ -2541,45 +2541,45 @@ namespace telvitia
             if (args != null && args.Length == 1 &&
                 string.Equals(args[0], "--verify-review-fixes-ux", StringComparison.OrdinalIgnoreCase))
             {
-                UxFixesSelfTests.RunAll();
+                NumericInputSelfTests.RunAll();
                 return;
             }
             if (args != null && args.Length == 1 &&
                 string.Equals(args[0], "--verify-review-fixes-security", StringComparison.OrdinalIgnoreCase))
             {
-                SessionSecurityFixesSelfTests.RunAll();
+                SessionSecuritySelfTests.RunAll();
                 return;
             }
             if (args != null && args.Length == 1 &&
                 string.Equals(args[0], "--verify-review-fixes-dbperf", StringComparison.OrdinalIgnoreCase))
             {
-                DbPerfFixesSelfTests.RunAll();
+                DashboardFinancialQuerySelfTests.RunAll();
                 return;
             }
             if (args != null && args.Length == 1 &&
                 string.Equals(args[0], "--verify-review-fixes-money-sales", StringComparison.OrdinalIgnoreCase))
             {
-                MoneySalesFixesSelfTests.RunAll();
+                SalesMoneySelfTests.RunAll();
                 return;
             }
             if (args != null && args.Length == 1 &&
                 string.Equals(args[0], "--verify-review-fixes-money-ledger", StringComparison.OrdinalIgnoreCase))
             {
-                MoneyLedgerFixesSelfTests.RunAll();
+                InventoryLedgerSelfTests.RunAll();
                 return;
             }
             if (args != null && args.Length == 4 &&
                 string.Equals(args[0], "--verify-review-fixes-qa-live", StringComparison.OrdinalIgnoreCase) &&
                 args[3] == "--confirm-qa-money-ledger")
             {
-                MoneyLedgerFixesSelfTests.RunOwnedQaLive(args[1], args[2]);
+                InventoryLedgerSelfTests.RunOwnedQaLive(args[1], args[2]);
                 return;
             }
             if (args != null && args.Length == 4 &&
                 string.Equals(args[0], "--verify-review-fixes-qa-live-money-sales", StringComparison.OrdinalIgnoreCase) &&
                 args[3] == "--confirm-qa-money-sales")
             {
-                MoneySalesFixesSelfTests.RunOwnedQaLive(args[1], args[2]);
+                SalesMoneySelfTests.RunOwnedQaLive(args[1], args[2]);
                 return;
             }
             if (args != null && args.Length == 4 &&

@@ -9,7 +9,7 @@ using PharmacyManagement.Infrastructure.SqlServer;
 
 namespace telvitia
 {
-    internal static class MoneyLedgerFixesSelfTests
+    internal static class InventoryLedgerSelfTests
     {
         internal static void RunAll()
         {

@@ -16,7 +16,7 @@ namespace telvitia
     /// always rolled back. Every failure surfaces as an InvalidOperationException carrying the
     /// Arabic assertion text.
     /// </summary>
-    internal static class MoneySalesFixesSelfTests
+    internal static class SalesMoneySelfTests
     {
         private const string QaUser = "QA MoneySales";
         private const string QaRole = "Manager";

@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace telvitia
 {
-    internal static class DbPerfFixesSelfTests
+    internal static class DashboardFinancialQuerySelfTests
     {
         private static int checks;
         private sealed class Bucket

@@ -11,7 +11,7 @@ namespace telvitia
     /// وأن بعد التطبيع صار مقبولاً على جميع الطبقات، وأن القيم المقبولة مسبقاً
     /// بقيت مطابقة بت-لبت.
     /// </summary>
-    internal static class UxFixesSelfTests
+    internal static class NumericInputSelfTests
     {
         /// <summary>
         /// Runs every check in order and stops at the first failure, since Require throws; nothing

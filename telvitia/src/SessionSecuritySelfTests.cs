@@ -17,7 +17,7 @@ namespace telvitia
     /// destinations are temp files written before the attempt, asserted
     /// unchanged after it, and removed afterwards.
     /// </summary>
-    internal static class SessionSecurityFixesSelfTests
+    internal static class SessionSecuritySelfTests
     {
         /// <summary>
         /// This count is shared by all checks and reset in RunAll; the class is static, so runs
