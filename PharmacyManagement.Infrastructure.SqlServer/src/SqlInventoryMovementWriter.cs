@@ -1,5 +1,5 @@
 // Synchronous writer of dbo.InventoryMovementsTb rows on the caller's connection and transaction;
-// the blocking counterpart of PurchaseAsyncInventoryMovementWriter (005 PurchaseAsyncWriteServices.cs).
+// the blocking counterpart of PurchaseAsyncInventoryMovementWriter (telvitia/src/PurchaseAsyncWriteServices.cs).
 using System;
 using System.Data;
 using System.Data.SqlClient;

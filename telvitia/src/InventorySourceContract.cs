@@ -1,5 +1,5 @@
-// The persistence contract of a manual inventory movement's source id, as 004 (InventoryPostService)
-// and 001 (SqlInventoryPostRepository) apply it, plus the small fixture the recovery checks post through.
+// The persistence contract of a manual inventory movement's source id, as the application's InventoryPostService
+// and the SQL Server SqlInventoryPostRepository apply it, plus the small fixture the recovery checks post through.
 using System;
 using System.Text.RegularExpressions;
 using PharmacyManagement.Application;

@@ -1,4 +1,4 @@
-// Password hashing for EmployeeTb1.EmpPassword, and the adapter that gives it to 004's EmployeeService.
+// Password hashing for EmployeeTb1.EmpPassword, and the adapter that gives it to the application's EmployeeService.
 // Stored forms (SqlEmployeeRepository reports the two PBKDF2 forms as protected):
 //   PBKDF2-SHA256$iterations$salt$hash   current form, base64 salt (16 bytes) and hash (32 bytes), 100000 iterations like the older form
 //   PBKDF2$iterations$salt$hash          older form, HMAC-SHA1; verifies and asks for an upgrade
