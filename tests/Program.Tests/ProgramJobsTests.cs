@@ -197,6 +197,12 @@ namespace Program.Tests
             form.ShowInTaskbar = false; form.StartPosition = FormStartPosition.Manual; form.Location = new System.Drawing.Point(-20000, -20000);
             form.Show(); Application.DoEvents();
         }
+
+        // Runs the form's message loop until done holds or the time is up.
+        internal static void PumpUntil(Func<bool> done, int seconds)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < until; Thread.Sleep(1)) Application.DoEvents();
+        }
     }
 
     [Collection("Screens")]
@@ -217,7 +223,7 @@ namespace Program.Tests
                     var previous = SynchronizationContext.Current;
                     SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     var save = form.SaveAlertPreferencesAsync();
-                    for (var until = DateTime.UtcNow.AddSeconds(20); !save.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(1)) Application.DoEvents();
+                    OffScreen.PumpUntil(() => save.IsCompleted, 20);
                     SynchronizationContext.SetSynchronizationContext(previous);
                     Assert.True(save.IsCompleted);
                     Assert.Null(save.Exception);
@@ -377,11 +383,11 @@ namespace Program.Tests
                 {
                     // Shown starts the first load (low stock); the mode switch then reloads as invoices.
                     OffScreen.Show(form);
-                    for (var until = DateTime.UtcNow.AddSeconds(20); form.IsBusy && DateTime.UtcNow < until; Thread.Sleep(1)) Application.DoEvents();
+                    OffScreen.PumpUntil(() => !form.IsBusy, 20);
                     ((ComboBox)OffScreen.Private(form, "modeCombo")).SelectedIndex = 3;
                     // The rows' selection changes come while the load is busy and are ignored, so only
                     // the load's end can read the lines of the current (first) invoice.
-                    for (var until = DateTime.UtcNow.AddSeconds(5); invoices.LinesRead.Count == 0 && DateTime.UtcNow < until; Thread.Sleep(1)) Application.DoEvents();
+                    OffScreen.PumpUntil(() => invoices.LinesRead.Count > 0, 5);
                     Assert.Equal(new long[] { 900 }, invoices.LinesRead);
                     Assert.Equal(1, ((DataGridView)OffScreen.Private(form, "lineGrid")).Rows.Count);
                 }
