@@ -37,7 +37,7 @@ namespace PharmacyManagement.Application
       // Casting an arbitrary integer to the enum compiles, so undefined modes are rejected here.
       if (!Enum.IsDefined(typeof(DashboardAttributionMode), mode)) throw new ArgumentOutOfRangeException(nameof(mode));
       person=(person??string.Empty).Trim(); if(person.Length>200)throw new ArgumentException("اسم الموظف يتجاوز الحد المسموح.",nameof(person));
-      // In ByOriginalSeller mode a fact with an attribution issue has no actor, so it never
+      // In SellerPerformance mode a fact with an attribution issue has no actor, so it never
       // matches a named person and counts as unattributed.
       Func<DashboardFinancialFact,string> actor=f=>mode==DashboardAttributionMode.SellerPerformance
         ?(string.IsNullOrEmpty(f.AttributionIssue)?f.OriginalSeller:null):f.MovementActor;

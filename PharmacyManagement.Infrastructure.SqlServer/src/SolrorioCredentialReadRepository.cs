@@ -9,7 +9,7 @@ namespace PharmacyManagement.Infrastructure.SqlServer
     /// Targeted Solrorio login credential lookup.  Unlike SolrorioUserReadRepository,
     /// this object is private to authentication and deliberately includes the
     /// password column.  Password material is compared in memory with an exact
-    /// ordinal comparison; the lookup filters by user name only.
+    /// ordinal comparison in fixed time; the lookup filters by user name only.
     /// </summary>
     public sealed class SolrorioCredentialReadRepository : ISolrorioCredentialRepository
     {
@@ -79,8 +79,11 @@ WHERE [username] = @username;";
 
         internal static bool CredentialMatches(string stored, string supplied)
         {
-            return !string.IsNullOrEmpty(stored)
-                && string.Equals(stored, supplied, StringComparison.Ordinal);
+            if (string.IsNullOrEmpty(stored) || supplied == null) return false;
+            // Every character is compared, so the time taken does not tell how much of a guess matched.
+            int difference = stored.Length ^ supplied.Length;
+            for (int i = 0; i < stored.Length && i < supplied.Length; i++) difference |= stored[i] ^ supplied[i];
+            return difference == 0;
         }
     }
 }
